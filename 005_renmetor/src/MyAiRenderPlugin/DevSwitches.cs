@@ -1,0 +1,7 @@
+namespace MyAiRenderPlugin
+{
+    internal static class DevSwitches
+    {
+        internal static bool FocusClassLoggingEnabled = true;
+    }
+}
