@@ -354,7 +354,7 @@ namespace RenmeTor.VersionControlApi
         public string Path { get; }
         public bool RequiresBearerAuth { get; }
 
-        public RenmetorVcApiEndpoint(HttpMethod method, string path, bool requiresBearerAuth)
+        public RenmetorVcApiEndpoint(HttpMethod method, string path, bool requiresBearerAuth = false)
         {
             // A null method falls back to GET, and a null path becomes "", which resolves to
             // BaseAddress itself.

@@ -1,0 +1,9 @@
+#!/usr/bin/env bash
+# Builds the solution; with "test", runs every test project too (under Xvfb, for WinForms).
+set -euo pipefail
+cd "$(dirname "$0")"
+export MONO_IOMAP=all
+dotnet build RenmeTor.sln -c Release -nologo -v q
+if [ "${1:-}" = "test" ]; then
+  xvfb-run -a dotnet test RenmeTor.sln -c Release --no-build -nologo
+fi
