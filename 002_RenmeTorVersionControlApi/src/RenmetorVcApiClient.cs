@@ -381,10 +381,10 @@ namespace RenmeTor.VersionControlApi
         /// </summary>
         private readonly SemaphoreSlim _refreshLock = new SemaphoreSlim(1, 1);
 
-        public RenmetorVcApiClient(HttpClient httpClient, bool ownsHttpClient = false)
+        public RenmetorVcApiClient(HttpClient httpClient, bool disposeHttpClient = false)
         {
             _httpClient = httpClient ?? throw new ArgumentNullException(nameof(httpClient));
-            _ownsHttpClient = ownsHttpClient;
+            _ownsHttpClient = disposeHttpClient;
         }
 
         /// <summary>
