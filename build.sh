@@ -1,9 +1,13 @@
 #!/usr/bin/env bash
-# Builds the solution; with "test", runs every test project too (under Xvfb, for WinForms).
+# Builds the solution; with "test", runs every test project too (under Xvfb, for WinForms) and ends with "N passed, N failed".
 set -euo pipefail
 cd "$(dirname "$0")"
 export MONO_IOMAP=all
 dotnet build RenmeTor.sln -c Release -nologo -v q
 if [ "${1:-}" = "test" ]; then
-  xvfb-run -a dotnet test RenmeTor.sln -c Release --no-build -nologo
+  log=$(mktemp); status=0
+  xvfb-run -a dotnet test RenmeTor.sln -c Release --no-build -nologo | tee "$log" || status=$?
+  grep -oE 'Failed: +[0-9]+, Passed: +[0-9]+' "$log" | awk '{f += $2; p += $4} END {print p + 0 " passed, " f + 0 " failed"}'
+  rm -f "$log"
+  exit $status
 fi
