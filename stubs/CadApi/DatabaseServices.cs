@@ -394,8 +394,8 @@ namespace Autodesk.AutoCAD.DatabaseServices
             return copy;
         }
 
-        /// <summary>Copies the entities into the owner block of another database; a layer, linetype or block whose name is
-        /// taken there is mapped to the existing one (Ignore) or copied under a new name (MangleName).</summary>
+        /// <summary>Copies the entities into the owner block of another database; a layer or block whose name is taken there
+        /// is mapped to the existing one (Ignore) or copied under a new name (MangleName); linetypes map by name.</summary>
         public void WblockCloneObjects(ObjectIdCollection identifiers, ObjectId id, IdMapping mapping, DuplicateRecordCloning cloning, bool deferTranslation)
         {
             var owner = (BlockTableRecord)id.Object;
@@ -416,7 +416,7 @@ namespace Autodesk.AutoCAD.DatabaseServices
         {
             if (mapping.TryLookup(record.ObjectId, out var done)) return done;
             var existing = table.Find(record.Name);
-            if (existing != null && (cloning != DuplicateRecordCloning.MangleName || FixedNames.Contains(record.Name, StringComparer.OrdinalIgnoreCase)))
+            if (existing != null && (cloning != DuplicateRecordCloning.MangleName || table is LinetypeTable || FixedNames.Contains(record.Name, StringComparer.OrdinalIgnoreCase)))
             {
                 mapping.Add(new IdPair(record.ObjectId, existing.ObjectId, false));
                 return existing.ObjectId;
