@@ -23,7 +23,6 @@ namespace Autodesk.AutoCAD.ApplicationServices
     {
         private readonly List<Document> documents = new List<Document>();
         public Document MdiActiveDocument { get; set; }
-        public int Count => documents.Count;
 
         /// <summary>Opens a drawing file (the stand-in's text format) as the active document.</summary>
         public Document Open(string fileName)

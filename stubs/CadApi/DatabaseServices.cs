@@ -40,7 +40,6 @@ namespace Autodesk.AutoCAD.DatabaseServices
         public ObjectIdCollection() { }
         public ObjectIdCollection(ObjectId[] values) { ids.AddRange(values); }
         public int Count => ids.Count;
-        public ObjectId this[int index] => ids[index];
         public int Add(ObjectId value) { ids.Add(value); return ids.Count - 1; }
         public IEnumerator<ObjectId> GetEnumerator() => ids.GetEnumerator();
         IEnumerator IEnumerable.GetEnumerator() => GetEnumerator();
@@ -239,13 +238,11 @@ namespace Autodesk.AutoCAD.DatabaseServices
         public object Value { get; }
     }
 
-    public sealed class ResultBuffer : IEnumerable<TypedValue>, IDisposable
+    public sealed class ResultBuffer : IDisposable
     {
         private readonly TypedValue[] values;
         public ResultBuffer(params TypedValue[] values) { this.values = values; }
         public TypedValue[] AsArray() => values.ToArray();
-        public IEnumerator<TypedValue> GetEnumerator() => ((IEnumerable<TypedValue>)values).GetEnumerator();
-        IEnumerator IEnumerable.GetEnumerator() => GetEnumerator();
         public void Dispose() { }
     }
 
@@ -299,7 +296,6 @@ namespace Autodesk.AutoCAD.DatabaseServices
         internal void Keep(DBObject o) { if (!snapshots.ContainsKey(o)) snapshots[o] = o.Copy(true); }
         internal void Forget(DBObject o) => snapshots[o] = null;
         public void Commit() { committed = true; Dispose(); }
-        public void Abort() => Dispose();
         /// <summary>Ending without Commit restores every changed object and drops the objects added meanwhile.</summary>
         public void Dispose()
         {
@@ -318,12 +314,11 @@ namespace Autodesk.AutoCAD.DatabaseServices
         private readonly Database database;
         internal TransactionManager(Database database) { this.database = database; }
         public Transaction StartTransaction() => database.BeginTransaction();
-        public Transaction TopTransaction => database.TopTransaction;
     }
 
     public class Database : IDisposable
     {
-        private static readonly string[] FixedNames = { "0", "Continuous", "ByLayer", "ByBlock", BlockTableRecord.ModelSpace, BlockTableRecord.PaperSpace };
+        private static readonly string[] FixedNames = { "0", BlockTableRecord.ModelSpace, BlockTableRecord.PaperSpace };
         private readonly List<Transaction> transactions = new List<Transaction>();
         private long lastHandle;
         internal BlockTable Blocks;
@@ -340,7 +335,6 @@ namespace Autodesk.AutoCAD.DatabaseServices
         public TransactionManager TransactionManager { get; }
         public ObjectId BlockTableId => Blocks.ObjectId;
         public ObjectId LayerTableId => Layers.ObjectId;
-        public ObjectId LinetypeTableId => Linetypes.ObjectId;
         public ObjectId NamedObjectsDictionaryId => NamedObjects.ObjectId;
         public UnitsValue Insunits { get; set; }
         public string FingerprintGuid { get; set; } = Guid.NewGuid().ToString("B").ToUpperInvariant();
