@@ -2,16 +2,14 @@ using System;
 using System.Diagnostics;
 using System.IO;
 using System.Linq;
-using System.Text;
 using System.Threading;
 using RenmeTor.CadTransfer;
 using Xunit;
+using AddIn = RenmeTor.CadTransfer.AutoCAD.CadTransferExtension;
 #if ZWCAD
 using CadApplication = ZwSoft.ZwCAD.ApplicationServices.Core.Application;
-using AddIn = RenmeTor.CadTransfer.AutoCAD.CadTransferExtension;
 #else
 using CadApplication = Autodesk.AutoCAD.ApplicationServices.Core.Application;
-using AddIn = RenmeTor.CadTransfer.AutoCAD.CadTransferExtension;
 #endif
 
 // The add-in loaded by the example CAD host, as a user runs it; the Rhino side publishes and claims through the
@@ -52,6 +50,7 @@ public sealed class CadTransferTests : IDisposable
         return path;
     }
 
+    // A drawing in the CAD stand-in's file format: fields split by spaces, "|" for the space between points.
     private static string DrawingText(string units, params string[] lines) =>
         "CAD-STANDIN-DRAWING\t1\nINSUNITS\t" + units + "\n" + string.Join("\n", lines.Select(l => l.Replace(' ', '\t').Replace('|', ' '))) + "\n";
 
@@ -74,6 +73,7 @@ public sealed class CadTransferTests : IDisposable
 
     private static void Idle() { Thread.Sleep(600); CadApplication.RaiseIdle(); }
 
+    // A target process with no live heartbeat: the transfer is held for the manual command.
     private const int NoSuchProcess = 999999;
     private static readonly string[] Target = { "LTYPE DASHED", "LAYER Wall color=1 ltype=DASHED", "LAYER Glass color=5", "BLOCK Door", "ENTITY 30 CIRCLE 0 0,0,0" };
     private static readonly string[] Incoming = { "LTYPE DASHED", "LAYER Wall color=1 ltype=DASHED", "LAYER Glass color=4", "BLOCK Door", "ENTITY 30 LINE 0 0,0,0|1,0,0",
