@@ -5,5 +5,7 @@ cd "$(dirname "$0")"
 export MONO_IOMAP=all
 dotnet build RenmeTor.sln -c Release -nologo -v q
 if [ "${1:-}" = "test" ]; then
+  # The licence server (https) is pointed at a closed port of this machine: unreachable, so refused.
+  export https_proxy=http://127.0.0.1:9 HTTPS_PROXY=http://127.0.0.1:9
   xvfb-run -a dotnet test RenmeTor.sln -c Release --no-build -nologo
 fi

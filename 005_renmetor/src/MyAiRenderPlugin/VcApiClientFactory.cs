@@ -12,7 +12,7 @@ namespace MyAiRenderPlugin
                 BaseAddress = new Uri("http://api.render-service.example:8080/api/v1/"),
                 Timeout = TimeSpan.FromSeconds(20)
             };
-            return new RenmeTor.VersionControlApi.RenmetorVcApiClient(http, disposeHttpClient: true);
+            return new RenmeTor.VersionControlApi.RenmetorVcApiClient(http, ownsHttpClient: true);
         }
     }
 }

@@ -1,0 +1,136 @@
+// Stand-in of Rhino's commands (RhinoCommon Rhino.Commands): the command registry, Command, Result, RunMode and the command events.
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using System.Reflection;
+using Rhino.PlugIns;
+
+namespace Rhino.Commands
+{
+    public enum Result { Success = 0, Cancel = 1, Nothing = 2, Failure = 3, UnknownCommand = 4, CancelModelessDialog = 5, ExitRhino = 0x0FFFFFFF }
+    public enum RunMode { Interactive = 0, Scripted = 1 }
+
+    [Flags]
+    public enum Style { None = 0, Hidden = 1, ScriptRunner = 2, Transparent = 4, DoNotRepeat = 8, NotUndoable = 16 }
+
+    [AttributeUsage(AttributeTargets.Class)]
+    public partial class CommandStyleAttribute : Attribute
+    {
+        public CommandStyleAttribute(Style styleFlags) { Styles = styleFlags; }
+        public Style Styles { get; }
+    }
+
+    public partial class CommandEventArgs : EventArgs
+    {
+        internal CommandEventArgs(Command cmd, RhinoDoc doc, Result result) { _cmd = cmd; Document = doc; CommandResult = result; }
+        readonly Command _cmd;
+        public Guid CommandId => _cmd.Id;
+        public string CommandEnglishName => _cmd.EnglishName;
+        public string CommandLocalName => _cmd.LocalName;
+        public string CommandPluginName => _cmd.PlugIn?.Name ?? "";
+        public Result CommandResult { get; }
+        public RhinoDoc Document { get; }
+        public uint DocumentRuntimeSerialNumber => Document?.RuntimeSerialNumber ?? 0;
+    }
+
+    public abstract partial class Command
+    {
+        // Registered commands by English name, as Rhino's command list (built-in stand-in commands are found on first look-up).
+        static readonly Dictionary<string, Command> s_registry = new Dictionary<string, Command>(StringComparer.OrdinalIgnoreCase);
+        static bool s_builtinsFound;
+        static readonly Stack<Command> s_stack = new Stack<Command>();
+
+        protected Command() { }
+
+        public abstract string EnglishName { get; }
+        public virtual string LocalName => EnglishName;
+        public Guid Id
+        {
+            get
+            {
+                var g = GetType().GetCustomAttribute<System.Runtime.InteropServices.GuidAttribute>();
+                return g != null ? new Guid(g.Value) : GetType().GUID;
+            }
+        }
+        public PlugIn PlugIn { get; internal set; }
+        public PlugIn PlugInOwner => PlugIn;
+        public Rhino.PersistentSettings Settings { get; } = new Rhino.PersistentSettings();
+
+        protected abstract Result RunCommand(RhinoDoc doc, RunMode mode);
+        protected virtual void OnHelp() { }
+
+        public static event EventHandler<CommandEventArgs> BeginCommand;
+        public static event EventHandler<CommandEventArgs> EndCommand;
+        public static event EventHandler<CommandEventArgs> UndoRedo;
+
+        /// <summary>Registers the command under its English name; false (and not registered) when the name is taken, as Rhino refuses it.</summary>
+        internal static bool Register(Command command, PlugIn owner)
+        {
+            FindBuiltins();
+            if (string.IsNullOrEmpty(command.EnglishName) || s_registry.ContainsKey(command.EnglishName)) return false;
+            command.PlugIn = owner;
+            s_registry[command.EnglishName] = command;
+            return true;
+        }
+
+        // The stand-in's own commands (Rhino's commands that plug-ins run through RunScript) are the Command classes of this assembly.
+        static void FindBuiltins()
+        {
+            if (s_builtinsFound) return;
+            s_builtinsFound = true;
+            foreach (var t in typeof(Command).Assembly.GetTypes().Where(t => typeof(Command).IsAssignableFrom(t) && !t.IsAbstract && t.GetConstructor(Type.EmptyTypes) != null))
+                Register((Command)Activator.CreateInstance(t), null);
+        }
+
+        /// <summary>The registered command of that English or local name, or null.</summary>
+        public static Command LookUp(string name)
+        {
+            FindBuiltins();
+            if (s_registry.TryGetValue(name, out var c)) return c;
+            return s_registry.Values.FirstOrDefault(x => string.Equals(x.LocalName, name, StringComparison.OrdinalIgnoreCase));
+        }
+        public static bool IsCommand(string name) { return LookUp(name) != null; }
+        public static bool IsValidCommandName(string name) { return !string.IsNullOrEmpty(name) && name.All(ch => char.IsLetterOrDigit(ch) || ch == '_') && !char.IsDigit(name[0]); }
+        public static string[] GetCommandNames(bool english, bool loaded) { FindBuiltins(); return s_registry.Values.Select(c => english ? c.EnglishName : c.LocalName).ToArray(); }
+        public static bool InCommand() { return s_stack.Count > 0; }
+        public static Guid[] GetCommandStack() { return s_stack.Select(c => c.Id).ToArray(); }
+        public static Command[] GetMostRecentCommands() { return new Command[0]; }
+
+        /// <summary>Runs the command as Rhino does: BeginCommand, RunCommand, EndCommand.</summary>
+        internal Result Run(RhinoDoc doc, RunMode mode)
+        {
+            BeginCommand?.Invoke(this, new CommandEventArgs(this, doc, Result.Nothing));
+            s_stack.Push(this);
+            Result r;
+            try { r = RunCommand(doc, mode); }
+            catch (Exception ex)
+            {
+                Console.WriteLine("Unhandled exception in command " + EnglishName + ": " + ex);
+                r = Result.Failure;
+            }
+            finally { s_stack.Pop(); }
+            EndCommand?.Invoke(this, new CommandEventArgs(this, doc, r));
+            return r;
+        }
+    }
+}
+
+namespace Rhino
+{
+    /// <summary>Stand-in of Rhino's persistent settings: values in memory for the session.</summary>
+    public partial class PersistentSettings
+    {
+        readonly Dictionary<string, object> _values = new Dictionary<string, object>();
+        T Get<T>(string key, T defaultValue) { return _values.TryGetValue(key, out var v) && v is T t ? t : defaultValue; }
+        public bool TryGetBool(string key, out bool value) { var ok = _values.TryGetValue(key, out var v) && v is bool; value = ok ? (bool)v : false; return ok; }
+        public bool GetBool(string key, bool defaultValue) { return Get(key, defaultValue); }
+        public void SetBool(string key, bool value) { _values[key] = value; }
+        public int GetInteger(string key, int defaultValue) { return Get(key, defaultValue); }
+        public void SetInteger(string key, int value) { _values[key] = value; }
+        public double GetDouble(string key, double defaultValue) { return Get(key, defaultValue); }
+        public void SetDouble(string key, double value) { _values[key] = value; }
+        public string GetString(string key, string defaultValue) { return Get(key, defaultValue); }
+        public void SetString(string key, string value) { _values[key] = value; }
+        public bool ContainsKey(string key) { return _values.ContainsKey(key); }
+    }
+}
