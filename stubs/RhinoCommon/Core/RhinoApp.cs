@@ -17,7 +17,8 @@ namespace Rhino
         public static Rhino.UI.ToolbarFileCollection ToolbarFiles { get; } = new Rhino.UI.ToolbarFileCollection();
 
         /// <summary>Stand-in host hook: where answers come from once a script's own answers run out (the example host reads standard input). Returns null when there is no more input.</summary>
-        public static Func<string> HostInput { get; set; }
+        public static Func<string> HostInput { get { return s_hostInput; } set { s_hostInput = value; s_hostInputDone = false; } }
+        static Func<string> s_hostInput;
 
         public static void WriteLine() { Console.WriteLine(); }
         public static void WriteLine(string message) { Console.WriteLine(message); }

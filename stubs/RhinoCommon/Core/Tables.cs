@@ -67,6 +67,7 @@ namespace Rhino.DocObjects.Tables
             var copy = new Layer();
             copy.CopyAttributesFrom(layer);
             copy.Name = layer.Name;
+            copy.ParentLayerId = layer.ParentLayerId;
             copy.Index = _items.Count;
             copy.Id = layer.Id == Guid.Empty || _items.Any(l => l.Id == layer.Id) ? Guid.NewGuid() : layer.Id;
             _items.Add(copy);

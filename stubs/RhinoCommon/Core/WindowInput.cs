@@ -23,7 +23,7 @@ namespace Rhino.UI
 
         static void AnswerOpenWindows()
         {
-            var forms = Application.OpenForms.Cast<Form>().Where(f => f.Visible && f.Modal && !s_seen.Contains(f)).ToList();
+            var forms = Application.OpenForms.Cast<Form>().Where(f => f.Visible && (f.Modal || MessageText(f) != null) && !s_seen.Contains(f)).ToList();
             foreach (var form in forms)
             {
                 s_seen.Add(form);
@@ -36,11 +36,18 @@ namespace Rhino.UI
         static void Answer(Form form)
         {
             Console.WriteLine("Window: " + form.Text);
-            var text = form.GetType().GetField("msgbox_text", BindingFlags.NonPublic | BindingFlags.Instance)?.GetValue(form) as string;
+            var text = MessageText(form);
             if (text != null)
             {
                 Console.WriteLine("  " + text);
-                form.DialogResult = DialogResult.OK;
+                var buttons = (MessageBoxButtons)form.GetType().GetField("msgbox_buttons", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(form);
+                var result = DialogResult.OK;
+                if (buttons != MessageBoxButtons.OK)
+                {
+                    var a = Dialogs.Ask("  " + form.Text + " (" + buttons + ")");
+                    if (a == null || !Enum.TryParse(a.TrimStart('_'), true, out result)) result = buttons == MessageBoxButtons.YesNo ? DialogResult.No : DialogResult.Cancel;
+                }
+                form.DialogResult = result;
                 form.Close();
                 return;
             }
@@ -52,6 +59,12 @@ namespace Rhino.UI
                 box.Text = a;
             }
             Close(form, form.AcceptButton, DialogResult.OK);
+        }
+
+        // The text of a WinForms message box (Mono's MessageBoxForm keeps it in a field); null for other windows.
+        static string MessageText(Form form)
+        {
+            return form.GetType().GetField("msgbox_text", BindingFlags.NonPublic | BindingFlags.Instance)?.GetValue(form) as string;
         }
 
         static void Close(Form form, IButtonControl button, DialogResult fallback)

@@ -1,0 +1,55 @@
+using System;
+using System.IO;
+using Rhino;
+using Rhino.PlugIns;
+using Rhino.UI;
+
+namespace RhinoHost
+{
+    /// <summary>
+    /// The Rhino example host: opens a .3dm if one is named, loads the named plug-in assemblies as Rhino does
+    /// (only a successful load creates their commands), then runs the typed command lines: the other arguments
+    /// first, then standard input. Prompts and windows that need more answers read them from standard input.
+    /// "_-SaveAs file.3dm" writes the document.
+    /// Usage: mono RhinoHost.exe [model.3dm] [plugin.dll ...] ["command line" ...]
+    /// </summary>
+    public static class Program
+    {
+        [STAThread]
+        public static int Main(string[] args)
+        {
+            RhinoApp.HostInput = Console.ReadLine;
+            TypedWindowInput.Enable();
+            var doc = RhinoDoc.CreateHeadless(null);
+            var lines = new System.Collections.Generic.List<string>();
+            foreach (var arg in args)
+            {
+                var ext = Path.GetExtension(arg).ToLowerInvariant();
+                if (ext == ".3dm" && File.Exists(arg))
+                {
+                    doc = RhinoDoc.OpenFile(arg);
+                    RhinoApp.WriteLine(doc == null ? "Unable to open " + arg : "Opened " + arg + ": " + doc.Objects.Count + " objects.");
+                    if (doc == null) return 1;
+                }
+                else if (ext == ".dll" || ext == ".rhp")
+                {
+                    RhinoApp.WriteLine("Loading plug-in " + arg);
+                    var loaded = PlugIn.LoadPlugIn(Path.GetFullPath(arg), out var id);
+                    var plugIn = PlugIn.Find(id);
+                    RhinoApp.WriteLine(loaded
+                        ? "Plug-in loaded: " + plugIn.Name + ", " + plugIn.GetCommands().Length + " commands."
+                        : "Plug-in not loaded; no command registered.");
+                }
+                else lines.Add(arg);
+            }
+            foreach (var line in lines) RhinoApp.RunScript(line, true);
+            RhinoApp.RaiseIdle();
+            string typed;
+            while ((typed = Console.ReadLine()) != null)
+            {
+                if (typed.Trim().Length > 0) RhinoApp.RunScript(typed, true);
+            }
+            return 0;
+        }
+    }
+}
