@@ -27,7 +27,7 @@ namespace Rhino.DocObjects
         {
             if (o.IsDeleted && !DeletedObjects) return false;
             if (ObjectTypeFilter != ObjectType.AnyObject && ObjectTypeFilter != ObjectType.None && (o.ObjectType & ObjectTypeFilter) == 0) return false;
-            if (!o.Attributes.Visible && !HiddenObjects) return false;
+            if (o.IsHidden && !HiddenObjects) return false;
             if (o.IsLocked && !LockedObjects) return false;
             if (o.IsNormal && !NormalObjects) return false;
             if (SelectedObjectsFilter && o.IsSelected(false) == 0) return false;
@@ -192,7 +192,7 @@ namespace Rhino.DocObjects.Tables
             var o = FindId(objectId);
             if (o == null || newAttributes == null) return false;
             o.Attributes = newAttributes;
-            if (!o.Attributes.Visible) o._selected = false;
+            if (!o.Shown) o._selected = false;
             _doc.OnReplace(o, o);
             return true;
         }
@@ -245,7 +245,7 @@ namespace Rhino.DocObjects.Tables
             get
             {
                 var box = Rhino.Geometry.BoundingBox.Empty;
-                foreach (var o in Live.Where(o => o.Attributes.Visible)) box.Union(o.Geometry.GetBoundingBox(true));
+                foreach (var o in Live.Where(o => o.Shown)) box.Union(o.Geometry.GetBoundingBox(true));
                 return box;
             }
         }

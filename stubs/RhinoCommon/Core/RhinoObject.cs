@@ -46,10 +46,12 @@ namespace Rhino.DocObjects
         public ObjectType ObjectType => _geometry.ObjectType;
         public string Name { get { return _attributes.Name; } set { _attributes.Name = value; } }
         public bool IsDeleted { get; internal set; }
-        public bool IsHidden => !_attributes.Visible;
+        public bool IsHidden => !_attributes.Visible || _attributes.Mode == ObjectMode.Hidden;
         public bool IsLocked => _attributes.Mode == ObjectMode.Locked;
         public bool Visible => _attributes.Visible;
         public bool IsNormal => _attributes.Mode == ObjectMode.Normal && _attributes.Visible;
+        /// <summary>Shown and on a visible layer.</summary>
+        internal bool Shown => !IsHidden && (Document?.Layers[_attributes.LayerIndex]?.IsVisible ?? true);
         public uint RuntimeSerialNumber { get; internal set; }
 
         internal bool _selected;
@@ -61,7 +63,7 @@ namespace Rhino.DocObjects
         public int Select(bool on) { return Select(on, true); }
         public int Select(bool on, bool syncHighlight)
         {
-            if (IsDeleted || (on && !_attributes.Visible)) return 0;
+            if (IsDeleted || (on && !Shown)) return 0;
             if (_selected != on) { _selected = on; Document?.OnSelect(this, on); }
             return on ? 2 : 0;
         }

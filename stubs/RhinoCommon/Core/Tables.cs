@@ -208,7 +208,11 @@ namespace Rhino.DocObjects.Tables
             return _doc.Objects.ModifyAttributes(objectId, a, true);
         }
         public bool AddToGroup(int groupIndex, IEnumerable<Guid> objectIds) { return objectIds.ToList().All(id => AddToGroup(groupIndex, id)); }
-        public int Find(string groupName) { return _names.FindIndex(n => string.Equals(n, groupName, StringComparison.OrdinalIgnoreCase) && !_deleted.Contains(_names.IndexOf(n))); }
+        public int Find(string groupName)
+        {
+            for (int i = 0; i < _names.Count; i++) if (!_deleted.Contains(i) && string.Equals(_names[i], groupName, StringComparison.OrdinalIgnoreCase)) return i;
+            return -1;
+        }
         public RhinoObject[] GroupMembers(int groupIndex) { return _doc.Objects.Where(o => o.Attributes.GetGroupList()?.Contains(groupIndex) == true).ToArray(); }
         public int GroupObjectCount(int groupIndex) { return GroupMembers(groupIndex).Length; }
         public bool Delete(int groupIndex)
