@@ -381,10 +381,10 @@ namespace RenmeTor.VersionControlApi
         /// </summary>
         private readonly SemaphoreSlim _refreshLock = new SemaphoreSlim(1, 1);
 
-        public RenmetorVcApiClient(HttpClient httpClient, bool disposeHttpClient = false)
+        public RenmetorVcApiClient(HttpClient httpClient, bool ownsHttpClient = false)
         {
             _httpClient = httpClient ?? throw new ArgumentNullException(nameof(httpClient));
-            _ownsHttpClient = disposeHttpClient;
+            _ownsHttpClient = ownsHttpClient;
         }
 
         /// <summary>

@@ -39,7 +39,7 @@ namespace RenmeTor.VersionControlApi.Tests
         public void Dispose() => _server.Stop();
 
         private RenmetorVcApiClient NewClient() =>
-            new RenmetorVcApiClient(new HttpClient { BaseAddress = new Uri(_baseAddress) }, disposeHttpClient: true);
+            new RenmetorVcApiClient(new HttpClient { BaseAddress = new Uri(_baseAddress) }, ownsHttpClient: true);
 
         private async Task<RenmetorVcApiClient> LoggedInClient()
         {
