@@ -193,7 +193,7 @@ namespace Rhino.DocObjects.Tables
             if (o == null || newAttributes == null) return false;
             o.Attributes = newAttributes;
             if (!o.Shown) o._selected = false;
-            _doc.OnReplace(o, o);
+            _doc.Modified = true;   // Rhino reports attribute changes as ModifyObjectAttributes, not as a replace
             return true;
         }
         public bool ModifyAttributes(RhinoObject obj, ObjectAttributes newAttributes, bool quiet) { return obj != null && ModifyAttributes(obj.Id, newAttributes, quiet); }

@@ -184,7 +184,7 @@ namespace RenmeTor.ObjChange
 
             List<Brep> breps = new List<Brep>();
             // 直接获取GetObject对象，不转换为RhinoObject
-            if (sPlane.CommandResult() != Rhino.Commands.Result.Success)
+            if (sPlane.CommandResult() == Rhino.Commands.Result.Cancel)
                 return Rhino.Commands.Result.Cancel;
 
             for (int j = 0; j < sPlane.ObjectCount; j++)
