@@ -376,7 +376,7 @@ namespace Rhino.Input.Custom
         bool Accepts(RhinoObject o)
         {
             if (o == null || o.IsDeleted || !o.Shown || o.IsLocked) return false;
-            if (GeometryFilter != ObjectType.AnyObject && GeometryFilter != ObjectType.None && (o.ObjectType & GeometryFilter) == 0) return false;
+            if (GeometryFilter != ObjectType.AnyObject && GeometryFilter != ObjectType.None && (TypeForFilter(o) & GeometryFilter) == 0) return false;
             if (_customFilter != null && !_customFilter(o, o.Geometry, ComponentIndex.Unset)) return false;
             return CustomGeometryFilter(o, o.Geometry, ComponentIndex.Unset);
         }

@@ -127,14 +127,14 @@ namespace Rhino.Geometry
                 var verts = c3.Select(c => nb.Vertices.Add(c.PointAtStart, tol)).ToList();
                 for (int k = 0; k < trims.Count; k++)
                 {
-                    var edge = nb.Edges.Add(verts[k], verts[(k + 1) % trims.Count], nb.AddEdgeCurve(c3[k]), tol);
+                    var edge = nb.Edges.Add(verts[k], verts[(k + 1) % trims.Count], nb.AddEdgeCurve(c3[k]), c3[k].Domain, tol);
                     var trim = nb.Trims.Add(edge, false, nl, nb.AddTrimCurve(trims[k].TrimCurve.DuplicateCurve()));
                     trim.TrimType = BrepTrimType.Boundary;
                     trim.SetTolerances(tol, tol);
                 }
             }
             nb.SetTrimIsoFlags();
-            nb.SetTolerancesBoxesAndFlags();
+            nb.SetTolerancesBoxesAndFlags(true, false, false, false, true, true, true, true);
             return nb;
         }
     }

@@ -792,7 +792,7 @@ namespace RenmeTor.TileNurbs
                     var rails = new List<Surface>();
                     for (int i = 0; i < numV; i++)
                     {
-                        var rVal = new Interval(1.0 / (double)(numU) * i, 1.0 / (double)(numU) * (i + 1));
+                        var rVal = new Interval(1.0 / (double)(numV) * i, 1.0 / (double)(numV) * (i + 1));
 
                         var trimS = rael.Trim(new Interval(0, 1), rVal);
                         trimS.SetDomain(0, new Interval(0, 1));
