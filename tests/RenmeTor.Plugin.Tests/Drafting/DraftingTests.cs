@@ -122,7 +122,7 @@ namespace RenmeTor.Plugin.Tests
         {
             var doc = MetreDoc();
             var id = doc.Objects.AddMesh(BoxMesh(4, 2, 1));
-            RhinoTest.Run($"_rsAutoBoxMapping {id} _Enter Size=2 _Enter");
+            RhinoTest.Run($"_rsAutoBoxMapping {id} _Enter RotateX=0 RotateY=0 RotateZ=0 RandomOffset=0 Size=2 _Enter");
             var map = doc.Objects.FindId(id).GetTextureMapping(1);
             Assert.True(map.TryGetMappingBox(out Plane plane, out Interval dx, out _, out _));
             Assert.Equal(new Interval(-1, 1), dx);
@@ -148,6 +148,68 @@ namespace RenmeTor.Plugin.Tests
             Assert.All(circles, c => { Assert.True(c.TryGetCircle(out var ci, 1e-6)); Assert.Equal(1, ci.Radius, 6); Assert.Equal(0, ci.Center.Z, 6); });
             circles[0].TryGetCircle(out var c0, 1e-6); circles[1].TryGetCircle(out var c1, 1e-6);
             Assert.True(c0.Center.DistanceTo(c1.Center) > 1.99);
+        }
+
+        [Fact]
+        public void DiagramArrowDashesThePathWithTheLicenceScaledWidth()
+        {
+            var doc = MetreDoc();
+            RhinoTest.Run("_rsDiagramArrow Location=None LineStyle=Dash Width=1 LineScale=1 0,0,0 32,0,0 _Enter");
+            var boxes = doc.Objects.Select(o => o.Geometry.GetBoundingBox(true)).OrderBy(b => b.Min.X).ToList();
+            Assert.Equal(new[] { 0.0, 15, 30 }, boxes.Select(b => Math.Round(b.Min.X, 6)));
+            Assert.Equal(new[] { 10.0, 25, 32 }, boxes.Select(b => Math.Round(b.Max.X, 6)));
+            Assert.All(boxes, b => Assert.Equal(SysKernel.GeomoetryScale, b.Max.Y - b.Min.Y, 6));
+        }
+
+        [Fact]
+        public void DiagramArrowPutsOpenHeadsOnBothEnds()
+        {
+            var doc = MetreDoc();
+            RhinoTest.Run("_rsDiagramArrow Location=Both Arrowhead=OpenV LineStyle=Continue Width=1 HeadSize=3 0,0,0 10,0,0 _Enter");
+            var boxes = doc.Objects.Select(o => o.Geometry.GetBoundingBox(true)).ToList();
+            Assert.Equal(3, boxes.Count);
+            Assert.Contains(boxes, b => b.Max.X > 10 + 2.9 && b.Min.X > 8);    // end head, apex past the end
+            Assert.Contains(boxes, b => b.Min.X < -2.9 && b.Max.X < 2);        // start head, pointing back
+        }
+
+        [Fact]
+        public void PlaceObjsOnCrvStandsTheObjectOnTheReferenceSurfaceNormal()
+        {
+            var doc = MetreDoc();
+            var box = doc.Objects.AddBrep(Brep.CreateFromBox(new BoundingBox(new Point3d(0, 0, 2), new Point3d(1, 2, 4))));
+            var crv = doc.Objects.AddLine(new Point3d(0, 0, 0), new Point3d(10, 0, 0));
+            var pt = doc.Objects.AddPoint(new Point3d(5, 0, 0));
+            var wall = doc.Objects.AddBrep(Brep.CreateFromCornerPoints(new Point3d(0, 1, 0), new Point3d(10, 1, 0), new Point3d(10, 1, 3), new Point3d(0, 1, 3), 0.001));
+            RhinoTest.Run($"_rsPlaceObjsOnCrv {box} _Enter {crv} _Enter {pt} _Enter {wall} _Enter");
+            var bb = doc.Objects.FindId(box).Geometry.GetBoundingBox(true);
+            Assert.Equal(5, bb.Center.X, 6);
+            Assert.Equal(-2, bb.Min.Y, 6); Assert.Equal(0, bb.Max.Y, 6);      // the box's height now runs along the wall's normal (0,-1,0)
+        }
+
+        [Fact]
+        public void SectionSweepRotate90TurnsTheSectionAboutTheRail()
+        {
+            var doc = MetreDoc();
+            var rail = doc.Objects.AddLine(new Point3d(0, 0, 0), new Point3d(10, 0, 0));
+            var sect = doc.Objects.AddLine(new Point3d(0, 0, 0), new Point3d(2, 0, 0));
+            RhinoTest.Run($"_rsSectionSweep {rail} _Enter {sect} _Enter 0,0,0 RoadLike _Enter");
+            RhinoTest.Run($"_rsSectionSweep {rail} _Enter {sect} _Enter 0,0,0 RoadLike Rotate90 _Enter");
+            var bbs = doc.Objects.Select(o => o.Geometry).OfType<Brep>().Select(b => b.GetBoundingBox(true)).ToList();
+            Assert.Equal(2, bbs.Count);
+            Assert.Equal(bbs[0].Max.Y - bbs[0].Min.Y, bbs[1].Max.Z - bbs[1].Min.Z, 6);
+            Assert.Equal(bbs[0].Max.Z - bbs[0].Min.Z, bbs[1].Max.Y - bbs[1].Min.Y, 6);
+            Assert.Equal(2, Math.Max(bbs[1].Max.Y - bbs[1].Min.Y, bbs[1].Max.Z - bbs[1].Min.Z), 6);
+        }
+
+        [Fact]
+        public void AutoBoxMappingTurnsTheBrepsAxesByTheRotation()
+        {
+            var doc = MetreDoc();
+            var id = doc.Objects.AddBrep(Brep.CreateFromBox(new BoundingBox(new Point3d(0, 0, 0), new Point3d(6, 2, 1))));
+            RhinoTest.Run($"_rsAutoBoxMapping {id} _Enter RotateX=0 RotateY=0 RandomOffset=0 RotateZ=90 _Enter");
+            Assert.True(doc.Objects.FindId(id).GetTextureMapping(1).TryGetMappingBox(out Plane plane, out _, out _, out _));
+            Assert.True(Math.Abs(plane.XAxis * Vector3d.YAxis) > 0.999, plane.XAxis.ToString());   // the longest edge (X) turned a quarter
+            Assert.True(Math.Abs(plane.ZAxis * Vector3d.ZAxis) > 0.999);                           // normal of the largest face
         }
     }
 }

@@ -121,6 +121,17 @@ namespace RenmeTor.Plugin.Tests
         }
 
         [Fact]
+        public void BubbleMeshesABrepAtThePrecisionAndPutsTheMeshInItsPlace()
+        {
+            var doc = MetreDoc();
+            var id = doc.Objects.AddBrep(Quad(new Point3d(0, 0, 0), new Point3d(4, 0, 0), new Point3d(4, 4, 0), new Point3d(0, 4, 0)));
+            RhinoTest.Run($"_rsBubble {id} 0.5 50");
+            var m = Assert.IsType<Mesh>(doc.Objects.FindId(id).Geometry);
+            Assert.True(m.Vertices.Count >= 81);
+            Assert.True(m.Vertices.Max(v => v.Z) > 0.01);
+        }
+
+        [Fact]
         public void MembraneShrinksTowardTheAnchors()
         {
             var doc = MetreDoc();
