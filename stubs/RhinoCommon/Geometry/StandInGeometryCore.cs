@@ -365,7 +365,7 @@ namespace Rhino.Geometry
             double dev = 0;
             for (int k = 0; k <= 2; k++)
             {
-                var iso = s.IsoCurve(1 - dir, o.ParameterAt(k * 0.5)); if (iso == null) continue;
+                var iso = s.IsoCurve(dir, o.ParameterAt(k * 0.5)); if (iso == null) continue;
                 Sample(iso, tol * 4, out var p, out _); dev = Math.Max(dev, p.Count - 1);
             }
             return (int)Math.Max(2, Math.Min(96, dev));
@@ -524,7 +524,19 @@ namespace Rhino.Geometry
             return new Line(hits[0], hits[1]);
         }
 
-        public static Brep PlanarBrep(Plane pl, IList<Curve> loops) => loops.Count == 0 ? null : Brep.CreateTrimmedPlane(pl, loops);
+        /// <summary>Trimmed plane with the first loop as its boundary and the others as holes.</summary>
+        public static Brep PlanarBrep(Plane pl, IList<Curve> loops)
+        {
+            if (loops.Count == 0) return null;
+            var b = Brep.CreateTrimmedPlane(pl, loops[0]); if (b == null) return null;
+            for (int i = 1; i < loops.Count; i++)
+            {
+                var h = loops[i].DuplicateCurve();
+                if (h.ClosedCurveOrientation(pl.ZAxis) == CurveOrientation.CounterClockwise) h.Reverse();
+                b.Loops.AddPlanarFaceLoop(0, BrepLoopType.Inner, new[] { h });
+            }
+            return b;
+        }
 
         /// <summary>A point-grid NURBS surface through rows of points (degree 1 or up to 3 as control net).</summary>
         public static NurbsSurface Grid(List<List<Point3d>> rows, int degU, int degV)
