@@ -211,7 +211,6 @@ namespace Rhino.Geometry
         public static bool IsPointInside(this Brep brep, Point3d point, double tolerance, bool strictlyIn)
         {
             var m = StandInGeo.BrepMesh(brep, tolerance);
-            StandInGeo.MeshClosest(m, point, out _, out _);
             if (m.Faces.Count == 0) return false;
             if (StandInGeo.MeshClosest(m, point, out _, out _).DistanceTo(point) <= StandInGeo.T(tolerance)) return !strictlyIn;
             return MeshStandInMembers.Inside(m, point);

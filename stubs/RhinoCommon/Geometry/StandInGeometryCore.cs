@@ -381,8 +381,15 @@ namespace Rhino.Geometry
         /// <summary>Closest point on a triangle (a,b,c) to p.</summary>
         public static Point3d TriClosest(Point3d p, Point3d a, Point3d b, Point3d c, out double wa, out double wb, out double wc)
         {
-            Vector3d ab = b - a, ac = c - a, ap = p - a;
-            double d1 = ab * ap, d2 = ac * ap; wa = 1; wb = wc = 0;
+            Vector3d ab = b - a, ac = c - a, ap = p - a; wa = 1; wb = wc = 0;
+            if (Vector3d.CrossProduct(ab, ac).Length <= 1e-14 * Math.Max(1e-300, ab.SquareLength + ac.SquareLength))
+            {   // degenerate: closest point on the longest side
+                var bc = c - b; Line L = ab.Length >= ac.Length && ab.Length >= bc.Length ? new Line(a, b) : ac.Length >= bc.Length ? new Line(a, c) : new Line(b, c);
+                double f = L.Length > 0 ? Math.Max(0, Math.Min(1, L.ClosestParameter(p))) : 0; var q = L.PointAt(f);
+                if (L.From == a && L.To == b) { wa = 1 - f; wb = f; } else if (L.From == a) { wa = 1 - f; wc = f; } else { wa = 0; wb = 1 - f; wc = f; }
+                return q;
+            }
+            double d1 = ab * ap, d2 = ac * ap;
             if (d1 <= 0 && d2 <= 0) return a;
             Vector3d bp = p - b; double d3 = ab * bp, d4 = ac * bp;
             if (d3 >= 0 && d4 <= d3) { wa = 0; wb = 1; return b; }
@@ -418,7 +425,7 @@ namespace Rhino.Geometry
             {
                 var q = TriClosest(p, v[t.i0], v[t.i1], v[t.i2], out double a, out double b, out double c);
                 double d = q.DistanceToSquared(p);
-                if (d < best)
+                if (q.IsValid && d < best)
                 {
                     best = d; r = q; face = t.face; var f = m.Faces[t.face]; w = new double[4];
                     int[] corner = { f.A, f.B, f.C, f.D }; bool second = f.IsQuad && t.i1 == f.C;
