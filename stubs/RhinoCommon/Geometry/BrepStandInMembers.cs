@@ -17,6 +17,8 @@ namespace Rhino.Geometry
             public static Brep CreateFromCornerPoints(Point3d corner1, Point3d corner2, Point3d corner3, Point3d corner4, double tolerance)
                 => Corners(new List<List<Point3d>> { new List<Point3d> { corner1, corner2 }, new List<Point3d> { corner4, corner3 } }, tolerance);
 
+            public static Brep[] CreatePlanarBreps(Curve inputLoop) => Brep.CreatePlanarBreps(new[] { inputLoop }, StandInGeo.Tol);
+
             public static Brep[] CreatePlanarBreps(Curve inputLoop, double tolerance) => Brep.CreatePlanarBreps(new[] { inputLoop }, tolerance);
 
             public static Brep[] CreatePlanarBreps(IEnumerable<Curve> inputLoops, double tolerance)

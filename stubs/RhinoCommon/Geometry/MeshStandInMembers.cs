@@ -63,6 +63,26 @@ namespace Rhino.Geometry
             return maximumDistance > 0 && pointOnMesh.DistanceTo(testPoint) > maximumDistance ? -1 : f;
         }
 
+        public static int ClosestPoint(this Mesh mesh, Point3d testPoint, out Point3d pointOnMesh, out Vector3d normalAtPoint, double maximumDistance)
+        {
+            pointOnMesh = StandInGeo.MeshClosest(mesh, testPoint, out int f, out double[] w); normalAtPoint = Vector3d.Unset;
+            if (f < 0 || (maximumDistance > 0 && pointOnMesh.DistanceTo(testPoint) > maximumDistance)) return -1;
+            normalAtPoint = mesh.NormalAt(f, w[0], w[1], w[2], w[3]); return f;
+        }
+
+        public static bool IsPointInside(this Mesh mesh, Point3d point, double tolerance, bool strictlyIn)
+        {
+            if (mesh.Faces.Count == 0) return false;
+            if (StandInGeo.MeshClosest(mesh, point, out _, out _).DistanceTo(point) <= StandInGeo.T(tolerance)) return !strictlyIn;
+            return Inside(mesh, point);
+        }
+
+        /// <summary>Welds coincident vertices, then keeps them apart along edges whose faces meet at angleToleranceRadians or more.</summary>
+        public static void Weld(this Mesh mesh, double angleToleranceRadians)
+        {
+            mesh.Vertices.CombineIdentical(true, true); mesh.Unweld(angleToleranceRadians, true);
+        }
+
         public static MeshPoint ClosestMeshPoint(this Mesh mesh, Point3d testPoint, double maximumDistance)
         {
             var p = StandInGeo.MeshClosest(mesh, testPoint, out int f, out double[] w);
