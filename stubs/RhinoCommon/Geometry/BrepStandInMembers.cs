@@ -12,7 +12,10 @@ public static class BrepStandInMembers
     extension(Brep)
     {
         public static Brep CreateFromCornerPoints(Point3d corner1, Point3d corner2, Point3d corner3, double tolerance)
-            => Corners(new List<List<Point3d>> { new List<Point3d> { corner1, corner2 }, new List<Point3d> { corner3, corner3 } }, tolerance);
+        {
+            var pl = new Plane(corner1, corner2, corner3); if (!pl.IsValid) return null;
+            return StandInGeo.PlanarBrep(pl, new Curve[] { new PolylineCurve(new[] { corner1, corner2, corner3, corner1 }) });
+        }
 
         public static Brep CreateFromCornerPoints(Point3d corner1, Point3d corner2, Point3d corner3, Point3d corner4, double tolerance)
             => Corners(new List<List<Point3d>> { new List<Point3d> { corner1, corner2 }, new List<Point3d> { corner4, corner3 } }, tolerance);

@@ -35,7 +35,7 @@ public static class MeshStandInMembers
                 var bad = tris.Where(t => InCircle(q[t[0]], q[t[1]], q[t[2]], q[i])).ToList();
                 var edgeCount = new Dictionary<(int, int), int>();
                 foreach (var t in bad) for (int k = 0; k < 3; k++) { var e = (Math.Min(t[k], t[(k + 1) % 3]), Math.Max(t[k], t[(k + 1) % 3])); edgeCount[e] = edgeCount.TryGetValue(e, out int c) ? c + 1 : 1; }
-                foreach (var t in bad) tris.Remove(t);
+                var badSet = new HashSet<int[]>(bad); tris.RemoveAll(badSet.Contains);
                 foreach (var e in edgeCount.Where(kv => kv.Value == 1).Select(kv => kv.Key))
                 {
                     var a = q[e.Item1]; var b = q[e.Item2]; var p = q[i];
@@ -123,18 +123,18 @@ public static class MeshStandInMembers
         return segs.Count == 0 ? null : StandInGeo.Chain(segs, 1e-9).ToArray();
     }
 
+    /// <summary>Silhouette (faces turning from and to the plane normal) and naked edges, projected to the plane.</summary>
     public static Polyline[] GetOutlines(this Mesh mesh, Plane plane)
     {
-        var proj = mesh.DuplicateMesh(); proj.Transform(Transform.PlanarProjection(plane)); proj.FaceNormals.ComputeFaceNormals();
-        var m = mesh.DuplicateMesh(); m.FaceNormals.ComputeFaceNormals();
-        var te = proj.TopologyEdges; var segs = new List<Line>();
+        var m = mesh.DuplicateMesh(); m.FaceNormals.ComputeFaceNormals(); var xf = Transform.PlanarProjection(plane);
+        var te = m.TopologyEdges; var segs = new List<Line>();
         for (int i = 0; i < te.Count; i++)
         {
             var fs = te.GetConnectedFaces(i);
-            bool sil = fs.Length == 1 || (fs.Length == 2 && Math.Sign(new Vector3d(m.FaceNormals[fs[0]]) * plane.ZAxis) != Math.Sign(new Vector3d(m.FaceNormals[fs[1]]) * plane.ZAxis));
-            if (sil) segs.Add(te.EdgeLine(i));
+            bool sil = fs.Length == 1 || (fs.Length == 2 && (new Vector3d(m.FaceNormals[fs[0]]) * plane.ZAxis > 1e-12) != (new Vector3d(m.FaceNormals[fs[1]]) * plane.ZAxis > 1e-12));
+            if (sil) { var l = te.EdgeLine(i); l.Transform(xf); if (l.Length > 1e-12) segs.Add(l); }
         }
-        return StandInGeo.Chain(segs, 1e-9).ToArray();
+        return StandInGeo.Chain(StandInGeo.Dedupe(segs, 1e-9), 1e-9).ToArray();
     }
 
     public static void Unweld(this Mesh mesh, double angleToleranceRadians, bool modifyNormals)
