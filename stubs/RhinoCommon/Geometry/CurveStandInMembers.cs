@@ -1,4 +1,5 @@
 // Part of the Rhino stand-in (RhinoCommon): Curve members Rhino3dm lacks (exact for lines/polylines/arcs, sampled otherwise).
+// Curve.CreateBooleanUnion/Intersection are plain stand-ins (nesting only, no region arithmetic).
 using System;
 using System.Collections.Generic;
 using System.Linq;
