@@ -65,14 +65,11 @@ public static class CurveStandInMembers
     public static double[] DivideByCount(this Curve curve, int segmentCount, bool includeEnds)
     {
         if (segmentCount < 1) return null;
-        double L = StandInGeo.Length(curve); var r = new List<double>();
+        double L = StandInGeo.Length(curve); var s = new List<double>();
         int n = curve.IsClosed ? segmentCount - 1 : segmentCount;
         for (int i = 0; i <= n; i++)
-        {
-            if (!includeEnds && (i == 0 || (i == segmentCount && !curve.IsClosed))) continue;
-            r.Add(StandInGeo.LengthParameter(curve, L * i / segmentCount));
-        }
-        return r.ToArray();
+            if (includeEnds || (i != 0 && (i != segmentCount || curve.IsClosed))) s.Add(L * i / segmentCount);
+        return StandInGeo.LengthParameters(curve, s);
     }
 
     public static double[] DivideByCount(this Curve curve, int segmentCount, bool includeEnds, out Point3d[] points)

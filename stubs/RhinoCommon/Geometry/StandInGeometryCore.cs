@@ -100,32 +100,43 @@ internal static class StandInGeo
 
     public static double Length(Curve c) => Length(c, c.Domain.Min, c.Domain.Max);
 
-    /// <summary>Parameter at arc length s from the start.</summary>
-    public static double LengthParameter(Curve c, double s)
+    /// <summary>Arc length on [a,b] by one 5-point Gauss rule (for short pieces).</summary>
+    static double PieceLength(Curve c, double a, double b)
     {
-        var d = c.Domain;
-        if (s <= 0) return d.Min;
-        Sample(c, Tol, out var p, out var ts);
-        double acc = 0;
-        for (int i = 0; i + 1 < ts.Count; i++)
+        double h = 0.5 * (b - a), mid = 0.5 * (a + b), sum = 0;
+        for (int k = 0; k < 5; k++) sum += GaussW[k] * h * Speed(c, mid + h * GaussX[k]);
+        return sum;
+    }
+
+    /// <summary>Parameter at arc length s from the start.</summary>
+    public static double LengthParameter(Curve c, double s) => LengthParameters(c, new[] { s })[0];
+
+    /// <summary>Parameters at the given arc lengths (one length table for all).</summary>
+    public static double[] LengthParameters(Curve c, IList<double> lengths)
+    {
+        var d = c.Domain; bool exact = ExactPolyline(c, out var p, out var ts);
+        if (!exact) { Sample(c, Tol, out p, out ts); var q = new List<double> { ts[0] }; for (int i = 0; i + 1 < ts.Count; i++) { q.Add(0.5 * (ts[i] + ts[i + 1])); q.Add(ts[i + 1]); } ts = q; }
+        var cum = new double[ts.Count];
+        for (int i = 1; i < ts.Count; i++) cum[i] = cum[i - 1] + (exact ? p[i - 1].DistanceTo(p[i]) : PieceLength(c, ts[i - 1], ts[i]));
+        var r = new double[lengths.Count];
+        for (int n = 0; n < r.Length; n++)
         {
-            double seg = Length(c, ts[i], ts[i + 1]);
-            if (acc + seg >= s && seg > 0)
-            {
-                double t = ts[i] + (ts[i + 1] - ts[i]) * (s - acc) / seg;
-                if (ExactPolyline(c, out _, out _)) return t;
+            double s = lengths[n];
+            if (s <= 0) { r[n] = d.Min; continue; }
+            if (s >= cum[cum.Length - 1]) { r[n] = d.Max; continue; }
+            int i = Array.BinarySearch(cum, s); if (i < 0) i = ~i - 1; i = Math.Max(0, Math.Min(ts.Count - 2, i));
+            double seg = cum[i + 1] - cum[i], t = seg > 0 ? ts[i] + (ts[i + 1] - ts[i]) * (s - cum[i]) / seg : ts[i];
+            if (!exact)
                 for (int k = 0; k < 8; k++)
                 {
                     double sp = Speed(c, t); if (sp <= 0) break;
-                    double f = Length(c, ts[i], t) - (s - acc);
+                    double f = PieceLength(c, ts[i], t) - (s - cum[i]);
                     t = Math.Max(ts[i], Math.Min(ts[i + 1], t - f / sp));
-                    if (Math.Abs(f) < 1e-10) break;
+                    if (Math.Abs(f) < 1e-12) break;
                 }
-                return t;
-            }
-            acc += seg;
+            r[n] = t;
         }
-        return d.Max;
+        return r;
     }
 
     /// <summary>Parameter of the point on the curve closest to pt.</summary>
@@ -578,9 +589,8 @@ internal static class StandInGeo
     /// <summary>Points along a curve at equal normalized length (exact polyline vertices when every section is a polyline with the same count).</summary>
     public static List<Point3d> Resample(Curve c, int n)
     {
-        var r = new List<Point3d>(); double L = Length(c);
-        for (int i = 0; i < n; i++) r.Add(c.PointAt(LengthParameter(c, L * i / (n - 1))));
-        return r;
+        double L = Length(c);
+        return LengthParameters(c, Enumerable.Range(0, n).Select(i => L * i / (n - 1)).ToList()).Select(c.PointAt).ToList();
     }
 
     public static Plane FramePerp(Curve c, double t, Vector3d up)
