@@ -45,14 +45,17 @@ namespace Rhino.Geometry
                 StandInGeo.Sample(curveB, tolerance * 0.1, out var pb, out var tb);
                 bool exact = StandInGeo.ExactPolyline(curveA, out _, out _) && StandInGeo.ExactPolyline(curveB, out _, out _);
                 var ev = new List<IntersectionEvent>();
+                var boxes = new BoundingBox[Math.Max(0, pb.Count - 1)];
+                for (int j = 0; j + 1 < pb.Count; j++) { boxes[j] = new BoundingBox(new[] { pb[j], pb[j + 1] }); boxes[j].Inflate(tolerance); }
                 for (int i = 0; i + 1 < pa.Count; i++)
                 {
                     var la = new Line(pa[i], pa[i + 1]); if (la.Length <= 0) continue;
-                    var bba = new BoundingBox(new[] { pa[i], pa[i + 1] }); bba.Inflate(tolerance);
+                    Point3d lo = new Point3d(Math.Min(pa[i].X, pa[i + 1].X), Math.Min(pa[i].Y, pa[i + 1].Y), Math.Min(pa[i].Z, pa[i + 1].Z)), hi = new Point3d(Math.Max(pa[i].X, pa[i + 1].X), Math.Max(pa[i].Y, pa[i + 1].Y), Math.Max(pa[i].Z, pa[i + 1].Z));
                     for (int j = 0; j + 1 < pb.Count; j++)
                     {
+                        var bx = boxes[j];
+                        if (lo.X > bx.Max.X || hi.X < bx.Min.X || lo.Y > bx.Max.Y || hi.Y < bx.Min.Y || lo.Z > bx.Max.Z || hi.Z < bx.Min.Z) continue;
                         var lb = new Line(pb[j], pb[j + 1]); if (lb.Length <= 0) continue;
-                        var bbb = new BoundingBox(new[] { pb[j], pb[j + 1] }); if (!BoundingBox.Intersection(bba, bbb).IsValid) continue;
                         double A(double f) => ta[i] + f * (ta[i + 1] - ta[i]);
                         double B(double f) => tb[j] + f * (tb[j + 1] - tb[j]);
                         var da = la.Direction; da.Unitize(); var db = lb.Direction; db.Unitize();

@@ -377,7 +377,7 @@ internal static class StandInGeo
         for (int k = 0; k <= 2; k++)
         {
             var iso = s.IsoCurve(dir, o.ParameterAt(k * 0.5)); if (iso == null) continue;
-            Sample(iso, tol * 4, out var p, out _); dev = Math.Max(dev, p.Count - 1);
+            Sample(iso, tol, out var p, out _); dev = Math.Max(dev, p.Count - 1);
         }
         return (int)Math.Max(2, Math.Min(96, dev));
     }
