@@ -592,15 +592,4 @@ internal static class StandInGeo
         double L = Length(c);
         return LengthParameters(c, Enumerable.Range(0, n).Select(i => L * i / (n - 1)).ToList()).Select(c.PointAt).ToList();
     }
-
-    public static Plane FramePerp(Curve c, double t, Vector3d up)
-    {
-        var tan = c.TangentAt(t); var o = c.PointAt(t);
-        if (up.IsValid && !up.IsZero && up.IsParallelTo(tan, 1e-6) == 0)
-        {
-            var x = Vector3d.CrossProduct(up, tan); var y = Vector3d.CrossProduct(tan, x);
-            return new Plane(o, x, y);
-        }
-        return new Plane(o, tan);
-    }
 }
