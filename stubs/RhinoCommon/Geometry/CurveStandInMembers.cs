@@ -1,5 +1,5 @@
 // Part of the Rhino stand-in (RhinoCommon): Curve members Rhino3dm lacks (exact for lines/polylines/arcs, sampled otherwise).
-// Curve.CreateBooleanUnion/Intersection are plain stand-ins (nesting only, no region arithmetic).
+// Curve.CreateBooleanIntersection is a plain stand-in (nesting only, no region arithmetic).
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -356,13 +356,6 @@ public static class CurveStandInMembers
             }
             var j = Curve.JoinCurves(parts, StandInGeo.T(tolerance));
             return j != null && j.Length > 0 ? j[0] : curve.DuplicateCurve();
-        }
-
-        // Stand-in: closed planar curves only; a curve lying inside another is absorbed, crossing curves are kept as they are.
-        public static Curve[] CreateBooleanUnion(IEnumerable<Curve> curves, double tolerance)
-        {
-            var l = curves.Where(c => c != null).ToList();
-            return l.Where((c, i) => !l.Where((o, j) => j != i && Inside(c, o, tolerance)).Any()).Select(c => c.DuplicateCurve()).ToArray();
         }
 
         // Stand-in: nested cases exact (the inner curve), disjoint gives none, crossing curves give the smaller one.
