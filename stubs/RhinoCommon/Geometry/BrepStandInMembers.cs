@@ -170,7 +170,7 @@ public static class BrepStandInMembers
         }
 
         // Stand-in: plain - the face comes back as its own brep, seam unchanged.
-        public static Brep ChangeSeam(BrepFace face, int direction, double parameter, double tolerance) => face?.DuplicateFace(false);
+        public static Brep ChangeSeam(BrepFace face, int direction, double parameter, double tolerance) => TilingGeometry.ChangeSeam(face, direction, parameter, tolerance);
 
         public static Curve[] CreateContourCurves(Brep brepToContour, Point3d contourStart, Point3d contourEnd, double interval)
         {

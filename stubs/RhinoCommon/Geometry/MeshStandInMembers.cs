@@ -16,7 +16,7 @@ public static class MeshStandInMembers
         {
             if (brep == null) return null;
             double tol = meshingParameters != null && meshingParameters.Tolerance > 0 ? meshingParameters.Tolerance : Math.Max(StandInGeo.Tol, brep.GetBoundingBox(false).Diagonal.Length * 0.001);
-            return brep.Faces.Select(f => StandInGeo.FaceMesh(f, tol)).ToArray();
+            return brep.Faces.Select(f => TilingGeometry.Refine(StandInGeo.FaceMesh(f, tol), meshingParameters)).ToArray();
         }
 
         public static Mesh[] CreateFromBrep(Brep brep) => Mesh.CreateFromBrep(brep, MeshingParameters.Default);

@@ -37,24 +37,21 @@ namespace RenmeTor.Plugin.Tests
         }
 
         [Theory]
-        [InlineData("DiamondPanels")]
-        [InlineData("HexagonCells")]
-        [InlineData("RandomQuadPanels")]
-        public void TesselateNurbsOnAClosedSurfaceKeepsEveryPieceOnIt(string pattern)
+        [InlineData("DiamondPanels", true)]
+        [InlineData("HexagonCells", true)]
+        [InlineData("RandomQuadPanels", false)]
+        public void TesselateNurbsCoversAClosedSurfaceAcrossItsSeam(string pattern, bool piecesOnTheSeam)
         {
             var doc = MetreDoc();
-            var id = doc.Objects.AddBrep(Brep.CreateFromCylinder(new Cylinder(new Circle(Plane.WorldXY, 3), 6), false, false));
+            var cylinder = Brep.CreateFromCylinder(new Cylinder(new Circle(Plane.WorldXY, 3), 6), false, false);
+            var id = doc.Objects.AddBrep(cylinder);
             RhinoTest.Run($"_rsTesselateNurbs UDivideNum=4 VDivideNum=3 {id} {pattern}");
-            var pieces = doc.Objects.Where(o => o.Id != id).Select(o => o.Geometry).ToList();
-            Assert.NotEmpty(pieces);
-            foreach (var g in pieces)
-            {
-                var b = g as Brep ?? ((Surface)g).ToBrep();
-                Assert.True(b.IsValid);
-                Assert.All(b.Vertices, v => Assert.Equal(3, new Vector3d(v.Location.X, v.Location.Y, 0).Length, 2));
-            }
-            var area = pieces.Sum(g => AreaMassProperties.Compute(g as Brep ?? ((Surface)g).ToBrep()).Area);
-            Assert.True(area > 0.8 * 2 * Math.PI * 3 * 6, "the pieces cover the cylinder: " + area);
+            var pieces = doc.Objects.Where(o => o.Id != id).Select(o => o.Geometry as Brep ?? ((Surface)o.Geometry).ToBrep()).ToList();
+            Assert.All(pieces, b => Assert.True(b.IsValid));
+            Assert.All(pieces.SelectMany(b => b.Vertices), v => Assert.Equal(3, new Vector3d(v.Location.X, v.Location.Y, 0).Length, 2));
+            Assert.True(pieces.Sum(b => AreaMassProperties.Compute(b).Area) > 0.97 * AreaMassProperties.Compute(cylinder).Area);
+            var onSeam = pieces.Count(b => { var c = AreaMassProperties.Compute(b).Centroid; return Math.Abs(Math.Atan2(c.Y, c.X)) < 0.2; });
+            Assert.Equal(piecesOnTheSeam, onSeam > 0);
         }
 
         [Fact]
