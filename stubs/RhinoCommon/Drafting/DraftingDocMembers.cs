@@ -50,16 +50,21 @@ namespace Rhino.DocObjects
     {
         const string Key = ".stand-in.user-dictionary";
         static readonly Dictionary<string, ArchivableDictionary> s_dictionaries = new Dictionary<string, ArchivableDictionary>();
+        static readonly System.Runtime.CompilerServices.ConditionalWeakTable<ObjectAttributes, ArchivableDictionary> s_unkeyed = new System.Runtime.CompilerServices.ConditionalWeakTable<ObjectAttributes, ArchivableDictionary>();
 
         extension(ObjectAttributes attributes)
         {
-            /// <summary>The attributes' dictionary; copies of the attributes (as the document makes them) share it through a key kept in a user string.</summary>
+            /// <summary>The attributes' dictionary. New attributes get a key in a user string, so the copies the document makes share the dictionary; an object's own attributes without one get a dictionary of their own (reading leaves them unchanged).</summary>
             public ArchivableDictionary UserDictionary
             {
                 get
                 {
                     var key = attributes.GetUserString(Key);
-                    if (string.IsNullOrEmpty(key)) { key = Guid.NewGuid().ToString(); attributes.SetUserString(Key, key); }
+                    if (string.IsNullOrEmpty(key))
+                    {
+                        if (attributes.ObjectId != Guid.Empty) return s_unkeyed.GetValue(attributes, _ => new ArchivableDictionary());
+                        key = Guid.NewGuid().ToString(); attributes.SetUserString(Key, key);
+                    }
                     if (!s_dictionaries.TryGetValue(key, out var d)) s_dictionaries[key] = d = new ArchivableDictionary();
                     return d;
                 }
