@@ -91,16 +91,3 @@ namespace Rhino.UI.Gumball
 {
     public enum GumballMode { None = 0, Menu = 1, TranslateFree = 2, TranslateX = 3, TranslateY = 4, TranslateZ = 5 }
 }
-
-namespace Rhino.Input.Custom
-{
-    public partial class GetObject
-    {
-        /// <summary>The kinds a filter may name for the object: a one-face brep is a surface and a brep, a many-face brep a brep and a polysurface (as Rhino's selection filter sees them).</summary>
-        static Rhino.DocObjects.ObjectType TypeForFilter(Rhino.DocObjects.RhinoObject o)
-        {
-            if (o.Geometry is Brep b) return Rhino.DocObjects.ObjectType.Brep | (b.Faces.Count == 1 ? Rhino.DocObjects.ObjectType.Surface : Rhino.DocObjects.ObjectType.PolysrfFilter);
-            return o.ObjectType;
-        }
-    }
-}

@@ -1,4 +1,4 @@
-// Stand-in of document members the drafting and tiling commands call (clipping planes, spheres, transform with history, box prompt, texture mappings per object, the attributes' user dictionary).
+// Stand-in of document members the drafting and tiling commands call (clipping planes, spheres, transform with history, box prompt, texture mappings per object, the attributes' user dictionary, how the selection filter sees breps).
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -104,6 +104,19 @@ namespace Rhino.Input
             }
             box = new Box(Plane.WorldXY, new Interval(Math.Min(a.X, b.X), Math.Max(a.X, b.X)), new Interval(Math.Min(a.Y, b.Y), Math.Max(a.Y, b.Y)), new Interval(Math.Min(a.Z, a.Z + height), Math.Max(a.Z, a.Z + height)));
             return Result.Success;
+        }
+    }
+}
+
+namespace Rhino.Input.Custom
+{
+    public partial class GetObject
+    {
+        /// <summary>The kinds a filter may name for the object: a one-face brep is a surface and a brep, a many-face brep a brep and a polysurface (as Rhino's selection filter sees them).</summary>
+        static Rhino.DocObjects.ObjectType TypeForFilter(Rhino.DocObjects.RhinoObject o)
+        {
+            if (o.Geometry is Brep b) return Rhino.DocObjects.ObjectType.Brep | (b.Faces.Count == 1 ? Rhino.DocObjects.ObjectType.Surface : Rhino.DocObjects.ObjectType.PolysrfFilter);
+            return o.ObjectType;
         }
     }
 }
