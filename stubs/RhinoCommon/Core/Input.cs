@@ -107,7 +107,6 @@ namespace Rhino.Input.Custom
             switch (_result)
             {
                 case GetResult.Cancel: return Commands.Result.Cancel;
-                case GetResult.Nothing: return Commands.Result.Nothing;
                 case GetResult.NoResult: return Commands.Result.Failure;
                 default: return Commands.Result.Success;
             }
@@ -319,7 +318,7 @@ namespace Rhino.Input.Custom
         public void EnableCurveSnapArrow(bool drawDirectionArrowAtSnapPoint, bool reverseArrow) { }
 
         /// <summary>Turns a typed point into the point taken (constraints added elsewhere narrow it).</summary>
-        internal virtual Point3d ConstrainPoint(Point3d point) { return point; }
+        internal virtual Point3d ConstrainPoint(Point3d point) { return _constraint != null ? _constraint(point) : point; }
 
         public GetResult Get() { return Get(false); }
         public GetResult Get(bool onMouseUp) { return Get(onMouseUp, false); }
@@ -392,9 +391,8 @@ namespace Rhino.Input.Custom
             if (_preSelect)
             {
                 var pre = doc.Objects.GetSelectedObjects(false, false).Where(Accepts).ToList();
-                if (pre.Count > 0 && pre.Count >= minimumNumber)
+                if (pre.Count > 0 && pre.Count >= minimumNumber && (maximumNumber <= 0 || pre.Count <= maximumNumber))
                 {
-                    if (maximumNumber > 0) pre = pre.Take(maximumNumber).ToList();
                     _objects.AddRange(pre.Select(o => new ObjRef(o)));
                     ObjectsWerePreselected = true;
                     return _result = GetResult.Object;

@@ -1099,8 +1099,8 @@ namespace RenmeTor.Architectrue
             }
             else
             {
-                laneCrvList1.Insert(0, roadMiddleCrvRe.Offset(Plane.WorldXY, -flowerPoolWidth * unitScale * 0.5, modelTolerance, CurveOffsetCornerStyle.Sharp)[0]);
-                laneCrvList1.Insert(0, roadMiddleCrv.Offset(Plane.WorldXY, -flowerPoolWidth * unitScale * 0.5, modelTolerance, CurveOffsetCornerStyle.Sharp)[0]);
+                laneCrvList1.Insert(0, roadMiddleCrvRe.Offset(Plane.WorldXY, -flowerPoolWidth * 0.5, modelTolerance, CurveOffsetCornerStyle.Sharp)[0]);
+                laneCrvList1.Insert(0, roadMiddleCrv.Offset(Plane.WorldXY, -flowerPoolWidth * 0.5, modelTolerance, CurveOffsetCornerStyle.Sharp)[0]);
             }
 
             List<Curve> brepCrvList = new List<Curve>();

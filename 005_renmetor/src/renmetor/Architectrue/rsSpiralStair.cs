@@ -13,7 +13,6 @@ using Rhino.Input.Custom;
 using Rhino.DocObjects;
 using Rhino.Collections;
 using Rs_Functions;
-using RenmeTor.GeoAPI.ArchitectureFunc;
 using static Rs_Functions.Rs_Functions;
 using System.Reflection;
 using Rhino.Render;
