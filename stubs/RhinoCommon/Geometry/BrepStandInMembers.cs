@@ -54,7 +54,7 @@ public static class BrepStandInMembers
             if (cs.Count == 2 && !start.IsValid && !end.IsValid && !closed)
             {
                 var rs = NurbsSurface.CreateRuledSurface(cs[0], cs[1]);
-                if (rs != null) return new[] { Brep.CreateFromSurface(rs) };
+                if (rs != null) return new[] { Brep.CreateFromSurface(rs.Transpose()) };   // as Rhino: edges 0 and 2 join the sections' ends
             }
             var rows = Sections(cs);
             if (start.IsValid) rows.Insert(0, rows[0].Select(_ => start).ToList());
@@ -85,7 +85,17 @@ public static class BrepStandInMembers
         }
 
         public static Brep[] CreateFromSweep(Curve rail, Curve shape, bool closed, double tolerance)
-            => Sweep1(rail, new[] { shape }, Vector3d.Unset, closed, tolerance);
+        {
+            if (closed || !rail.TryGetPolyline(out Polyline pl) || pl.SegmentCount < 2) return Sweep1(rail, new[] { shape }, Vector3d.Unset, closed, tolerance);
+            var b = new Brep(); var sh = shape.DuplicateCurve();   // as Rhino: a kinked rail gives one face per segment
+            foreach (var seg in pl.GetSegments())
+            {
+                var part = Sweep1(new LineCurve(seg), new[] { sh }, Vector3d.Unset, false, tolerance);
+                if (part.Length == 0) return part;
+                b.Append(part[0]); sh.Transform(Transform.Translation(seg.To - seg.From));
+            }
+            return new[] { b };
+        }
 
         public static Brep[] CreateFromSweep(Curve rail, IEnumerable<Curve> shapes, bool closed, double tolerance)
             => Sweep1(rail, shapes.ToList(), Vector3d.Unset, closed, tolerance);

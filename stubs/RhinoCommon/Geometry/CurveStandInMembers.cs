@@ -325,7 +325,7 @@ public static class CurveStandInMembers
                 var d0 = curve0.Domain; var d1 = curve1.Domain;
                 var c0 = t0 < s0 ? curve0.Trim(d0.Min, s0) : curve0.Trim(s0, d0.Max);
                 var c1 = t1 < s1 ? curve1.Trim(d1.Min, s1) : curve1.Trim(s1, d1.Max);
-                if (c0 != null) list.Add(c0); list.Add(new ArcCurve(arc)); if (c1 != null) list.Add(c1);
+                if (c0 != null) list.Add(c0); if (c1 != null) list.Add(c1); list.Add(new ArcCurve(arc));   // as Rhino: the trimmed curves, then the arc
             }
             else list.Add(new ArcCurve(arc));
             return join ? Curve.JoinCurves(list, StandInGeo.T(tolerance)) : list.ToArray();
