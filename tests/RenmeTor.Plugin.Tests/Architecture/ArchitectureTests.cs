@@ -58,6 +58,7 @@ namespace RenmeTor.Plugin.Tests
         public void RsDoubleFlightStairsBuildsTwoFlightsALandingAndRailsFromThePickedPoints()
         {
             var doc = MetreDoc();
+            Rhino.Display.DisplayPipeline.Drawn.Clear();
             RhinoTest.Run("_rsDoubleFlightStairs 5,0,0 5,10,0 FloorHeight=3 StepHeight=0.15 StepDepth=0.28 FlightWidth=1.2 LandingLength=1.2 GapWidth=0.1 BottomHeight=0.2 HandrailHeight=0.9 _Enter");
             var added = Added(doc);
             Assert.Equal(11, added.Length);                         // 2 flights, landing, 2 flight rails, gap panel, 2 top rails, 3 landing panels
@@ -65,6 +66,9 @@ namespace RenmeTor.Plugin.Tests
             var landing = Landing(added);
             Assert.Equal(new Point3d(5 - 2.5, 2.52, 1.3), landing.Min, new PointComparer());
             Assert.Equal(new Point3d(5, 3.72, 1.5), landing.Max, new PointComparer());
+            var previews = Rhino.Display.DisplayPipeline.Drawn;                            // the orange preview: at the start and after each of the 8 options
+            Assert.Equal(9, previews.Count);
+            Assert.Equal(landing.Max.Y, Box(previews.Last().Geometry).Max.Y, 6);
         }
 
         [Fact]
@@ -73,7 +77,6 @@ namespace RenmeTor.Plugin.Tests
             var doc = MetreDoc();
             RhinoTest.Run("_rsDoubleFlightStairs 0,0,0 10,0,0 StepHeight=0.2 _Enter");   // 3 / 0.2 = 15 risers -> 16, 8 a flight
             Assert.Equal(7 * 0.28, Landing(Added(doc)).Min.X, 6);
-            RhinoTest.Run("_rsDoubleFlightStairs 0,0,0 10,0,0 StepHeight=0.15 _Enter");
         }
 
         class PointComparer : System.Collections.Generic.IEqualityComparer<Point3d>
@@ -174,9 +177,12 @@ namespace RenmeTor.Plugin.Tests
             var path = doc.Objects.AddPolyline(new[] { new Point3d(0, 0, 0), new Point3d(10, 0, 1), new Point3d(10, 6, 2), new Point3d(0, 6, 3) });
             RhinoTest.Run("_rsZigZagRamp Style=Left RampWidth=2 HandrailHeight=1.1 " + path + " _Enter");
             var added = Added(doc, path).Select(o => Box(o.Geometry)).ToArray();
-            Assert.True(added.Length >= 2);
             Assert.All(added, b => Assert.InRange(b.Min.Y, -1e-6, 6));              // all on the left of the path (inside the U)
-            Assert.Contains(added, b => b.Max.Z - b.Min.Z > 1.1 - 1e-6);
+            var walls = added.Where(b => b.Max.Z - b.Min.Z > 1.1 + 1e-6).OrderBy(b => b.Min.Y).ToArray();
+            Assert.Equal(2, walls.Length);                                            // along the path, and 2 m in along its offset
+            Assert.Equal(new Point3d(10, 6, 3 + 1.1), walls[0].Max, new PointComparer());
+            Assert.Equal(new Point3d(0, 2, 0), walls[1].Min, new PointComparer());
+            Assert.Equal(8, walls[1].Max.X, 6);
             doc.Objects.UnselectAll();
             RhinoTest.Run("_rsZigZagRamp Style=Right " + path + " _Enter");
             Assert.Contains(Added(doc, path), o => Box(o.Geometry).Min.Y < -1);     // reversed: on the other side
@@ -194,7 +200,7 @@ namespace RenmeTor.Plugin.Tests
             Assert.Equal(7, centre.Center.Y, 6);                                      // half-way between the edges, 0.15 m wide
             Assert.Equal(0.15, centre.Max.Y - centre.Min.Y, 6);
             Assert.All(added, o => Assert.Equal(0.005, Box(o.Geometry).Max.Z, 6));   // lifted 5 mm
-            Assert.Equal(2 * 17, added.Count(o => Box(o.Geometry).Max.Y - Box(o.Geometry).Min.Y == 0.4 || Math.Abs(Box(o.Geometry).Max.Y - Box(o.Geometry).Min.Y - 0.4) < 1e-6));   // 14 / 0.8 / 2 = 8 stripes a side and the middle, at both ends
+            Assert.Equal(2 * 17, added.Count(o => Math.Abs(Box(o.Geometry).Max.Y - Box(o.Geometry).Min.Y - 0.4) < 1e-6));   // 14 / 0.8 / 2 = 8 stripes a side and the middle, at both ends
             Assert.Single(added.SelectMany(o => o.Attributes.GetGroupList() ?? new int[0]).Distinct());
         }
 
@@ -209,6 +215,7 @@ namespace RenmeTor.Plugin.Tests
             Assert.NotEmpty(added);
             Assert.All(added, o => Assert.InRange(Box(o.Geometry).Center.Y, 0, 20000));
         }
+
         [Fact]
         public void RsRoadGeneratorPavesTheArmsAndRoundsTheCornersOfACrossing()
         {
