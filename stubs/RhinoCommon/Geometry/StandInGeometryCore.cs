@@ -558,7 +558,7 @@ internal static class StandInGeo
     public static Brep PlanarBrep(Plane pl, IList<Curve> loops)
     {
         if (loops.Count == 0) return null;
-        var b = Brep.CreateTrimmedPlane(pl, loops[0]); if (b == null) return null;
+        var b = Brep.CreateTrimmedPlane(pl, loops[0].DuplicateSegments()); if (b == null) return null;   // as Rhino: an edge per segment of the outer loop
         for (int i = 1; i < loops.Count; i++)
         {
             var h = loops[i].DuplicateCurve();

@@ -178,7 +178,9 @@ namespace RenmeTor.Plugin.Tests
             RhinoTest.Run("_rsZigZagRamp Style=Left RampWidth=2 HandrailHeight=1.1 " + path + " _Enter");
             var added = Added(doc, path).Select(o => Box(o.Geometry)).ToArray();
             Assert.All(added, b => Assert.InRange(b.Min.Y, -1e-6, 6));              // all on the left of the path (inside the U)
-            var walls = added.Where(b => b.Max.Z - b.Min.Z > 1.1 + 1e-6).OrderBy(b => b.Min.Y).ToArray();
+            Assert.Equal(5, ((Brep)Added(doc, path)[0].Geometry).Faces.Count);      // the ramp: 3 runs and 2 corners joined
+            Assert.Equal(new Point3d(10, 6, 3), added[0].Max, new PointComparer());
+            var walls = added.Skip(1).OrderBy(b => b.Min.Y).ToArray();
             Assert.Equal(2, walls.Length);                                            // along the path, and 2 m in along its offset
             Assert.Equal(new Point3d(10, 6, 3 + 1.1), walls[0].Max, new PointComparer());
             Assert.Equal(new Point3d(0, 2, 0), walls[1].Min, new PointComparer());
