@@ -59,7 +59,7 @@ namespace Rhino.Display
                     _enabled = true;
                     var pipeline = new DisplayPipeline(RhinoDoc.ActiveDoc.Views.ActiveView.ActiveViewport);
                     CalculateBoundingBox(new CalculateBoundingBoxEventArgs(pipeline));
-                    PreDrawObjects(new DrawEventArgs(pipeline));
+                    PreDrawObjects(new DrawEventArgs(pipeline)); DrawAfterObjects(pipeline);
                 }
                 _enabled = value;
             }

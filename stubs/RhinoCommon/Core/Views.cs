@@ -104,7 +104,7 @@ namespace Rhino.DocObjects.Tables
         public RhinoView ActiveView { get { return _items.FirstOrDefault(); } set { } }
         public bool RedrawEnabled { get; set; } = true;
         public int RedrawCount { get; private set; }
-        public void Redraw() { RedrawCount++; foreach (var v in _items) v.Redraw(); Rhino.Display.DisplayConduit.DrawFrame(); }
+        public void Redraw() { RedrawCount++; foreach (var v in _items) v.Redraw(); }
         public RhinoView Find(Guid mainViewportId) { return _items.FirstOrDefault(v => v.Id == mainViewportId); }
         public RhinoView Find(string mainViewportName, bool compareCaseSensitive)
         {
