@@ -23,7 +23,9 @@ namespace RenmeTor.Plugin.Tests
         public void DiagramArrowAddsAGroupedShaftAndHead()
         {
             var doc = MetreDoc();
+            Rhino.Display.DisplayPipeline.Drawn.Clear();
             RhinoTest.Run("_rsDiagramArrow Location=End Arrowhead=Triangle LineStyle=Continue Width=1 HeadSize=3 0,0,0 10,0,0 _Enter");
+            Assert.Equal(2, Rhino.Display.DisplayPipeline.Drawn.Count(d => d.Kind == "BrepShaded"));   // the preview at the picked end point
             var breps = doc.Objects.Where(o => o.Geometry is Brep).ToList();
             Assert.Equal(2, breps.Count);
             var shaft = Box(breps[0]); var head = Box(breps[1]);
@@ -110,8 +112,10 @@ namespace RenmeTor.Plugin.Tests
             var doc = MetreDoc();
             var rail = doc.Objects.AddLine(new Point3d(0, 0, 0), new Point3d(10, 0, 0));
             var sect = doc.Objects.AddLine(new Point3d(-1, 0, 0), new Point3d(1, 0, 0));
+            Rhino.Display.DisplayPipeline.Drawn.Clear();
             RhinoTest.Run($"_rsSectionSweep {rail} _Enter {sect} _Enter 0,0,0 RoadLike _Enter");
             var brep = Assert.Single(doc.Objects.Select(o => o.Geometry).OfType<Brep>());
+            Assert.Equal(brep.GetBoundingBox(true), Assert.Single(Rhino.Display.DisplayPipeline.Drawn).Geometry.GetBoundingBox(true));   // the preview baked
             var bb = brep.GetBoundingBox(true);
             Assert.Equal(0, bb.Min.X, 6); Assert.Equal(10, bb.Max.X, 6);
             Assert.Equal(2, new Vector3d(0, bb.Max.Y - bb.Min.Y, bb.Max.Z - bb.Min.Z).Length, 6);
