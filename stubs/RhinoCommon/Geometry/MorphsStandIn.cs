@@ -1,6 +1,6 @@
 // Part of the Rhino stand-in (RhinoCommon): space morphs - a plain stand-in. Points are mapped for real (surface-to-surface,
 // curve-to-curve); Morph(geometry) moves points, mesh vertices, line/polyline vertices and NURBS control points in place and
-// rebuilds breps face by face as sampled grids (trimmed faces through their refined control net, trims kept). Arcs and polycurves are not morphed (false).
+// rebuilds breps face by face as sampled grids (trimmed faces through their mesh; a surface-to-surface morph's through its refined control net, trims kept). Arcs and polycurves are not morphed (false).
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -42,9 +42,15 @@ namespace Rhino.Geometry
                     var s = StandInGeo.Grid(rows, 1, 1); if (s == null) return false;
                     var fb = Brep.CreateFromSurface(s); if (f.OrientationIsReversed) fb.Flip(); nb.Append(fb);
                 }
+                else if (morph is Morphs.SporphSpaceMorph)
+                {
+                    var fb = TilingGeometry.MorphFace(morph, f); if (fb == null) return false; nb.Append(fb);   // tiling panels: trims kept (Brep.CreateFromMesh gives no valid brep)
+                }
                 else
                 {
-                    var fb = TilingGeometry.MorphFace(morph, f); if (fb == null) return false; nb.Append(fb);   // trims kept: Brep.CreateFromMesh gives no valid brep
+                    var m = StandInGeo.FaceMesh(f, StandInGeo.Tol);
+                    for (int i = 0; i < m.Vertices.Count; i++) m.Vertices.SetVertex(i, morph.MorphPoint(m.Vertices[i]));
+                    var fb = Brep.CreateFromMesh(m, true); if (fb == null) return false; nb.Append(fb);
                 }
             }
             for (int i = brep.Faces.Count - 1; i >= 0; i--) brep.Faces.RemoveAt(i);

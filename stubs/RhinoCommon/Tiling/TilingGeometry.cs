@@ -27,7 +27,7 @@ namespace Rhino.Geometry
             return nb;
         }
 
-        /// <summary>Degree 3 and at least 8 spans each way, so the control net can follow a curved target.</summary>
+        /// <summary>Degree 3 and at least 16 spans each way, so the control net can follow a curved target.</summary>
         static void Refine(NurbsSurface srf)
         {
             if (srf.OrderU < 4) srf.IncreaseDegreeU(3);
@@ -36,11 +36,11 @@ namespace Rhino.Geometry
             {
                 var d = srf.Domain(dir);
                 int spans = srf.SpanCount(dir);
-                if (spans >= 8) continue;
+                if (spans >= 16) continue;
                 var knots = dir == 0 ? srf.KnotsU : srf.KnotsV;
-                for (int k = 1; k < 8; k++)
+                for (int k = 1; k < 16; k++)
                 {
-                    var t = d.ParameterAt(k / 8.0);
+                    var t = d.ParameterAt(k / 16.0);
                     if (!knots.Any(x => Math.Abs(x - t) < 1e-9 * Math.Max(1, d.Length))) knots.InsertKnot(t);
                 }
             }
@@ -106,14 +106,14 @@ namespace Rhino.Geometry
         }
 
 
-        /// <summary>Splits the mesh's triangles into four until no edge is longer than the maximum (a planar mesh stays exact); at most 6 rounds.</summary>
+        /// <summary>Splits the mesh's triangles into four until no edge is longer than the maximum (a planar mesh stays exact); at most 6 rounds and 100000 faces.</summary>
         internal static Mesh Refine(Mesh m, MeshingParameters mp)
         {
             double max = mp?.MaximumEdgeLength ?? 0;
             if (m == null || max <= 0) return m;
             for (int round = 0; round < 6; round++)
             {
-                if (!m.Faces.Any(f => m.Vertices[f.A].DistanceTo(m.Vertices[f.B]) > max || m.Vertices[f.B].DistanceTo(m.Vertices[f.C]) > max || m.Vertices[f.C].DistanceTo(m.Vertices[f.D]) > max || m.Vertices[f.D].DistanceTo(m.Vertices[f.A]) > max)) break;
+                if (m.Faces.Count > 25000 || !m.Faces.Any(f => m.Vertices[f.A].DistanceTo(m.Vertices[f.B]) > max || m.Vertices[f.B].DistanceTo(m.Vertices[f.C]) > max || m.Vertices[f.C].DistanceTo(m.Vertices[f.D]) > max || m.Vertices[f.D].DistanceTo(m.Vertices[f.A]) > max)) break;
                 var r = new Mesh(); var mids = new Dictionary<(int, int), int>();
                 foreach (var v in m.Vertices) r.Vertices.Add(v);
                 int Mid(int a, int b) { var k = (Math.Min(a, b), Math.Max(a, b)); if (!mids.TryGetValue(k, out var i)) mids[k] = i = r.Vertices.Add(new Point3d((new Vector3d(m.Vertices[a]) + new Vector3d(m.Vertices[b])) * 0.5)); return i; }
