@@ -5,7 +5,6 @@ using Rhino.Geometry;
 using Rhino.Geometry.Intersect;
 using Rhino.Input;
 using Rhino.Input.Custom;
-using RenmeTor.Rs_Functions;
 using System.Collections.Generic;
 using System.Linq;
 
