@@ -405,10 +405,11 @@ namespace Rhino.Input.Custom
             {
                 var w = Ask();
                 if (w == null) return _result;
+                var pick = Point3d.Unset; int at = w.IndexOf('@'); if (at > 0 && TryPoint(w.Substring(at + 1), Point3d.Unset, out pick)) w = w.Substring(0, at);
                 var o = Guid.TryParse(w, out var id) ? doc.Objects.FindId(id) : null;
                 if (!Accepts(o)) { Console.WriteLine(o == null ? "No object " + w + "." : "Object " + w + " is not acceptable here."); continue; }
                 if (_objects.Any(x => x.ObjectId == o.Id)) continue;
-                _objects.Add(new ObjRef(o));
+                _objects.Add(new ObjRef(o) { _selectionPoint = pick });
                 o.Select(true);
                 if (maximumNumber > 0 && _objects.Count >= maximumNumber) return _result = GetResult.Object;
                 if (maximumNumber == 1 && minimumNumber == 1) return _result = GetResult.Object;

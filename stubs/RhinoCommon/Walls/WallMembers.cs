@@ -58,8 +58,9 @@ namespace Rhino.DocObjects
 
     public partial class ObjRef
     {
-        /// <summary>The point the object was picked at; objects picked by typed id (or preselected) have none: Unset, as Rhino gives.</summary>
-        public Point3d SelectionPoint() { return Point3d.Unset; }
+        internal Point3d _selectionPoint = Point3d.Unset;
+        /// <summary>The point the object was picked at (a typed answer "id@x,y,z"); preselected objects and a bare id have none: Unset.</summary>
+        public Point3d SelectionPoint() { return _selectionPoint; }
     }
 }
 

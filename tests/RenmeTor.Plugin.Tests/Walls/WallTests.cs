@@ -1,0 +1,139 @@
+using System;
+using System.Linq;
+using Rhino;
+using Rhino.DocObjects;
+using Rhino.Geometry;
+using SmartWallPlugin;
+using Xunit;
+
+namespace RenmeTor.Plugin.Tests
+{
+    /// <summary>SmartWall commands (issue 7), typed through RunScript on a millimetre document.</summary>
+    public class WallTests
+    {
+        const string Size = "Width=200 Height=3000 Offset=0 Mode=Line ";
+
+        static RhinoObject[] Walls(RhinoDoc doc) { return doc.Objects.FindByUserString("Type", "SmartWall", true); }
+        static BoundingBox Box(RhinoDoc doc, Guid id) { return doc.Objects.FindId(id).Geometry.GetBoundingBox(true); }
+
+        /// <summary>Draws one wall with rsWall and returns its id.</summary>
+        static Guid Wall(RhinoDoc doc, string from, string to)
+        {
+            var before = Walls(doc).Select(o => o.Id).ToList();
+            RhinoTest.Run("_rsWall " + Size + from + " " + to + " _Enter");
+            return Walls(doc).Single(o => !before.Contains(o.Id)).Id;
+        }
+
+        [Fact]
+        public void RsWallDrawsChainedWallsMitredAtTheirCorner()
+        {
+            var doc = RhinoTest.NewDoc();
+            RhinoTest.Run("_rsWall " + Size + "0,0,0 5000,0,0 5000,4000,0 _Enter");
+            var walls = Walls(doc).OrderBy(o => o.Geometry.GetBoundingBox(true).Max.Y).ToArray();
+            Assert.Equal(2, walls.Length);
+            var first = walls[0].Geometry.GetBoundingBox(true);
+            Assert.Equal(new Point3d(0, -100, 0), first.Min, new PointComparer());
+            Assert.Equal(new Point3d(5100, 100, 3000), first.Max, new PointComparer());   // grown to the outer corner of the joint
+            Assert.Equal(4900, walls[1].Geometry.GetBoundingBox(true).Min.X, 6);
+            var info = WallInfo.FromObject(walls[1]);
+            Assert.Equal(200, info.Width, 6);
+            Assert.Equal(new Point3d(5000, 4000, 0), info.BaseCurve.PointAtEnd);
+            Assert.Equal("W:200 H:3000", walls[1].Attributes.GetUserString("Info"));
+        }
+
+        [Fact]
+        public void ABranchMeetingAWallMidwayStopsAtItsNearSide()
+        {
+            var doc = RhinoTest.NewDoc();
+            var host = Wall(doc, "0,0,0", "6000,0,0");
+            var branch = Wall(doc, "3000,2000,0", "3000,0,0");
+            Assert.Equal(100, Box(doc, branch).Min.Y, 6);                 // T joint: only the branch is trimmed
+            Assert.Equal(new Point3d(0, -100, 0), Box(doc, host).Min, new PointComparer());
+        }
+
+        [Fact]
+        public void ConvertCurveTurnsPickedCurvesIntoWalls()
+        {
+            var doc = RhinoTest.NewDoc();
+            var line = doc.Objects.AddLine(new Point3d(0, 0, 0), new Point3d(0, 3000, 0));
+            RhinoTest.Run("_rsWall " + Size + "ConvertCurve " + line + " _Enter");
+            var wall = Walls(doc).Single();
+            Assert.Equal(new Point3d(100, 3000, 3000), wall.Geometry.GetBoundingBox(true).Max, new PointComparer());
+        }
+
+        [Fact]
+        public void AddBooleanAbsorbsTheCutterIntoTheWall()
+        {
+            var doc = RhinoTest.NewDoc();
+            var wall = Wall(doc, "0,0,0", "6000,0,0");
+            var cutter = doc.Objects.AddBrep(Brep.CreateFromBox(new BoundingBox(1000, -500, 0, 2000, 500, 2100)));
+            RhinoTest.Run("_rsWall AddBoolean " + wall + " " + cutter + " _Enter");
+            Assert.Null(doc.Objects.FindId(cutter));
+            var info = WallInfo.FromObject(doc.Objects.FindId(wall));
+            Assert.Single(info.InternalCutters);
+            Assert.Equal(1000, info.InternalCutters[0].GetBoundingBox(true).Min.X, 6);
+        }
+
+        [Fact]
+        public void RsWallRemoveHoleDropsThePickedHole()
+        {
+            var doc = RhinoTest.NewDoc();
+            var wall = Wall(doc, "0,0,0", "6000,0,0");
+            var c1 = doc.Objects.AddBrep(Brep.CreateFromBox(new BoundingBox(1000, -500, 0, 2000, 500, 2100)));
+            var c2 = doc.Objects.AddBrep(Brep.CreateFromBox(new BoundingBox(3000, -500, 0, 4000, 500, 2100)));
+            RhinoTest.Run("_rsWall AddBoolean " + wall + " " + c1 + " " + c2 + " _Enter");
+            // The red copies of the holes appear during the command: answer with the second one, then Enter.
+            var answers = new System.Collections.Generic.Queue<Func<string>>();
+            answers.Enqueue(() => doc.Objects.First(o => o.Attributes.ObjectColor.ToArgb() == System.Drawing.Color.Red.ToArgb() && o.Geometry.GetBoundingBox(true).Min.X > 2500).Id.ToString());
+            answers.Enqueue(() => "_Enter");
+            RhinoApp.HostInput = () => answers.Count > 0 ? answers.Dequeue()() : null;
+            try { RhinoTest.Run("_rsWallRemoveHole " + wall); }
+            finally { RhinoApp.HostInput = null; }
+            var info = WallInfo.FromObject(doc.Objects.FindId(wall));
+            Assert.Equal(1000, info.InternalCutters.Single().GetBoundingBox(true).Min.X, 6);
+            Assert.Single(doc.Objects);                                     // the red copies are gone
+        }
+
+        [Fact]
+        public void RsWallExtendRunsThePickedEndToTheBoundary()
+        {
+            var doc = RhinoTest.NewDoc();
+            var bound = Wall(doc, "0,0,0", "6000,0,0");
+            var target = Wall(doc, "3000,3000,0", "3000,1000,0");
+            RhinoTest.Run("_rsWallExtend " + bound + " " + target + "@3000,1100,0 _Enter");
+            var box = Box(doc, target);
+            Assert.Equal(100, box.Min.Y, 6);                                 // down to the boundary's near side
+            Assert.Equal(3000, box.Max.Y, 6);
+            Assert.Equal(new Point3d(3000, 0, 0), WallInfo.FromObject(doc.Objects.FindId(target)).BaseCurve.PointAtEnd);
+            var plain = doc.Objects.AddBrep(Brep.CreateFromBox(new BoundingBox(0, 0, 0, 1, 1, 1)));
+            Assert.Contains("Boundary must created by rsWall", RhinoTest.Run("_rsWallExtend " + plain));
+        }
+
+        [Fact]
+        public void RsWallJoinMeetsBothWallsAtTheirCrossing()
+        {
+            var doc = RhinoTest.NewDoc();
+            var w1 = Wall(doc, "0,0,0", "3000,0,0");
+            var w2 = Wall(doc, "5000,1000,0", "5000,4000,0");
+            RhinoTest.Run("_rsWallJoin " + w1 + "@2900,0,0 " + w2 + "@5000,1100,0");
+            var info = WallInfo.FromObject(doc.Objects.FindId(w1));
+            Assert.Equal(new Point3d(5000, 0, 0), info.BaseCurve.PointAtEnd);
+            Assert.True(Box(doc, w1).Max.X > 4899);
+        }
+
+        [Fact]
+        public void WallInfoIsOnlyReadFromObjectsCarryingTheWallFlag()
+        {
+            var doc = RhinoTest.NewDoc();
+            var plain = doc.Objects.AddBrep(Brep.CreateFromBox(new BoundingBox(0, 0, 0, 1, 1, 1)));
+            Assert.Null(WallInfo.FromObject(doc.Objects.FindId(plain)));
+            Assert.Contains("Not a SmartWall.", RhinoTest.Run("_rsWallRemoveHole " + plain));
+        }
+
+        class PointComparer : System.Collections.Generic.IEqualityComparer<Point3d>
+        {
+            public bool Equals(Point3d a, Point3d b) { return a.DistanceTo(b) < 1e-6; }
+            public int GetHashCode(Point3d p) { return 0; }
+        }
+    }
+}
