@@ -150,8 +150,8 @@ namespace rsAnalysis.rsShadow
             var goStart = new GetInteger();
             goStart.SetCommandPrompt(prefix1);
             goStart.SetDefaultInteger(defaultStartHour);
-            goStart.SetLowerLimit(0, true);  // 下限 0 点
-            goStart.SetUpperLimit(23, true); // 上限 23 点
+            goStart.SetLowerLimit(0, false);  // 下限 0 点
+            goStart.SetUpperLimit(23, false); // 上限 23 点
 
             var resStart = goStart.Get();
             // An Option result keeps the default hour; Esc ends the command.
@@ -169,7 +169,7 @@ namespace rsAnalysis.rsShadow
             // The end hour cannot be before the chosen start, so the loop always runs at least
             // once.
             goEnd.SetLowerLimit(defaultStartHour, true); // 下限设为刚才输入的开始时间
-            goEnd.SetUpperLimit(23, true);               // 上限设为一天结束
+            goEnd.SetUpperLimit(23, false);               // 上限设为一天结束
 
             var resEnd = goEnd.Get();
             if (resEnd != GetResult.Option)
