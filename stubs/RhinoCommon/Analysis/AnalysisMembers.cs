@@ -50,7 +50,9 @@ namespace Rhino.Geometry
 
         static void Triangulate(Mesh m, Point3d[] loop)
         {
-            var pts = loop.ToList();
+            var merged = new Polyline(loop);
+            if (merged.Count > 4) merged.MergeColinearSegments(1e-6, true);
+            var pts = merged.ToList();
             if (pts.Count > 1 && pts[0].DistanceTo(pts[pts.Count - 1]) < 1e-12) pts.RemoveAt(pts.Count - 1);
             if (pts.Count < 3) return;
             var n = GeometrySampling.PolygonArea(pts, out var c);

@@ -142,7 +142,7 @@ namespace Rhino.Geometry
     {
         extension(Brep)
         {
-            /// <summary>Loft: for two curves the ruled surface between them (what a normal loft of two sections is); more curves: ruled strips joined.</summary>
+            /// <summary>Loft: for two curves the ruled surface between them (what a normal loft of two sections is), u across and v along the sections; more curves: ruled strips appended.</summary>
             public static Brep[] CreateFromLoft(IEnumerable<Curve> curves, Point3d start, Point3d end, LoftType loftType, bool closed)
             {
                 var list = curves?.Where(c => c != null).ToList();
@@ -150,8 +150,12 @@ namespace Rhino.Geometry
                 var strips = new List<Brep>();
                 for (int i = 0; i + 1 < list.Count; i++)
                 {
-                    var srf = NurbsSurface.CreateRuledSurface(list[i], list[i + 1]);
+                    Surface srf = NurbsSurface.CreateRuledSurface(list[i], list[i + 1]);
                     if (srf == null) return new Brep[0];
+                    // As Rhino's loft: u runs from one section to the next, v along the sections (normal = across x along).
+                    var along = list[i].TangentAt(list[i].Domain.Mid);
+                    var across = list[i + 1].PointAt(list[i + 1].Domain.Mid) - list[i].PointAt(list[i].Domain.Mid);
+                    if (srf.NormalAt(srf.Domain(0).Mid, srf.Domain(1).Mid) * Vector3d.CrossProduct(across, along) < 0) srf = srf.Transpose();
                     strips.Add(Brep.CreateFromSurface(srf));
                 }
                 if (strips.Count == 1) return strips.ToArray();
