@@ -53,6 +53,9 @@ namespace Rhino.Input.Custom
         protected virtual void OnMouseMove(GetPointMouseEventArgs e) { MouseMove?.Invoke(this, e); }
         protected virtual void OnDynamicDraw(GetPointDrawEventArgs e) { DynamicDraw?.Invoke(this, e); }
 
+        /// <summary>Enter is pressed with the mouse resting where the last point was picked (the base point): the move and draw run there first.</summary>
+        internal override bool OnEnter() { if (_basePoint.IsValid) MovedTo(_basePoint); return false; }
+
         /// <summary>A typed point is where the mouse went before the pick: the move and the dynamic draw run there, as in Rhino.</summary>
         internal void MovedTo(Point3d point)
         {

@@ -42,6 +42,28 @@ namespace RenmeTor.Plugin.Tests
         }
 
         [Fact]
+        public void ArcSplineAndOffsetModesShapeTheBaseLine()
+        {
+            var doc = RhinoTest.NewDoc();
+            RhinoTest.Run("_rsWall " + Size + "Mode=Arc 0,0,0 4000,0,0 2000,1000,0 _Enter");
+            var arc = WallInfo.FromObject(Walls(doc).Single()).BaseCurve;
+            Assert.IsType<ArcCurve>(arc);
+            Assert.Equal(0, arc.PointAt(arc.Domain.Mid).DistanceTo(new Point3d(2000, 1000, 0)), 6);
+
+            doc = RhinoTest.NewDoc();
+            RhinoTest.Run("_rsWall " + Size + "Mode=Spline 0,0,0 2000,1000,0 4000,0,0 _Enter");
+            var spline = WallInfo.FromObject(Walls(doc).Single()).BaseCurve;
+            Assert.Equal(new Point3d(4000, 0, 0), spline.PointAtEnd);
+            Assert.True(spline.GetBoundingBox(true).Max.Y > 300);                             // bent toward the middle point
+
+            doc = RhinoTest.NewDoc();
+            RhinoTest.Run("_rsWall " + Size + "Offset=300 0,0,0 4000,0,0 _Enter");
+            var box = Walls(doc).Single().Geometry.GetBoundingBox(true);
+            Assert.Equal(300, Math.Abs(box.Center.Y), 6);                                     // the wall runs 300 beside the picked line
+            Assert.Equal(200, box.Max.Y - box.Min.Y, 6);
+        }
+
+        [Fact]
         public void ABranchMeetingAWallMidwayStopsAtItsNearSide()
         {
             var doc = RhinoTest.NewDoc();
