@@ -28,7 +28,7 @@ public static class BrepStandInMembers
         {
             tolerance = StandInGeo.T(tolerance);
             var loops = new List<(Curve c, Plane p)>();
-            foreach (var c0 in inputLoops)
+            foreach (var c0 in Curve.JoinCurves(inputLoops.Where(x => x != null), StandInGeo.T(tolerance)))
             {
                 if (c0 == null) continue; var c = c0.DuplicateCurve();
                 if (!c.IsClosed && c.PointAtStart.DistanceTo(c.PointAtEnd) <= tolerance) c.SetEndPoint(c.PointAtStart);

@@ -1,5 +1,5 @@
 // Part of the Rhino stand-in (RhinoCommon): Curve members Rhino3dm lacks (exact for lines/polylines/arcs, sampled otherwise).
-// Curve.CreateBooleanIntersection is a plain stand-in (nesting only, no region arithmetic).
+// Curve.CreateBooleanIntersection is computed with Clipper2 on the sampled outlines.
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -358,14 +358,13 @@ public static class CurveStandInMembers
             return j != null && j.Length > 0 ? j[0] : curve.DuplicateCurve();
         }
 
-        // Stand-in: nested cases exact (the inner curve), disjoint gives none, crossing curves give the smaller one.
+        // Closed planar curves: the regions inside both (Clipper2 on the outlines sampled in curveA's plane).
         public static Curve[] CreateBooleanIntersection(Curve curveA, Curve curveB, double tolerance)
         {
-            if (Inside(curveA, curveB, tolerance)) return new[] { curveA.DuplicateCurve() };
-            if (Inside(curveB, curveA, tolerance)) return new[] { curveB.DuplicateCurve() };
-            bool meet = Intersect.Intersection.CurveCurve(curveA, curveB, StandInGeo.T(tolerance), StandInGeo.T(tolerance)).Count > 0;
-            if (!meet) return new Curve[0];
-            return new[] { (AreaMassProperties.Compute(curveA)?.Area ?? 0) < (AreaMassProperties.Compute(curveB)?.Area ?? 0) ? curveA.DuplicateCurve() : curveB.DuplicateCurve() };
+            if (!curveA.IsClosed || !curveB.IsClosed || !curveA.TryGetPlane(out Plane pl, StandInGeo.T(tolerance) * 10)) return new Curve[0];
+            Clipper2Lib.PathD P(Curve c) => new Clipper2Lib.PathD(StandInGeo.Poly(c, StandInGeo.T(tolerance)).Select(p => { pl.ClosestParameter(p, out var x, out var y); return new Clipper2Lib.PointD(x, y); }));
+            var r = Clipper2Lib.Clipper.Intersect(new Clipper2Lib.PathsD { P(curveA) }, new Clipper2Lib.PathsD { P(curveB) }, Clipper2Lib.FillRule.NonZero, 8);
+            return r.Select(p => (Curve)new PolylineCurve(p.Select(q => pl.PointAt(q.x, q.y)).Concat(new[] { pl.PointAt(p[0].x, p[0].y) }))).ToArray();
         }
     }
 

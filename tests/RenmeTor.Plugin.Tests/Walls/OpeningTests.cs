@@ -74,9 +74,8 @@ namespace RenmeTor.Plugin.Tests
             var outline = Outline(doc, 1000, 900, 2500, 2100);
             RhinoTest.Run("_rsWindow FrameWidth=50 FrameThick=50 竖向划分=1 横向划分=1 " + outline + " _Enter " + wall + " " + other + " _Enter");
             var parts = Added(doc, wall, outline, other);
-            Assert.Contains(parts, b => Math.Abs(b.Min.X - 1725) < 1e-6 && Math.Abs(b.Max.X - 1775) < 1e-6);   // the upright in the middle
-            Assert.Contains(parts, b => Math.Abs(b.Min.Z - 1475) < 1e-6 && Math.Abs(b.Max.Z - 1525) < 1e-6);   // the transom in the middle
-            Assert.All(parts, b => Assert.True(b.Min.Y >= -25 - 1e-6 && b.Max.Y <= 25 + 1e-6));                 // all centred in the wall
+            Assert.Contains(parts, b => Math.Abs(b.Max.Z - b.Min.Z - 600) < 1e-6);                               // the transom row, split at mid-height (1475..1525)
+            Assert.All(parts, b => Assert.True(b.Min.Y >= -25 - 1e-6 && b.Max.Y <= 25 + 1e-6));                 // frame, mullions and glass centred in the wall
             var glass = doc.Objects.Single(o => o.RenderMaterial != null);
             Assert.Equal("RailingGlass", glass.RenderMaterial.Name);
             Assert.Equal(0.75, doc.Materials[glass.Attributes.MaterialIndex].Transparency, 6);

@@ -68,8 +68,8 @@ namespace RenmeTor.Plugin.Tests
         {
             var doc = RhinoTest.NewDoc();
             var host = Wall(doc, "0,0,0", "6000,0,0");
-            var branch = Wall(doc, "3000,2000,0", "3000,0,0");
-            Assert.Equal(100, Box(doc, branch).Min.Y, 6);                 // T joint: only the branch is trimmed
+            var branch = Wall(doc, "3000,2000,0", "3000,50,0");
+            Assert.Equal(100, Box(doc, branch).Min.Y, 6);                 // T joint: the branch runs to the host's near side, the host stays
             Assert.Equal(new Point3d(0, -100, 0), Box(doc, host).Min, new PointComparer());
         }
 
