@@ -1,4 +1,4 @@
-// Stand-in of RhinoCommon's GetPoint mouse-move / dynamic-draw hooks and the display pipeline they draw on (what is drawn is kept).
+// Stand-in of RhinoCommon's GetPoint mouse-move / dynamic-draw hooks and the pipeline calls the wall jigs draw with (kept in DisplayPipeline.Drawn).
 using System;
 using System.Collections.Generic;
 using System.Drawing;
@@ -9,23 +9,15 @@ namespace Rhino.Display
 {
     public partial class DisplayMaterial
     {
+        public DisplayMaterial() { }
         public DisplayMaterial(Color diffuse, double transparency) { Diffuse = diffuse; Transparency = transparency; }
-        public Color Diffuse { get; set; }
-        public double Transparency { get; set; }
     }
 
-    /// <summary>Keeps what was drawn (geometry and colour) instead of rasterizing it.</summary>
     public partial class DisplayPipeline
     {
-        public List<KeyValuePair<object, Color>> Drawn { get; } = new List<KeyValuePair<object, Color>>();
-        public void DrawBrepShaded(Brep brep, DisplayMaterial material) { Drawn.Add(new KeyValuePair<object, Color>(brep, material?.Diffuse ?? Color.Empty)); }
-        public void DrawLine(Line line, Color color) { Drawn.Add(new KeyValuePair<object, Color>(line, color)); }
-        public void DrawPolyline(IEnumerable<Point3d> polyline, Color color) { Drawn.Add(new KeyValuePair<object, Color>(new Polyline(polyline), color)); }
-    }
-
-    public partial class DrawEventArgs : EventArgs
-    {
-        public DisplayPipeline Display { get; internal set; } = new DisplayPipeline();
+        public void DrawBrepShaded(Brep brep, DisplayMaterial material) { Drawn.Add(("BrepShaded", brep, material)); }
+        public void DrawLine(Line line, Color color) { Drawn.Add(("Line", new LineCurve(line), color)); }
+        public void DrawPolyline(IEnumerable<Point3d> polyline, Color color) { Drawn.Add(("Polyline", new PolylineCurve(polyline), color)); }
     }
 }
 
@@ -39,7 +31,7 @@ namespace Rhino.Input.Custom
 
     public partial class GetPointDrawEventArgs : DrawEventArgs
     {
-        internal GetPointDrawEventArgs(GetPoint source, Point3d currentPoint) { Source = source; CurrentPoint = currentPoint; }
+        internal GetPointDrawEventArgs(GetPoint source, Point3d currentPoint) : base(new DisplayPipeline(RhinoDoc.ActiveDoc?.Views.ActiveView?.ActiveViewport)) { Source = source; CurrentPoint = currentPoint; }
         public GetPoint Source { get; }
         public Point3d CurrentPoint { get; }
     }
