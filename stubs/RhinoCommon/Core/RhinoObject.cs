@@ -115,7 +115,9 @@ namespace Rhino.DocObjects
 
         public Guid ObjectId => _id;
         public RhinoObject Object() { return _object; }
-        public GeometryBase Geometry() { return _object != null ? _object.Geometry : _geometry; }
+        GeometryBase _copy;
+        /// <summary>As in Rhino, the document's geometry is not changed through the reference: the caller gets its own copy.</summary>
+        public GeometryBase Geometry() { return _object != null ? (_copy ??= _object.Geometry?.Duplicate()) : _geometry; }
         public Curve Curve() { return Geometry() as Curve; }
         public Brep Brep()
         {
