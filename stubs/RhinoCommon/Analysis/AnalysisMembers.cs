@@ -18,13 +18,12 @@ namespace Rhino.DocObjects
 namespace Rhino.Display
 {
     /// <summary>A text of a height on a plane (the old Rhino text class; added to the document as a text object).</summary>
-    public partial class Text3d : IDisposable
+    public partial class Text3d
     {
         public Text3d(string text, Plane plane, double height) { Text = text; TextPlane = plane; Height = height; }
         public string Text { get; set; }
         public Plane TextPlane { get; set; }
         public double Height { get; set; }
-        public void Dispose() { }
     }
 }
 
@@ -40,7 +39,6 @@ namespace Rhino.DocObjects.Tables
     public partial class FontTable
     {
         readonly List<string> _fonts = new List<string>();
-        public int Count => _fonts.Count;
         public int FindOrCreate(string face, bool bold, bool italic)
         {
             var key = face + (bold ? " Bold" : "") + (italic ? " Italic" : "");
@@ -53,12 +51,10 @@ namespace Rhino.DocObjects.Tables
 
     public partial class ObjectTable
     {
-        public Guid AddText(TextEntity text) { return AddObject(text, null); }
         public Guid AddText(TextEntity text, ObjectAttributes attributes) { return AddObject(text, attributes); }
-        public Guid AddText(Rhino.Display.Text3d text3d) { return AddText(text3d, null); }
-        public Guid AddText(Rhino.Display.Text3d text3d, ObjectAttributes attributes)
+        public Guid AddText(Rhino.Display.Text3d text3d)
         {
-            return AddObject(new TextEntity { Plane = text3d.TextPlane, PlainText = text3d.Text, TextHeight = text3d.Height }, attributes);
+            return AddObject(new TextEntity { Plane = text3d.TextPlane, PlainText = text3d.Text, TextHeight = text3d.Height }, null);
         }
     }
 }
