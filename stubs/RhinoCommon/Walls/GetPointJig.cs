@@ -31,19 +31,14 @@ namespace Rhino.Input.Custom
 
     public partial class GetPointDrawEventArgs : DrawEventArgs
     {
-        internal GetPointDrawEventArgs(GetPoint source, Point3d currentPoint) : base(new DisplayPipeline(RhinoDoc.ActiveDoc?.Views.ActiveView?.ActiveViewport)) { Source = source; CurrentPoint = currentPoint; }
-        public GetPoint Source { get; }
+        internal GetPointDrawEventArgs(Point3d currentPoint) : base(new DisplayPipeline(RhinoDoc.ActiveDoc?.Views.ActiveView?.ActiveViewport)) { CurrentPoint = currentPoint; }
         public Point3d CurrentPoint { get; }
     }
 
     public partial class GetPoint
     {
-        public event EventHandler<GetPointMouseEventArgs> MouseMove;
-        public event EventHandler<GetPointDrawEventArgs> DynamicDraw;
-        /// <summary>What the last dynamic draw drew (the stand-in keeps it).</summary>
-        public DisplayPipeline LastDynamicDisplay { get; private set; }
-        protected virtual void OnMouseMove(GetPointMouseEventArgs e) { MouseMove?.Invoke(this, e); }
-        protected virtual void OnDynamicDraw(GetPointDrawEventArgs e) { DynamicDraw?.Invoke(this, e); }
+        protected virtual void OnMouseMove(GetPointMouseEventArgs e) { }
+        protected virtual void OnDynamicDraw(GetPointDrawEventArgs e) { }
 
         /// <summary>Enter is pressed with the mouse resting where the last point was picked (the base point): the move and draw run there first.</summary>
         internal override bool OnEnter() { if (_basePoint.IsValid) MovedTo(_basePoint); return false; }
@@ -52,9 +47,7 @@ namespace Rhino.Input.Custom
         internal void MovedTo(Point3d point)
         {
             OnMouseMove(new GetPointMouseEventArgs(point));
-            var e = new GetPointDrawEventArgs(this, point);
-            OnDynamicDraw(e);
-            LastDynamicDisplay = e.Display;
+            OnDynamicDraw(new GetPointDrawEventArgs(point));
         }
     }
 }
