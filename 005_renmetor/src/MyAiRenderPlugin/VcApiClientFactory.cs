@@ -9,7 +9,7 @@ namespace MyAiRenderPlugin
         {
             var http = new HttpClient
             {
-                BaseAddress = new Uri("http://api.render-service.example:8080/api/v1/"),
+                BaseAddress = new Uri(Environment.GetEnvironmentVariable("RENMETOR_VCAPI_BASE") ?? "http://api.render-service.example:8080/api/v1/"),
                 Timeout = TimeSpan.FromSeconds(20)
             };
             return new RenmeTor.VersionControlApi.RenmetorVcApiClient(http, ownsHttpClient: true);

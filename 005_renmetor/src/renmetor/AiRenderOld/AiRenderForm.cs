@@ -403,7 +403,7 @@ namespace RenmeTor.AiRenderOld
             using (var c = new HttpClient())
             {
                 c.Timeout = TimeSpan.FromMinutes(1);
-                string u = $"https://generativelanguage.googleapis.com/v1beta/models/{MODEL_NAME}:generateContent?key={key}";
+                string u = $"{Environment.GetEnvironmentVariable("RENMETOR_IMAGE_API_BASE") ?? "https://generativelanguage.googleapis.com/"}v1beta/models/{MODEL_NAME}:generateContent?key={key}";
                 var parts = new List<GeminiPart>();
 
                 string effectivePrompt = p;
