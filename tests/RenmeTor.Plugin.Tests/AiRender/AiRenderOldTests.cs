@@ -41,21 +41,28 @@ namespace RenmeTor.Plugin.Tests
             typeof(Control).GetMethod(handler, BindingFlags.NonPublic | BindingFlags.Instance).Invoke(button, new object[] { args });
         }
 
-        // The user at a file dialog: types the path into its file name box and presses its accept button.
+        // The user at a file dialog: once it has settled, types the path into its file name box and presses its accept button (again, until it closes).
         static void AnswerFileDialog(string title, string path)
         {
             var timer = new Timer { Interval = 100 };
+            int seen = 0;
             timer.Tick += (s, e) =>
             {
                 var dialog = Application.OpenForms.Cast<Form>().FirstOrDefault(f => f.Visible && f.Text == title);
-                if (dialog == null) return;
-                timer.Stop();
-                var box = AllControls(dialog).OfType<ComboBox>().First(c => c.DropDownStyle != ComboBoxStyle.DropDownList);
-                box.Text = path;
+                if (dialog == null) { if (seen > 0) timer.Dispose(); return; }
+                if (++seen < 3) return;
+                AllControls(dialog).OfType<ComboBox>().First(c => c.DropDownStyle != ComboBoxStyle.DropDownList).Text = path;
                 dialog.AcceptButton.PerformClick();
-                timer.Dispose();
             };
             timer.Start();
+        }
+
+        // The host's answerer of modal windows from typed input (when a test on this thread enabled it) can't pick a file: paused while the user does.
+        static void WithoutTypedAnswers(Action action)
+        {
+            var timer = (Timer)typeof(TypedWindowInput).GetField("s_timer", BindingFlags.NonPublic | BindingFlags.Static).GetValue(null);
+            timer?.Stop();
+            try { action(); } finally { timer?.Start(); }
         }
 
         static IEnumerable<Control> AllControls(Control parent) => parent.Controls.Cast<Control>().SelectMany(c => new[] { c }.Concat(AllControls(c)));
@@ -92,7 +99,7 @@ namespace RenmeTor.Plugin.Tests
                 Assert.Equal("Captured: 1920x1080 (16:9)", status.Text);
 
                 AnswerFileDialog("Select Reference Image", refPath);
-                Find<Button>(form, "btnRefImage").PerformClick();
+                WithoutTypedAnswers(() => Find<Button>(form, "btnRefImage").PerformClick());
                 Assert.Equal("Reference loaded: 40x30", status.Text);
 
                 Find<Button>(form, "btnRender").PerformClick();
@@ -112,7 +119,7 @@ namespace RenmeTor.Plugin.Tests
 
                 var saved = Path.Combine(dir, "render.png");
                 AnswerFileDialog("Save As", saved);
-                Find<Button>(form, "btnSaveFile").PerformClick();
+                WithoutTypedAnswers(() => Find<Button>(form, "btnSaveFile").PerformClick());
                 Pump(() => File.Exists(saved), 5);
                 using (var png = new Bitmap(saved)) Assert.Equal(new Size(1024, 576), png.Size);
 

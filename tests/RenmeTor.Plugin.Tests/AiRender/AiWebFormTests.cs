@@ -9,7 +9,6 @@ using MyAiRenderPlugin;
 using Newtonsoft.Json.Linq;
 using RenmeTor.ImageService;
 using Rhino.Geometry;
-using Rhino.UI;
 using Xunit;
 
 namespace RenmeTor.Plugin.Tests
@@ -50,11 +49,17 @@ namespace RenmeTor.Plugin.Tests
         static void OpensItsWindowOnce<TForm>(string command) where TForm : Form
         {
             RhinoTest.NewDoc();
-            TypedWindowInput.Enable();
+            new System.Threading.Thread(() => VcStartupTests.PluginRun.AnswerQuestions("OK", 5)) { IsBackground = true }.Start();
             var printed = RhinoTest.Run(command);
             var form = Application.OpenForms.OfType<TForm>().Single();
             form.Controls[0].Visible = false; // the WebView2 control: with no runtime it can't paint here
-            printed += Printed(() => AiRenderOldTests.Pump(() => false, 1));
+            var more = new StringWriter();
+            var old = Console.Out;
+            Console.SetOut(TextWriter.Synchronized(more));
+            try { AiRenderOldTests.Pump(() => (printed + more).Contains("WebView2 初始化失败"), 5); }
+            finally { Console.SetOut(old); }
+            old.Write(more);
+            printed += more;
             Assert.Contains("WebView2 初始化失败", printed);
             RhinoTest.Run(command);
             Assert.Same(form, Application.OpenForms.OfType<TForm>().Single());

@@ -35,11 +35,11 @@ namespace RenmeTor.Plugin.Tests
 
             public string Output => _out.ToString();
 
-            // The user at the message box: prints it, then clicks the answer.
-            static void AnswerQuestions(string answer)
+            // The user at the message box (on whatever thread it shows): prints it, then clicks the answer.
+            internal static void AnswerQuestions(string answer, int seconds = 20)
             {
                 var field = typeof(Form).Assembly.GetType("System.Windows.Forms.MessageBox+MessageBoxForm")?.GetField("msgbox_text", BindingFlags.NonPublic | BindingFlags.Instance);
-                for (var end = DateTime.UtcNow.AddSeconds(20); DateTime.UtcNow < end; Thread.Sleep(100))
+                for (var end = DateTime.UtcNow.AddSeconds(seconds); DateTime.UtcNow < end; Thread.Sleep(100))
                 {
                     Form box;
                     try { box = Application.OpenForms.Cast<Form>().FirstOrDefault(f => f.Visible && field?.DeclaringType == f.GetType()); } catch (InvalidOperationException) { continue; }
