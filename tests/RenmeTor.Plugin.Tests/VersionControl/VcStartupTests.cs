@@ -51,12 +51,12 @@ namespace RenmeTor.Plugin.Tests
             }
         }
 
-        static string RunPlugin(string releases, string answer, string commandLine, string until, out string serverLog)
+        static string RunPlugin(string releases, string answer, string commandLine, string until, out string serverLog, string policies = "")
         {
             var config = Path.Combine(Path.GetTempPath(), "renmetor-vc-" + Guid.NewGuid().ToString("N"));
             Directory.CreateDirectory(Path.Combine(config, "RenmeTor"));
             File.WriteAllText(Path.Combine(config, "RenmeTor", "license.json"), "{ \"SecretKey\": \" CDK-TEST-1 \" }");
-            var data = JsonConvert.DeserializeObject<ServerData>("{ \"users\": [], \"releases\": [" + releases + "], \"policies\": [] }");
+            var data = JsonConvert.DeserializeObject<ServerData>("{ \"users\": [], \"releases\": [" + releases + "], \"policies\": [" + policies + "] }");
             var log = new StringWriter();
             var probe = new TcpListener(IPAddress.Loopback, 0);
             probe.Start();
@@ -90,16 +90,22 @@ namespace RenmeTor.Plugin.Tests
         const string Release100 = "{ \"plugin_name\": \"renmetor\", \"version\": \"1.0.0\", \"changelog\": \"First release.\", \"is_active\": true }";
         const string Release110 = "{ \"plugin_name\": \"renmetor\", \"version\": \"1.1.0\", \"changelog\": \"New terrain tools.\", \"is_active\": true }";
 
-        [Fact]
-        public void NewerVersionAsksAndAcceptingSearchesThePackageManagerThenTheStartIsCounted()
+        [Theory]
+        [InlineData(false, "Yes", true)]  // Yes/No question: Yes searches the package manager
+        [InlineData(false, "No", false)]
+        [InlineData(true, "OK", true)]    // forced (older than the policy's minimum): OK/Cancel question
+        [InlineData(true, "Cancel", false)]
+        public void NewerVersionAsksAndAcceptingSearchesThePackageManagerThenTheStartIsCounted(bool forced, string answer, bool searched)
         {
-            var output = RunPlugin(Release100 + "," + Release110, "Yes", null, "plugin.start", out var serverLog);
+            var policy = forced ? "{ \"plugin_name\": \"renmetor\", \"force_update_enabled\": true, \"min_force_version\": \"1.1.0\" }" : "";
+            var output = RunPlugin(Release100 + "," + Release110, answer, null, "plugin.start", out var serverLog, policy);
 
             Assert.Contains("Question: RenmeTor 更新提示: ", output);
             Assert.Contains("当前版本: 1.0.0", output);
             Assert.Contains("最新版本: 1.1.0", output);
             Assert.Contains("New terrain tools.", output);
-            Assert.Contains("PackageManager: searching packages for \"Renmetor\"", output);
+            Assert.Equal(forced, output.Contains("此更新为强制更新"));
+            Assert.Equal(searched, output.Contains("PackageManager: searching packages for \"Renmetor\""));
             var check = serverLog.IndexOf("check-in cdk=CDK-TEST-1 renmetor 1.0.0 ", StringComparison.Ordinal);
             var start = serverLog.IndexOf("usage cdk=CDK-TEST-1 renmetor 1.0.0: plugin.start use x1", StringComparison.Ordinal);
             Assert.True(check >= 0 && start > check, serverLog);
