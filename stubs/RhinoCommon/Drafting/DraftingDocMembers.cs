@@ -1,8 +1,7 @@
-// Stand-in of document members the drafting and tiling commands call (clipping planes, spheres, transform with history, box prompt, texture mappings per object, the attributes' user dictionary, how the selection filter sees breps).
+// Stand-in of document members the drafting and tiling commands call (clipping planes, spheres, transform with history, box prompt, texture mappings per object, how the selection filter sees breps).
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using Rhino.Collections;
 using Rhino.Commands;
 using Rhino.DocObjects;
 using Rhino.Geometry;
@@ -43,32 +42,6 @@ namespace Rhino.DocObjects
         {
             if (tm == null) _mappings.Remove(channel); else _mappings[channel] = tm;
             return channel;
-        }
-    }
-
-    public static class RhinoCommonDraftingAttributesExtensions
-    {
-        const string Key = ".stand-in.user-dictionary";
-        static readonly Dictionary<string, ArchivableDictionary> s_dictionaries = new Dictionary<string, ArchivableDictionary>();
-        static readonly System.Runtime.CompilerServices.ConditionalWeakTable<ObjectAttributes, ArchivableDictionary> s_unkeyed = new System.Runtime.CompilerServices.ConditionalWeakTable<ObjectAttributes, ArchivableDictionary>();
-
-        extension(ObjectAttributes attributes)
-        {
-            /// <summary>The attributes' dictionary. New attributes get a key in a user string, so the copies the document makes share the dictionary; an object's own attributes without one get a dictionary of their own (reading leaves them unchanged).</summary>
-            public ArchivableDictionary UserDictionary
-            {
-                get
-                {
-                    var key = attributes.GetUserString(Key);
-                    if (string.IsNullOrEmpty(key))
-                    {
-                        if (attributes.ObjectId != Guid.Empty) return s_unkeyed.GetValue(attributes, _ => new ArchivableDictionary());
-                        key = Guid.NewGuid().ToString(); attributes.SetUserString(Key, key);
-                    }
-                    if (!s_dictionaries.TryGetValue(key, out var d)) s_dictionaries[key] = d = new ArchivableDictionary();
-                    return d;
-                }
-            }
         }
     }
 }

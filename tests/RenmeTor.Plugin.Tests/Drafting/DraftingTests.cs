@@ -25,7 +25,7 @@ namespace RenmeTor.Plugin.Tests
             var doc = MetreDoc();
             Rhino.Display.DisplayPipeline.Drawn.Clear();
             RhinoTest.Run("_rsDiagramArrow Location=End Arrowhead=Triangle LineStyle=Continue Width=1 HeadSize=3 0,0,0 10,0,0 _Enter");
-            Assert.Equal(2, Rhino.Display.DisplayPipeline.Drawn.Count(d => d.Kind == "BrepShaded"));   // the preview at the picked end point
+            Assert.Contains(Rhino.Display.DisplayPipeline.Drawn, d => d.Kind == "BrepShaded" && d.Geometry.GetBoundingBox(true).Max.X > 14);   // the preview, head at the picked end point
             var breps = doc.Objects.Where(o => o.Geometry is Brep).ToList();
             Assert.Equal(2, breps.Count);
             var shaft = Box(breps[0]); var head = Box(breps[1]);
