@@ -141,7 +141,7 @@ namespace RenmeTor.TerrainEdit
                 maxFaces: defaultFaceBudget,
                 stopwatch: stopwatch,
                 timeBudgetMs: timeBudgetMs,
-                markInside: true);
+                restrictToBand: true);
             LogHelper.Debug($"[TerrainEdit] Hole refine band done: faces={outside.Faces.Count}, elapsedMs={stopwatch.ElapsedMilliseconds}");
 
             // The inside half is later discarded, so failures while refining it are swallowed. It
@@ -158,7 +158,7 @@ namespace RenmeTor.TerrainEdit
                         maxFaces: Math.Min(defaultFaceBudget, inside.Faces.Count + 5000),
                         stopwatch: insideStopwatch,
                         timeBudgetMs: 140,
-                        markInside: true);
+                        restrictToBand: true);
                 }
             }
             catch
@@ -239,7 +239,7 @@ namespace RenmeTor.TerrainEdit
                         maxFaces: rimMaxFaces,
                         stopwatch: rimStopwatch,
                         timeBudgetMs: 160,
-                        markInside: true);
+                        restrictToBand: true);
                     LogHelper.Debug($"[TerrainEdit] Hole refine rim done: faces={outside.Faces.Count}, elapsedMs={stopwatch.ElapsedMilliseconds}");
                 }
                 catch
@@ -301,10 +301,10 @@ namespace RenmeTor.TerrainEdit
                                 LogHelper.Debug($"[TerrainEdit] Hole flip start: iters={flipIters}, maxFlips={flipMaxFlips}, elapsedMs={stopwatch.ElapsedMilliseconds}");
                                 ConstrainedDelaunayEdgeFlipper.ImproveTriangleQualityInPlace(
                                     outside,
-                                    iters: flipIters,
+                                    maxIterations: flipIters,
                                     maxFlips: flipMaxFlips,
                                     tolerance: tolerance,
-                                    lockedLoops2d: new List<List<Point2d>> { rimPolyline2d });
+                                    constraintLoops2d: new List<List<Point2d>> { rimPolyline2d });
                                 LogHelper.Debug($"[TerrainEdit] Hole flip done: elapsedMs={stopwatch.ElapsedMilliseconds}");
                             }
                             catch
@@ -378,7 +378,7 @@ namespace RenmeTor.TerrainEdit
             resultMesh.Append(holeMesh);
             // Exact merging welds wall top vertices to rim vertices only where the coordinates are
             // bit-identical. This is why the top ring is preserved unchanged.
-            resultMesh.Vertices.CombineIdentical(ignoreUnused: true, exact: true);
+            resultMesh.Vertices.CombineIdentical(true, true);
             resultMesh.Vertices.CullUnused();
             resultMesh.Normals.ComputeNormals();
             resultMesh.Compact();
@@ -2137,7 +2137,7 @@ namespace RenmeTor.TerrainEdit
                 defaultFaceBudget,
                 stopwatch,
                 timeBudgetMs,
-                markInside: true);
+                restrictToBand: true);
             LogHelper.Debug($"[TerrainEdit] refine band done: faces={localMesh.Faces.Count}, elapsedMs={stopwatch.ElapsedMilliseconds}");
 
             if (!budget.IsExceeded)
@@ -2170,7 +2170,7 @@ namespace RenmeTor.TerrainEdit
             LogHelper.Debug($"[TerrainEdit] simplify inside done: faces={localMesh.Faces.Count}, simplifyElapsedMs={simplifyStopwatch.ElapsedMilliseconds}, totalElapsedMs={stopwatch.ElapsedMilliseconds}");
 
             var resultMesh = localMesh!;
-            resultMesh.Vertices.CombineIdentical(ignoreUnused: true, exact: true);
+            resultMesh.Vertices.CombineIdentical(true, true);
             resultMesh.Vertices.CullUnused();
             resultMesh.Normals.ComputeNormals();
             resultMesh.Compact();
@@ -3419,7 +3419,7 @@ namespace RenmeTor.TerrainEdit
                     }
                 }
 
-                piece.Vertices.CombineIdentical(ignoreUnused: true, exact: true);
+                piece.Vertices.CombineIdentical(true, true);
                 piece.Vertices.CullUnused();
                 piece.Compact();
 
@@ -3530,7 +3530,7 @@ namespace RenmeTor.TerrainEdit
             }
 
             // Exact merging rejoins patch boundary vertices with their identical originals.
-            outMesh.Vertices.CombineIdentical(ignoreUnused: true, exact: true);
+            outMesh.Vertices.CombineIdentical(true, true);
             outMesh.Vertices.CullUnused();
             outMesh.Normals.ComputeNormals();
             outMesh.Compact();
@@ -4002,7 +4002,7 @@ namespace RenmeTor.TerrainEdit
                 }
             }
 
-            mesh.Vertices.CombineIdentical(ignoreUnused: true, exact: true);
+            mesh.Vertices.CombineIdentical(true, true);
             mesh.Vertices.CullUnused();
         }
 
@@ -4111,7 +4111,7 @@ namespace RenmeTor.TerrainEdit
                 }
             }
 
-            holeMesh.Vertices.CombineIdentical(ignoreUnused: true, exact: true);
+            holeMesh.Vertices.CombineIdentical(true, true);
             holeMesh.Vertices.CullUnused();
             holeMesh.Normals.ComputeNormals();
             holeMesh.Compact();
@@ -4295,7 +4295,7 @@ namespace RenmeTor.TerrainEdit
                 }
             }
 
-            holeMesh.Vertices.CombineIdentical(ignoreUnused: true, exact: true);
+            holeMesh.Vertices.CombineIdentical(true, true);
             holeMesh.Vertices.CullUnused();
             holeMesh.Normals.ComputeNormals();
             holeMesh.Compact();
@@ -4474,7 +4474,7 @@ namespace RenmeTor.TerrainEdit
                 }
             }
 
-            holeMesh.Vertices.CombineIdentical(ignoreUnused: true, exact: true);
+            holeMesh.Vertices.CombineIdentical(true, true);
             holeMesh.Vertices.CullUnused();
             holeMesh.Normals.ComputeNormals();
             holeMesh.Compact();
@@ -4699,7 +4699,7 @@ namespace RenmeTor.TerrainEdit
                 }
             }
 
-            mesh.Vertices.CombineIdentical(ignoreUnused: true, exact: true);
+            mesh.Vertices.CombineIdentical(true, true);
             mesh.Vertices.CullUnused();
             mesh.Normals.ComputeNormals();
             mesh.Compact();
@@ -5273,12 +5273,12 @@ namespace RenmeTor.TerrainEdit
                 }
             }
 
-            inside.Vertices.CombineIdentical(ignoreUnused: true, exact: true);
+            inside.Vertices.CombineIdentical(true, true);
             inside.Vertices.CullUnused();
             inside.Normals.ComputeNormals();
             inside.Compact();
 
-            outside.Vertices.CombineIdentical(ignoreUnused: true, exact: true);
+            outside.Vertices.CombineIdentical(true, true);
             outside.Vertices.CullUnused();
             outside.Normals.ComputeNormals();
             outside.Compact();
