@@ -1,5 +1,5 @@
 // Part of the Rhino stand-in (RhinoCommon): Surface, NurbsSurface, NurbsCurve, Plane, Hatch, TextEntity and SubD members Rhino3dm lacks.
-// SubD members are plain stand-ins: SubD.ToBrep uses the control net, SubD.CreateFromMesh cannot build a SubD here and returns null.
+// SubD.ToBrep is a plain stand-in: it uses the control net (SubD.CreateFromMesh: Mesh/SubDFromMesh.cs).
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -126,12 +126,6 @@ public static class SurfaceStandInMembers
             get => s_fontIndex.TryGetValue(text, out var b) ? b.Value : 0;
             set => s_fontIndex.GetValue(text, _ => new StrongBox<int>()).Value = value;
         }
-    }
-
-    extension(SubD)
-    {
-        // Stand-in: plain - no mesh-to-SubD conversion is served; reports failure as Rhino does.
-        public static SubD CreateFromMesh(Mesh mesh) => null;
     }
 
     // Stand-in: plain - the SubD's control net as a brep (no limit surface).

@@ -1,0 +1,82 @@
+using System.Linq;
+using Rhino.Geometry;
+using Rhino.Geometry.Intersect;
+using Xunit;
+using static RenmeTor.Plugin.Tests.Mesh.MeshTopologyCommandTests;
+
+namespace RenmeTor.Plugin.Tests.Mesh
+{
+    /// <summary>rsTerrainEdit in its two modes, and the checks that refuse an edit, on a tilted terrain made here.</summary>
+    public class TerrainEditTests
+    {
+        // 100 x 100 terrain rising along X and Y: z = 10 + 0.05x + 0.02y (13.5 at the centre).
+        static Rhino.Geometry.Mesh Terrain() => Grid(40, 100, (x, y) => 10 + 0.05 * x + 0.02 * y);
+
+        static PolylineCurve Square(double z, bool closed = true)
+        {
+            var p = new[] { new Point3d(40, 40, z), new Point3d(60, 40, z), new Point3d(60, 60, z), new Point3d(40, 60, z), new Point3d(40, 40, z) };
+            return new PolylineCurve(closed ? p : p.Take(4));
+        }
+
+        static double[] HeightsAt(Rhino.RhinoDoc doc, System.Guid id, double x, double y)
+        {
+            var m = (Rhino.Geometry.Mesh)doc.Objects.FindId(id).Geometry;
+            return Intersection.MeshLine(m, new Line(new Point3d(x, y, 100), new Point3d(x, y, -100)), out _).Select(p => System.Math.Round(p.Z, 9)).Distinct().ToArray();
+        }
+
+        [Fact]
+        public void HoleCutsOutTheInsideAndBuildsAFloorHoleDepthBelowTheRim()
+        {
+            var doc = RhinoTest.NewDoc();
+            doc.ModelUnitSystem = Rhino.UnitSystem.Meters;
+            var terrain = doc.Objects.AddMesh(Terrain());
+            var curve = doc.Objects.AddCurve(Square(0));
+
+            string printed = RhinoTest.Run("_rsTerrainEdit Mode=Hole HoleDepth=5 " + terrain + " " + curve + " _Enter");
+
+            Assert.Contains("rsTerrainEdit finished: mode=Hole, curve count=1.", printed);
+            // The mesh is replaced in place; inside the curve only the floor is left: rim average 13.5 minus 5.
+            var z = HeightsAt(doc, terrain, 50.7, 49.3);
+            Assert.Single(z);
+            Assert.Equal(8.5, z[0], 3);
+            // Far from the hole the ground is untouched.
+            Assert.Equal(10 + 0.05 * 5 + 0.02 * 95, HeightsAt(doc, terrain, 5, 95).Single(), 6);
+            Assert.Equal(2, doc.Objects.Count());
+        }
+
+        [Fact]
+        public void CutAndFillLevelsTheInsideToTheCurveHeight()
+        {
+            var doc = RhinoTest.NewDoc();
+            doc.ModelUnitSystem = Rhino.UnitSystem.Meters;
+            var terrain = doc.Objects.AddMesh(Terrain());
+            var curve = doc.Objects.AddCurve(Square(12));
+
+            string printed = RhinoTest.Run("_rsTerrainEdit Mode=CutAndFill CutAndFillAngle=45 " + terrain + " " + curve + " _Enter");
+
+            Assert.Contains("mode=CutAndFill", printed);
+            Assert.Equal(12, HeightsAt(doc, terrain, 50.7, 49.3).Single(), 6);
+            Assert.Equal(12, HeightsAt(doc, terrain, 41, 59).Single(), 6);
+            Assert.Equal(10 + 0.05 * 5 + 0.02 * 5, HeightsAt(doc, terrain, 5, 5).Single(), 6);
+        }
+
+        [Theory]
+        [InlineData("Mode=Hole HoleDepth=0.001", true, "HoleDepth is too small to build walls and bottom.")]
+        [InlineData("Mode=CutAndFill CutAndFillAngle=90", true, "CutAndFillAngle must be within (0, 90) degrees.")]
+        [InlineData("Mode=Hole HoleDepth=5", false, "No usable closed boundary curves.")]
+        public void EditsThatCannotBeMadeLeaveTheTerrainAsItWas(string options, bool closedCurve, string message)
+        {
+            var doc = RhinoTest.NewDoc();
+            doc.ModelUnitSystem = Rhino.UnitSystem.Meters;
+            var mesh = Terrain();
+            var terrain = doc.Objects.AddMesh(mesh);
+            var curve = doc.Objects.AddCurve(Square(12, closedCurve));
+
+            string printed = RhinoTest.Run("_rsTerrainEdit " + options + " " + terrain + " " + curve + " _Enter");
+
+            Assert.Contains(message, printed);
+            Assert.Equal(mesh.Faces.Count, ((Rhino.Geometry.Mesh)doc.Objects.FindId(terrain).Geometry).Faces.Count);
+            Assert.Equal(10 + 0.05 * 50.7 + 0.02 * 49.3, HeightsAt(doc, terrain, 50.7, 49.3).Single(), 6);
+        }
+    }
+}
