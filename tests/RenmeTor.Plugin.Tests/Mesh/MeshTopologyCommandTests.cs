@@ -50,6 +50,40 @@ namespace RenmeTor.Plugin.Tests.Mesh
         static Rhino.Geometry.Mesh Added(Rhino.RhinoDoc doc, Guid source) =>
             (Rhino.Geometry.Mesh)doc.Objects.Single(o => o.Id != source && o.Geometry is Rhino.Geometry.Mesh).Geometry;
 
+        /// <summary>A regular hexagon (radius 10) as one ngon of 4 fan triangles.</summary>
+        static Rhino.Geometry.Mesh Hexagon()
+        {
+            var m = new Rhino.Geometry.Mesh();
+            for (int i = 0; i < 6; i++) m.Vertices.Add(10 * Math.Cos(i * Math.PI / 3), 10 * Math.Sin(i * Math.PI / 3), 0);
+            var faces = Enumerable.Range(1, 4).Select(i => m.Faces.AddFace(0, i, i + 1)).ToList();
+            m.Ngons.AddNgon(MeshNgon.Create(Enumerable.Range(0, 6).ToList(), faces));
+            return m;
+        }
+
+        [Theory]
+        [InlineData("_rsMeshFrame", 4, 0)]
+        [InlineData("_rsMeshWindow", 1, 0)]
+        [InlineData("_rsMeshFrame", 6, 1)]
+        [InlineData("_rsMeshWindow", 4, 1)]
+        public void FrameAndWindowShrinkEachFaceOrNgonAboutItsCentre(string command, int faces, int ngons)
+        {
+            var doc = RhinoTest.NewDoc();
+            var id = doc.Objects.AddMesh(ngons == 0 ? Grid(1, 10) : Hexagon());
+
+            RhinoTest.Run(command + " " + id + " 0.5");
+
+            var m = Added(doc, id);
+            Assert.True(doc.Objects.FindId(id).IsHidden);
+            Assert.Equal(faces, m.Faces.Count);
+            Assert.Equal(command == "_rsMeshWindow" ? ngons : 0, m.Ngons.Count);
+            // The opening (frame) or pane (window) is the face scaled by 0.5 about its vertex average.
+            var inner = ngons == 0 ? new Point3d(7.5, 7.5, 0) : new Point3d(5, 0, 0);
+            Assert.Contains(inner, m.Vertices.ToPoint3dArray());
+            // Only the frame keeps the original outline.
+            var centre = ngons == 0 ? new Point3d(5, 5, 0) : Point3d.Origin;
+            Assert.Equal(command == "_rsMeshFrame", m.Vertices.ToPoint3dArray().Any(p => p.DistanceTo(centre) > 6));
+        }
+
         [Fact]
         public void DiamondMeshPutsVerticesAtEdgeMidpointsAndHidesTheSource()
         {

@@ -69,13 +69,26 @@ namespace RenmeTor.Plugin.Tests.Mesh
         }
 
         [Fact]
+        public void ElevationAnalysisMeshesABrepTerrainAtTheTypedPrecisionFirst()
+        {
+            var doc = RhinoTest.NewDoc();
+            var id = doc.Objects.AddBrep(Brep.CreateFromCornerPoints(new Point3d(0, 0, 0), new Point3d(10, 0, 10), new Point3d(10, 10, 10), new Point3d(0, 10, 0), 0.001));
+
+            RhinoTest.Run("_rsElevationAnalysis GradientColor=RedYellowGreen " + id + " 1");
+
+            Assert.Single(doc.Objects, o => o.Geometry is Rhino.Geometry.Mesh m && m.VertexColors.Count == m.Vertices.Count && m.GetBoundingBox(true).Max.Z == 10);
+            var labels = doc.Objects.Select(o => o.Geometry).OfType<TextEntity>().Select(t => t.PlainText).ToList();
+            Assert.Equal(new[] { "0.0m", "5.0m", "10.0m" }, labels);
+        }
+
+        [Fact]
         public void SlopeAnalysisLabelsTheSlopeRangeInDegrees()
         {
             var doc = RhinoTest.NewDoc();
             // A 45° ramp joined to a flat strip: slopes run from 0° to 45°.
             var id = doc.Objects.AddMesh(Grid(4, 4, (x, y) => Math.Max(0, x - 2)));
 
-            RhinoTest.Run("_rsSlopeAnalysis " + id);
+            RhinoTest.Run("_rsSlopeAnalysis GradientColor=RedYellowGreen " + id);
 
             var labels = doc.Objects.Select(o => o.Geometry).OfType<TextEntity>().Select(t => t.PlainText).ToList();
             Assert.Equal("0.0°", labels.First());
@@ -89,7 +102,7 @@ namespace RenmeTor.Plugin.Tests.Mesh
             var doc = RhinoTest.NewDoc();
             var id = doc.Objects.AddMesh(Grid(2, 4, (x, y) => -x));
 
-            RhinoTest.Run("_rsSlopAspectAnalysis " + id);
+            RhinoTest.Run("_rsSlopAspectAnalysis GradientColor=RedYellowGreen " + id);
 
             var shaded = (Rhino.Geometry.Mesh)doc.Objects.Single(o => o.Id != id).Geometry;
             Assert.Equal(shaded.Vertices.Count, shaded.VertexColors.Count);
@@ -103,7 +116,7 @@ namespace RenmeTor.Plugin.Tests.Mesh
             var doc = RhinoTest.NewDoc();
             var id = doc.Objects.AddMesh(Grid(4, 4, (x, y) => x * x / 4));
 
-            RhinoTest.Run("_rsConcavityAnalysis " + id);
+            RhinoTest.Run("_rsConcavityAnalysis GradientColor=RedYellowGreen " + id);
 
             var labels = doc.Objects.Select(o => o.Geometry).OfType<TextEntity>().Select(t => double.Parse(t.PlainText, System.Globalization.CultureInfo.InvariantCulture)).ToList();
             Assert.Equal(3, labels.Count);
