@@ -1,4 +1,5 @@
 using System;
+using System.Drawing;
 using System.Linq;
 using Rhino.DocObjects;
 using Rhino.Geometry;
@@ -82,6 +83,35 @@ namespace RenmeTor.Plugin.Tests.Mesh
             // Only the frame keeps the original outline.
             var centre = ngons == 0 ? new Point3d(5, 5, 0) : Point3d.Origin;
             Assert.Equal(command == "_rsMeshFrame", m.Vertices.ToPoint3dArray().Any(p => p.DistanceTo(centre) > 6));
+        }
+
+        [Fact]
+        public void JoinMeshesByMaterialsJoinsVisibleMeshesThatLookAlike()
+        {
+            var doc = RhinoTest.NewDoc();
+            int red = doc.Materials.Add(new Material { Name = "Red", DiffuseColor = Color.Red });
+            int brick = doc.Materials.Add(new Material { Name = "Brick", DiffuseColor = Color.Red });
+            int blue = doc.Materials.Add(new Material { Name = "Blue", DiffuseColor = Color.Blue });
+            Guid Add(int material, double x, bool hidden = false)
+            {
+                var m = Grid(1, 1);
+                m.Translate(x, 0, 0);
+                return doc.Objects.AddMesh(m, new ObjectAttributes { MaterialIndex = material, MaterialSource = ObjectMaterialSource.MaterialFromObject, Visible = !hidden, Name = "m" + x });
+            }
+            Add(red, 0); Add(brick, 2); Add(blue, 4);
+            var hiddenId = Add(red, 6, true);
+
+            string printed = RhinoTest.Run("_rsJoinMeshesByMaterials");
+
+            Assert.Contains("共处理 2 组", printed);
+            var meshes = doc.Objects.Where(o => o.Geometry is Rhino.Geometry.Mesh).ToList();
+            Assert.Equal(3, meshes.Count);
+            Assert.Contains(meshes, o => o.Id == hiddenId);
+            // Red and Brick look the same: one mesh of both faces, with the first object's attributes.
+            var joined = meshes.Single(o => ((Rhino.Geometry.Mesh)o.Geometry).Faces.Count == 2);
+            Assert.Equal("m0", joined.Attributes.Name);
+            Assert.Equal(red, joined.Attributes.MaterialIndex);
+            Assert.Equal(blue, meshes.Single(o => o.Id != hiddenId && o != joined).Attributes.MaterialIndex);
         }
 
         [Fact]
