@@ -269,8 +269,6 @@ public static class MeshStandInMembers
         return repl.Count > 0;
     }
 
-    public static bool CombineIdentical(this MeshVertexList vertices, bool ignoreUnused, bool exact) => vertices.CombineIdentical(true, true);
-
     public static int RemoveZeroAreaFaces(this MeshFaceList faces, ref int fixedFaceCount)
     {
         var mesh = (Mesh)StandInGeo.Field(faces, "m_mesh"); var v = mesh.Vertices; var del = new List<int>();
