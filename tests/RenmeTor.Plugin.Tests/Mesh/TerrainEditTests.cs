@@ -10,7 +10,7 @@ namespace RenmeTor.Plugin.Tests.Mesh
     public class TerrainEditTests
     {
         // 100 x 100 terrain rising along X and Y: z = 10 + 0.05x + 0.02y (13.5 at the centre).
-        static Rhino.Geometry.Mesh Terrain() => Grid(40, 100, (x, y) => 10 + 0.05 * x + 0.02 * y);
+        static Rhino.Geometry.Mesh Terrain(double slope = 1) => Grid(40, 100, (x, y) => 10 + slope * (0.05 * x + 0.02 * y));
 
         static PolylineCurve Square(double z, bool closed = true)
         {
@@ -29,18 +29,20 @@ namespace RenmeTor.Plugin.Tests.Mesh
         {
             var doc = RhinoTest.NewDoc();
             doc.ModelUnitSystem = Rhino.UnitSystem.Meters;
-            var terrain = doc.Objects.AddMesh(Terrain());
+            // Flat ground, so the rim's average height (10) does not hang on where the cut puts its points.
+            var terrain = doc.Objects.AddMesh(Terrain(0));
             var curve = doc.Objects.AddCurve(Square(0));
 
             string printed = RhinoTest.Run("_rsTerrainEdit Mode=Hole HoleDepth=5 " + terrain + " " + curve + " _Enter");
 
             Assert.Contains("rsTerrainEdit finished: mode=Hole, curve count=1.", printed);
-            // The mesh is replaced in place; inside the curve only the floor is left: rim average 13.5 minus 5.
+            // The mesh is replaced in place; inside the curve only the floor is left: rim average 10 minus 5.
             var z = HeightsAt(doc, terrain, 50.7, 49.3);
             Assert.Single(z);
-            Assert.Equal(8.5, z[0], 3);
-            // Far from the hole the ground is untouched.
-            Assert.Equal(10 + 0.05 * 5 + 0.02 * 95, HeightsAt(doc, terrain, 5, 95).Single(), 6);
+            Assert.Equal(5, z[0], 6);
+            // Around the rim the ground slopes down into the mouth; far from the hole it is untouched.
+            Assert.InRange(HeightsAt(doc, terrain, 37.3, 50.2).Single(), 7.75, 9.9);
+            Assert.Equal(10, HeightsAt(doc, terrain, 5, 95).Single(), 6);
             Assert.Equal(2, doc.Objects.Count());
         }
 
