@@ -54,7 +54,7 @@ namespace Rhino.DocObjects.Tables
         public Guid AddText(TextEntity text, ObjectAttributes attributes) { return AddObject(text, attributes); }
         public Guid AddText(Rhino.Display.Text3d text3d)
         {
-            return AddObject(new TextEntity { Plane = text3d.TextPlane, PlainText = text3d.Text, TextHeight = text3d.Height }, null);
+            return AddObject(new TextEntity { Plane = text3d.TextPlane, PlainText = text3d.Text, TextHeight = text3d.Height, TextHorizontalAlignment = text3d.HorizontalAlignment, TextVerticalAlignment = text3d.VerticalAlignment }, null);
         }
     }
 }

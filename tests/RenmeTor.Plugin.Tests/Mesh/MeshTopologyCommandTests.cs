@@ -5,7 +5,7 @@ using Rhino.DocObjects;
 using Rhino.Geometry;
 using Xunit;
 
-namespace RenmeTor.Plugin.Tests.Mesh
+namespace RenmeTor.Plugin.Tests.MeshCommands
 {
     /// <summary>The mesh-topology commands (diamond, dual, subdivide, remesh, flip) run from typed lines on meshes made here.</summary>
     public class MeshTopologyCommandTests

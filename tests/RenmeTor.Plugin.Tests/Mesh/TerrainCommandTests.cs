@@ -3,9 +3,9 @@ using System.Drawing;
 using System.Linq;
 using Rhino.Geometry;
 using Xunit;
-using static RenmeTor.Plugin.Tests.Mesh.MeshTopologyCommandTests;
+using static RenmeTor.Plugin.Tests.MeshCommands.MeshTopologyCommandTests;
 
-namespace RenmeTor.Plugin.Tests.Mesh
+namespace RenmeTor.Plugin.Tests.MeshCommands
 {
     /// <summary>Terrain from contours, rain flow and the terrain analyses, run from typed lines.</summary>
     public class TerrainCommandTests

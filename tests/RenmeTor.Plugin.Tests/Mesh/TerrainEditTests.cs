@@ -2,9 +2,9 @@ using System.Linq;
 using Rhino.Geometry;
 using Rhino.Geometry.Intersect;
 using Xunit;
-using static RenmeTor.Plugin.Tests.Mesh.MeshTopologyCommandTests;
+using static RenmeTor.Plugin.Tests.MeshCommands.MeshTopologyCommandTests;
 
-namespace RenmeTor.Plugin.Tests.Mesh
+namespace RenmeTor.Plugin.Tests.MeshCommands
 {
     /// <summary>rsTerrainEdit in its two modes, and the checks that refuse an edit, on a tilted terrain made here.</summary>
     public class TerrainEditTests
