@@ -1,4 +1,4 @@
-/* Stand-in of user32's GetForegroundWindow and GetWindowThreadProcessId on Linux: the "window" is the
+/* Stand-in of user32's GetForegroundWindow, GetWindowThreadProcessId, BeginPaint and EndPaint on Linux: the "window" is the
    controlling terminal, and the foreground one is that of the terminal's foreground process group. */
 #include <fcntl.h>
 #include <stdint.h>
@@ -19,4 +19,16 @@ uint32_t GetWindowThreadProcessId(void *window, uint32_t *processId)
     intptr_t group = (intptr_t)window;
     if (processId) *processId = group > 0 ? (uint32_t)group : 0;
     return group > 0 ? (uint32_t)group : 0;
+}
+
+/* BeginPaint/EndPaint, called by the WebView2 WinForms control while it has no browser to paint: nothing is painted
+   (no device context) and the paint ends at once. */
+void *BeginPaint(void *window, void *paint)
+{
+    return 0;
+}
+
+int EndPaint(void *window, const void *paint)
+{
+    return 1;
 }

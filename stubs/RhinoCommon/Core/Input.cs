@@ -329,7 +329,7 @@ namespace Rhino.Input.Custom
             {
                 var w = Ask();
                 if (w == null) return _result;
-                if (TryPoint(w, _basePoint, out var p)) { _point = ConstrainPoint(p); return _result = GetResult.Point; }
+                if (TryPoint(w, _basePoint, out var p)) { _point = ConstrainPoint(p); DrawAt(_point); return _result = GetResult.Point; }
                 Console.WriteLine("Point expected (x,y,z).");
             }
         }
@@ -376,7 +376,7 @@ namespace Rhino.Input.Custom
         bool Accepts(RhinoObject o)
         {
             if (o == null || o.IsDeleted || !o.Shown || o.IsLocked) return false;
-            if (GeometryFilter != ObjectType.AnyObject && GeometryFilter != ObjectType.None && (o.ObjectType & GeometryFilter) == 0) return false;
+            if (GeometryFilter != ObjectType.AnyObject && GeometryFilter != ObjectType.None && (TypeForFilter(o) & GeometryFilter) == 0) return false;
             if (_customFilter != null && !_customFilter(o, o.Geometry, ComponentIndex.Unset)) return false;
             return CustomGeometryFilter(o, o.Geometry, ComponentIndex.Unset);
         }
@@ -405,10 +405,12 @@ namespace Rhino.Input.Custom
             {
                 var w = Ask();
                 if (w == null) return _result;
+                var pick = Point3d.Unset; // a pick point typed after the id: id@x,y,z
+                if (w.IndexOf('@') > 0 && TryPoint(w.Substring(w.IndexOf('@') + 1), Point3d.Unset, out var at)) { pick = at; w = w.Substring(0, w.IndexOf('@')); }
                 var o = Guid.TryParse(w, out var id) ? doc.Objects.FindId(id) : null;
                 if (!Accepts(o)) { Console.WriteLine(o == null ? "No object " + w + "." : "Object " + w + " is not acceptable here."); continue; }
                 if (_objects.Any(x => x.ObjectId == o.Id)) continue;
-                _objects.Add(new ObjRef(o));
+                _objects.Add(new ObjRef(o) { _pick = pick });
                 o.Select(true);
                 if (maximumNumber > 0 && _objects.Count >= maximumNumber) return _result = GetResult.Object;
                 if (maximumNumber == 1 && minimumNumber == 1) return _result = GetResult.Object;

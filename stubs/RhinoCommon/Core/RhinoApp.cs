@@ -63,10 +63,11 @@ namespace Rhino
         }
 
         /// <summary>The next typed answer: the script's own words first, then the host's input; null when none is left (the prompt cancels).</summary>
+        static readonly Queue<string> s_outsideAnswers = new Queue<string>();
         internal static string NextAnswer()
         {
             var q = s_answers.Count > 0 ? s_answers[s_answers.Count - 1] : null;
-            if (q == null) { q = new Queue<string>(); s_answers.Add(q); }
+            if (q == null) q = s_outsideAnswers; // asked outside any script (a dialog of the load): not left on the script stack
             while (q.Count == 0)
             {
                 if (s_answers.Count > 1 || HostInput == null || s_hostInputDone) return null;

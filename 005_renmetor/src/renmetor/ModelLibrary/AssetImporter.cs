@@ -53,7 +53,7 @@ namespace RenmeTor.ModelLibrary
             }
             else
             {
-                textureCacheRoot = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "MyRhinoPlugin", "TextureCache");
+                textureCacheRoot = Path.Combine(System.Environment.GetFolderPath(System.Environment.SpecialFolder.ApplicationData), "MyRhinoPlugin", "TextureCache");
             }
 
             // 确保根目录存在（如果模型库目录只读，这里会抛异常）
@@ -67,7 +67,7 @@ namespace RenmeTor.ModelLibrary
             {
                 // 模型库目录只读（如 D: 盘共享），自动 fallback 到用户本地 AppData
                 RhinoApp.WriteLine("[Warning] 模型库目录只读，贴图将保存到 AppData。");
-                textureCacheRoot = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "MyRhinoPlugin", "TextureCache");
+                textureCacheRoot = Path.Combine(System.Environment.GetFolderPath(System.Environment.SpecialFolder.ApplicationData), "MyRhinoPlugin", "TextureCache");
                 Directory.CreateDirectory(textureCacheRoot); // 此路径在用户目录下，一定可写
             }
 
@@ -130,7 +130,7 @@ namespace RenmeTor.ModelLibrary
                 }
                 else
                 {
-                    Layer newLayer = new Layer
+                    var newLayer = new Rhino.DocObjects.Layer
                     {
                         Name = srcLayer.Name,
                         Color = srcLayer.Color,

@@ -32,7 +32,7 @@ namespace RenmeTor.ModelLibrary
         /// </summary>
         protected override Result RunCommand(RhinoDoc doc, RunMode mode)
         {
-            string languageSettings = Rhino.ApplicationSettings.AppearanceSettings.LanguageIdentifier;
+            int languageSettings = Rhino.ApplicationSettings.AppearanceSettings.LanguageIdentifier;
             string strFileNULL, optionRotate90, optionAngle;
 
             if (new System.Globalization.CultureInfo(languageSettings).TwoLetterISOLanguageName == "zh")

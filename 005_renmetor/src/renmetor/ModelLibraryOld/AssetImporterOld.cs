@@ -47,7 +47,7 @@ namespace RenmeTor.ModelLibraryOld
             else
             {
                 // 如果未指定 Library 目录或目录不存在，回退到 AppData
-                baseCachePath = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "MyRhinoPlugin", "TextureCache");
+                baseCachePath = Path.Combine(System.Environment.GetFolderPath(System.Environment.SpecialFolder.ApplicationData), "MyRhinoPlugin", "TextureCache");
             }
 
             // Only UnauthorizedAccessException falls back to AppData; other IO errors propagate
@@ -60,7 +60,7 @@ namespace RenmeTor.ModelLibraryOld
             {
                 // 如果写入失败，回退到 AppData
                 RhinoApp.WriteLine("[Warning] 模型库目录只读，贴图将保存到 AppData。");
-                baseCachePath = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "MyRhinoPlugin", "TextureCache");
+                baseCachePath = Path.Combine(System.Environment.GetFolderPath(System.Environment.SpecialFolder.ApplicationData), "MyRhinoPlugin", "TextureCache");
                 Directory.CreateDirectory(baseCachePath);
             }
 
@@ -122,7 +122,7 @@ namespace RenmeTor.ModelLibraryOld
                 if (existLayer != null) layerIdx = existLayer.Index;
                 else
                 {
-                    Layer newLayer = new Layer();
+                    var newLayer = new Rhino.DocObjects.Layer();
                     newLayer.Name = layer.Name;
                     newLayer.Color = layer.Color;
                     newLayer.IsVisible = layer.IsVisible;
