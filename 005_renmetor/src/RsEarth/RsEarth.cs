@@ -41,7 +41,7 @@ namespace RsEarth
         private static string InitTextureCacheRoot()
         {
             var root = Path.Combine(
-                Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData),
+                System.Environment.GetFolderPath(System.Environment.SpecialFolder.LocalApplicationData),
                 "RenmeTor", "TerrainTextures");
             try { Directory.CreateDirectory(root); } catch { }
             return root;
