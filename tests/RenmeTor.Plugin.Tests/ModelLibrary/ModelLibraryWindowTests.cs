@@ -117,5 +117,16 @@ namespace RenmeTor.Plugin.Tests
                 foreach (var kv in saved) { if (kv.Value == null) File.Delete(kv.Key); else File.WriteAllText(kv.Key, kv.Value); }
             }
         }
+        /// <summary>The folder tree the page gets (listFolderTree): sorted by name, texture caches left out.</summary>
+        [Fact]
+        public void TheFolderTreeLeavesOutTextureCaches()
+        {
+            string lib = Path.Combine(Path.GetTempPath(), "rsLib_" + Guid.NewGuid().ToString("N"));
+            foreach (var d in new[] { "Tables", "Chairs/Modern", "_TextureCache/chair_1" }) Directory.CreateDirectory(Path.Combine(lib, d));
+            var build = typeof(ModelLibraryWebForm).GetMethod("BuildFolderNode", BindingFlags.NonPublic | BindingFlags.Static);
+            var tree = JObject.FromObject(build.Invoke(null, new object[] { lib }));
+            Assert.Equal(new[] { "Chairs", "Tables" }, tree["Children"].Select(c => (string)c["Name"]).ToArray());
+            Assert.Equal(Path.Combine(lib, "Chairs", "Modern"), (string)tree["Children"][0]["Children"][0]["Path"]);
+        }
     }
 }
