@@ -34,24 +34,16 @@ namespace Rhino.Display
 {
     public partial class DisplayModeDescription
     {
-        DisplayModeDescription(string englishName) { EnglishName = englishName; Id = Guid.NewGuid(); }
-        public string EnglishName { get; }
         public string LocalName => EnglishName;
-        public Guid Id { get; }
+        public Guid Id { get; } = Guid.NewGuid();
 
         static readonly DisplayModeDescription[] s_modes = new[] { "Wireframe", "Shaded", "Rendered", "Ghosted", "X-Ray", "Technical", "Artistic", "Pen", "Arctic" }
-            .Select(n => new DisplayModeDescription(n)).ToArray();
+            .Select(n => new DisplayModeDescription { EnglishName = n }).ToArray();
 
         public static DisplayModeDescription[] GetDisplayModes() { return s_modes.ToArray(); }
         public static DisplayModeDescription FindByName(string englishName)
         {
             return s_modes.FirstOrDefault(m => string.Equals(m.EnglishName, englishName, StringComparison.OrdinalIgnoreCase));
         }
-    }
-
-    public partial class RhinoViewport
-    {
-        DisplayModeDescription _displayMode;
-        public DisplayModeDescription DisplayMode { get { return _displayMode ?? (_displayMode = DisplayModeDescription.FindByName("Wireframe")); } set { _displayMode = value; } }
     }
 }

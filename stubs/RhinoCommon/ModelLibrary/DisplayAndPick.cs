@@ -1,28 +1,14 @@
-// Stand-in of Rhino's dynamic draws and mouse picks (Rhino.Display DisplayPipeline, GetPointDrawEventArgs; ObjRef.SelectionPoint): no screen here; what a frame draws is kept in DisplayPipeline.LastFrame, a pick point is typed as id@x,y,z.
+// Stand-in of Rhino's dynamic draws and mouse picks (GetPointDrawEventArgs, ObjRef.SelectionPoint): no screen here; a dynamic draw is made once as a typed point is taken, a pick point is typed as id@x,y,z.
 using System;
-using System.Collections.Generic;
 using Rhino.DocObjects;
 using Rhino.Geometry;
-
-namespace Rhino.Display
-{
-    public partial class DisplayPipeline
-    {
-        /// <summary>Stand-in hook: what the last frame drew, in order (as drawn).</summary>
-        public static List<GeometryBase> LastFrame { get; } = new List<GeometryBase>();
-    }
-
-    public partial class DrawEventArgs : EventArgs
-    {
-        public DisplayPipeline Display { get; } = new DisplayPipeline();
-    }
-}
 
 namespace Rhino.Input.Custom
 {
     public partial class GetPointDrawEventArgs : Rhino.Display.DrawEventArgs
     {
-        internal GetPointDrawEventArgs(GetPoint source, Point3d currentPoint) { Source = source; CurrentPoint = currentPoint; }
+        internal GetPointDrawEventArgs(GetPoint source, Point3d currentPoint)
+            : base(new Rhino.Display.DisplayPipeline(RhinoDoc.ActiveDoc?.Views.ActiveView?.ActiveViewport)) { Source = source; CurrentPoint = currentPoint; }
         public GetPoint Source { get; }
         public Point3d CurrentPoint { get; }
     }
@@ -35,7 +21,6 @@ namespace Rhino.Input.Custom
         /// <summary>The draw Rhino makes as the cursor reaches the point (called as a typed point is taken).</summary>
         internal void DrawAt(Point3d point)
         {
-            Rhino.Display.DisplayPipeline.LastFrame.Clear();
             OnDynamicDraw(new GetPointDrawEventArgs(this, point));
         }
     }

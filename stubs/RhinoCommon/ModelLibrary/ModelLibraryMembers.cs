@@ -6,13 +6,13 @@ namespace Rhino.Display
 {
     public partial class DisplayPipeline
     {
-        /// <summary>The object's geometry, moved by the transform, goes into the frame.</summary>
+        /// <summary>The object's geometry, moved by the transform, is kept as drawn ("Object", geometry, transform).</summary>
         public void DrawObject(RhinoObject rhinoObject, Transform xform)
         {
             var g = rhinoObject?.Geometry?.Duplicate();
             if (g == null) return;
             g.Transform(xform);
-            LastFrame.Add(g);
+            Drawn.Add(("Object", g, xform));
         }
     }
 }

@@ -37,13 +37,6 @@ namespace Rhino.Render
             return true;
         }
     }
-
-    // A render material is a named basic material kept in the document's material table.
-    public partial class RenderMaterial
-    {
-        internal Material Basic { get; private set; }
-        public string Name { get { return Basic.Name; } set { Basic.Name = value; } }
-    }
 }
 
 namespace Rhino.UI

@@ -59,7 +59,7 @@ namespace RenmeTor.Plugin.Tests
             corner.Transform(placed.InstanceXform);
             Assert.True(corner.DistanceTo(new Point3d(5 - 0.2, 6 + 0.5, 0)) < 1e-9);
             // The preview drew the block's objects at the cursor; the hand-off is cleared and the library told.
-            var drawn = Rhino.Display.DisplayPipeline.LastFrame.Single(g => g is Brep).GetBoundingBox(true);
+            var drawn = Rhino.Display.DisplayPipeline.Drawn.Last(d => d.Kind == "Object" && d.Geometry is Brep).Geometry.GetBoundingBox(true);
             Assert.True(drawn.Center.DistanceTo(new Point3d(5, 6, 0.25)) < 1e-9);
             Assert.Null(InsertAssetCommand.PendingFilePath);
             Assert.True(finished);
