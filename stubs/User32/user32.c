@@ -1,4 +1,4 @@
-/* Stand-in of user32's GetForegroundWindow, GetWindowThreadProcessId, BeginPaint and EndPaint on Linux: the "window" is the
+/* Stand-in of user32's GetForegroundWindow and GetWindowThreadProcessId on Linux: the "window" is the
    controlling terminal, and the foreground one is that of the terminal's foreground process group. */
 #include <fcntl.h>
 #include <stdint.h>
@@ -21,14 +21,6 @@ uint32_t GetWindowThreadProcessId(void *window, uint32_t *processId)
     return group > 0 ? (uint32_t)group : 0;
 }
 
-/* BeginPaint/EndPaint, called by the WebView2 WinForms control while it has no browser to paint: nothing is painted
-   (no device context) and the paint ends at once. */
-void *BeginPaint(void *window, void *paint)
-{
-    return 0;
-}
-
-int EndPaint(void *window, const void *paint)
-{
-    return 1;
-}
+/* A window's paint cycle (the WebView2 control validates its area this way): there is no device context to draw on here. */
+void *BeginPaint(void *window, void *paint) { (void)window; (void)paint; return 0; }
+int EndPaint(void *window, const void *paint) { (void)window; (void)paint; return 1; }
