@@ -50,6 +50,7 @@ namespace Rhino.DocObjects
                     case double x: d.Set(kv.Key, x); break;
                     case string s: d.Set(kv.Key, s); break;
                     case Guid g2: d.Set(kv.Key, g2); break;
+                    case IEnumerable<Guid> gs: d.Set(kv.Key, gs.ToArray()); break;
                 }
             }
             return d;
