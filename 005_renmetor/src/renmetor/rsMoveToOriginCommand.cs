@@ -87,7 +87,7 @@ namespace RenmeTor
                 var layerStates = new Dictionary<int, LayerStateData>();
                 // Layers are unhidden and unlocked first, because objects on hidden or locked
                 // layers would not be transformed otherwise.
-                foreach (Layer layer in doc.Layers)
+                foreach (Rhino.DocObjects.Layer layer in doc.Layers)
                 {
                     // 先存储原始状态
                     layerStates[layer.Index] = new LayerStateData(layer.IsVisible, layer.IsLocked);
@@ -163,7 +163,7 @@ namespace RenmeTor
                     int layerIndex = kvp.Key;
                     LayerStateData originalState = kvp.Value;
 
-                    Layer layer = doc.Layers.FindIndex(layerIndex);
+                    Rhino.DocObjects.Layer layer = doc.Layers.FindIndex(layerIndex);
                     if (layer != null)
                     {
                         if (layer.IsVisible != originalState.IsVisible)

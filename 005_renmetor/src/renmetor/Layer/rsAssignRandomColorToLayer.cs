@@ -32,7 +32,7 @@ namespace RenmeTor.Layer
 
             // 检查当前语言设置
             string img_instruction;
-            string language = Rhino.ApplicationSettings.AppearanceSettings.LanguageIdentifier;
+            int language = Rhino.ApplicationSettings.AppearanceSettings.LanguageIdentifier;
 
             var culture = new System.Globalization.CultureInfo(language);
             bool isChinese = culture.TwoLetterISOLanguageName == "zh";

@@ -30,7 +30,7 @@ namespace RenmeTor.Layer
         {
             string img_instruction;
             string img_instruction_two;
-            string language = Rhino.ApplicationSettings.AppearanceSettings.LanguageIdentifier;
+            int language = Rhino.ApplicationSettings.AppearanceSettings.LanguageIdentifier;
 
             var culture = new System.Globalization.CultureInfo(language);
             bool isChinese = culture.TwoLetterISOLanguageName == "zh";

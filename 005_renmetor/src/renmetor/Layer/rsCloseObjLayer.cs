@@ -33,7 +33,7 @@ namespace RenmeTor.Layer
         protected override Result RunCommand(RhinoDoc doc, RunMode mode)
         {
             string img_instruction;
-            string language = Rhino.ApplicationSettings.AppearanceSettings.LanguageIdentifier;
+            int language = Rhino.ApplicationSettings.AppearanceSettings.LanguageIdentifier;
 
             var culture = new System.Globalization.CultureInfo(language);
             bool isChinese = culture.TwoLetterISOLanguageName == "zh";

@@ -27,7 +27,7 @@ namespace RenmeTor.rsCurve
         {
             double tolerance = RhinoDoc.ActiveDoc.ModelAbsoluteTolerance;
             
-            string language = AppearanceSettings.LanguageIdentifier;
+            int language = AppearanceSettings.LanguageIdentifier;
             var culture = new CultureInfo(language);
             bool isChinese = culture.TwoLetterISOLanguageName == "zh";
 
