@@ -319,7 +319,7 @@ namespace Rhino.Input.Custom
         public void EnableCurveSnapArrow(bool drawDirectionArrowAtSnapPoint, bool reverseArrow) { }
 
         /// <summary>Turns a typed point into the point taken (constraints added elsewhere narrow it).</summary>
-        internal virtual Point3d ConstrainPoint(Point3d point) { return point; }
+        internal virtual Point3d ConstrainPoint(Point3d point) { return _constrain != null ? _constrain(point) : point; }
 
         public GetResult Get() { return Get(false); }
         public GetResult Get(bool onMouseUp) { return Get(onMouseUp, false); }
@@ -405,10 +405,12 @@ namespace Rhino.Input.Custom
             {
                 var w = Ask();
                 if (w == null) return _result;
+                var pick = Point3d.Unset; // a pick point typed after the id: id@x,y,z
+                if (w.IndexOf('@') > 0 && TryPoint(w.Substring(w.IndexOf('@') + 1), Point3d.Unset, out var at)) { pick = at; w = w.Substring(0, w.IndexOf('@')); }
                 var o = Guid.TryParse(w, out var id) ? doc.Objects.FindId(id) : null;
                 if (!Accepts(o)) { Console.WriteLine(o == null ? "No object " + w + "." : "Object " + w + " is not acceptable here."); continue; }
                 if (_objects.Any(x => x.ObjectId == o.Id)) continue;
-                _objects.Add(new ObjRef(o));
+                _objects.Add(new ObjRef(o) { _pick = pick });
                 o.Select(true);
                 if (maximumNumber > 0 && _objects.Count >= maximumNumber) return _result = GetResult.Object;
                 if (maximumNumber == 1 && minimumNumber == 1) return _result = GetResult.Object;

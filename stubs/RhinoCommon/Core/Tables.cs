@@ -26,7 +26,7 @@ namespace Rhino.DocObjects
         /// <summary>The definition's objects, as RhinoObjects that belong to no document table.</summary>
         public RhinoObject[] GetObjects()
         {
-            return _geometry.Select((g, i) => RhinoObject.Create(_doc, g, _attributes[i].Duplicate(), _attributes[i].ObjectId == Guid.Empty ? Guid.NewGuid() : _attributes[i].ObjectId)).ToArray();
+            return _geometry.Select((g, i) => RhinoObject.Create(_doc, g, _attributes[i], _attributes[i].ObjectId == Guid.Empty ? Guid.NewGuid() : _attributes[i].ObjectId)).ToArray();
         }
         public RhinoObject Object(int index) { return GetObjects()[index]; }
         public InstanceObject[] GetReferences(int wheretoLook)

@@ -24,7 +24,7 @@ namespace Rhino.Display
         public bool IsParallelProjection => Info.IsParallelProjection;
         public Point3d CameraLocation => Info.CameraLocation;
         public Vector3d CameraDirection => Info.CameraDirection;
-        public Vector3d CameraUp => Info.CameraUp;
+        public Vector3d CameraUp { get { return Info.CameraUp; } set { Info.SetCameraUp(value); } }
         public Point3d CameraTarget => Info.TargetPoint;
         public Vector3d CameraX => Info.CameraX;
         public Vector3d CameraY => Info.CameraY;

@@ -36,6 +36,7 @@ namespace Rhino.UI
         static void Answer(Form form)
         {
             Console.WriteLine("Window: " + form.Text);
+            if (AnswerCommonDialog(form)) return;
             var text = MessageText(form);
             if (text != null)
             {

@@ -1,0 +1,134 @@
+// Stand-in of RhinoCommon members the curve, point, placement and export commands call: pick parameter, point constraint to a surface, block explode, point/hatch adds, ExportSelected (writes the selected objects as a .3dm model: no served package writes .skp).
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using Rhino.DocObjects;
+using Rhino.FileIO;
+using Rhino.Geometry;
+
+namespace Rhino.DocObjects
+{
+    public partial class ObjRef
+    {
+        /// <summary>Where the object was picked (typed as id@x,y,z); unset when it was picked by id alone.</summary>
+        internal Point3d _pick = Point3d.Unset;
+        public Point3d SelectionPoint() { return _pick; }
+
+        /// <summary>The curve and the parameter of its point closest to the pick; without a pick point the parameter is unset.</summary>
+        public Curve CurveParameter(out double parameter)
+        {
+            parameter = RhinoMath.UnsetValue;
+            var c = Curve();
+            if (c != null && _pick.IsValid) c.ClosestPoint(_pick, out parameter);
+            return c;
+        }
+    }
+
+    public partial class InstanceObject
+    {
+        /// <summary>The definition's objects with the transforms that place them (nested blocks opened when asked).</summary>
+        public void Explode(bool explodeNestedInstances, out RhinoObject[] pieces, out ObjectAttributes[] pieceAttributes, out Transform[] pieceTransforms)
+        {
+            var objs = new List<RhinoObject>();
+            var xforms = new List<Transform>();
+            CurvePointBlocks.Collect(this, InstanceXform, explodeNestedInstances, objs, xforms);
+            pieces = objs.ToArray();
+            pieceAttributes = objs.Select(o => o.Attributes.Duplicate()).ToArray();
+            pieceTransforms = xforms.ToArray();
+        }
+    }
+
+    static class CurvePointBlocks
+    {
+        internal static void Collect(InstanceObject inst, Transform xform, bool nested, List<RhinoObject> objs, List<Transform> xforms)
+        {
+            var def = inst.InstanceDefinition;
+            if (def == null) return;
+            foreach (var o in def.GetObjects())
+            {
+                if (nested && o is InstanceObject child) { Collect(child, xform * child.InstanceXform, true, objs, xforms); continue; }
+                objs.Add(o);
+                xforms.Add(xform);
+            }
+        }
+    }
+}
+
+namespace Rhino.DocObjects.Tables
+{
+    public partial class ObjectTable
+    {
+        public Guid[] AddPoints(IEnumerable<Point3d> points) { return points.Select(p => AddPoint(p)).ToArray(); }
+
+        /// <summary>Adds the transformed copy (history is not recorded: the stand-in has none), as Transform(objref, xform, false).</summary>
+        public Guid TransformWithHistory(ObjRef objref, Transform xform) { return Transform(objref, xform, false); }
+    }
+}
+
+namespace Rhino.Input.Custom
+{
+    public partial class GetPoint
+    {
+        internal Func<Point3d, Point3d> _constrain;
+
+        /// <summary>Typed points are moved to the closest point on the surface.</summary>
+        public bool Constrain(Surface surface, bool allowPickingPointOffObject)
+        {
+            if (surface == null) return false;
+            _constrain = p => { GeometrySampling.SurfaceClosest(surface, p, out _, out _, out var best); return best; };
+            return true;
+        }
+    }
+}
+
+namespace Rhino.Geometry
+{
+    public static class RhinoCommonCurvePointHatchExtensions
+    {
+        extension(Hatch)
+        {
+            /// <summary>One hatch per outer loop of the closed planar curves; loops lying inside an outer loop are its holes.</summary>
+            public static Hatch[] Create(IEnumerable<Curve> curves, int hatchPatternIndex, double rotationRadians, double scale, double tolerance)
+            {
+                var loops = curves.Where(c => c != null && c.IsClosed && c.IsPlanar(tolerance)).ToList();
+                var inside = loops.Select(c => loops.Count(o => o != c && o.TryGetPlane(out var pl, tolerance) && GeometrySampling.InsidePolygon(c.PointAtStart, GeometrySampling.Points(o), pl))).ToList();
+                var hatches = new List<Hatch>();
+                for (int i = 0; i < loops.Count; i++)
+                {
+                    if (inside[i] % 2 != 0 || !loops[i].TryGetPlane(out var plane, tolerance)) continue;
+                    var holes = loops.Where((c, j) => inside[j] == inside[i] + 1 && GeometrySampling.InsidePolygon(c.PointAtStart, GeometrySampling.Points(loops[i]), plane)).ToList();
+                    var h = Hatch.Create(plane, loops[i], holes, hatchPatternIndex, rotationRadians, scale);
+                    if (h != null) hatches.Add(h);
+                }
+                return hatches.ToArray();
+            }
+        }
+    }
+}
+
+namespace Rhino
+{
+    public partial class RhinoDoc
+    {
+        /// <summary>Writes the selected objects, blocks opened into their placed geometry, with their layers, to the file as a .3dm model.</summary>
+        public bool ExportSelected(string filePath)
+        {
+            var file = new File3dm();
+            file.Settings.ModelUnitSystem = ModelUnitSystem;
+            foreach (var l in Layers) { var c = new Layer(); c.CopyAttributesFrom(l); c.Name = l.Name; c.Id = l.Id; c.ParentLayerId = l.ParentLayerId; file.AllLayers.Add(c); }
+            foreach (var o in Objects.GetSelectedObjects(false, false))
+            {
+                var objs = new List<RhinoObject> { o };
+                var xforms = new List<Transform> { Transform.Identity };
+                if (o is InstanceObject inst) { objs.Clear(); xforms.Clear(); CurvePointBlocks.Collect(inst, inst.InstanceXform, true, objs, xforms); }
+                for (int i = 0; i < objs.Count; i++)
+                {
+                    var g = objs[i].Geometry.Duplicate();
+                    g.Transform(xforms[i]);
+                    file.Objects.Add(g, objs[i].Attributes);
+                }
+            }
+            return file.Write(filePath, 8);
+        }
+    }
+}
