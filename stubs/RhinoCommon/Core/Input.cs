@@ -411,7 +411,7 @@ namespace Rhino.Input.Custom
                 if (!Accepts(o)) { Console.WriteLine(o == null ? "No object " + w + "." : "Object " + w + " is not acceptable here."); continue; }
                 if (_objects.Any(x => x.ObjectId == o.Id)) continue;
                 _objects.Add(new ObjRef(o) { _pick = pick });
-                o.Select(true);
+                if (!_unselectOnExit) o.Select(true); // post-picked objects are unselected on exit unless asked otherwise, as in Rhino
                 if (maximumNumber > 0 && _objects.Count >= maximumNumber) return _result = GetResult.Object;
                 if (maximumNumber == 1 && minimumNumber == 1) return _result = GetResult.Object;
             }
