@@ -13,6 +13,7 @@ namespace Rhino.DocObjects
         /// <summary>Where the object was picked (typed as id@x,y,z); unset when it was picked by id alone.</summary>
         internal Point3d _pick = Point3d.Unset;
         public Point3d SelectionPoint() { return _pick; }
+        public SubD SubD() { return Geometry() as SubD; }
 
         /// <summary>The curve and the parameter of its point closest to the pick; without a pick point the parameter is unset.</summary>
         public Curve CurveParameter(out double parameter)
