@@ -1,4 +1,4 @@
-// Stand-in of RhinoCommon members the curve, point, placement and export commands call: pick parameter, point constraint to a surface, block explode, point/hatch adds, ExportSelected (writes the selected objects as a .3dm model: no served package writes .skp).
+// Stand-in of RhinoCommon members the curve, point, placement and export commands call: pick parameter, point constraint to a surface, block explode, point adds, object meshes, ExportSelected (writes the selected objects as a .3dm model: no served package writes .skp).
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -22,6 +22,17 @@ namespace Rhino.DocObjects
             var c = Curve();
             if (c != null && _pick.IsValid) c.ClosestPoint(_pick, out parameter);
             return c;
+        }
+    }
+
+    public partial class RhinoObject
+    {
+        /// <summary>The object's meshes: a mesh itself, a brep, extrusion or surface meshed face by face.</summary>
+        public Mesh[] GetMeshes(MeshType meshType)
+        {
+            if (Geometry is Mesh m) return new[] { m };
+            var brep = Geometry as Brep ?? (Geometry as Extrusion)?.ToBrep() ?? (Geometry as Surface)?.ToBrep();
+            return brep == null ? new Mesh[0] : Mesh.CreateFromBrep(brep, MeshingParameters.Default);
         }
     }
 
@@ -78,31 +89,6 @@ namespace Rhino.Input.Custom
             if (surface == null) return false;
             _constrain = p => { GeometrySampling.SurfaceClosest(surface, p, out _, out _, out var best); return best; };
             return true;
-        }
-    }
-}
-
-namespace Rhino.Geometry
-{
-    public static class RhinoCommonCurvePointHatchExtensions
-    {
-        extension(Hatch)
-        {
-            /// <summary>One hatch per outer loop of the closed planar curves; loops lying inside an outer loop are its holes.</summary>
-            public static Hatch[] Create(IEnumerable<Curve> curves, int hatchPatternIndex, double rotationRadians, double scale, double tolerance)
-            {
-                var loops = curves.Where(c => c != null && c.IsClosed && c.IsPlanar(tolerance)).ToList();
-                var inside = loops.Select(c => loops.Count(o => o != c && o.TryGetPlane(out var pl, tolerance) && GeometrySampling.InsidePolygon(c.PointAtStart, GeometrySampling.Points(o), pl))).ToList();
-                var hatches = new List<Hatch>();
-                for (int i = 0; i < loops.Count; i++)
-                {
-                    if (inside[i] % 2 != 0 || !loops[i].TryGetPlane(out var plane, tolerance)) continue;
-                    var holes = loops.Where((c, j) => inside[j] == inside[i] + 1 && GeometrySampling.InsidePolygon(c.PointAtStart, GeometrySampling.Points(loops[i]), plane)).ToList();
-                    var h = Hatch.Create(plane, loops[i], holes, hatchPatternIndex, rotationRadians, scale);
-                    if (h != null) hatches.Add(h);
-                }
-                return hatches.ToArray();
-            }
         }
     }
 }
