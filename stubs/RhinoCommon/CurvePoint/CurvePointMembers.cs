@@ -81,13 +81,11 @@ namespace Rhino.Input.Custom
 {
     public partial class GetPoint
     {
-        internal Func<Point3d, Point3d> _constrain;
-
         /// <summary>Typed points are moved to the closest point on the surface.</summary>
         public bool Constrain(Surface surface, bool allowPickingPointOffObject)
         {
             if (surface == null) return false;
-            _constrain = p => { GeometrySampling.SurfaceClosest(surface, p, out _, out _, out var best); return best; };
+            _constraint = p => { GeometrySampling.SurfaceClosest(surface, p, out _, out _, out var best); return best; };
             return true;
         }
     }
