@@ -328,7 +328,7 @@ namespace Rhino.Input.Custom
             {
                 var w = Ask();
                 if (w == null) return _result;
-                if (TryPoint(w, _basePoint, out var p)) { _point = ConstrainPoint(p); return _result = GetResult.Point; }
+                if (TryPoint(w, _basePoint, out var p)) { _point = ConstrainPoint(p); DrawDynamic(_point); return _result = GetResult.Point; }
                 Console.WriteLine("Point expected (x,y,z).");
             }
         }

@@ -80,6 +80,34 @@ namespace RenmeTor.Plugin.Tests.CurvePoint
         }
 
         [Fact]
+        public void ArrayBetweenCopiesEvenlyUpToTheEndPoint()
+        {
+            var doc = RhinoTest.NewDoc();
+            var pt = doc.Objects.AddPoint(Point3d.Origin);
+            Rhino.Display.DisplayPipeline.Drawn.Clear();
+
+            RhinoTest.Run($"_rsArrayBetween {pt} _Enter 0,0,0 DivideCount=4 8,0,0");
+
+            Assert.Equal(new[] { 0.0, 2, 4, 6, 8 }, Points(doc).Select(p => p.X).OrderBy(x => x).ToArray());
+            var rubber = (LineCurve)Rhino.Display.DisplayPipeline.Drawn.Single(d => d.Kind == "Line").Geometry;
+            Assert.Equal(new Point3d(8, 0, 0), rubber.PointAtEnd);
+        }
+
+        [Fact]
+        public void SetCameraStandsOnTheSurfaceAtEyeHeight()
+        {
+            var doc = RhinoTest.NewDoc();
+            var srf = doc.Objects.AddSurface(new PlaneSurface(Plane.WorldXY, new Interval(0, 10), new Interval(0, 10)));
+            var vp = doc.Views.ActiveView.ActiveViewport;
+
+            RhinoTest.Run($"_rsSetCamera {srf} 5,5,3 5,100,1700");
+
+            Assert.Equal(new Point3d(5, 5, 1700), vp.CameraLocation);
+            Assert.True(vp.CameraDirection.IsParallelTo(Vector3d.YAxis) == 1);
+            Assert.Equal(30, vp.Camera35mmLensLength, 6);
+        }
+
+        [Fact]
         public void FaceCameraTurnsASurfaceToFaceTheCameraInPlan()
         {
             var doc = RhinoTest.NewDoc();
