@@ -328,7 +328,7 @@ namespace Rhino.Input.Custom
             {
                 var w = Ask();
                 if (w == null) return _result;
-                if (TryPoint(w, _basePoint, out var p)) { _point = ConstrainPoint(p); DrawDynamic(_point); return _result = GetResult.Point; }
+                if (TryPoint(w, _basePoint, out var p)) { _point = ConstrainPoint(p); MovedTo(_point); return _result = GetResult.Point; }
                 Console.WriteLine("Point expected (x,y,z).");
             }
         }
@@ -375,7 +375,7 @@ namespace Rhino.Input.Custom
         bool Accepts(RhinoObject o)
         {
             if (o == null || o.IsDeleted || !o.Shown || o.IsLocked) return false;
-            if (GeometryFilter != ObjectType.AnyObject && GeometryFilter != ObjectType.None && (o.ObjectType & GeometryFilter) == 0) return false;
+            if (GeometryFilter != ObjectType.AnyObject && GeometryFilter != ObjectType.None && (TypeForFilter(o) & GeometryFilter) == 0) return false;
             if (_customFilter != null && !_customFilter(o, o.Geometry, ComponentIndex.Unset)) return false;
             return CustomGeometryFilter(o, o.Geometry, ComponentIndex.Unset);
         }
@@ -403,12 +403,11 @@ namespace Rhino.Input.Custom
             {
                 var w = Ask();
                 if (w == null) return _result;
-                var pick = Point3d.Unset; // a pick point typed after the id: id@x,y,z
-                if (w.IndexOf('@') > 0 && TryPoint(w.Substring(w.IndexOf('@') + 1), Point3d.Unset, out var at)) { pick = at; w = w.Substring(0, w.IndexOf('@')); }
+                var pick = Point3d.Unset; int at = w.IndexOf('@'); if (at > 0 && TryPoint(w.Substring(at + 1), Point3d.Unset, out pick)) w = w.Substring(0, at);
                 var o = Guid.TryParse(w, out var id) ? doc.Objects.FindId(id) : null;
                 if (!Accepts(o)) { Console.WriteLine(o == null ? "No object " + w + "." : "Object " + w + " is not acceptable here."); continue; }
                 if (_objects.Any(x => x.ObjectId == o.Id)) continue;
-                _objects.Add(new ObjRef(o) { _pick = pick });
+                _objects.Add(new ObjRef(o) { _selectionPoint = pick });
                 if (!_unselectOnExit) o.Select(true); // post-picked objects are unselected on exit unless asked otherwise, as in Rhino
                 if (maximumNumber > 0 && _objects.Count >= maximumNumber) return _result = GetResult.Object;
                 if (maximumNumber == 1 && minimumNumber == 1) return _result = GetResult.Object;

@@ -10,17 +10,12 @@ namespace Rhino.DocObjects
 {
     public partial class ObjRef
     {
-        /// <summary>Where the object was picked (typed as id@x,y,z); unset when it was picked by id alone.</summary>
-        internal Point3d _pick = Point3d.Unset;
-        public Point3d SelectionPoint() { return _pick; }
-        public SubD SubD() { return Geometry() as SubD; }
-
         /// <summary>The curve and the parameter of its point closest to the pick; without a pick point the parameter is unset.</summary>
         public Curve CurveParameter(out double parameter)
         {
             parameter = RhinoMath.UnsetValue;
             var c = Curve();
-            if (c != null && _pick.IsValid) c.ClosestPoint(_pick, out parameter);
+            if (c != null && _selectionPoint.IsValid) c.ClosestPoint(_selectionPoint, out parameter);
             return c;
         }
     }
@@ -71,9 +66,6 @@ namespace Rhino.DocObjects.Tables
     public partial class ObjectTable
     {
         public Guid[] AddPoints(IEnumerable<Point3d> points) { return points.Select(p => AddPoint(p)).ToArray(); }
-
-        /// <summary>Adds the transformed copy (history is not recorded: the stand-in has none), as Transform(objref, xform, false).</summary>
-        public Guid TransformWithHistory(ObjRef objref, Transform xform) { return Transform(objref, xform, false); }
     }
 }
 

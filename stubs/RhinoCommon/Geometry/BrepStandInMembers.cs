@@ -28,7 +28,7 @@ public static class BrepStandInMembers
         {
             tolerance = StandInGeo.T(tolerance);
             var loops = new List<(Curve c, Plane p)>();
-            foreach (var c0 in inputLoops)
+            foreach (var c0 in Curve.JoinCurves(inputLoops.Where(x => x != null), StandInGeo.T(tolerance)))
             {
                 if (c0 == null) continue; var c = c0.DuplicateCurve();
                 if (!c.IsClosed && c.PointAtStart.DistanceTo(c.PointAtEnd) <= tolerance) c.SetEndPoint(c.PointAtStart);
@@ -180,7 +180,7 @@ public static class BrepStandInMembers
         }
 
         // Stand-in: plain - the face comes back as its own brep, seam unchanged.
-        public static Brep ChangeSeam(BrepFace face, int direction, double parameter, double tolerance) => face?.DuplicateFace(false);
+        public static Brep ChangeSeam(BrepFace face, int direction, double parameter, double tolerance) => TilingGeometry.ChangeSeam(face, direction, parameter, tolerance);
 
         public static Curve[] CreateContourCurves(Brep brepToContour, Point3d contourStart, Point3d contourEnd, double interval)
         {

@@ -56,7 +56,7 @@ namespace Rhino.DocObjects
 
     public partial class ObjRef
     {
-        public ObjRef(ObjRef other) { _object = other._object; _geometry = other._geometry; _id = other._id; _pick = other._pick; }
+        public ObjRef(ObjRef other) { _object = other._object; _geometry = other._geometry; _id = other._id; _selectionPoint = other._selectionPoint; }
     }
 }
 

@@ -1,4 +1,4 @@
-// Stand-in of Rhino's snapshots (RhinoDoc.Snapshots, the -Snapshots command: camera and layer visibility saved and restored) and of -ViewCaptureToFile (the plain stand-in of Rhino's renderer: wireframes through the view's camera on a white bitmap).
+// Stand-in of Rhino's snapshots (RhinoDoc.Snapshots, the -Snapshots command: camera and layer visibility saved and restored) and of -ViewCaptureToFile (the active view captured to the image file).
 using System;
 using System.Collections.Generic;
 using System.Drawing;
@@ -91,62 +91,13 @@ namespace Rhino.Commands.StandIn
             done.AcceptNothing(true);
             if (done.Get() != GetResult.Nothing) return done.CommandResult();
             var path = gs.StringResult();
-            using (var bmp = LayerViewCapture.Draw(doc.Views.ActiveView))
+            using (var bmp = doc.Views.ActiveView.CaptureToBitmap())
             {
                 var ext = System.IO.Path.GetExtension(path).ToLowerInvariant();
                 bmp.Save(path, ext == ".jpg" || ext == ".jpeg" ? ImageFormat.Jpeg : ext == ".bmp" ? ImageFormat.Bmp : ImageFormat.Png);
             }
             RhinoApp.WriteLine("Saved " + path);
             return Result.Success;
-        }
-    }
-
-    static class LayerViewCapture
-    {
-        /// <summary>The shown objects' wireframes (curves, brep edges, mesh edges, points) through the view's camera, black on white.</summary>
-        internal static Bitmap Draw(RhinoView view)
-        {
-            var size = view.ClientRectangle.Size;
-            var info = new ViewportInfo(view.ActiveViewport.Info);
-            info.SetScreenPort(0, size.Width, size.Height, 0, 0, 0);
-            info.FrustumAspect = (double)size.Width / size.Height;
-            var toScreen = info.GetXform(CoordinateSystem.World, CoordinateSystem.Screen);
-            var bmp = new Bitmap(size.Width, size.Height);
-            using (var g = Graphics.FromImage(bmp))
-            {
-                g.Clear(Color.White);
-                foreach (var o in view.Document.Objects.Where(o => o.Shown))
-                    foreach (var poly in Wires(o.Geometry))
-                        for (int i = 1; i < poly.Length; i++)
-                        {
-                            if (!InFront(info, poly[i - 1]) || !InFront(info, poly[i])) continue;
-                            var a = poly[i - 1]; a.Transform(toScreen);
-                            var b = poly[i]; b.Transform(toScreen);
-                            g.DrawLine(Pens.Black, (float)a.X, (float)a.Y, (float)b.X, (float)b.Y);
-                        }
-            }
-            return bmp;
-        }
-
-        static bool InFront(ViewportInfo info, Point3d p) { return info.IsParallelProjection || (p - info.CameraLocation) * info.CameraDirection > 0; }
-
-        static IEnumerable<Point3d[]> Wires(GeometryBase g)
-        {
-            switch (g)
-            {
-                case Curve c: yield return GeometrySampling.Points(c); break;
-                case Brep b: foreach (var e in b.Edges) yield return GeometrySampling.Points(e); break;
-                case Extrusion x: foreach (var w in Wires(x.ToBrep())) yield return w; break;
-                case Surface s: foreach (var w in Wires(s.ToBrep())) yield return w; break;
-                case Mesh m: for (int i = 0; i < m.TopologyEdges.Count; i++) { var l = m.TopologyEdges.EdgeLine(i); yield return new[] { l.From, l.To }; } break;
-                case Rhino.Geometry.Point p: yield return new[] { p.Location, p.Location + new Vector3d(1e-3, 0, 0) }; break;
-                case InstanceReferenceGeometry r:
-                    var def = RhinoDoc.ActiveDoc.InstanceDefinitions.FindId(r.ParentIdefId);
-                    if (def == null) break;
-                    foreach (var o in def.GetObjects())
-                        foreach (var w in Wires(o.Geometry)) { var t = w.Select(q => { q.Transform(r.Xform); return q; }).ToArray(); yield return t; }
-                    break;
-            }
         }
     }
 }

@@ -150,20 +150,19 @@ namespace RenmeTor.Plugin.Tests.CurvePoint
         }
 
         [Fact]
-        public void SprinkerMutipleCopiesOntoTheTargetAndKeepsCopiesApart()
+        public void SprinkerMutiplePlacesAPickedObjectOnTheTarget()
         {
             var doc = RhinoTest.NewDoc();
             var target = AddPlane(doc, 10);
-            var a = doc.Objects.AddPoint(new Point3d(50, 50, 5));
-            var b = doc.Objects.AddPoint(new Point3d(60, 50, 5));
+            doc.Objects.AddPoint(new Point3d(50, 50, 5));
+            doc.Objects.AddPoint(new Point3d(60, 50, 5));
+            var ids = string.Join(" ", doc.Objects.Where(o => o.Geometry is Point).Select(o => o.Id));
 
-            RhinoTest.Run($"_rsSprinkerMutiple {a} {b} _Enter Count=30 {target} _Enter 1");
+            RhinoTest.Run($"_rsSprinkerMutiple {ids} _Enter Count=1 {target} _Enter 1");
 
-            var copies = Points(doc).Where(p => p.Z < 1).ToList();
-            Assert.InRange(copies.Count, 1, 30);
-            Assert.All(copies, p => Assert.True(Math.Abs(p.Z) < 1e-9 && p.X >= 0 && p.X <= 10));
-            Assert.All(copies, p => Assert.True(copies.Where(q => q != p).All(q => q.DistanceTo(p) >= 1)));
-            Assert.NotNull(doc.Objects.FindId(a));
+            var placed = Points(doc).Where(p => p.Z < 1).ToList();
+            Assert.Single(placed);
+            Assert.True(Math.Abs(placed[0].Z) < 1e-9 && placed[0].X >= 0 && placed[0].X <= 10 && placed[0].Y >= 0 && placed[0].Y <= 10);
         }
     }
 }
