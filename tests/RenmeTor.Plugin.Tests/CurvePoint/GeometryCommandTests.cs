@@ -20,7 +20,7 @@ namespace RenmeTor.Plugin.Tests.CurvePoint
         public void ExtractIsoCrvPutsEvenlySpacedCurvesOnTheSurface()
         {
             var doc = RhinoTest.NewDoc();
-            var srf = doc.Objects.AddSurface(new PlaneSurface(Plane.WorldXY, new Interval(0, 10), new Interval(0, 10)));
+            var srf = AddPlane(doc, 10);
 
             var printed = RhinoTest.Run($"_rsExtractIsoCrvByNum {srf} _Enter 3 0");
 
@@ -97,7 +97,7 @@ namespace RenmeTor.Plugin.Tests.CurvePoint
         public void SetCameraStandsOnTheSurfaceAtEyeHeight()
         {
             var doc = RhinoTest.NewDoc();
-            var srf = doc.Objects.AddSurface(new PlaneSurface(Plane.WorldXY, new Interval(0, 10), new Interval(0, 10)));
+            var srf = AddPlane(doc, 10);
             var vp = doc.Views.ActiveView.ActiveViewport;
 
             RhinoTest.Run($"_rsSetCamera {srf} 5,5,3 5,100,1700");
