@@ -38,7 +38,7 @@ namespace Rhino.Input.Custom
     public partial class GetPoint
     {
         protected virtual void OnMouseMove(GetPointMouseEventArgs e) { }
-        protected virtual void OnDynamicDraw(GetPointDrawEventArgs e) { }
+        protected virtual void OnDynamicDraw(GetPointDrawEventArgs e) { DynamicDraw?.Invoke(this, e); }
 
         /// <summary>Enter is pressed with the mouse resting where the last point was picked (the base point): the move and draw run there first.</summary>
         internal override bool OnEnter() { if (_basePoint.IsValid) MovedTo(_basePoint); return false; }
