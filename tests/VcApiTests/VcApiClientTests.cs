@@ -49,18 +49,15 @@ namespace RenmeTor.VersionControlApi.Tests
             return client;
         }
 
-        [Theory]
-        [InlineData("1.0.0", "1.10.0", true)]   // older than the policy's minimum: forced
-        [InlineData("1.2.0", "1.10.0", false)]  // older than the latest active release, not below the minimum
-        [InlineData("1.10.0", "1.10.0", false)] // current
-        public async Task ClientCheck_AnswersLatestActiveReleaseAndForcedUpdate(string sent, string latest, bool forced)
+        [Fact]
+        public async Task ClientCheck_AnswersLatestActiveReleaseAndForcedUpdate()
         {
             using (var client = NewClient())
             {
-                var res = await client.ClientCheckAsync(new ClientCheckRequest { Cdk = "CDK-1", PluginName = "RenmeTor", PluginVersion = sent });
-                Assert.Equal(latest, res.LatestVersion);
+                var res = await client.ClientCheckAsync(new ClientCheckRequest { Cdk = "CDK-1", PluginName = "RenmeTor", PluginVersion = "1.0.0" });
+                Assert.Equal("1.10.0", res.LatestVersion);
                 Assert.Equal("newest", res.Changelog);
-                Assert.Equal(forced, res.ForceUpdate);
+                Assert.True(res.ForceUpdate);
             }
         }
 

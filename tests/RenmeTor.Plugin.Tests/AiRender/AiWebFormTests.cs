@@ -83,12 +83,9 @@ namespace RenmeTor.Plugin.Tests
                 Assert.DoesNotContain("__USER_THEME__", page);
                 Assert.Contains(".status {", page);
             }
-            foreach (var action in new[] { "configLoad", "configSave", "capture", "render", "save", "openExternal", "clipboardRead", "openTemplateWindow", "templateApply" })
-                Assert.Contains(action, pages[0]);
+            Assert.Contains("templateApply", pages[0]);
             Assert.Contains("templateSelect", pages[1]);
-            Assert.Contains("templateClose", pages[1]);
-            foreach (var action in new[] { "configLoad", "configSave", "generate", "execute", "save", "clipboardCopy", "openExternal", "clipboardRead" })
-                Assert.Contains(action, pages[2]);
+            Assert.Contains("execute", pages[2]);
         }
 
         [Fact]

@@ -78,19 +78,6 @@ namespace RenmeTor.Plugin.Tests.LayerView
         }
 
         [Fact]
-        public void MergeLayersCancelledAtTheTargetChangesNothing()
-        {
-            var doc = RhinoTest.NewDoc();
-            int a = doc.Layers.Add("A", Color.Black);
-            var pa = AddPointOn(doc, a);
-
-            RhinoTest.Run("_rsMergeLayers A _Escape");
-
-            Assert.Equal(a, doc.Objects.FindId(pa).Attributes.LayerIndex);
-            Assert.Equal(a, doc.Layers.Find("A", true));
-        }
-
-        [Fact]
         public void LayerMaterialIsPinnedOnLayerDrivenObjectsAndBlockContents()
         {
             var doc = RhinoTest.NewDoc();

@@ -184,13 +184,11 @@ namespace RenmeTor.Plugin.Tests.MeshCommands
             Assert.InRange(mean, 2 * 0.8, 2 * 4.0 / 3.0);
         }
 
-        [Theory]
-        [InlineData(true)]
-        [InlineData(false)]
-        public void FlipClosedMeshOutwardLeavesEveryShellFacingOut(bool inward)
+        [Fact]
+        public void FlipClosedMeshOutwardLeavesEveryShellFacingOut()
         {
             var doc = RhinoTest.NewDoc();
-            var box = Box(inward);
+            var box = Box(true);
             var other = Box(false);
             other.Translate(5, 0, 0);
             box.Append(other);

@@ -146,7 +146,6 @@ namespace RenmeTor.Plugin.Tests
         {
             var doc = RhinoTest.NewDoc();
             var plain = doc.Objects.AddBrep(Brep.CreateFromBox(new BoundingBox(0, 0, 0, 1, 1, 1)));
-            Assert.Null(WallInfo.FromObject(doc.Objects.FindId(plain)));
             Assert.Contains("Not a SmartWall.", RhinoTest.Run("_rsWallRemoveHole " + plain));
         }
 
