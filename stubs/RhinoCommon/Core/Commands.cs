@@ -24,13 +24,9 @@ namespace Rhino.Commands
     {
         internal CommandEventArgs(Command cmd, RhinoDoc doc, Result result) { _cmd = cmd; Document = doc; CommandResult = result; }
         readonly Command _cmd;
-        public Guid CommandId => _cmd.Id;
         public string CommandEnglishName => _cmd.EnglishName;
-        public string CommandLocalName => _cmd.LocalName;
-        public string CommandPluginName => _cmd.PlugIn?.Name ?? "";
         public Result CommandResult { get; }
         public RhinoDoc Document { get; }
-        public uint DocumentRuntimeSerialNumber => Document?.RuntimeSerialNumber ?? 0;
     }
 
     public abstract partial class Command
@@ -38,7 +34,6 @@ namespace Rhino.Commands
         // Registered commands by English name, as Rhino's command list (built-in stand-in commands are found on first look-up).
         static readonly Dictionary<string, Command> s_registry = new Dictionary<string, Command>(StringComparer.OrdinalIgnoreCase);
         static bool s_builtinsFound;
-        static readonly Stack<Command> s_stack = new Stack<Command>();
 
         protected Command() { }
 
@@ -53,7 +48,6 @@ namespace Rhino.Commands
             }
         }
         public PlugIn PlugIn { get; internal set; }
-        public PlugIn PlugInOwner => PlugIn;
         public Rhino.PersistentSettings Settings { get; } = new Rhino.PersistentSettings();
 
         protected abstract Result RunCommand(RhinoDoc doc, RunMode mode);
@@ -61,7 +55,6 @@ namespace Rhino.Commands
 
         public static event EventHandler<CommandEventArgs> BeginCommand;
         public static event EventHandler<CommandEventArgs> EndCommand;
-        public static event EventHandler<CommandEventArgs> UndoRedo;
 
         /// <summary>Registers the command under its English name; false (and not registered) when the name is taken, as Rhino refuses it.</summary>
         internal static bool Register(Command command, PlugIn owner)
@@ -89,18 +82,11 @@ namespace Rhino.Commands
             if (s_registry.TryGetValue(name, out var c)) return c;
             return s_registry.Values.FirstOrDefault(x => string.Equals(x.LocalName, name, StringComparison.OrdinalIgnoreCase));
         }
-        public static bool IsCommand(string name) { return LookUp(name) != null; }
-        public static bool IsValidCommandName(string name) { return !string.IsNullOrEmpty(name) && name.All(ch => char.IsLetterOrDigit(ch) || ch == '_') && !char.IsDigit(name[0]); }
-        public static string[] GetCommandNames(bool english, bool loaded) { FindBuiltins(); return s_registry.Values.Select(c => english ? c.EnglishName : c.LocalName).ToArray(); }
-        public static bool InCommand() { return s_stack.Count > 0; }
-        public static Guid[] GetCommandStack() { return s_stack.Select(c => c.Id).ToArray(); }
-        public static Command[] GetMostRecentCommands() { return new Command[0]; }
 
         /// <summary>Runs the command as Rhino does: BeginCommand, RunCommand, EndCommand.</summary>
         internal Result Run(RhinoDoc doc, RunMode mode)
         {
             BeginCommand?.Invoke(this, new CommandEventArgs(this, doc, Result.Nothing));
-            s_stack.Push(this);
             Result r;
             try { r = RunCommand(doc, mode); }
             catch (Exception ex)
@@ -108,7 +94,6 @@ namespace Rhino.Commands
                 Console.WriteLine("Unhandled exception in command " + EnglishName + ": " + ex);
                 r = Result.Failure;
             }
-            finally { s_stack.Pop(); }
             EndCommand?.Invoke(this, new CommandEventArgs(this, doc, r));
             return r;
         }
@@ -122,13 +107,9 @@ namespace Rhino
     {
         readonly Dictionary<string, object> _values = new Dictionary<string, object>();
         T Get<T>(string key, T defaultValue) { return _values.TryGetValue(key, out var v) && v is T t ? t : defaultValue; }
-        public bool TryGetBool(string key, out bool value) { var ok = _values.TryGetValue(key, out var v) && v is bool; value = ok ? (bool)v : false; return ok; }
         public bool GetBool(string key, bool defaultValue) { return Get(key, defaultValue); }
-        public void SetBool(string key, bool value) { _values[key] = value; }
         public int GetInteger(string key, int defaultValue) { return Get(key, defaultValue); }
-        public void SetInteger(string key, int value) { _values[key] = value; }
         public double GetDouble(string key, double defaultValue) { return Get(key, defaultValue); }
-        public void SetDouble(string key, double value) { _values[key] = value; }
         public string GetString(string key, string defaultValue) { return Get(key, defaultValue); }
         public void SetString(string key, string value) { _values[key] = value; }
         public bool ContainsKey(string key) { return _values.ContainsKey(key); }

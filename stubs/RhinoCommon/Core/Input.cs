@@ -61,7 +61,7 @@ namespace Rhino.Input.Custom
     {
         internal string _prompt = "", _promptDefault;
         internal readonly List<CommandLineOption> _options = new List<CommandLineOption>();
-        internal bool _acceptNothing, _acceptNumber, _acceptString, _acceptPoint;
+        internal bool _acceptNothing, _acceptNumber;
         internal GetResult _result = GetResult.NoResult;
         internal CommandLineOption _option;
         internal double _number = RhinoMath.UnsetValue;
@@ -73,13 +73,7 @@ namespace Rhino.Input.Custom
         public void SetCommandPromptDefault(string defaultValue) { _promptDefault = defaultValue; }
         public void AcceptNothing(bool enable) { _acceptNothing = enable; }
         public void AcceptNumber(bool enable, bool acceptZero) { _acceptNumber = enable; }
-        public void AcceptString(bool enable) { _acceptString = enable; }
-        public void AcceptPoint(bool enable) { _acceptPoint = enable; }
-        public void AcceptUndo(bool enable) { }
-        public void AcceptEnterWhenDone(bool enable) { _acceptNothing = enable; }
-        public void EnableTransparentCommands(bool enable) { }
         public void ClearCommandOptions() { _options.Clear(); }
-        public void ClearDefault() { _promptDefault = null; }
 
         int AddOpt(CommandLineOption o) { o.Index = _options.Count + 1; _options.Add(o); return o.Index; }
         public int AddOption(string englishOption) { return AddOpt(new CommandLineOption { EnglishName = englishOption }); }
@@ -101,7 +95,6 @@ namespace Rhino.Input.Custom
         public double Number() { return _number; }
         public Point3d Point() { return _point; }
         public string StringResult() { return _string; }
-        public bool GotDefault() { return _gotDefault; }
         public Result CommandResult()
         {
             switch (_result)
@@ -150,7 +143,6 @@ namespace Rhino.Input.Custom
                 if (opt == 1) return null;
                 if (opt == -1) { Console.WriteLine("Invalid option value."); continue; }
                 if (_acceptNumber && TryNumber(word, out var n)) { _number = n; _result = GetResult.Number; return null; }
-                if (_acceptPoint && TryPoint(word, Point3d.Unset, out var p)) { _point = p; _result = GetResult.Point; return null; }
                 return word;
             }
         }
@@ -233,7 +225,6 @@ namespace Rhino.Input.Custom
             {
                 var w = Ask();
                 if (w == null) return _result;
-                if (_acceptString) { _string = w; return _result = GetResult.String; }
                 Console.WriteLine("Unknown option: " + w);
             }
         }
@@ -249,7 +240,6 @@ namespace Rhino.Input.Custom
             _string = _default; _gotDefault = true; _result = GetResult.String; return true;
         }
         public GetResult Get() { var w = Ask(); if (w != null) { _string = w; _result = GetResult.String; } return _result; }
-        public GetResult GetLiteralString() { return Get(); }
     }
 
     public partial class GetNumber : GetBaseClass
@@ -308,14 +298,7 @@ namespace Rhino.Input.Custom
     {
         internal Point3d _basePoint = Point3d.Unset;
         public void SetBasePoint(Point3d basePoint, bool showDistanceInStatusBar) { _basePoint = basePoint; }
-        public bool TryGetBasePoint(out Point3d basePoint) { basePoint = _basePoint; return _basePoint.IsValid; }
         public void DrawLineFromPoint(Point3d startPoint, bool showDistanceInStatusBar) { _basePoint = startPoint; }
-        public void EnableDrawLineFromPoint(bool drawLineFromPoint) { }
-        public void PermitObjectSnap(bool permit) { }
-        public void PermitOrthoSnap(bool permit) { }
-        public void PermitElevatorMode(int permitMode) { }
-        public void EnableSnapToCurves(bool enable) { }
-        public void EnableCurveSnapArrow(bool drawDirectionArrowAtSnapPoint, bool reverseArrow) { }
 
         /// <summary>Turns a typed point into the point taken (constraints added elsewhere narrow it).</summary>
         internal virtual Point3d ConstrainPoint(Point3d point) { return _constraint != null ? _constraint(point) : point; }
@@ -346,26 +329,14 @@ namespace Rhino.Input.Custom
         public GeometryAttributeFilter GeometryAttributeFilter { get; set; }
         public bool SubObjectSelect { get; set; } = true;
         public bool GroupSelect { get; set; }
-        public bool OneByOnePostSelect { get; set; }
         public bool DeselectAllBeforePostSelect { get { return _deselectAllBefore; } set { _deselectAllBefore = value; } }
-        public bool ChooseOneQuestion { get; set; }
-        public bool BottomObjectPreference { get; set; }
-        public bool AlreadySelectedObjectSelect { get; set; }
-        public bool InactiveDetailPickEnabled { get; set; }
-        public bool ReferenceObjectSelect { get; set; } = true;
         public bool ObjectsWerePreselected { get; private set; }
         public int ObjectCount => _objects.Count;
 
         public void EnablePreSelect(bool enable, bool ignoreUnacceptablePreselectedObjects) { _preSelect = enable; }
         public void DisablePreSelect() { _preSelect = false; }
-        public void EnablePostSelect(bool enable) { }
         public void EnableClearObjectsOnEntry(bool enable) { _clearOnEntry = enable; }
         public void EnableUnselectObjectsOnExit(bool enable) { _unselectOnExit = enable; }
-        public void EnableHighlight(bool enable) { }
-        public void EnableSelPrevious(bool enable) { }
-        public void EnableIgnoreGrips(bool enable) { }
-        public void EnablePressEnterWhenDonePrompt(bool enable) { }
-        public void SetPressEnterWhenDonePrompt(string prompt) { }
         public void SetCustomGeometryFilter(GetObjectGeometryFilter filter) { _customFilter = filter; }
         public virtual bool CustomGeometryFilter(RhinoObject rhObject, GeometryBase geometry, ComponentIndex componentIndex) { return true; }
         public void ClearObjects() { _objects.Clear(); }

@@ -14,10 +14,7 @@ namespace Rhino.DocObjects
         public bool LockedObjects { get; set; } = true;
         public bool HiddenObjects { get; set; }
         public bool DeletedObjects { get; set; }
-        public bool IncludeLights { get; set; }
-        public bool IncludeGrips { get; set; }
         public bool SelectedObjectsFilter { get; set; }
-        public bool VisibleFilter { get; set; }
         public int LayerIndexFilter { get; set; } = -1;
         public string NameFilter { get; set; }
         public bool ReferenceObjects { get; set; } = true;
@@ -207,7 +204,6 @@ namespace Rhino.DocObjects.Tables
         public int Select(IEnumerable<Guid> objectIds) { return Select(objectIds, true); }
         public int Select(IEnumerable<Guid> objectIds, bool select) { return objectIds.ToList().Count(id => Select(id, select)); }
         public int Select(IEnumerable<ObjRef> objRefs, bool select) { return objRefs.ToList().Count(r => Select(r.ObjectId, select)); }
-        public bool Unselect(Guid objectId) { return Select(objectId, false); }
         public int UnselectAll() { return UnselectAll(false); }
         public int UnselectAll(bool ignorePersistentSelections)
         {
@@ -229,8 +225,6 @@ namespace Rhino.DocObjects.Tables
             a.Visible = visible;
             return ModifyAttributes(id, a, true);
         }
-        public bool Lock(Guid objectId, bool ignoreLayerMode) { return SetMode(objectId, ObjectMode.Locked); }
-        public bool Unlock(Guid objectId, bool ignoreLayerMode) { return SetMode(objectId, ObjectMode.Normal); }
         bool SetMode(Guid id, ObjectMode mode)
         {
             var o = FindId(id);

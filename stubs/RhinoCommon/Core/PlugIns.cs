@@ -8,7 +8,6 @@ using Rhino.Commands;
 namespace Rhino.PlugIns
 {
     public enum LoadReturnCode { Success = 1, ErrorShowDialog = 0, ErrorNoDialog = -1 }
-    public enum PlugInLoadTime { Disabled = 0, AtStartup = 1, WhenNeeded = 2, WhenNeededIgnoreDockingBars = 6, WhenNeededOrOptionsDialog = 10, WhenNeededOrTabbedDockBar = 18 }
 
     public abstract partial class PlugIn
     {
@@ -29,12 +28,10 @@ namespace Rhino.PlugIns
         }
         public string Name => Assembly.GetName().Name;
         public string Version => Assembly.GetName().Version?.ToString() ?? "";
-        public virtual PlugInLoadTime LoadTime => PlugInLoadTime.WhenNeeded;
         public PersistentSettings Settings { get; } = new PersistentSettings();
         public bool IsLoaded { get; private set; }
 
         protected virtual LoadReturnCode OnLoad(ref string errorMessage) { return LoadReturnCode.Success; }
-        protected virtual void OnShutdown() { }
 
         /// <summary>Creates one instance of each Command class in the plug-in's assembly; a class whose English name is taken is not registered.</summary>
         protected virtual void CreateCommands()
@@ -61,10 +58,8 @@ namespace Rhino.PlugIns
             var p = s_plugins.FirstOrDefault(x => x.Id == pluginId);
             return p?.Assembly.Location;
         }
-        public static string PathFromName(string pluginName) { return s_plugins.FirstOrDefault(x => x.Name == pluginName)?.Assembly.Location; }
         public static PlugIn Find(Guid pluginId) { return s_plugins.FirstOrDefault(x => x.Id == pluginId); }
         public static PlugIn Find(Assembly pluginAssembly) { return s_plugins.FirstOrDefault(x => x.Assembly == pluginAssembly); }
-        public static Guid IdFromName(string pluginName) { return s_plugins.FirstOrDefault(x => x.Name == pluginName)?.Id ?? Guid.Empty; }
 
         /// <summary>Stand-in host hook: runs the plug-in's OnLoad as Rhino does; the message is what Rhino would show.</summary>
         public static LoadReturnCode HostLoad(PlugIn plugIn, out string errorMessage)

@@ -11,7 +11,6 @@ namespace Rhino
     {
         public static Version Version { get; } = new Version(8, 0, 0, 0);
         public static int ExeVersion => 8;
-        public static int ExeServiceRelease => 0;
         public static string Name => "Rhinoceros";
         public static IntPtr MainWindowHandle() { return IntPtr.Zero; }
         public static Rhino.UI.ToolbarFileCollection ToolbarFiles { get; } = new Rhino.UI.ToolbarFileCollection();
@@ -102,15 +101,6 @@ namespace Rhino
             }
             if (top) RaiseIdle();
             return ok;
-        }
-
-        /// <summary>Stand-in host hook: runs one typed command line, taking further answers from HostInput.</summary>
-        public static Result RunTypedCommand(string name, RhinoDoc doc)
-        {
-            var q = new Queue<string>();
-            s_answers.Add(q);
-            try { return RunCommandByName(name, doc); }
-            finally { s_answers.Remove(q); RaiseIdle(); }
         }
 
         static Result RunCommandByName(string word, RhinoDoc doc)

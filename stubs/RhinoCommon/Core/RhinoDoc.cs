@@ -40,11 +40,9 @@ namespace Rhino
             return doc;
         }
 
-        public static RhinoDoc[] OpenDocuments() { return s_docs.ToArray(); }
         public static RhinoDoc FromRuntimeSerialNumber(uint serialNumber) { return s_docs.Find(d => d.RuntimeSerialNumber == serialNumber); }
 
         public uint RuntimeSerialNumber { get; }
-        public Guid DocumentId { get; } = Guid.NewGuid();
         public string Name { get; set; } = "";
         public string Path { get; set; } = "";
         public bool Modified { get; set; }
@@ -57,7 +55,6 @@ namespace Rhino
         public ViewTable Views { get; }
 
         public double ModelAbsoluteTolerance { get; set; } = 0.001;
-        public double ModelRelativeTolerance { get; set; } = 0.0;
         public double ModelAngleToleranceRadians { get; set; } = Math.PI / 180.0;
         public double ModelAngleToleranceDegrees
         {
@@ -65,7 +62,6 @@ namespace Rhino
             set { ModelAngleToleranceRadians = RhinoMath.ToRadians(value); }
         }
         public UnitSystem ModelUnitSystem { get; set; } = UnitSystem.Millimeters;
-        public UnitSystem PageUnitSystem { get; set; } = UnitSystem.Millimeters;
 
         public ObjectAttributes CreateDefaultAttributes()
         {
@@ -76,7 +72,6 @@ namespace Rhino
         uint _undoSerial;
         public uint BeginUndoRecord(string description) { return ++_undoSerial; }
         public bool EndUndoRecord(uint undoRecordSerialNumber) { return undoRecordSerialNumber != 0; }
-        public bool UndoRecordingEnabled { get; set; } = true;
 
         public static event EventHandler<RhinoObjectEventArgs> AddRhinoObject;
         public static event EventHandler<RhinoObjectEventArgs> DeleteRhinoObject;

@@ -67,7 +67,6 @@ namespace Rhino.DocObjects
             if (_selected != on) { _selected = on; Document?.OnSelect(this, on); }
             return on ? 2 : 0;
         }
-        public bool Highlight(bool enable) { return true; }
 
         /// <summary>Writes changed attributes back to the document (Rhino replaces the object; the stand-in keeps this one).</summary>
         public bool CommitChanges()
@@ -77,7 +76,6 @@ namespace Rhino.DocObjects
             return true;
         }
 
-        public GeometryBase DuplicateGeometry() { return _geometry.Duplicate(); }
         public override string ToString() { return ObjectType + " " + Id; }
     }
 

@@ -33,7 +33,6 @@ namespace Rhino.DocObjects
         {
             return _doc.Objects.OfType<InstanceObject>().Where(o => o.InstanceGeometry.ParentIdefId == Id).ToArray();
         }
-        public bool InUse(int wheretoLook) { return GetReferences(wheretoLook).Length > 0; }
     }
 }
 
@@ -101,7 +100,6 @@ namespace Rhino.DocObjects.Tables
         public int Find(Guid layerId, bool ignoreDeletedLayers) { var l = FindId(layerId); return l != null && (!ignoreDeletedLayers || !Gone(l)) ? l.Index : -1; }
 
         public int CurrentLayerIndex { get { return _current; } set { SetCurrentLayerIndex(value, true); } }
-        public Layer CurrentLayer => _items[_current];
         public bool SetCurrentLayerIndex(int layerIndex, bool quiet)
         {
             if (this[layerIndex] == null || Gone(this[layerIndex])) return false;
@@ -128,7 +126,6 @@ namespace Rhino.DocObjects.Tables
             _deleted.Add(l.Index);
             return true;
         }
-        public bool Purge(int layerIndex, bool quiet) { return Delete(layerIndex, quiet); }
     }
 
     public partial class MaterialTable : IEnumerable<Material>
@@ -181,8 +178,6 @@ namespace Rhino.DocObjects.Tables
         public RhinoDoc Document => _doc;
         public int Count => _names.Count;
         public string GroupName(int groupIndex) { return groupIndex >= 0 && groupIndex < _names.Count ? _names[groupIndex] : null; }
-        public string[] GroupNames(bool ignoreDeletedGroups) { return _names.Where((n, i) => !ignoreDeletedGroups || !_deleted.Contains(i)).ToArray(); }
-        public bool ChangeGroupName(int groupIndex, string newName) { if (GroupName(groupIndex) == null || Find(newName) >= 0) return false; _names[groupIndex] = newName; return true; }
 
         public int Add() { return Add((string)null); }
         public int Add(string groupName)
@@ -282,7 +277,6 @@ namespace Rhino.DocObjects.Tables
         public InstanceDefinition Find(string instanceDefinitionName, bool ignoreDeletedInstanceDefinitions) { return _items.FirstOrDefault(d => (!ignoreDeletedInstanceDefinitions || !d.IsDeleted) && string.Equals(d.Name, instanceDefinitionName, StringComparison.OrdinalIgnoreCase)); }
         public InstanceDefinition Find(Guid instanceId, bool ignoreDeletedInstanceDefinitions) { return _items.FirstOrDefault(d => d.Id == instanceId && (!ignoreDeletedInstanceDefinitions || !d.IsDeleted)); }
         public InstanceDefinition FindId(Guid id) { return Find(id, true); }
-        public InstanceDefinition[] GetList(bool ignoreDeleted) { return _items.Where(d => !ignoreDeleted || !d.IsDeleted).ToArray(); }
 
         /// <summary>Deletes the definition; with deleteReferences its instances go too, otherwise a used definition stays.</summary>
         public bool Delete(int idefIndex, bool deleteReferences, bool quiet)

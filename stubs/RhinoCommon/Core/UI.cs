@@ -19,11 +19,8 @@ namespace Rhino.UI
             s_panels.Add((plugin, type, caption));
         }
         public static void RegisterPanel(PlugIn plugIn, Type type, string caption, System.Drawing.Icon icon, PanelType panelType) { RegisterPanel(plugIn, type, caption, icon); }
-        public static Guid[] GetPanelIds() { return s_panels.Select(p => p.type.GUID).ToArray(); }
-        public static bool IsPanelRegistered(Type panelType) { return s_panels.Any(p => p.type == panelType); }
         public static void OpenPanel(Guid panelId) { s_open.Add(panelId); RhinoApp.WriteLine("Panel opened: " + panelId); }
         public static void OpenPanel(Type panelType) { OpenPanel(panelType.GUID); }
-        public static void ClosePanel(Guid panelId) { s_open.Remove(panelId); }
         public static bool IsPanelVisible(Guid panelId) { return s_open.Contains(panelId); }
     }
 
@@ -43,7 +40,6 @@ namespace Rhino.UI
         public string Name { get; }
         public Guid Id { get; } = Guid.NewGuid();
         internal List<ToolbarInfo> Toolbars { get; }
-        public int ToolbarCount => Toolbars.Count;
         public bool Close(bool prompt) { RhinoApp.ToolbarFiles._items.Remove(this); return true; }
     }
 

@@ -37,12 +37,6 @@ namespace Rhino.Display
             return true;
         }
         public bool SetCameraDirection(Vector3d cameraDirection, bool updateTargetLocation) { return Info.SetCameraDirection(cameraDirection); }
-        public void SetCameraTarget(Point3d targetLocation, bool updateCameraLocation)
-        {
-            var loc = Info.CameraLocation;
-            if (targetLocation.DistanceTo(loc) > 0) Info.SetCameraDirection(targetLocation - loc);
-            Info.TargetPoint = targetLocation;
-        }
         public void SetCameraLocations(Point3d targetLocation, Point3d cameraLocation)
         {
             Info.SetCameraLocation(cameraLocation);
@@ -50,7 +44,6 @@ namespace Rhino.Display
             Info.TargetPoint = targetLocation;
         }
         public bool SetCameraUp(Vector3d cameraUp) { return Info.SetCameraUp(cameraUp); }
-        public Plane ConstructionPlane() { return Plane.WorldXY; }
 
         /// <summary>Fits the camera's frustum around the visible objects of the document.</summary>
         public bool ZoomExtents()
@@ -84,7 +77,6 @@ namespace Rhino.Display
         public RhinoDoc Document { get; }
         public Guid Id { get; } = Guid.NewGuid();
         public RhinoViewport ActiveViewport { get; }
-        public RhinoViewport MainViewport => ActiveViewport;
         public Guid ActiveViewportID => Id;
         public Rectangle ClientRectangle { get; set; } = new Rectangle(0, 0, 800, 600);
         public Size Size { get { return ClientRectangle.Size; } set { ClientRectangle = new Rectangle(0, 0, value.Width, value.Height); } }
@@ -110,8 +102,6 @@ namespace Rhino.DocObjects.Tables
         {
             return _items.FirstOrDefault(v => string.Equals(v.ActiveViewport.Name, mainViewportName, compareCaseSensitive ? StringComparison.Ordinal : StringComparison.OrdinalIgnoreCase));
         }
-        public RhinoView[] GetViewList(bool includeStandardViews, bool includePageViews) { return includeStandardViews ? _items.ToArray() : new RhinoView[0]; }
-        public RhinoView[] GetStandardRhinoViews() { return _items.ToArray(); }
         public IEnumerator<RhinoView> GetEnumerator() { return _items.GetEnumerator(); }
         IEnumerator IEnumerable.GetEnumerator() { return GetEnumerator(); }
     }

@@ -40,7 +40,6 @@ namespace Rhino.Display
         static readonly DisplayModeDescription[] s_modes = new[] { "Wireframe", "Shaded", "Rendered", "Ghosted", "X-Ray", "Technical", "Artistic", "Pen", "Arctic" }
             .Select(n => new DisplayModeDescription { EnglishName = n }).ToArray();
 
-        public static DisplayModeDescription[] GetDisplayModes() { return s_modes.ToArray(); }
         public static DisplayModeDescription FindByName(string englishName)
         {
             return s_modes.FirstOrDefault(m => string.Equals(m.EnglishName, englishName, StringComparison.OrdinalIgnoreCase));

@@ -8,9 +8,7 @@ public class AreaMassProperties : IDisposable
 {
     AreaMassProperties(double area, Point3d centroid) { Area = area; Centroid = centroid; }
     public double Area { get; }
-    public double AreaError => 0;
     public Point3d Centroid { get; }
-    public Vector3d CentroidError => Vector3d.Zero;
     public void Dispose() { }
 
     public static AreaMassProperties Compute(Curve closedPlanarCurve) => Compute(closedPlanarCurve, StandInGeo.Tol);

@@ -52,11 +52,6 @@ public static class CurveStandInMembers
         return segmentLength >= -StandInGeo.Tol && segmentLength <= StandInGeo.Length(curve) + StandInGeo.Tol;
     }
 
-    public static bool NormalizedLengthParameter(this Curve curve, double s, out double t)
-    {
-        t = StandInGeo.LengthParameter(curve, s * StandInGeo.Length(curve)); return s >= 0 && s <= 1;
-    }
-
     extension(Curve curve)
     {
         public Point3d PointAtMid => curve.PointAtNormalizedLength(0.5);

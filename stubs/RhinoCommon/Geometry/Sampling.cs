@@ -55,50 +55,6 @@ namespace Rhino.Geometry
             return area;
         }
 
-        /// <summary>A grid of triangles over the surface's whole domain (trims not taken into account).</summary>
-        internal static Mesh SurfaceGrid(Surface srf, int n)
-        {
-            var m = new Mesh();
-            Interval u = srf.Domain(0), v = srf.Domain(1);
-            for (int j = 0; j <= n; j++)
-                for (int i = 0; i <= n; i++) m.Vertices.Add(srf.PointAt(u.ParameterAt((double)i / n), v.ParameterAt((double)j / n)));
-            for (int j = 0; j < n; j++)
-                for (int i = 0; i < n; i++)
-                {
-                    int a = j * (n + 1) + i;
-                    m.Faces.AddFace(a, a + 1, a + n + 2, a + n + 1);
-                }
-            return m;
-        }
-
-        /// <summary>The face's trim loops as 3d polygons (outer first) when its surface is planar; null otherwise.</summary>
-        internal static List<Point3d[]> PlanarLoops(BrepFace face)
-        {
-            if (!face.IsPlanar(Tolerance * 10)) return null;
-            var loops = new List<Point3d[]>();
-            foreach (var loop in face.Loops.OrderBy(l => l.LoopType == BrepLoopType.Outer ? 0 : 1))
-            {
-                var c = loop.To3dCurve();
-                if (c == null) return null;
-                loops.Add(Points(c));
-            }
-            return loops.Count > 0 ? loops : null;
-        }
-
-        /// <summary>Whether the point lies inside the polygon, seen along the normal (even-odd rule).</summary>
-        internal static bool InsidePolygon(Point3d p, IList<Point3d> poly, Plane plane)
-        {
-            bool inside = false;
-            plane.ClosestParameter(p, out var px, out var py);
-            for (int i = 0, j = poly.Count - 1; i < poly.Count; j = i++)
-            {
-                plane.ClosestParameter(poly[i], out var xi, out var yi);
-                plane.ClosestParameter(poly[j], out var xj, out var yj);
-                if ((yi > py) != (yj > py) && px < (xj - xi) * (py - yi) / (yj - yi) + xi) inside = !inside;
-            }
-            return inside;
-        }
-
         /// <summary>Refines a parameter pair on the surface to the point nearest the test point, from a grid start.</summary>
         internal static void SurfaceClosest(Surface srf, Point3d test, out double s, out double t, out Point3d best)
         {

@@ -12,9 +12,6 @@ public class SweepOneRail
     public bool ClosedSweep { get; set; }
     public bool GlobalShapeBlending { get; set; }
     public int MiterType { get; set; }
-    public void SetToRoadlikeTop() => m_up = Vector3d.ZAxis;
-    public void SetToRoadlikeFront() => m_up = Vector3d.YAxis;
-    public void SetToRoadlikeRight() => m_up = Vector3d.XAxis;
     public void SetRoadlikeUpDirection(Vector3d up) => m_up = up;
     public Brep[] PerformSweep(Curve rail, Curve crossSection) => PerformSweep(rail, new[] { crossSection });
     public Brep[] PerformSweep(Curve rail, IEnumerable<Curve> crossSections) => BrepStandInMembers.Sweep1(rail, crossSections.ToList(), m_up, ClosedSweep, SweepTolerance);
@@ -25,7 +22,6 @@ public class SweepTwoRail
     public double AngleToleranceRadians { get; set; } = 0.0174532925199433;
     public double SweepTolerance { get; set; } = StandInGeo.Tol;
     public bool ClosedSweep { get; set; }
-    public bool MaintainHeight { get; set; }
     public Brep[] PerformSweep(Curve rail1, Curve rail2, Curve crossSection) => PerformSweep(rail1, rail2, new[] { crossSection });
     public Brep[] PerformSweep(Curve rail1, Curve rail2, IEnumerable<Curve> crossSections) => BrepStandInMembers.Sweep2(rail1, rail2, crossSections.ToList(), ClosedSweep, SweepTolerance);
 }
