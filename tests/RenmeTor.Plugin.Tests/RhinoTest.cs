@@ -47,6 +47,14 @@ namespace RenmeTor.Plugin.Tests
             return RhinoDoc.CreateHeadless(null);
         }
 
+        /// <summary>A new document in metres.</summary>
+        public static RhinoDoc MetreDoc()
+        {
+            var doc = NewDoc();
+            doc.ModelUnitSystem = Rhino.UnitSystem.Meters;
+            return doc;
+        }
+
         /// <summary>Runs a command line (command name, then the answers to its prompts) and returns what it printed.</summary>
         public static string Run(string commandLine)
         {

@@ -10,13 +10,6 @@ namespace RenmeTor.Plugin.Tests
     /// <summary>The architecture commands (issue 6), typed through RunScript on documents in metres (millimetres where units matter).</summary>
     public class ArchitectureTests
     {
-        static RhinoDoc MetreDoc()
-        {
-            var doc = RhinoTest.NewDoc();
-            doc.ModelUnitSystem = UnitSystem.Meters;
-            return doc;
-        }
-
         /// <summary>The objects the command added (those not in the document before).</summary>
         static RhinoObject[] Added(RhinoDoc doc, params Guid[] input) => doc.Objects.Where(o => !input.Contains(o.Id)).ToArray();
         static BoundingBox Box(GeometryBase g) => g.GetBoundingBox(true);
@@ -25,7 +18,7 @@ namespace RenmeTor.Plugin.Tests
         [Fact]
         public void RsRailingPutsAPostAtEverySpacingUnderAHandrailOnAGlassBase()
         {
-            var doc = MetreDoc();
+            var doc = RhinoTest.MetreDoc();
             var line = doc.Objects.AddLine(new Point3d(0, 0, 0), new Point3d(10, 0, 0));
             RhinoTest.Run("_rsRailing RailingType=GlassRailing01 Height=1.1 Spacing=2.5 " + line + " _Enter");
             var added = Added(doc, line);
@@ -41,7 +34,7 @@ namespace RenmeTor.Plugin.Tests
         [Fact]
         public void RsRailingGlassPanelsFillEachSpanAndShareOneMaterial()
         {
-            var doc = MetreDoc();
+            var doc = RhinoTest.MetreDoc();
             var line = doc.Objects.AddLine(new Point3d(0, 0, 0), new Point3d(10, 0, 0));
             RhinoTest.Run("_rsRailing RailingType=GlassRailing02 " + line + " _Enter");
             RhinoTest.Run("_rsRailing " + line + " _Enter");                          // the type is remembered; the material is reused
@@ -57,7 +50,7 @@ namespace RenmeTor.Plugin.Tests
         [Fact]
         public void RsDoubleFlightStairsBuildsTwoFlightsALandingAndRailsFromThePickedPoints()
         {
-            var doc = MetreDoc();
+            var doc = RhinoTest.MetreDoc();
             Rhino.Display.DisplayPipeline.Drawn.Clear();
             RhinoTest.Run("_rsDoubleFlightStairs 5,0,0 5,10,0 FloorHeight=3 StepHeight=0.15 StepDepth=0.28 FlightWidth=1.2 LandingLength=1.2 GapWidth=0.1 BottomHeight=0.2 HandrailHeight=0.9 _Enter");
             var added = Added(doc);
@@ -74,7 +67,7 @@ namespace RenmeTor.Plugin.Tests
         [Fact]
         public void RsDoubleFlightStairsRoundsAnOddRiserCountUpSoTheFlightsSplitEvenly()
         {
-            var doc = MetreDoc();
+            var doc = RhinoTest.MetreDoc();
             RhinoTest.Run("_rsDoubleFlightStairs 0,0,0 10,0,0 StepHeight=0.2 _Enter");   // 3 / 0.2 = 15 risers -> 16, 8 a flight
             Assert.Equal(7 * 0.28, Landing(Added(doc)).Min.X, 6);
         }
@@ -88,7 +81,7 @@ namespace RenmeTor.Plugin.Tests
         [Fact]
         public void RsStairByStepsLiftsEachPieceOfTheFloorOneRiserMoreAlongTheGuide()
         {
-            var doc = MetreDoc();
+            var doc = RhinoTest.MetreDoc();
             var ids = new[]
             {
                 doc.Objects.AddBrep(Brep.CreateFromCornerPoints(new Point3d(0, 0, 0), new Point3d(6, 0, 0), new Point3d(6, 2, 0), new Point3d(0, 2, 0), 0.001)),
@@ -107,7 +100,7 @@ namespace RenmeTor.Plugin.Tests
         [Fact]
         public void RsFadingStairTweensTheStepsBetweenTheTwoCurvesIntoOneSurface()
         {
-            var doc = MetreDoc();
+            var doc = RhinoTest.MetreDoc();
             var a = doc.Objects.AddLine(new Point3d(0, 0, 0), new Point3d(10, 0, 0));
             var b = doc.Objects.AddLine(new Point3d(0, 5, -3), new Point3d(10, 5, -3));
             RhinoTest.Run("_rsFadingStair StepNum=12 Position=Middle " + a + " " + b);
@@ -121,7 +114,7 @@ namespace RenmeTor.Plugin.Tests
         [Fact]
         public void RsFadingStairVerticalSweepsAndLoftsEachStep()
         {
-            var doc = MetreDoc();
+            var doc = RhinoTest.MetreDoc();
             var a = doc.Objects.AddLine(new Point3d(0, 0, 0), new Point3d(10, 0, 0));
             var b = doc.Objects.AddLine(new Point3d(0, 5, -3), new Point3d(10, 5, -3));
             RhinoTest.Run("_rsFadingStairVertical " + a + " " + b + " 3");
@@ -133,7 +126,7 @@ namespace RenmeTor.Plugin.Tests
         [Fact]
         public void RsAutoParkingLaysSpotsAlongTheEdgesAndInAGridKeepingClearOfTheEntrance()
         {
-            var doc = MetreDoc();
+            var doc = RhinoTest.MetreDoc();
             var lot = doc.Objects.AddPolyline(new[] { new Point3d(0, 0, 0), new Point3d(40, 0, 0), new Point3d(40, 30, 0), new Point3d(0, 30, 0), new Point3d(0, 0, 0) });
             string printed = RhinoTest.Run("_rsAutoParking " + lot + " 20,-3,0 _Enter 0,0,0 10,0,0");
             var added = Added(doc, lot);
@@ -155,7 +148,7 @@ namespace RenmeTor.Plugin.Tests
         [Fact]
         public void RsSpiralStairStepTypeWindsOneTreadPerRiserRoundTheTurn()
         {
-            var doc = MetreDoc();
+            var doc = RhinoTest.MetreDoc();
             RhinoTest.Run("_rsSpiralStair 0,0,0 Type=Step TurnCount=1 FloorHeight=4 StepThickness=0.15 radius=1.5 StepWidth=1.5 _Enter");
             var added = Added(doc);
             var treads = added.Take(26).Select(o => Box(o.Geometry)).ToArray();   // 4 / 0.15 = 26 risers, then 2 side plates and 2 rails
@@ -173,7 +166,7 @@ namespace RenmeTor.Plugin.Tests
         [Fact]
         public void RsZigZagRampRaisesAHandrailWallAlongEachSideOfThePath()
         {
-            var doc = MetreDoc();
+            var doc = RhinoTest.MetreDoc();
             var path = doc.Objects.AddPolyline(new[] { new Point3d(0, 0, 0), new Point3d(10, 0, 1), new Point3d(10, 6, 2), new Point3d(0, 6, 3) });
             RhinoTest.Run("_rsZigZagRamp Style=Left RampWidth=2 HandrailHeight=1.1 " + path + " _Enter");
             var added = Added(doc, path).Select(o => Box(o.Geometry)).ToArray();
@@ -193,7 +186,7 @@ namespace RenmeTor.Plugin.Tests
         [Fact]
         public void RsRoadLineMarksTheRoadBetweenTheTwoEdgesJustAboveIt()
         {
-            var doc = MetreDoc();
+            var doc = RhinoTest.MetreDoc();
             var a = doc.Objects.AddLine(new Point3d(0, 0, 0), new Point3d(100, 0, 0));
             var b = doc.Objects.AddLine(new Point3d(0, 14, 0), new Point3d(100, 14, 0));
             RhinoTest.Run("_rsRoadLine RoadWidth=3.5 道路中心类型=0 " + a + " " + b + " _Enter");
@@ -221,7 +214,7 @@ namespace RenmeTor.Plugin.Tests
         [Fact]
         public void RsRoadGeneratorPavesTheArmsAndRoundsTheCornersOfACrossing()
         {
-            var doc = MetreDoc();
+            var doc = RhinoTest.MetreDoc();
             var first = doc.Objects.AddLine(new Point3d(-200, 0, 0), new Point3d(200, 0, 0));
             var second = doc.Objects.AddLine(new Point3d(0, -100, 0), new Point3d(0, 100, 0));
             RhinoTest.Run("_rsRoadGenerator Width=30 " + first + " _Enter Width=20 " + second + " _Enter _Enter");   // no third-level road
@@ -238,7 +231,7 @@ namespace RenmeTor.Plugin.Tests
         [Fact]
         public void RsEscalatorTakesTheBaseLineThenNeedsItsDialogWhichCannotOpenHere()
         {
-            var doc = MetreDoc();
+            var doc = RhinoTest.MetreDoc();
             var line = doc.Objects.AddLine(new Point3d(0, 0, 0), new Point3d(10, 0, 0));
             string printed = RhinoTest.Run("_rsEscalator " + line);
             Assert.Contains("Platform instance is null", printed);                       // the Eto dialog: no Eto platform is served
@@ -248,7 +241,7 @@ namespace RenmeTor.Plugin.Tests
         [Fact]
         public void RsEscalatorBuiltFromTheDialogValuesRisesTheFloorHeightAtItsAngle()
         {
-            var doc = MetreDoc();
+            var doc = RhinoTest.MetreDoc();
             var args = new RenmeTor.Architectrue.rsEscalatorArgs();                     // what the dialog opens with and returns on Generate
             Assert.True(args.IsValid);
             var parts = RenmeTor.Architectrue.rsEscalator.EscalatorGenarator(new Line(0, 0, 0, 10, 0, 0), args.FloorHeigt, args.PitDepth, args.PlatformLength, args.EscalatorWidth, args.EscalatorAngle);

@@ -9,20 +9,12 @@ namespace RenmeTor.Plugin.Tests
 {
     public class DraftingTests
     {
-        static RhinoDoc MetreDoc()
-        {
-            var doc = RhinoTest.NewDoc();
-            doc.ModelUnitSystem = UnitSystem.Meters;
-            doc.ModelAbsoluteTolerance = 0.001;
-            return doc;
-        }
-
         static BoundingBox Box(RhinoObject o) { return o.Geometry.GetBoundingBox(true); }
 
         [Fact]
         public void DiagramArrowAddsAGroupedShaftAndHead()
         {
-            var doc = MetreDoc();
+            var doc = RhinoTest.MetreDoc();
             Rhino.Display.DisplayPipeline.Drawn.Clear();
             RhinoTest.Run("_rsDiagramArrow Location=End Arrowhead=Triangle LineStyle=Continue Width=1 HeadSize=3 0,0,0 10,0,0 _Enter");
             Assert.Contains(Rhino.Display.DisplayPipeline.Drawn, d => d.Kind == "BrepShaded" && d.Geometry.GetBoundingBox(true).Max.X > 14);   // the preview, head at the picked end point
@@ -62,7 +54,7 @@ namespace RenmeTor.Plugin.Tests
         [Fact]
         public void SectionBoxAddsHiddenClippersAndAFrameThatTakesThemAlongWhenDeleted()
         {
-            var doc = MetreDoc();
+            var doc = RhinoTest.MetreDoc();
             RhinoTest.Run("_rsSectionBox 0,0,0 10,5,0 3");
             var clippers = doc.Objects.GetObjectList(All).Where(o => o.Geometry is ClippingPlaneSurface).ToList();
             var frame = doc.Objects.GetObjectList(All).Where(o => o.Geometry is Curve).ToList();
@@ -82,7 +74,7 @@ namespace RenmeTor.Plugin.Tests
         [Fact]
         public void PlaceObjsOnCrvMovesTheObjectsBaseOntoTheCurvePoint()
         {
-            var doc = MetreDoc();
+            var doc = RhinoTest.MetreDoc();
             var box = doc.Objects.AddBrep(Brep.CreateFromBox(new BoundingBox(new Point3d(0, 0, 2), new Point3d(1, 2, 4))));
             var crv = doc.Objects.AddLine(new Point3d(0, 0, 0), new Point3d(10, 0, 0));
             var pt = doc.Objects.AddPoint(new Point3d(5, 0, 0));
@@ -96,7 +88,7 @@ namespace RenmeTor.Plugin.Tests
         [Fact]
         public void LoftCurvesPairsLoftsEachCurveWithTheNextOne()
         {
-            var doc = MetreDoc();
+            var doc = RhinoTest.MetreDoc();
             var ids = new[] { 0, 1, 3 }.Select(y => doc.Objects.AddLine(new Point3d(0, y, 0), new Point3d(4, y, y))).ToList();
             RhinoTest.Run("_rsLoftCurvesPairs " + string.Join(" ", ids) + " _Enter");
             var breps = doc.Objects.Select(o => o.Geometry).OfType<Brep>().ToList();
@@ -109,7 +101,7 @@ namespace RenmeTor.Plugin.Tests
         [Fact]
         public void SectionSweepBakesThePreviewOnEnter()
         {
-            var doc = MetreDoc();
+            var doc = RhinoTest.MetreDoc();
             var rail = doc.Objects.AddLine(new Point3d(0, 0, 0), new Point3d(10, 0, 0));
             var sect = doc.Objects.AddLine(new Point3d(-1, 0, 0), new Point3d(1, 0, 0));
             Rhino.Display.DisplayPipeline.Drawn.Clear();
@@ -124,7 +116,7 @@ namespace RenmeTor.Plugin.Tests
         [Fact]
         public void AutoBoxMappingSetsChannelOneOnEnterAndRestoresOnEscape()
         {
-            var doc = MetreDoc();
+            var doc = RhinoTest.MetreDoc();
             var id = doc.Objects.AddMesh(BoxMesh(4, 2, 1));
             RhinoTest.Run($"_rsAutoBoxMapping {id} _Enter RotateX=0 RotateY=0 RotateZ=0 RandomOffset=0 Size=2 _Enter");
             var map = doc.Objects.FindId(id).GetTextureMapping(1);
@@ -142,7 +134,7 @@ namespace RenmeTor.Plugin.Tests
         [Fact]
         public void CirclePackingPushesOverlappingCirclesApartOnTheMesh()
         {
-            var doc = MetreDoc();
+            var doc = RhinoTest.MetreDoc();
             var mesh = doc.Objects.AddMesh(GridMesh(20, 4));
             var a = doc.Objects.AddPoint(new Point3d(10, 10, 3));
             var b = doc.Objects.AddPoint(new Point3d(10.5, 10, 3));
@@ -157,7 +149,7 @@ namespace RenmeTor.Plugin.Tests
         [Fact]
         public void DiagramArrowDashesThePathWithTheLicenceScaledWidth()
         {
-            var doc = MetreDoc();
+            var doc = RhinoTest.MetreDoc();
             RhinoTest.Run("_rsDiagramArrow Location=None LineStyle=Dash Width=1 LineScale=1 0,0,0 32,0,0 _Enter");
             var boxes = doc.Objects.Select(o => o.Geometry.GetBoundingBox(true)).OrderBy(b => b.Min.X).ToList();
             Assert.Equal(new[] { 0.0, 15, 30 }, boxes.Select(b => Math.Round(b.Min.X, 6)));
@@ -168,7 +160,7 @@ namespace RenmeTor.Plugin.Tests
         [Fact]
         public void DiagramArrowPutsOpenHeadsOnBothEnds()
         {
-            var doc = MetreDoc();
+            var doc = RhinoTest.MetreDoc();
             RhinoTest.Run("_rsDiagramArrow Location=Both Arrowhead=OpenV LineStyle=Continue Width=1 HeadSize=3 0,0,0 10,0,0 _Enter");
             var boxes = doc.Objects.Select(o => o.Geometry.GetBoundingBox(true)).ToList();
             Assert.Equal(3, boxes.Count);
@@ -179,7 +171,7 @@ namespace RenmeTor.Plugin.Tests
         [Fact]
         public void PlaceObjsOnCrvStandsTheObjectOnTheReferenceSurfaceNormal()
         {
-            var doc = MetreDoc();
+            var doc = RhinoTest.MetreDoc();
             var box = doc.Objects.AddBrep(Brep.CreateFromBox(new BoundingBox(new Point3d(0, 0, 2), new Point3d(1, 2, 4))));
             var crv = doc.Objects.AddLine(new Point3d(0, 0, 0), new Point3d(10, 0, 0));
             var pt = doc.Objects.AddPoint(new Point3d(5, 0, 0));
@@ -193,7 +185,7 @@ namespace RenmeTor.Plugin.Tests
         [Fact]
         public void SectionSweepRotate90TurnsTheSectionAboutTheRail()
         {
-            var doc = MetreDoc();
+            var doc = RhinoTest.MetreDoc();
             var rail = doc.Objects.AddLine(new Point3d(0, 0, 0), new Point3d(10, 0, 0));
             var sect = doc.Objects.AddLine(new Point3d(0, 0, 0), new Point3d(2, 0, 0));
             RhinoTest.Run($"_rsSectionSweep {rail} _Enter {sect} _Enter 0,0,0 RoadLike _Enter");
@@ -208,7 +200,7 @@ namespace RenmeTor.Plugin.Tests
         [Fact]
         public void AutoBoxMappingTurnsTheBrepsAxesByTheRotation()
         {
-            var doc = MetreDoc();
+            var doc = RhinoTest.MetreDoc();
             var id = doc.Objects.AddBrep(Brep.CreateFromBox(new BoundingBox(new Point3d(0, 0, 0), new Point3d(6, 2, 1))));
             RhinoTest.Run($"_rsAutoBoxMapping {id} _Enter RotateX=0 RotateY=0 RandomOffset=0 RotateZ=90 _Enter");
             Assert.True(doc.Objects.FindId(id).GetTextureMapping(1).TryGetMappingBox(out Plane plane, out _, out _, out _));

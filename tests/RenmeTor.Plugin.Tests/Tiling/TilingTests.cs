@@ -10,21 +10,13 @@ namespace RenmeTor.Plugin.Tests
 {
     public class TilingTests
     {
-        static RhinoDoc MetreDoc()
-        {
-            var doc = RhinoTest.NewDoc();
-            doc.ModelUnitSystem = UnitSystem.Meters;
-            doc.ModelAbsoluteTolerance = 0.001;
-            return doc;
-        }
-
         static Brep Quad(Point3d a, Point3d b, Point3d c, Point3d d) { return Brep.CreateFromCornerPoints(a, b, c, d, 0.001); }
 
 
         [Fact]
         public void TesselateNurbsMorphsTheQuadPanelsOntoTheSurface()
         {
-            var doc = MetreDoc();
+            var doc = RhinoTest.MetreDoc();
             var target = Quad(new Point3d(0, 0, 0), new Point3d(8, 0, 0), new Point3d(8, 6, 3), new Point3d(0, 6, 3));
             var id = doc.Objects.AddBrep(target);
             RhinoTest.Run($"_rsTesselateNurbs UDivideNum=4 VDivideNum=3 {id} QuadPanels");
@@ -42,7 +34,7 @@ namespace RenmeTor.Plugin.Tests
         [InlineData("RandomQuadPanels", false)]
         public void TesselateNurbsCoversAClosedSurfaceAcrossItsSeam(string pattern, bool piecesOnTheSeam)
         {
-            var doc = MetreDoc();
+            var doc = RhinoTest.MetreDoc();
             var cylinder = Brep.CreateFromCylinder(new Cylinder(new Circle(Plane.WorldXY, 3), 6), false, false);
             var id = doc.Objects.AddBrep(cylinder);
             RhinoTest.Run($"_rsTesselateNurbs UDivideNum=4 VDivideNum=3 {id} {pattern}");
@@ -57,7 +49,7 @@ namespace RenmeTor.Plugin.Tests
         [Fact]
         public void TileQuadNurbsBlendFlowsACopyOfAOntoEveryPanel()
         {
-            var doc = MetreDoc();
+            var doc = RhinoTest.MetreDoc();
             var p1 = doc.Objects.AddBrep(Quad(new Point3d(0, 0, 0), new Point3d(2, 0, 0), new Point3d(2, 2, 0), new Point3d(0, 2, 0)));
             var p2 = doc.Objects.AddBrep(Quad(new Point3d(5, 0, 0), new Point3d(7, 0, 0), new Point3d(7, 2, 2), new Point3d(5, 2, 2)));
             var baseSrf = doc.Objects.AddBrep(Quad(new Point3d(0, 0, 0), new Point3d(1, 0, 0), new Point3d(1, 1, 0), new Point3d(0, 1, 0)));
@@ -74,7 +66,7 @@ namespace RenmeTor.Plugin.Tests
         [Fact]
         public void TileQuadNurbsBlendTurnsThePanelNearestTheAttractorIntoB()
         {
-            var doc = MetreDoc();
+            var doc = RhinoTest.MetreDoc();
             var near = doc.Objects.AddBrep(Quad(new Point3d(0, 0, 0), new Point3d(2, 0, 0), new Point3d(2, 2, 0), new Point3d(0, 2, 0)));
             var far = doc.Objects.AddBrep(Quad(new Point3d(10, 0, 0), new Point3d(12, 0, 0), new Point3d(12, 2, 0), new Point3d(10, 2, 0)));
             var baseSrf = doc.Objects.AddBrep(Quad(new Point3d(0, 0, 0), new Point3d(1, 0, 0), new Point3d(1, 1, 0), new Point3d(0, 1, 0)));
@@ -92,7 +84,7 @@ namespace RenmeTor.Plugin.Tests
         [Fact]
         public void TileMeshBlendFitsTheUnitIntoEachFacesPrism()
         {
-            var doc = MetreDoc();
+            var doc = RhinoTest.MetreDoc();
             var target = doc.Objects.AddMesh(DraftingTests.GridMesh(2, 2));
             var refPoly = doc.Objects.AddPolyline(new[] { new Point3d(0, 0, 0), new Point3d(1, 0, 0), new Point3d(1, 1, 0), new Point3d(0, 1, 0), new Point3d(0, 0, 0) });
             var unit = DraftingTests.BoxMesh(0.5, 0.5, 0.5);
@@ -108,7 +100,7 @@ namespace RenmeTor.Plugin.Tests
         [Fact]
         public void BubbleLiftsTheInsideAndKeepsTheNakedEdgeFixed()
         {
-            var doc = MetreDoc();
+            var doc = RhinoTest.MetreDoc();
             var id = doc.Objects.AddMesh(DraftingTests.GridMesh(4, 4));
             RhinoTest.Run($"_rsBubble {id} 50");
             var m = (Mesh)doc.Objects.FindId(id).Geometry;
@@ -120,7 +112,7 @@ namespace RenmeTor.Plugin.Tests
         [Fact]
         public void BubbleMeshesABrepAtThePrecisionAndPutsTheMeshInItsPlace()
         {
-            var doc = MetreDoc();
+            var doc = RhinoTest.MetreDoc();
             var id = doc.Objects.AddBrep(Quad(new Point3d(0, 0, 0), new Point3d(4, 0, 0), new Point3d(4, 4, 0), new Point3d(0, 4, 0)));
             RhinoTest.Run($"_rsBubble {id} 0.5 50");
             var m = Assert.IsType<Mesh>(doc.Objects.FindId(id).Geometry);
@@ -131,7 +123,7 @@ namespace RenmeTor.Plugin.Tests
         [Fact]
         public void MembraneShrinksTowardTheAnchors()
         {
-            var doc = MetreDoc();
+            var doc = RhinoTest.MetreDoc();
             var mesh = DraftingTests.GridMesh(4, 4);
             mesh.Vertices.SetVertex(12, new Point3d(2, 2, 2));
             var id = doc.Objects.AddMesh(mesh);
@@ -153,14 +145,14 @@ namespace RenmeTor.Plugin.Tests
         [Fact]
         public void ThreeBodyDrawsTrailsAndASecondRunCancels()
         {
-            var doc = MetreDoc();
+            var doc = RhinoTest.MetreDoc();
             RhinoTest.Run("_rsThreeBody 0.03 3");
             for (int i = 0; i < 200 && Count<PolylineCurve>(doc) < 3; i++) Thread.Sleep(20);
             Assert.Equal(3, Count<Brep>(doc));
             Assert.Equal(9, Count<ArcCurve>(doc));
             Assert.Equal(3, Count<PolylineCurve>(doc));
 
-            var doc2 = MetreDoc();
+            var doc2 = RhinoTest.MetreDoc();
             RhinoTest.Run("_rsThreeBody 100 1000");
             Thread.Sleep(300);
             var printed = RhinoTest.Run("_rsThreeBody");
