@@ -53,10 +53,16 @@ namespace RenmeTor.Plugin.Tests.MeshCommands
             doc.ModelUnitSystem = Rhino.UnitSystem.Meters;
             var terrain = doc.Objects.AddMesh(Terrain());
             var curve = doc.Objects.AddCurve(Square(12));
+            var circle = doc.Objects.AddCurve(new ArcCurve(new Circle(new Point3d(20, 75, 12), 8)));
 
-            string printed = RhinoTest.Run("_rsTerrainEdit Mode=CutAndFill CutAndFillAngle=45 " + terrain + " " + curve + " _Enter");
+            string printed = RhinoTest.Run("_rsTerrainEdit Mode=CutAndFill CutAndFillAngle=30 " + terrain + " " + curve + " " + circle + " _Enter");
 
             Assert.Contains("mode=CutAndFill", printed);
+            // No triangle stands twice (a split triangle kept whole must not be added again).
+            var m = (Rhino.Geometry.Mesh)doc.Objects.FindId(terrain).Geometry;
+            var faces = m.Faces.Select(f => string.Join(";", new[] { f.A, f.B, f.C, f.D }.Distinct().Select(i => (Point3d)m.Vertices[i]).Select(p => p.ToString()).OrderBy(t => t)));
+            Assert.Equal(m.Faces.Count, faces.Distinct().Count());
+            Assert.Equal(12, HeightsAt(doc, terrain, 20, 75).Single(), 6);
             Assert.Equal(12, HeightsAt(doc, terrain, 50.7, 49.3).Single(), 6);
             Assert.Equal(12, HeightsAt(doc, terrain, 41, 59).Single(), 6);
             Assert.Equal(10 + 0.05 * 5 + 0.02 * 5, HeightsAt(doc, terrain, 5, 5).Single(), 6);

@@ -1325,12 +1325,12 @@ namespace RenmeTor.TerrainEdit.Geometry.MeshSplit
                 }
                 else
                 {
-                    AddTriangleFaceIfNonDegenerate(outMesh, a, b, c);
+                    if (AddTriangleFaceIfNonDegenerate(outMesh, a, b, c)) addedTris++;
                 }
             }
             else
             {
-                AddTriangleFaceIfNonDegenerate(outMesh, a, b, c);
+                if (AddTriangleFaceIfNonDegenerate(outMesh, a, b, c)) addedTris++;
             }
 
             // 最终兜底：确保至少保留原三角形（即便出现异常情况）
