@@ -14,6 +14,8 @@ namespace Rhino.PlugIns
         static readonly List<PlugIn> s_plugins = new List<PlugIn>();
         readonly List<Command> _commands = new List<Command>();
 
+        /// <summary>Rhino supplies Eto's platform before any plug-in loads.</summary>
+        static PlugIn() { Rhino.UI.HostEtoPlatform.Initialize(); }
         protected PlugIn() { s_plugins.Add(this); }
 
         public Assembly Assembly => GetType().Assembly;
