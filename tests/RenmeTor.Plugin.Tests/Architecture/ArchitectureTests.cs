@@ -228,33 +228,43 @@ namespace RenmeTor.Plugin.Tests
             Assert.Equal(2, added.SelectMany(o => o.Attributes.GetGroupList() ?? new int[0]).Distinct().Count());   // red and blue lines
         }
 
-        [Fact]
-        public void RsEscalatorTakesTheBaseLineThenNeedsItsDialogWhichCannotOpenHere()
+        /// <summary>The escalator's glass panels and its other parts in the order the command adds them (the pit band first, the steps last).</summary>
+        static (RhinoObject[] glass, Brep[] parts) Escalator(RhinoDoc doc, Guid line)
         {
-            var doc = RhinoTest.MetreDoc();
-            var line = doc.Objects.AddLine(new Point3d(0, 0, 0), new Point3d(10, 0, 0));
-            string printed = RhinoTest.Run("_rsEscalator " + line);
-            Assert.Contains("Platform instance is null", printed);                       // the Eto dialog: no Eto platform is served
-            Assert.Single(doc.Objects);
+            var added = Added(doc, line);
+            return (added.Where(o => MaterialName(doc, o) == "EscalatorGlass").ToArray(), added.Where(o => MaterialName(doc, o) == null).Select(o => (Brep)o.Geometry).ToArray());
         }
 
         [Fact]
-        public void RsEscalatorBuiltFromTheDialogValuesRisesTheFloorHeightAtItsAngle()
+        public void RsEscalatorRisesTheTypedFloorHeightAtTheTypedAngle()
         {
             var doc = RhinoTest.MetreDoc();
-            var args = new RenmeTor.Architectrue.rsEscalatorArgs();                     // what the dialog opens with and returns on Generate
-            Assert.True(args.IsValid);
-            var parts = RenmeTor.Architectrue.rsEscalator.EscalatorGenarator(new Line(0, 0, 0, 10, 0, 0), args.FloorHeigt, args.PitDepth, args.PlatformLength, args.EscalatorWidth, args.EscalatorAngle);
-            Assert.Equal(6, parts.Count);
+            var line = doc.Objects.AddLine(new Point3d(0, 0, 0), new Point3d(10, 0, 0));
+            RhinoTest.Run("_rsEscalator " + line + " 35 5 1.2 3 1.5");                    // the dialog: angle, floor height, pit depth, platform, width
+            var (glass, parts) = Escalator(doc, line);
+            Assert.Equal(6, parts.Length);
             var band = Box(parts[0]);
-            Assert.Equal(2 + 4 / Math.Tan(Math.PI / 6) + 2, band.Max.X, 6);             // platform, run of 4 m at 30 degrees, platform
-            Assert.Equal(new[] { -1.1, -0.6, 0.6, 4.0 }, new[] { band.Min.Z, band.Min.Y, band.Max.Y, band.Max.Z }.Select(v => Math.Round(v, 6)));
-            var glass = doc.Objects.Where(o => MaterialName(doc, o) == "EscalatorGlass").ToArray();
-            Assert.Equal(2, glass.Length);                                                  // the two balustrade panels, half a width either side
-            Assert.Equal(new[] { -0.55, 0.55 }, glass.Select(o => Math.Round(Box(o.Geometry).Center.Y, 6)).OrderBy(y => y));
-            Assert.Equal(2 * 27, parts[5].Faces.Count);                                    // a tread and a riser per 0.16 m (licence-scaled) of height
-            args.EscalatorAngle = 90;
-            Assert.False(args.IsValid);
+            Assert.Equal(3 + 5 / Math.Tan(35 * Math.PI / 180) + 3, band.Max.X, 6);          // platform, run of 5 m at 35 degrees, platform
+            Assert.Equal(new[] { -1.2, -0.75, 0.75, 5.0 }, new[] { band.Min.Z, band.Min.Y, band.Max.Y, band.Max.Z }.Select(v => Math.Round(v, 6)));
+            Assert.Equal(new[] { -0.7, 0.7 }, glass.Select(o => Math.Round(Box(o.Geometry).Center.Y, 6)).OrderBy(y => y));   // half a width either side
+            Assert.Equal(2 * 34, parts[5].Faces.Count);                                     // a tread and a riser per 0.16 m (licence-scaled) of height
+        }
+
+        [Fact]
+        public void RsEscalatorDialogHoldsTypedValuesToItsStepperLimitsAndEscapeAddsNothing()
+        {
+            var doc = RhinoTest.MetreDoc();
+            var line = doc.Objects.AddLine(new Point3d(0, 0, 0), new Point3d(10, 0, 0));
+            double floorHeight = RenmeTor.Architectrue.rsEscalator.Instance.FloorHeigt;     // what the dialog opens with
+            RhinoTest.Run("_rsEscalator " + line + " 80 abc 0 3 0.2");                       // above 60 degrees, not a number, under the limits
+            var band = Box(Escalator(doc, line).parts[0]);
+            Assert.Equal(3 + floorHeight / Math.Tan(Math.PI / 3) + 3, band.Max.X, 6);        // held at 60 degrees; the floor height kept
+            Assert.Equal(new[] { -0.1, -0.25, 0.25, floorHeight }, new[] { band.Min.Z, band.Min.Y, band.Max.Y, band.Max.Z }.Select(v => Math.Round(v, 6)));
+            int count = doc.Objects.Count;
+            string printed = RhinoTest.Run("_rsEscalator " + line + " 45 _Escape");
+            Assert.Contains("EscalateAngle(°) <60>", printed);                                // the last values are offered again
+            Assert.Equal(count, doc.Objects.Count);
+            Assert.Equal(60, RenmeTor.Architectrue.rsEscalator.Instance.EscalatorAngle);      // a cancelled dialog keeps them
         }
     }
 }
