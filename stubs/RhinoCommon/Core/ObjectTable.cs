@@ -56,6 +56,7 @@ namespace Rhino.DocObjects.Tables
         internal Guid AddObject(GeometryBase geometry, ObjectAttributes attributes)
         {
             if (geometry == null) return Guid.Empty;
+            RhinoCommonWallsAttributesExtensions.CarryUserDictionary(attributes);
             var attr = attributes != null ? attributes.Duplicate() : _doc.CreateDefaultAttributes();
             if (attr.LayerIndex < 0 || attr.LayerIndex >= _doc.Layers.Count) attr.LayerIndex = _doc.Layers.CurrentLayerIndex;
             var id = attr.ObjectId == Guid.Empty || _byId.ContainsKey(attr.ObjectId) ? Guid.NewGuid() : attr.ObjectId;

@@ -41,7 +41,7 @@ namespace Rhino.DocObjects
         public ObjectAttributes Attributes
         {
             get { return _attributes; }
-            set { if (value != null) { var id = Id; _attributes = value.Duplicate(); _attributes.ObjectId = id; } }
+            set { if (value != null) { RhinoCommonWallsAttributesExtensions.CarryUserDictionary(value); var id = Id; _attributes = value.Duplicate(); _attributes.ObjectId = id; } }
         }
         public ObjectType ObjectType => _geometry.ObjectType;
         public string Name { get { return _attributes.Name; } set { _attributes.Name = value; } }

@@ -9,10 +9,10 @@ using Rhino.Geometry;
 
 namespace Rhino.DocObjects
 {
-    /// <summary>ObjectAttributes.UserDictionary: kept beside the attributes; a hidden user string carries its key so a Duplicate() of the attributes starts from a copy of it.</summary>
+    /// <summary>ObjectAttributes.UserDictionary: kept beside the attributes, and reading it changes nothing. Once the document keeps a copy of attributes whose dictionary holds something, a hidden user string carries its key, so a Duplicate() of them starts from a copy of it.</summary>
     public static class RhinoCommonWallsAttributesExtensions
     {
-        const string KeyName = "\u0001UserDictionary";
+        internal const string KeyName = "\u0001UserDictionary";
         static readonly ConditionalWeakTable<ObjectAttributes, ArchivableDictionary> s_dicts = new ConditionalWeakTable<ObjectAttributes, ArchivableDictionary>();
         static readonly Dictionary<string, ArchivableDictionary> s_byKey = new Dictionary<string, ArchivableDictionary>();
 
@@ -27,13 +27,24 @@ namespace Rhino.DocObjects
                         if (s_dicts.TryGetValue(attributes, out var d)) return d;
                         var key = attributes.GetUserString(KeyName);
                         d = key != null && s_byKey.TryGetValue(key, out var src) ? Copy(src) : new ArchivableDictionary();
-                        key = Guid.NewGuid().ToString("N");
-                        attributes.SetUserString(KeyName, key);
-                        s_byKey[key] = d;
                         s_dicts.Add(attributes, d);
                         return d;
                     }
                 }
+            }
+        }
+
+        /// <summary>Called before the document keeps a copy of the attributes: a dictionary that holds something gets a hidden key of its own.</summary>
+        internal static void CarryUserDictionary(ObjectAttributes attributes)
+        {
+            lock (s_byKey)
+            {
+                if (attributes == null || !s_dicts.TryGetValue(attributes, out var d) || d.Count == 0) return;
+                var key = attributes.GetUserString(KeyName);
+                if (key != null && s_byKey.TryGetValue(key, out var kept) && ReferenceEquals(kept, d)) return;
+                key = Guid.NewGuid().ToString("N");
+                attributes.SetUserString(KeyName, key);
+                s_byKey[key] = d;
             }
         }
 
