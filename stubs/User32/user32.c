@@ -20,7 +20,3 @@ uint32_t GetWindowThreadProcessId(void *window, uint32_t *processId)
     if (processId) *processId = group > 0 ? (uint32_t)group : 0;
     return group > 0 ? (uint32_t)group : 0;
 }
-
-/* A window's paint cycle (the WebView2 control validates its area this way): there is no device context to draw on here. */
-void *BeginPaint(void *window, void *paint) { (void)window; (void)paint; return 0; }
-int EndPaint(void *window, const void *paint) { (void)window; (void)paint; return 1; }
