@@ -1,4 +1,5 @@
-// Stand-in of the image-generation service the AI render windows call (which can't be had here): a loopback HTTP server answering with an image made from the image it was sent.
+// Stand-in of the AI service the AI render and AI modeler windows call (which can't be had here): a loopback HTTP server answering
+// a render with an image made from the image it was sent, and a chat request with a plain script made from the prompt.
 using System;
 using System.Drawing;
 using System.Drawing.Imaging;
@@ -17,6 +18,7 @@ namespace RenmeTor.ImageService
     /// and a generic POST {prompt, image, reference, size} (data URLs, Bearer key) with {"image": base64}.
     /// The answer is the first image sent, toned towards the mean colour of the second one (the reference) when there is one,
     /// else to sepia, and scaled to the requested size ("1K" = 1024 px wide, "2K" = 2048, else kept).
+    /// A POST .../chat/completions {model, messages} (Bearer key) is answered with one choice: a script made from the last user message.
     /// </summary>
     public sealed class ImageServer
     {
@@ -76,10 +78,25 @@ namespace RenmeTor.ImageService
             }
             var auth = req.Headers["Authorization"] ?? "";
             if (!auth.StartsWith("Bearer ", StringComparison.OrdinalIgnoreCase)) return (401, Error(401, "missing Bearer key"));
+            if (req.Url.AbsolutePath.EndsWith("/chat/completions", StringComparison.OrdinalIgnoreCase))
+            {
+                var prompt = (string)(body["messages"] as JArray)?.LastOrDefault(m => (string)m["role"] == "user")?["content"];
+                if (string.IsNullOrWhiteSpace(prompt)) return (400, Error(400, "no user message"));
+                _log.WriteLine("chat: model " + body["model"] + ", prompt: " + prompt);
+                var choice = new { index = 0, finish_reason = "stop", message = new { role = "assistant", content = Script(prompt) } };
+                return (200, JsonConvert.SerializeObject(new { choices = new[] { choice } }));
+            }
             var image = (string)body["image"];
             if (string.IsNullOrWhiteSpace(image)) return (400, Error(400, "no image"));
             _log.WriteLine("generic: size " + body["size"] + ", prompt: " + body["prompt"]);
             return (200, JsonConvert.SerializeObject(new { image = Render(StripDataUrl(image), StripDataUrl((string)body["reference"]), (string)body["size"]) }));
+        }
+
+        /// <summary>A plain RhinoScriptSyntax script made from the prompt: the prompt as comment lines, then a text of it placed at the origin.</summary>
+        private static string Script(string prompt)
+        {
+            var comments = prompt.Replace("\r", "").Split('\n').Select(line => "# " + line);
+            return string.Join("\n", comments) + "\nimport rhinoscriptsyntax as rs\nrs.AddText(" + JsonConvert.ToString(prompt) + ", (0, 0, 0))\n";
         }
 
         private static string Error(int code, string message) => JsonConvert.SerializeObject(new { error = new { code, message } });
