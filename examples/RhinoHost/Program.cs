@@ -1,5 +1,6 @@
 using System;
 using System.IO;
+using Microsoft.Web.WebView2.WinForms;
 using Rhino;
 using Rhino.PlugIns;
 using Rhino.UI;
@@ -9,7 +10,8 @@ namespace RhinoHost
     /// <summary>
     /// The Rhino example host: opens a .3dm if one is named, loads the named plug-in assemblies as Rhino does
     /// (only a successful load creates their commands), then runs the typed command lines: the other arguments
-    /// first, then standard input. Prompts and windows that need more answers read them from standard input.
+    /// first, then standard input; while a window with a page is open, a line that is a JSON object is what the user does on
+    /// that page. Prompts and windows that need more answers read them from standard input.
     /// "_-SaveAs file.3dm" writes the document.
     /// Usage: mono RhinoHost.exe [model.3dm] [plugin.dll ...] ["command line" ...]
     /// </summary>
@@ -42,14 +44,20 @@ namespace RhinoHost
                 }
                 else lines.Add(arg);
             }
-            foreach (var line in lines) RhinoApp.RunScript(line, true);
+            foreach (var line in lines) Type(line);
             RhinoApp.RaiseIdle();
             string typed;
             while ((typed = Console.ReadLine()) != null)
             {
-                if (typed.Trim().Length > 0) RhinoApp.RunScript(typed, true);
+                if (typed.Trim().Length > 0) Type(typed);
             }
             return 0;
+        }
+
+        /// <summary>A typed line: a page message (a JSON object) goes to the page in front while a page window is open, any other line is a command line.</summary>
+        static void Type(string line)
+        {
+            if (!TypedPageInput.Type(line)) RhinoApp.RunScript(line, true);
         }
     }
 }
