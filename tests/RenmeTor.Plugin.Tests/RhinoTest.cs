@@ -1,5 +1,7 @@
 using System;
 using System.IO;
+using Microsoft.Web.WebView2.WinForms;
+using Newtonsoft.Json;
 using Rhino;
 using Rhino.PlugIns;
 using Xunit;
@@ -56,12 +58,17 @@ namespace RenmeTor.Plugin.Tests
         }
 
         /// <summary>Runs a command line (command name, then the answers to its prompts) and returns what it printed.</summary>
-        public static string Run(string commandLine)
+        public static string Run(string commandLine) => Printed(() => RhinoApp.RunScript(commandLine, true));
+
+        /// <summary>Types a page message as the host takes a typed line (what the user does on the page in front) and returns what was printed.</summary>
+        public static string Type(object pageMessage) => Printed(() => Assert.True(TypedPageInput.Type(JsonConvert.SerializeObject(pageMessage))));
+
+        static string Printed(Action action)
         {
             var old = Console.Out;
             var sw = new StringWriter();
             Console.SetOut(sw);
-            try { RhinoApp.RunScript(commandLine, true); }
+            try { action(); }
             finally { Console.SetOut(old); }
             old.Write(sw.ToString());
             return sw.ToString();

@@ -8,14 +8,16 @@ using System.Windows.Forms;
 using MyAiRenderPlugin;
 using Newtonsoft.Json.Linq;
 using RenmeTor.ImageService;
+using Rhino;
 using Rhino.Geometry;
+using Rhino.UI;
 using Xunit;
 
 namespace RenmeTor.Plugin.Tests
 {
     /// <summary>
-    /// The AI render and AI modeler windows. Their WebView2 pages can't load here (no runtime): the commands open the windows,
-    /// and the handlers the page messages reach are called as the forms' message switch calls them.
+    /// The AI render and AI modeler windows, run from their commands with typed page messages (the WebView2 stand-in's pages), against
+    /// the AI service stand-in; then the rules their handlers rest on, called as the forms' message switch calls them.
     /// </summary>
     public class AiWebFormTests
     {
@@ -36,41 +38,89 @@ namespace RenmeTor.Plugin.Tests
             }).GetAwaiter().GetResult();
         }
 
-        static string Printed(Action action)
+        // The image service stand-in on a free loopback port, answering while the action runs; returns what it logged.
+        static string WithService(Action<string> action)
         {
-            var old = Console.Out;
-            var sw = new StringWriter();
-            Console.SetOut(TextWriter.Synchronized(sw));
-            try { action(); } finally { Console.SetOut(old); }
-            old.Write(sw);
-            return sw.ToString();
+            var log = new StringWriter();
+            var server = new ImageServer(TextWriter.Synchronized(log));
+            var port = AiRenderOldTests.FreePort();
+            server.Start(port);
+            try { action("http://127.0.0.1:" + port + "/"); }
+            finally { server.Stop(); }
+            return log.ToString();
         }
 
-        static void OpensItsWindowOnce<TForm>(string command) where TForm : Form
+        // The typed answers of the dialogs the windows open (here: the file to save to), answered as the host answers them.
+        static void Typed(params string[] answers)
+        {
+            var typed = new System.Collections.Generic.Queue<string>(answers);
+            RhinoApp.HostInput = () => typed.Count > 0 ? typed.Dequeue() : null;
+            TypedWindowInput.Enable();
+        }
+
+        [Fact]
+        public void RsAiRenderCapturesRendersSavesTheImageAndTakesATemplatePrompt()
+        {
+            var doc = RhinoTest.NewDoc();
+            doc.Objects.AddLine(new Point3d(-20, -20, 0), new Point3d(20, 20, 0));
+            doc.Views.ActiveView.ActiveViewport.ZoomExtents();
+            var saved = Path.Combine(Path.GetTempPath(), "renmetor-airender-" + Guid.NewGuid().ToString("N") + ".png");
+            Typed(saved);
+            RhinoTest.Run("_rsAiRender");
+            var form = Application.OpenForms.OfType<AiRenderWebForm>().Single();
+            try
+            {
+                RhinoTest.Run("_rsAiRender");
+                Assert.Same(form, Application.OpenForms.OfType<AiRenderWebForm>().Single());
+                Assert.Contains("gets: {\"action\":\"capture\",\"payload\":{\"width\":1920,\"height\":1080,", RhinoTest.Type(new { action = "capture", resolutionIndex = 0, aspectRatio = "16:9" }));
+                var log = WithService(endpoint => Assert.Contains("\"width\":1024,\"height\":576}", RhinoTest.Type(new
+                {
+                    action = "render", apiKey = "k", base64 = "$capture.payload.base64", baseMime = "image/jpeg", prompt = "dusk", sizeParam = "1K",
+                    endpointBase = endpoint, endpointProtocol = "gemini", referenceBase64 = "", inpaint = false
+                })));
+                Assert.Contains("generateContent: 1 image(s), size 1K, prompt: dusk", log);
+
+                Assert.Contains("{\"ok\":true}", RhinoTest.Type(new { action = "save", base64 = "$render.payload.base64", suggestedName = "AI_Render" }));
+                using (var image = new Bitmap(saved))
+                {
+                    Assert.Equal(new Size(1024, 576), image.Size);
+                    Assert.Contains(Enumerable.Range(0, 1024).Select(x => image.GetPixel(x, 288)), c => c.GetBrightness() < 0.4f); // the model's line
+                }
+
+                Assert.Contains("Page: RenmeTor Prompt Templates", RhinoTest.Type(new { action = "openTemplateWindow" }));
+                Assert.Contains("RenmeTor AI Render gets: {\"action\":\"templateApply\",\"payload\":{\"prompt\":\"Aerial view\"}}", RhinoTest.Type(new { action = "templateSelect", prompt = "Aerial view" }));
+                Assert.DoesNotContain(Application.OpenForms.Cast<Form>(), f => f.Text == "RenmeTor Prompt Templates");
+            }
+            finally { form.Close(); File.Delete(saved); RhinoApp.HostInput = null; }
+        }
+
+        [Fact]
+        public void RsAIModelerGeneratesAScriptRunsItInRhinoAndSavesIt()
         {
             RhinoTest.NewDoc();
-            new System.Threading.Thread(() => VcStartupTests.PluginRun.AnswerQuestions("OK", 5)) { IsBackground = true }.Start();
-            var printed = RhinoTest.Run(command);
-            var form = Application.OpenForms.OfType<TForm>().Single();
-            form.Controls[0].Visible = false; // the WebView2 control: with no runtime it can't paint here
-            var more = new StringWriter();
-            var old = Console.Out;
-            Console.SetOut(TextWriter.Synchronized(more));
-            try { AiRenderOldTests.Pump(() => (printed + more).Contains("WebView2 初始化失败"), 5); }
-            finally { Console.SetOut(old); }
-            old.Write(more);
-            printed += more;
-            Assert.Contains("WebView2 初始化失败", printed);
-            RhinoTest.Run(command);
-            Assert.Same(form, Application.OpenForms.OfType<TForm>().Single());
-            form.Close();
+            var saved = Path.Combine(Path.GetTempPath(), "renmetor-aimodeler-" + Guid.NewGuid().ToString("N") + ".py");
+            Typed(saved);
+            RhinoTest.Run("_rsAIModeler");
+            var form = Application.OpenForms.OfType<AIModelerWebForm>().Single();
+            try
+            {
+                var log = WithService(endpoint => Assert.Contains("{\"script\":\"# a tower\\nimport rhinoscriptsyntax as rs\\nrs.AddText(", RhinoTest.Type(new
+                {
+                    action = "generate", apiKey = "k", prompt = "a tower", endpointBase = endpoint, model = "gpt-5.2", continuousChat = false
+                })));
+                Assert.Contains("chat: model gpt-5.2, prompt: a tower", log);
+
+                var printed = RhinoTest.Type(new { action = "execute", script = "$generate.payload.script" });
+                Assert.Contains("Command: -_RunPythonScript", printed);
+                Assert.Contains("(3 lines) not run", printed);
+                Assert.False(File.Exists(printed.Split('\n').Single(l => l.StartsWith("Python script to run: ")).Substring(22).Trim()));
+                Assert.Contains("{\"action\":\"execute\",\"payload\":{\"ok\":true}}", printed);
+
+                RhinoTest.Type(new { action = "save", script = "$generate.payload.script", suggestedName = "AI_Modeler" });
+                Assert.StartsWith("# a tower", File.ReadAllText(saved));
+            }
+            finally { form.Close(); File.Delete(saved); RhinoApp.HostInput = null; }
         }
-
-        [Fact]
-        public void RsAiRenderOpensItsWindowOnce() => OpensItsWindowOnce<AiRenderWebForm>("_rsAiRender");
-
-        [Fact]
-        public void RsAIModelerOpensItsWindowOnce() => OpensItsWindowOnce<AIModelerWebForm>("_rsAIModeler");
 
         [Fact]
         public void PagesAreInlinedAndSpeakTheFormsMessages()
@@ -169,17 +219,6 @@ namespace RenmeTor.Plugin.Tests
                 Environment.SetEnvironmentVariable("XDG_DATA_HOME", old);
                 if (Directory.Exists(data)) Directory.Delete(data, true);
             }
-        }
-
-        [Fact]
-        public void ExecuteHandsTheScriptToRhinosPythonAndRemovesIt()
-        {
-            RhinoTest.NewDoc();
-            var printed = Printed(() => Call(new AIModelerWebForm(), "HandleExecute", JObject.Parse("{ script: 'import rhinoscriptsyntax as rs\\nrs.AddPoint(1, 2, 3)' }")));
-            Assert.Contains("Command: -_RunPythonScript", printed);
-            Assert.Contains("(2 lines) not run", printed);
-            var file = printed.Split('\n').Single(l => l.StartsWith("Python script to run: ")).Substring(22).Trim();
-            Assert.False(File.Exists(file));
         }
 
         [Theory]

@@ -16,8 +16,8 @@ using Xunit;
 
 namespace RenmeTor.Plugin.Tests
 {
-    /// <summary>The library window and the page's messages as the form dispatches them (the WebView2 runtime is not here,
-    /// so the handlers are called as the dispatcher calls them, and their replies to the page are dropped).</summary>
+    /// <summary>The library window run from its command with typed page messages (the WebView2 stand-in's page); then rules of its
+    /// handlers, called as the form's message switch calls them (their replies to the page dropped).</summary>
     public class ModelLibraryWindowTests
     {
         static object Call(object target, string method, params object[] args)
@@ -37,86 +37,79 @@ namespace RenmeTor.Plugin.Tests
         }
 
         [Fact]
-        public void RsModelOpensOneLibraryWindowOnThePage()
+        public void RsModelChoosesALibraryListsItShowsAThumbnailAndPlacesAModel()
         {
-            RhinoTest.NewDoc();
+            var doc = RhinoTest.NewDoc();
+            string dir = Path.Combine(System.Environment.GetFolderPath(System.Environment.SpecialFolder.LocalApplicationData), "RenmeTor");
+            string config = Path.Combine(dir, "RhinoModelLibrary_Config.json");
+            var saved = new[] { config, Path.Combine(dir, "RenmeTor_GlobalConfig.json") }.ToDictionary(p => p, p => File.Exists(p) ? File.ReadAllText(p) : null);
+            string lib = Path.Combine(Path.GetTempPath(), "rsLib_" + Guid.NewGuid().ToString("N"));
+            string chairs = Path.Combine(lib, "Chairs");
+            string path = LibraryModel.Write(chairs, "lamp");
+            Directory.CreateDirectory(Path.Combine(chairs, "Modern"));
+            var typed = new Queue<string>(new[] { lib, "2,3,0" });
+            RhinoApp.HostInput = () => typed.Count > 0 ? typed.Dequeue() : null;
             TypedWindowInput.Enable();
-            string printed = RhinoTest.Run("_rsModel");
-            var form = Application.OpenForms.OfType<ModelLibraryWebForm>().Single();
             RhinoTest.Run("_rsModel");
+            var form = Application.OpenForms.OfType<ModelLibraryWebForm>().Single();
             try
             {
+                RhinoTest.Run("_rsModel");
                 Assert.Single(Application.OpenForms.OfType<ModelLibraryWebForm>());
-                Assert.True(form.Visible);
-                Assert.Contains("WebView2", printed); // the runtime is missing: the form says so
                 string html = (string)Call(form, "BuildWebUiHtml");
                 Assert.DoesNotContain("__INLINE", html);
                 Assert.Contains("body[data-theme=\"Dark\"]", html);
-                Assert.Contains("post('configLoad')", html);
+
+                Assert.Contains("gets: {\"action\":\"selectFolder\",\"payload\":{\"path\":\"" + lib + "\"}}", RhinoTest.Type(new { action = "selectFolder", payload = new { } }));
+                RhinoTest.Type(new { action = "configSave", payload = new { lastRoot = lib, viewMode = "list", sortMode = "name", recentRoots = new[] { lib }, theme = "dark" } });
+                Assert.Equal("list", (string)JObject.Parse(File.ReadAllText(config))["ViewMode"]);
+                Assert.Equal(lib, rsModel.Instance.Settings.GetString("MyModelLibPath", ""));
+                Assert.Contains("\"tree\":[{\"Name\":\"" + Path.GetFileName(lib) + "\",\"Path\":\"" + lib + "\",\"Children\":[{\"Name\":\"Chairs\"", RhinoTest.Type(new { action = "listFolderTree", payload = new { root = lib } }));
+                Assert.Contains("\"groups\":[{\"name\":\"Chairs\",\"path\":\"" + chairs + "\",\"files\":[{\"Name\":\"lamp.3dm\"", RhinoTest.Type(new { action = "listFilesByFolder", payload = new { root = lib } }));
+                Assert.Contains("\"folders\":[{\"name\":\"Modern\"", RhinoTest.Type(new { action = "listFolders", payload = new { path = chairs } }));
+                Assert.Contains("\"files\":[{\"name\":\"lamp.3dm\"", RhinoTest.Type(new { action = "listFiles", payload = new { path = chairs } }));
+
+                Assert.Contains("\"data\":\"iVBORw0KGgo", RhinoTest.Type(new { action = "thumbnail", payload = new { path } }));
+                var thumbs = Path.Combine(dir, "ModelLibraryThumbs");
+                using (var thumb = new Bitmap(Directory.GetFiles(thumbs, "*_" + File.GetLastWriteTimeUtc(path).Ticks + ".png").Single()))
+                {
+                    Assert.Equal(new Size(220, 180), thumb.Size);
+                    Assert.Equal(Color.FromArgb(35, 35, 38).ToArgb(), thumb.GetPixel(1, 1).ToArgb()); // letterbox
+                    Assert.Equal(Color.White.ToArgb(), thumb.GetPixel(110, 20).ToArgb()); // the preview's paper
+                }
+
+                RhinoTest.Type(new { action = "import", payload = new { path, root = lib } });
+                Assert.Equal(new Rhino.Geometry.Point3d(2, 3, 0), doc.Objects.OfType<InstanceObject>().Single().InsertionPoint);
+                Assert.Equal(FormWindowState.Normal, form.WindowState); // minimised for picking, restored when the import ended
+                Assert.True(Directory.Exists(Path.Combine(lib, "_TextureCache")));
             }
-            finally { form.Close(); }
+            finally
+            {
+                form.Close();
+                RhinoApp.HostInput = null;
+                foreach (var kv in saved) { if (kv.Value == null) File.Delete(kv.Key); else File.WriteAllText(kv.Key, kv.Value); }
+            }
         }
 
         [Fact]
-        public void ImportAndImportMultipleRunInsertAssetOnTheChosenModel()
+        public void ImportMultiplePlacesUntilNoPointIsLeftAndAMissingFileIsRefused()
         {
             var doc = RhinoTest.NewDoc();
             string lib = Path.Combine(Path.GetTempPath(), "rsLib_" + Guid.NewGuid().ToString("N"));
             string path = LibraryModel.Write(lib, "lamp");
-            var typed = new Queue<string>(new[] { "2,3,0", "5,0,0", "6,0,0" });
+            var typed = new Queue<string>(new[] { "5,0,0", "6,0,0" });
             RhinoApp.HostInput = () => typed.Count > 0 ? typed.Dequeue() : null;
             using (var form = NewForm())
             {
-                Call(form, "HandleImport", Message("import", new { path, root = lib }));
-                Assert.Equal(FormWindowState.Normal, form.WindowState); // minimised for picking, restored when the import ended
-                var placed = doc.Objects.OfType<InstanceObject>().Single();
-                Assert.Equal(new Rhino.Geometry.Point3d(2, 3, 0), placed.InsertionPoint);
-                Assert.True(Directory.Exists(Path.Combine(lib, "_TextureCache")));
-
                 Call(form, "HandleImportMultiple", Message("importMultiple", new { path, root = lib }));
-                Assert.Equal(3, doc.Objects.OfType<InstanceObject>().Count());
+                Assert.Equal(2, doc.Objects.OfType<InstanceObject>().Count());
 
                 Call(form, "HandleImport", Message("import", new { path = Path.Combine(lib, "none.3dm"), root = lib }));
-                Assert.Equal(3, doc.Objects.OfType<InstanceObject>().Count());
+                Assert.Equal(2, doc.Objects.OfType<InstanceObject>().Count());
             }
             RhinoApp.HostInput = null;
         }
 
-        [Fact]
-        public void ConfigSaveKeepsTheLibrarySettingsAndThumbnailsShowTheModel()
-        {
-            RhinoTest.NewDoc();
-            string dir = Path.Combine(System.Environment.GetFolderPath(System.Environment.SpecialFolder.LocalApplicationData), "RenmeTor");
-            string config = Path.Combine(dir, "RhinoModelLibrary_Config.json");
-            string global = Path.Combine(dir, "RenmeTor_GlobalConfig.json");
-            var saved = new[] { config, global }.ToDictionary(p => p, p => File.Exists(p) ? File.ReadAllText(p) : null);
-            string lib = Path.Combine(Path.GetTempPath(), "rsLib_" + Guid.NewGuid().ToString("N"));
-            try
-            {
-                using (var form = NewForm())
-                {
-                    Call(form, "SaveConfig", Message("configSave", new { lastRoot = lib, viewMode = "list", sortMode = "modified", recentRoots = new[] { lib, "/old" }, theme = "dark" }));
-                    var json = JObject.Parse(File.ReadAllText(config));
-                    Assert.Equal(lib, (string)json["LastRoot"]);
-                    Assert.Equal("list", (string)json["ViewMode"]);
-                    Assert.Equal(new[] { lib, "/old" }, json["RecentRoots"].ToObject<string[]>());
-                    Assert.Equal(lib, rsModel.Instance.Settings.GetString("MyModelLibPath", ""));
-                    Assert.Equal("Dark", (string)JObject.Parse(File.ReadAllText(global))["Theme"]);
-
-                    string data = (string)Call(form, "GetThumbnailBase64", LibraryModel.Write(lib, "vase"));
-                    using (var thumb = new Bitmap(new MemoryStream(Convert.FromBase64String(data))))
-                    {
-                        Assert.Equal(new Size(220, 180), thumb.Size);
-                        Assert.Equal(Color.FromArgb(35, 35, 38).ToArgb(), thumb.GetPixel(1, 1).ToArgb()); // letterbox
-                        Assert.Equal(Color.White.ToArgb(), thumb.GetPixel(110, 20).ToArgb()); // the preview's paper
-                    }
-                }
-            }
-            finally
-            {
-                foreach (var kv in saved) { if (kv.Value == null) File.Delete(kv.Key); else File.WriteAllText(kv.Key, kv.Value); }
-            }
-        }
         /// <summary>The folder tree the page gets (listFolderTree): sorted by name, texture caches left out.</summary>
         [Fact]
         public void TheFolderTreeLeavesOutTextureCaches()
