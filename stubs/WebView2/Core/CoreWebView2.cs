@@ -1,7 +1,7 @@
 // Stand-in of the WebView2 runtime's core API (Microsoft.Web.WebView2.Core): the browser (Edge) is not here, so a page is not
-// rendered and its script does not run. NavigateToString keeps the page and prints its title; each message the form posts to
-// the page is printed; a message the page's script would post is typed by the user (WinForms/TypedPageInput.cs) and raised
-// as WebMessageReceived.
+// rendered and its script does not run. NavigateToString makes it the page shown and prints its title; each message the form
+// posts to the page is printed; a message the page's script would post is typed by the user (WinForms/TypedPageInput.cs) and
+// raised as WebMessageReceived.
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -28,7 +28,7 @@ namespace Microsoft.Web.WebView2.Core
 
         public event EventHandler<CoreWebView2WebMessageReceivedEventArgs> WebMessageReceived;
 
-        /// <summary>Makes the HTML the page shown (nothing is rendered) and prints its title.</summary>
+        /// <summary>The HTML becomes the page shown (nothing is rendered; what an earlier page was sent is dropped); its title is printed.</summary>
         public void NavigateToString(string htmlContent)
         {
             var title = s_title.Match(htmlContent ?? "");
