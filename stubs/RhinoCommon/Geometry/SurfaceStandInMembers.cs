@@ -110,6 +110,8 @@ public static class SurfaceStandInMembers
             {
                 var f = b.Faces[0]; if (!f.TryGetPlane(out Plane pl, StandInGeo.T(tolerance))) continue;
                 var outer = f.OuterLoop.To3dCurve(); var inner = f.Loops.Where(l => l.LoopType == BrepLoopType.Inner).Select(l => l.To3dCurve()).ToList();
+                var toPlane = Transform.PlaneToPlane(pl, Plane.WorldXY);   // Rhino3dm's Hatch.Create takes the loops in plane coordinates
+                outer.Transform(toPlane); foreach (var c in inner) c.Transform(toPlane);
                 var h = Hatch.Create(pl, outer, inner, hatchPatternIndex, rotationRadians, scale); if (h != null) r.Add(h);
             }
             return r.ToArray();

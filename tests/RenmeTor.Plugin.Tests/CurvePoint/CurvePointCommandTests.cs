@@ -45,6 +45,8 @@ namespace RenmeTor.Plugin.Tests.CurvePoint
             Assert.Equal(2, areas.Count);
             Assert.Equal(1, areas[0], 6);
             Assert.Equal(4, areas[1], 6);
+            var moved = doc.Objects.Select(o => o.Geometry).OfType<Hatch>().Select(h => h.GetBoundingBox(true)).Single(b => b.Max.X - b.Min.X < 1.5);
+            Assert.Equal(5, moved.Min.X, 6); Assert.Equal(6, moved.Max.X, 6); Assert.Equal(0, moved.Min.Y, 6);   // on its face, away from the origin
         }
 
         [Fact]
