@@ -387,14 +387,26 @@ public static class BrepStandInMembers
         return srf == null ? new Brep[0] : new[] { Brep.CreateFromSurface(srf) };
     }
 
-    /// <summary>Two-rail sweep: each section scaled and turned so its ends run along both rails.</summary>
+    /// <summary>Two-rail sweep: each section scaled and turned so its ends run along both rails; the surface passes through each section where it touches the first rail.</summary>
     internal static Brep[] Sweep2(Curve rail1, Curve rail2, IList<Curve> shapes, bool closed, double tol)
     {
         tol = StandInGeo.T(tol);
         shapes = shapes.Where(s => s != null).ToList(); if (shapes.Count == 0 || rail1 == null || rail2 == null) return new Brep[0];
         StandInGeo.Sample(rail1, tol, out var p1, out _); StandInGeo.Sample(rail2, tol, out var p2, out _);
-        int n = Math.Min(400, Math.Max(Math.Max(p1.Count, p2.Count), 2));
-        var A = StandInGeo.Resample(rail1, n); var B = StandInGeo.Resample(rail2, n);
+        int n0 = Math.Min(400, Math.Max(Math.Max(p1.Count, p2.Count), 2));
+        double L1 = StandInGeo.Length(rail1), L2 = StandInGeo.Length(rail2);
+        // stations: the samples at equal normalized length, and each section's own place on the first rail
+        var place = shapes.Select(c =>
+        {
+            double t0 = StandInGeo.ClosestParameter(rail1, c.PointAtStart), t1 = StandInGeo.ClosestParameter(rail1, c.PointAtEnd);
+            double t = rail1.PointAt(t0).DistanceTo(c.PointAtStart) <= rail1.PointAt(t1).DistanceTo(c.PointAtEnd) ? t0 : t1;
+            return StandInGeo.Length(rail1, rail1.Domain.Min, t) / Math.Max(L1, 1e-12);
+        }).ToList();
+        var S = new List<double>();
+        foreach (var x in Enumerable.Range(0, n0).Select(i => (double)i / (n0 - 1)).Concat(place).OrderBy(x => x)) if (S.Count == 0 || x - S[S.Count - 1] > 1e-9) S.Add(x);
+        int n = S.Count;
+        var A = StandInGeo.LengthParameters(rail1, S.Select(x => x * L1).ToList()).Select(rail1.PointAt).ToList();
+        var B = StandInGeo.LengthParameters(rail2, S.Select(x => x * L2).ToList()).Select(rail2.PointAt).ToList();
         Plane Frame(int i, out double scale)
         {
             var x = B[i] - A[i]; scale = x.Length; x.Unitize();
@@ -405,16 +417,15 @@ public static class BrepStandInMembers
         var rows0 = Sections(shapes.ToList()); var at = new List<(double s, List<Point3d> loc)>();
         for (int k = 0; k < shapes.Count; k++)
         {
-            var c = shapes[k]; int bi = 0; double bd = double.MaxValue;
-            for (int i = 0; i < n; i++) { double d = Math.Min(A[i].DistanceTo(c.PointAtStart), A[i].DistanceTo(c.PointAtEnd)); if (d < bd) { bd = d; bi = i; } }
+            int bi = S.FindIndex(x => x >= place[k] - 1e-9);
             var f = Frame(bi, out double sc); sc = Math.Max(sc, 1e-12);
-            at.Add(((double)bi / (n - 1), rows0[k].Select(q => new Point3d((q - f.Origin) * f.XAxis / sc, (q - f.Origin) * f.YAxis / sc, (q - f.Origin) * f.ZAxis / sc)).ToList()));
+            at.Add((S[bi], rows0[k].Select(q => new Point3d((q - f.Origin) * f.XAxis / sc, (q - f.Origin) * f.YAxis / sc, (q - f.Origin) * f.ZAxis / sc)).ToList()));
         }
         at.Sort((a, b) => a.s.CompareTo(b.s));
         var rows = new List<List<Point3d>>();
         for (int i = 0; i < n; i++)
         {
-            double s = (double)i / (n - 1); int hi = at.FindIndex(a => a.s >= s); List<Point3d> loc;
+            double s = S[i]; int hi = at.FindIndex(a => a.s >= s); List<Point3d> loc;
             if (hi <= 0) loc = at[hi < 0 ? at.Count - 1 : 0].loc;
             else { var a = at[hi - 1]; var b = at[hi]; double f = (s - a.s) / Math.Max(b.s - a.s, 1e-12); loc = a.loc.Select((q, m) => q + (b.loc[m] - q) * f).ToList(); }
             var fr = Frame(i, out double sc);

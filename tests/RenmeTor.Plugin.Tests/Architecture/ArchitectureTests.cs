@@ -109,6 +109,14 @@ namespace RenmeTor.Plugin.Tests
             var box = Box(stair);
             Assert.Equal(new Point3d(0, 0, -3), box.Min, new PointComparer());
             Assert.Equal(new Point3d(10, 5, 0), box.Max, new PointComparer());
+
+            doc = RhinoTest.MetreDoc();                              // Left: the sections at the start, at 0.8 and at the end of straight rails
+            a = doc.Objects.AddLine(new Point3d(0, 0, 0), new Point3d(10, 0, 0));
+            b = doc.Objects.AddLine(new Point3d(0, 5, -3), new Point3d(10, 5, -3));
+            RhinoTest.Run("_rsFadingStair Position=Left " + a + " " + b);
+            box = Box(Assert.Single(Added(doc, a, b)).Geometry);
+            Assert.Equal(0, box.Min.X, 6);
+            Assert.Equal(10, box.Max.X, 6);                          // each strip runs the rails' whole length
         }
 
         [Fact]
