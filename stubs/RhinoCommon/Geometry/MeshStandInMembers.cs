@@ -29,18 +29,26 @@ public static class MeshStandInMembers
             double minX = q.Min(p => p.X), minY = q.Min(p => p.Y), span = Math.Max(q.Max(p => p.X) - minX, q.Max(p => p.Y) - minY) + 1;
             int n = q.Count;
             q.Add(new Point2d(minX - 20 * span, minY - 20 * span)); q.Add(new Point2d(minX + 40 * span, minY - 20 * span)); q.Add(new Point2d(minX - 20 * span, minY + 40 * span));
-            var tris = new List<int[]> { new[] { n, n + 1, n + 2 } };
+            var tris = new List<int[]> { new[] { n, n + 1, n + 2 } };   // counter-clockwise in the plane
             for (int i = 0; i < n; i++)
             {
-                var bad = tris.Where(t => InCircle(q[t[0]], q[t[1]], q[t[2]], q[i])).ToList();
-                var edgeCount = new Dictionary<(int, int), int>();
-                foreach (var t in bad) for (int k = 0; k < 3; k++) { var e = (Math.Min(t[k], t[(k + 1) % 3]), Math.Max(t[k], t[(k + 1) % 3])); edgeCount[e] = edgeCount.TryGetValue(e, out int c) ? c + 1 : 1; }
-                var badSet = new HashSet<int[]>(bad); tris.RemoveAll(badSet.Contains);
-                foreach (var e in edgeCount.Where(kv => kv.Value == 1).Select(kv => kv.Key))
+                var p = q[i]; double Side(int a, int b) => (q[b].X - q[a].X) * (p.Y - q[a].Y) - (q[b].Y - q[a].Y) * (p.X - q[a].X);
+                var badSet = new HashSet<int[]>(tris.Where(t => InCircle(q[t[0]], q[t[1]], q[t[2]], p)));
+                if (badSet.Count == 0) badSet.Add(tris.First(t => Side(t[0], t[1]) >= 0 && Side(t[1], t[2]) >= 0 && Side(t[2], t[0]) >= 0));
+                List<(int a, int b)> rim;
+                while (true)
                 {
-                    var a = q[e.Item1]; var b = q[e.Item2]; var p = q[i];
-                    tris.Add((b.X - a.X) * (p.Y - a.Y) - (b.Y - a.Y) * (p.X - a.X) > 0 ? new[] { e.Item1, e.Item2, i } : new[] { e.Item2, e.Item1, i });
+                    // the cavity's rim (edges of one removed triangle, counter-clockwise); points on one circle can leave the
+                    // in-circle test undecided, so the cavity grows over any rim edge the new point does not see from inside
+                    var sides = badSet.SelectMany(t => new[] { (t[0], t[1]), (t[1], t[2]), (t[2], t[0]) }).ToList();
+                    var inner = new HashSet<(int, int)>(sides);
+                    rim = sides.Where(e => !inner.Contains((e.Item2, e.Item1))).ToList();
+                    var hidden = rim.Where(e => Side(e.a, e.b) <= 0).Select(e => tris.FirstOrDefault(t => !badSet.Contains(t) && Enumerable.Range(0, 3).Any(k => t[k] == e.b && t[(k + 1) % 3] == e.a))).Where(t => t != null).ToList();
+                    if (hidden.Count == 0) break;
+                    foreach (var t in hidden) badSet.Add(t);
                 }
+                tris.RemoveAll(badSet.Contains);
+                foreach (var e in rim) tris.Add(new[] { e.a, e.b, i });
             }
             var m = new Mesh(); foreach (var p in P) m.Vertices.Add(p);
             foreach (var t in tris.Where(t => t.All(k => k < n))) m.Faces.AddFace(t[0], t[1], t[2]);

@@ -17,9 +17,9 @@ namespace RenmeTor.Plugin.Tests.MeshCommands
         public void TerrainTriangulatesTheContourPointsInPlan()
         {
             var doc = RhinoTest.NewDoc();
-            var ids = new[] { doc.Objects.AddCurve(Square(20, 0)), doc.Objects.AddCurve(Square(10, 5)), doc.Objects.AddCurve(Square(2, 10)) };
+            var ids = new[] { doc.Objects.AddCurve(Square(20, 0)), doc.Objects.AddCurve(new ArcCurve(new Circle(new Point3d(0, 0, 5), 10))), doc.Objects.AddCurve(Square(2, 10)) };
 
-            RhinoTest.Run("_rsTerrain " + string.Join(" ", ids) + " _Enter 4");
+            RhinoTest.Run("_rsTerrain " + string.Join(" ", ids) + " _Enter 4.1");   // 40 points on the outer square: its corners among them
 
             var t = (Rhino.Geometry.Mesh)doc.Objects.Single(o => o.Geometry is Rhino.Geometry.Mesh).Geometry;
             // Every vertex is a point of one of the contours, at that contour's height.
@@ -29,6 +29,9 @@ namespace RenmeTor.Plugin.Tests.MeshCommands
             t.FaceNormals.ComputeFaceNormals();
             Assert.All(Enumerable.Range(0, t.Faces.Count), i => Assert.True(t.FaceNormals[i].Z > 0));
             Assert.Single(t.GetNakedEdges());
+            Assert.True(t.IsManifold(true, out _, out _));                                    // points on one circle: no overlapping triangles
+            var v = t.Vertices;
+            Assert.Equal(1600, t.Faces.Sum(f => Math.Abs((v[f.B].X - v[f.A].X) * (v[f.C].Y - v[f.A].Y) - (v[f.B].Y - v[f.A].Y) * (v[f.C].X - v[f.A].X)) / 2), 6);   // the plan of the outer square
         }
 
         [Fact]
