@@ -40,8 +40,8 @@ namespace SmartWallPlugin
     public Brep SolveAndGenerate(Curve baseCurve, double width, double height, List<WallInfo> neighbors, out Curve finalLeft, out Curve finalRight, bool isPreview)
     {
       double tol = _doc.ModelAbsoluteTolerance;
-      // A positive offset gives the left side and a negative offset the right, each half the width
-      // from the base line on the world XY plane.
+      // A positive and a negative offset give the two sides (named left and right here), each half
+      // the width from the base line on the world XY plane.
       Curve leftCrv = baseCurve.Offset(Plane.WorldXY, width / 2.0, tol, CurveOffsetCornerStyle.Sharp)?[0];
       Curve rightCrv = baseCurve.Offset(Plane.WorldXY, -width / 2.0, tol, CurveOffsetCornerStyle.Sharp)?[0];
 

@@ -207,18 +207,19 @@ public static class CurveStandInMembers
         return NurbsCurve.Create(false, degree, pts);
     }
 
+    /// <summary>As Rhino: a positive distance goes to the right of the direction (tangent x plane normal): outward for a curve counter-clockwise about the normal.</summary>
     public static Curve[] Offset(this Curve curve, Plane plane, double distance, double tolerance, CurveOffsetCornerStyle cornerStyle)
     {
         if (distance == 0) return new[] { curve.DuplicateCurve() };
         if (curve.TryGetArc(out Arc arc, StandInGeo.T(tolerance) * 0.01) && arc.Plane.Normal.IsParallelTo(plane.Normal, 1e-6) != 0 && !(curve is PolylineCurve))
         {
-            double r = arc.Radius - distance * (arc.Plane.Normal * plane.Normal > 0 ? 1 : -1);
+            double r = arc.Radius + distance * (arc.Plane.Normal * plane.Normal > 0 ? 1 : -1);
             if (r <= 0) return new Curve[0];
             arc.Radius = r; if (curve.IsClosed) return new Curve[] { new ArcCurve(new Circle(arc.Plane, r)) };
             return new Curve[] { new ArcCurve(arc) };
         }
         StandInGeo.Sample(curve, tolerance, out var pts, out _);
-        var o = OffsetPolyline(pts, curve.IsClosed, plane, distance, cornerStyle, StandInGeo.T(tolerance));
+        var o = OffsetPolyline(pts, curve.IsClosed, plane, -distance, cornerStyle, StandInGeo.T(tolerance));
         var c = o == null ? null : StandInGeo.FromPoints(o);
         return c == null ? new Curve[0] : new[] { c };
     }
@@ -273,7 +274,7 @@ public static class CurveStandInMembers
         if (face.TryGetPlane(out Plane pl, StandInGeo.T(fittingTolerance)))
         {
             if (face.OrientationIsReversed) pl.Flip();
-            return curve.Offset(pl, distance, fittingTolerance, CurveOffsetCornerStyle.Sharp);
+            return curve.Offset(pl, -distance, fittingTolerance, CurveOffsetCornerStyle.Sharp);   // positive to the left, as the sampled path below
         }
         StandInGeo.Sample(curve, fittingTolerance, out var p, out var ts);
         var q = new List<Point3d>();

@@ -176,9 +176,9 @@ namespace RenmeTor.Plugin.Tests
         {
             var doc = RhinoTest.MetreDoc();
             var path = doc.Objects.AddPolyline(new[] { new Point3d(0, 0, 0), new Point3d(10, 0, 1), new Point3d(10, 6, 2), new Point3d(0, 6, 3) });
-            RhinoTest.Run("_rsZigZagRamp Style=Left RampWidth=2 HandrailHeight=1.1 " + path + " _Enter");
+            RhinoTest.Run("_rsZigZagRamp Style=Right RampWidth=2 HandrailHeight=1.1 " + path + " _Enter");
             var added = Added(doc, path).Select(o => Box(o.Geometry)).ToArray();
-            Assert.All(added, b => Assert.InRange(b.Min.Y, -1e-6, 6));              // all on the left of the path (inside the U)
+            Assert.All(added, b => Assert.InRange(b.Min.Y, -1e-6, 6));              // the path reversed, offset to its right: inside the U
             Assert.Equal(5, ((Brep)Added(doc, path)[0].Geometry).Faces.Count);      // the ramp: 3 runs and 2 corners joined
             Assert.Equal(new Point3d(10, 6, 3), added[0].Max, new PointComparer());
             var walls = added.Skip(1).OrderBy(b => b.Min.Y).ToArray();
@@ -187,8 +187,8 @@ namespace RenmeTor.Plugin.Tests
             Assert.Equal(new Point3d(0, 2, 0), walls[1].Min, new PointComparer());
             Assert.Equal(8, walls[1].Max.X, 6);
             doc.Objects.UnselectAll();
-            RhinoTest.Run("_rsZigZagRamp Style=Right " + path + " _Enter");
-            Assert.Contains(Added(doc, path), o => Box(o.Geometry).Min.Y < -1);     // reversed: on the other side
+            RhinoTest.Run("_rsZigZagRamp Style=Left " + path + " _Enter");
+            Assert.Contains(Added(doc, path), o => Box(o.Geometry).Min.Y < -1);     // not reversed: on the other side
         }
 
         [Fact]

@@ -23,14 +23,6 @@ namespace RenmeTor.Plugin.Tests
             return doc.Objects.AddPolyline(new[] { new Point3d(x0, -100, z0), new Point3d(x1, -100, z0), new Point3d(x1, -100, z1), new Point3d(x0, -100, z1), new Point3d(x0, -100, z0) });
         }
 
-        /// <summary>Where the code puts a part half the wall thickness behind the face y = -100: against that face's normal (its direction comes from the wall's loft).</summary>
-        static double MidY(RhinoDoc doc, Guid wall)
-        {
-            var face = ((Brep)doc.Objects.FindId(wall).Geometry).Faces.First(f => Math.Abs(f.PointAt(f.Domain(0).Mid, f.Domain(1).Mid).Y + 100) < 1e-6);
-            face.FrameAt(face.Domain(0).Mid, face.Domain(1).Mid, out var frame);
-            return -100 - 100 * frame.ZAxis.Y;
-        }
-
         static BoundingBox[] Added(RhinoDoc doc, params Guid[] input)
         {
             return doc.Objects.Where(o => !input.Contains(o.Id) && o.Geometry is Brep).Select(o => o.Geometry.GetBoundingBox(true)).ToArray();
@@ -43,13 +35,12 @@ namespace RenmeTor.Plugin.Tests
             var wall = SmartWall(doc);
             var outline = Outline(doc, 1000, 0, 2000, 2100);
             RhinoTest.Run("_rsDoor FrameWdith=50 DoorType=Single " + outline + " _Enter " + wall + " _Enter");
-            double mid = MidY(doc, wall);
             var cutter = WallInfo.FromObject(doc.Objects.FindId(wall)).InternalCutters.Single().GetBoundingBox(true);
             Assert.Equal(1000, cutter.Min.X, 6); Assert.Equal(2000, cutter.Max.X, 6); Assert.Equal(2100, cutter.Max.Z, 6);
-            Assert.Equal(220, cutter.Max.Y - cutter.Min.Y, 6);                               // 1.1 wall thicknesses from the face
-            Assert.Equal(-100, mid < -100 ? cutter.Max.Y : cutter.Min.Y, 6);
+            Assert.Equal(-100, cutter.Min.Y, 6); Assert.Equal(120, cutter.Max.Y, 6);         // from the face through the wall (1.1 thicknesses)
             var parts = Added(doc, wall, outline);
-            Assert.Contains(parts, b => Math.Abs(b.Min.Y - mid) < 1e-6 && Math.Abs(b.Max.Y - mid) < 1e-6 && b.Max.Z > 2000);   // the leaf, half a thickness in
+            Assert.All(parts, b => Assert.True(b.Min.Y >= -100 - 1e-6 && b.Max.Y <= 100 + 1e-6));                // frame, leaf and handles in the wall
+            Assert.Contains(parts, b => Math.Abs(b.Min.Y) < 1e-6 && Math.Abs(b.Max.Y) < 1e-6 && Math.Abs(b.Min.X - 1050) < 1e-6 && Math.Abs(b.Max.Z - 2050) < 1e-6);   // the leaf, inside the frame, at the wall's middle
             Assert.Equal(3, parts.Count(b => b.Max.X - b.Min.X < 150 && b.Min.Z > 1000 && b.Max.Z < 1200));       // handle: plate and two grips 1.1 m up
         }
 
@@ -60,8 +51,7 @@ namespace RenmeTor.Plugin.Tests
             var wall = SmartWall(doc);
             var outline = Outline(doc, 1000, 0, 2000, 2100);
             RhinoTest.Run("_rsDoor FrameWdith=50 DoorType=Double " + outline + " _Enter " + wall + " _Enter");
-            double mid = MidY(doc, wall);
-            var leaves = Added(doc, wall, outline).Where(b => Math.Abs(b.Max.Y - mid) < 1e-6 && Math.Abs(b.Min.Y - mid) < 1e-6 && b.Max.Z > 2000 && b.Min.Z < 1).ToList();
+            var leaves = Added(doc, wall, outline).Where(b => Math.Abs(b.Max.Y) < 1e-6 && Math.Abs(b.Min.Y) < 1e-6 && b.Max.Z > 2000 && b.Min.Z < 1).ToList();
             Assert.Equal(2, leaves.Count);                                                   // two equal leaves, split at the middle
             Assert.Contains(leaves, b => Math.Abs(b.Max.X - 1500) < 1e-6);
             Assert.Contains(leaves, b => Math.Abs(b.Min.X - 1500) < 1e-6);
@@ -84,11 +74,12 @@ namespace RenmeTor.Plugin.Tests
             var other = doc.Objects.AddBrep(Brep.CreateFromBox(new BoundingBox(3000, 200, 0, 6000, 400, 3000)));
             var outline = Outline(doc, 1000, 900, 2500, 2100);
             RhinoTest.Run("_rsWindow FrameWidth=50 FrameThick=50 竖向划分=1 横向划分=1 " + outline + " _Enter " + wall + " " + other + " _Enter");
-            double mid = MidY(doc, wall);
             var parts = Added(doc, wall, outline, other);
-            Assert.Contains(parts, b => Math.Abs(b.Max.Z - b.Min.Z - 600) < 1e-6);                               // the transom row, split at mid-height (1475..1525)
-            Assert.All(parts, b => Assert.True(b.Min.Y >= mid - 25 - 1e-6 && b.Max.Y <= mid + 25 + 1e-6));     // frame, mullions and glass half a thickness in
+            Assert.Contains(parts, b => Math.Abs(b.Min.Z - 1475) < 1e-6 && Math.Abs(b.Max.Z - 1525) < 1e-6 && Math.Abs(b.Min.X - 1050) < 1e-6);                // the transom at mid-height, between the frame's sides
+            Assert.All(parts, b => Assert.True(b.Min.Y >= -25 - 1e-6 && b.Max.Y <= 25 + 1e-6));                 // frame, mullions and glass at the wall's middle
             var glass = doc.Objects.Single(o => o.RenderMaterial != null);
+            var pane = glass.Geometry.GetBoundingBox(true);                                                     // inside the outline by the frame width
+            Assert.Equal(1050, pane.Min.X, 6); Assert.Equal(2450, pane.Max.X, 6); Assert.Equal(950, pane.Min.Z, 6); Assert.Equal(2050, pane.Max.Z, 6);
             Assert.Equal("RailingGlass", glass.RenderMaterial.Name);
             Assert.Equal(0.75, doc.Materials[glass.Attributes.MaterialIndex].Transparency, 6);
             Assert.Single(WallInfo.FromObject(doc.Objects.FindId(wall)).InternalCutters);
