@@ -324,6 +324,7 @@ namespace Rhino.Input.Custom
         readonly List<ObjRef> _objects = new List<ObjRef>();
         bool _preSelect = true, _deselectAllBefore = true, _clearOnEntry = true, _unselectOnExit = true;
         GetObjectGeometryFilter _customFilter;
+        int _minimum;
 
         public ObjectType GeometryFilter { get; set; } = ObjectType.AnyObject;
         public GeometryAttributeFilter GeometryAttributeFilter { get; set; }
@@ -340,7 +341,8 @@ namespace Rhino.Input.Custom
         public void SetCustomGeometryFilter(GetObjectGeometryFilter filter) { _customFilter = filter; }
         public virtual bool CustomGeometryFilter(RhinoObject rhObject, GeometryBase geometry, ComponentIndex componentIndex) { return true; }
         public void ClearObjects() { _objects.Clear(); }
-        public ObjRef Object(int index) { return _objects[index]; }
+        /// <summary>The picked object at the index; null past the picked objects.</summary>
+        public ObjRef Object(int index) { return index >= 0 && index < _objects.Count ? _objects[index] : null; }
         public ObjRef[] Objects() { return _objects.ToArray(); }
 
         bool Accepts(RhinoObject o)
@@ -353,9 +355,11 @@ namespace Rhino.Input.Custom
 
         public GetResult Get() { return GetMultiple(1, 1); }
 
-        /// <summary>Takes acceptable preselected objects, else object ids typed one per answer until _Enter or the maximum (0 = no maximum).</summary>
+        /// <summary>Takes acceptable preselected objects, else objects typed one per answer (an id, id@point, or a point: the
+        /// acceptable object nearest to it, as a click there picks) until _Enter with at least the minimum, or the maximum (0 = no maximum).</summary>
         public GetResult GetMultiple(int minimumNumber, int maximumNumber)
         {
+            _minimum = minimumNumber;
             if (_clearOnEntry) _objects.Clear();
             ObjectsWerePreselected = false;
             var doc = RhinoDoc.ActiveDoc;
@@ -373,9 +377,9 @@ namespace Rhino.Input.Custom
             while (true)
             {
                 var w = Ask();
-                if (w == null) return _result;
+                if (w == null) { if (_result == GetResult.NoResult) continue; return _result; }
                 var pick = Point3d.Unset; int at = w.IndexOf('@'); if (at > 0 && TryPoint(w.Substring(at + 1), Point3d.Unset, out pick)) w = w.Substring(0, at);
-                var o = Guid.TryParse(w, out var id) ? doc.Objects.FindId(id) : null;
+                var o = Guid.TryParse(w, out var id) ? doc.Objects.FindId(id) : TryPoint(w, Point3d.Unset, out pick) ? Nearest(doc, pick) : null;
                 if (!Accepts(o)) { Console.WriteLine(o == null ? "No object " + w + "." : "Object " + w + " is not acceptable here."); continue; }
                 if (_objects.Any(x => x.ObjectId == o.Id)) continue;
                 _objects.Add(new ObjRef(o) { _selectionPoint = pick });
@@ -385,7 +389,26 @@ namespace Rhino.Input.Custom
             }
         }
 
-        internal override bool OnEnter() { if (_objects.Count == 0) return false; _result = GetResult.Object; return true; }
+        /// <summary>The acceptable object nearest to a typed point (curves and points measured exactly, other objects by their bounding box).</summary>
+        RhinoObject Nearest(RhinoDoc doc, Point3d point)
+        {
+            double Distance(RhinoObject o)
+            {
+                if (o.Geometry is Curve c && c.ClosestPoint(point, out var t)) return c.PointAt(t).DistanceTo(point);
+                return o.Geometry.GetBoundingBox(true).ClosestPoint(point).DistanceTo(point);
+            }
+            return doc.Objects.Where(Accepts).OrderBy(Distance).FirstOrDefault();
+        }
+
+        /// <summary>_Enter ends the pick once the minimum is reached; with fewer picked the prompt asks again (none picked: cancel).</summary>
+        internal override bool OnEnter()
+        {
+            if (_objects.Count == 0) return false;
+            if (_objects.Count >= _minimum) { _result = GetResult.Object; return true; }
+            Console.WriteLine("Select " + (_minimum - _objects.Count) + " more.");
+            _result = GetResult.NoResult;
+            return true;
+        }
     }
 
     [Flags]

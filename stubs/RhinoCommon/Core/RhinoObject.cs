@@ -47,7 +47,8 @@ namespace Rhino.DocObjects
         public string Name { get { return _attributes.Name; } set { _attributes.Name = value; } }
         public bool IsDeleted { get; internal set; }
         public bool IsHidden => !_attributes.Visible || _attributes.Mode == ObjectMode.Hidden;
-        public bool IsLocked => _attributes.Mode == ObjectMode.Locked;
+        /// <summary>Locked itself or on a locked layer, as Rhino counts it (neither is offered at a pick).</summary>
+        public bool IsLocked => _attributes.Mode == ObjectMode.Locked || (Document?.Layers[_attributes.LayerIndex]?.IsLocked ?? false);
         public bool Visible => _attributes.Visible;
         public bool IsNormal => _attributes.Mode == ObjectMode.Normal && _attributes.Visible;
         /// <summary>Shown and on a visible layer.</summary>

@@ -104,11 +104,8 @@ namespace RenmeTor.Plugin.Tests
             var c1 = doc.Objects.AddBrep(Brep.CreateFromBox(new BoundingBox(1000, -500, 0, 2000, 500, 2100)));
             var c2 = doc.Objects.AddBrep(Brep.CreateFromBox(new BoundingBox(3000, -500, 0, 4000, 500, 2100)));
             RhinoTest.Run("_rsWall AddBoolean " + wall + " " + c1 + " " + c2 + " _Enter");
-            // The red copies of the holes appear during the command: the second one is selected as it appears (taken as preselected).
-            EventHandler<RhinoObjectEventArgs> pick = (s, e) => { if (e.TheObject.Attributes.ObjectColor.ToArgb() == System.Drawing.Color.Red.ToArgb() && e.TheObject.Geometry.GetBoundingBox(true).Min.X > 2500) e.TheObject.Select(true); };
-            RhinoDoc.AddRhinoObject += pick;
-            try { Assert.Contains("Removed 1 holes.", RhinoTest.Run("_rsWallRemoveHole " + wall)); }
-            finally { RhinoDoc.AddRhinoObject -= pick; }
+            // The red copies of the holes appear during the command, ids unknown beforehand: a typed point picks the one nearest to it, as a click there does.
+            Assert.Contains("Removed 1 holes.", RhinoTest.Run("_rsWallRemoveHole " + wall + " 3500,0,1000 _Enter"));
             var info = WallInfo.FromObject(doc.Objects.FindId(wall));
             Assert.Equal(1000, info.InternalCutters.Single().GetBoundingBox(true).Min.X, 6);
             Assert.Single(doc.Objects);                                     // the red copies are gone
