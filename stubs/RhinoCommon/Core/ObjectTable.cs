@@ -174,7 +174,8 @@ namespace Rhino.DocObjects.Tables
         }
         public Guid Transform(RhinoObject obj, Transform xform, bool deleteOriginal) { return obj == null ? Guid.Empty : Transform(obj.Id, xform, deleteOriginal); }
         public Guid Transform(ObjRef objref, Transform xform, bool deleteOriginal) { return objref == null ? Guid.Empty : Transform(objref.ObjectId, xform, deleteOriginal); }
-        public Guid TransformWithHistory(Guid objectId, Transform xform) { return Transform(objectId, xform, true); }
+        /// <summary>The stand-in records no history: as Rhino with history recording off, adds the transformed copy and keeps the original.</summary>
+        public Guid TransformWithHistory(Guid objectId, Transform xform) { return Transform(objectId, xform, false); }
         public Guid Duplicate(Guid objectId)
         {
             var o = FindId(objectId);

@@ -150,7 +150,7 @@ namespace RenmeTor.Plugin.Tests.CurvePoint
         }
 
         [Fact]
-        public void SprinkerMutiplePlacesAPickedObjectOnTheTarget()
+        public void SprinkerMutiplePlacesCopiesOfThePickedObjectsOnTheTarget()
         {
             var doc = RhinoTest.NewDoc();
             var target = AddPlane(doc, 10);
@@ -158,11 +158,12 @@ namespace RenmeTor.Plugin.Tests.CurvePoint
             doc.Objects.AddPoint(new Point3d(60, 50, 5));
             var ids = string.Join(" ", doc.Objects.Where(o => o.Geometry is Point).Select(o => o.Id));
 
-            RhinoTest.Run($"_rsSprinkerMutiple {ids} _Enter Count=1 {target} _Enter 1");
+            RhinoTest.Run($"_rsSprinkerMutiple {ids} _Enter Count=6 {target} _Enter 0.01");
 
+            Assert.Equal(2, Points(doc).Count(p => p.Z == 5));                 // the picked objects stay
             var placed = Points(doc).Where(p => p.Z < 1).ToList();
-            Assert.Single(placed);
-            Assert.True(Math.Abs(placed[0].Z) < 1e-9 && placed[0].X >= 0 && placed[0].X <= 10 && placed[0].Y >= 0 && placed[0].Y <= 10);
+            Assert.Equal(6, placed.Count);
+            Assert.All(placed, p => Assert.True(Math.Abs(p.Z) < 1e-9 && p.X >= 0 && p.X <= 10 && p.Y >= 0 && p.Y <= 10));
         }
     }
 }

@@ -72,14 +72,15 @@ namespace RenmeTor.Plugin.Tests
         }
 
         [Fact]
-        public void PlaceObjsOnCrvMovesTheObjectsBaseOntoTheCurvePoint()
+        public void PlaceObjsOnCrvPlacesACopyWithItsBaseOnTheCurvePoint()
         {
             var doc = RhinoTest.MetreDoc();
             var box = doc.Objects.AddBrep(Brep.CreateFromBox(new BoundingBox(new Point3d(0, 0, 2), new Point3d(1, 2, 4))));
             var crv = doc.Objects.AddLine(new Point3d(0, 0, 0), new Point3d(10, 0, 0));
             var pt = doc.Objects.AddPoint(new Point3d(5, 0, 0));
             RhinoTest.Run($"_rsPlaceObjsOnCrv {box} _Enter {crv} _Enter {pt} _Enter _Enter");
-            var bb = doc.Objects.FindId(box).Geometry.GetBoundingBox(true);
+            Assert.Equal(new Point3d(0, 0, 2), doc.Objects.FindId(box).Geometry.GetBoundingBox(true).Min);   // the picked object stays
+            var bb = doc.Objects.Single(o => o.Geometry is Brep && o.Id != box).Geometry.GetBoundingBox(true);
             Assert.Equal(0, bb.Min.Z, 6);
             Assert.Equal(5, bb.Center.X, 6); Assert.Equal(0, bb.Center.Y, 6);
             Assert.Equal(2, bb.Max.X - bb.Min.X, 6);   // turned a quarter: the 2 m side now runs along the curve
@@ -177,7 +178,7 @@ namespace RenmeTor.Plugin.Tests
             var pt = doc.Objects.AddPoint(new Point3d(5, 0, 0));
             var wall = doc.Objects.AddBrep(Brep.CreateFromCornerPoints(new Point3d(0, 1, 0), new Point3d(10, 1, 0), new Point3d(10, 1, 3), new Point3d(0, 1, 3), 0.001));
             RhinoTest.Run($"_rsPlaceObjsOnCrv {box} _Enter {crv} _Enter {pt} _Enter {wall} _Enter");
-            var bb = doc.Objects.FindId(box).Geometry.GetBoundingBox(true);
+            var bb = doc.Objects.Single(o => o.Geometry is Brep && o.Id != box && o.Id != wall).Geometry.GetBoundingBox(true);
             Assert.Equal(5, bb.Center.X, 6);
             Assert.Equal(-2, bb.Min.Y, 6); Assert.Equal(0, bb.Max.Y, 6);      // the box's height now runs along the wall's normal (0,-1,0)
         }

@@ -14,7 +14,7 @@ namespace RenmeTor.ObjChange
 {
     /// <summary>
     /// Scatters the picked objects onto curves: each reference point that lies on a curve receives
-    /// one randomly chosen object, moved (not copied) by a history-recording transform.
+    /// a transformed copy of one randomly chosen object (TransformWithHistory); the picked objects stay.
     /// </summary>
     public class rsPlaceObjsOnCrv : Command
     {
@@ -215,8 +215,8 @@ namespace RenmeTor.ObjChange
                             int randomIndex = GenerateRandomInteger(0, objsOnCrv.Count);
 
                             // Maps the object's base plane (bottom centre, world Z up) onto the
-                            // curve plane; because the object is moved, a later pick of the same
-                            // index moves it again from wherever it now sits.
+                            // curve plane; the picked object stays, so a later pick of the same
+                            // index places another copy from the same base point.
                             doc.Objects.TransformWithHistory(objsOnCrv[randomIndex], Transform.PlaneToPlane(
                                 new Plane(ptsOrigin[randomIndex], Vector3d.ZAxis), transformPlane));
                         }
