@@ -36,7 +36,14 @@ namespace Rhino.Display
             if (!updateTargetLocation && target.IsValid && target.DistanceTo(cameraLocation) > 0) Info.SetCameraDirection(target - cameraLocation);
             return true;
         }
-        public bool SetCameraDirection(Vector3d cameraDirection, bool updateTargetLocation) { return Info.SetCameraDirection(cameraDirection); }
+        /// <summary>Turns the camera; with updateTargetLocation the target moves onto the new line of sight, as far from the camera as it was.</summary>
+        public bool SetCameraDirection(Vector3d cameraDirection, bool updateTargetLocation)
+        {
+            var distance = Info.TargetPoint.IsValid ? Info.TargetPoint.DistanceTo(Info.CameraLocation) : 0;
+            if (!Info.SetCameraDirection(cameraDirection)) return false;
+            if (updateTargetLocation && distance > 0) Info.TargetPoint = Info.CameraLocation + Info.CameraDirection / Info.CameraDirection.Length * distance;
+            return true;
+        }
         public void SetCameraLocations(Point3d targetLocation, Point3d cameraLocation)
         {
             Info.SetCameraLocation(cameraLocation);

@@ -94,7 +94,7 @@ namespace RenmeTor.Plugin.Tests.CurvePoint
         }
 
         [Fact]
-        public void SetCameraStandsOnTheSurfaceAtEyeHeight()
+        public void SetCameraStandsOnTheSurfaceAtEyeHeightLookingAtTheTarget()
         {
             var doc = RhinoTest.NewDoc();
             var srf = AddPlane(doc, 10);
@@ -104,6 +104,7 @@ namespace RenmeTor.Plugin.Tests.CurvePoint
 
             Assert.Equal(new Point3d(5, 5, 1700), vp.CameraLocation);
             Assert.True(vp.CameraDirection.IsParallelTo(Vector3d.YAxis) == 1);
+            Assert.True((vp.CameraTarget - vp.CameraLocation).IsParallelTo(Vector3d.YAxis) == 1);   // the target moved onto the line of sight
             Assert.Equal(30, vp.Camera35mmLensLength, 6);
         }
 
