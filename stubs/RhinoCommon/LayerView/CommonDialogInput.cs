@@ -1,5 +1,6 @@
 // Stand-in host part: the user answering WinForms file and folder dialogs (Mono's SaveFileDialog/OpenFileDialog/FolderBrowserDialog windows) from the typed input.
 using System.Reflection;
+using System.Threading;
 using System.Windows.Forms;
 
 namespace Rhino.UI
@@ -15,7 +16,15 @@ namespace Rhino.UI
             if (a == null) { form.DialogResult = DialogResult.Cancel; return true; }
             if (owner is FolderBrowserDialog fb) { fb.SelectedPath = a; form.DialogResult = DialogResult.OK; return true; }
             ((ComboBox)typeof(FileDialog).GetField("fileNameComboBox", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(owner)).Text = a;
-            form.AcceptButton.PerformClick();
+            // Mono's dialog loads picture thumbnails on a thread that holds a lock while it waits for this (the window) thread,
+            // and closing the dialog takes that lock: the window's events run until the lock is free, and it is held through
+            // the close, so the dialog never waits on a thread that waits on it.
+            var view = typeof(FileDialog).GetField("mwfFileView", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(owner);
+            var thumbnails = view.GetType().GetField("thumbCreator", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(view);
+            var gate = thumbnails?.GetType().GetField("lockobject", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(thumbnails) ?? new object();
+            while (!Monitor.TryEnter(gate, 20)) Application.DoEvents();
+            try { form.AcceptButton.PerformClick(); }
+            finally { Monitor.Exit(gate); }
             return true;
         }
     }

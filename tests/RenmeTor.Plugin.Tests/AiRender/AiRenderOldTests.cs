@@ -1,5 +1,4 @@
 using System;
-using System.Collections.Generic;
 using System.Drawing;
 using System.IO;
 using System.Linq;
@@ -41,31 +40,14 @@ namespace RenmeTor.Plugin.Tests
             typeof(Control).GetMethod(handler, BindingFlags.NonPublic | BindingFlags.Instance).Invoke(button, new object[] { args });
         }
 
-        // The user at a file dialog: once it has settled, types the path into its file name box and presses its accept button (again, until it closes).
-        static void AnswerFileDialog(string title, string path)
+        // Presses the button; the file dialog it opens is answered by the host's answerer from the typed path.
+        static void PressAndType(Button button, string path)
         {
-            var timer = new Timer { Interval = 100 };
-            int seen = 0;
-            timer.Tick += (s, e) =>
-            {
-                var dialog = Application.OpenForms.Cast<Form>().FirstOrDefault(f => f.Visible && f.Text == title);
-                if (dialog == null) { if (seen > 0) timer.Dispose(); return; }
-                if (++seen < 3) return;
-                AllControls(dialog).OfType<ComboBox>().First(c => c.DropDownStyle != ComboBoxStyle.DropDownList).Text = path;
-                dialog.AcceptButton.PerformClick();
-            };
-            timer.Start();
+            RhinoApp.HostInput = () => { var p = path; path = null; return p; };
+            TypedWindowInput.Enable();
+            try { button.PerformClick(); }
+            finally { RhinoApp.HostInput = null; }
         }
-
-        // The host's answerer of modal windows from typed input (when a test on this thread enabled it) can't pick a file: paused while the user does.
-        static void WithoutTypedAnswers(Action action)
-        {
-            var timer = (Timer)typeof(TypedWindowInput).GetField("s_timer", BindingFlags.NonPublic | BindingFlags.Static).GetValue(null);
-            timer?.Stop();
-            try { action(); } finally { timer?.Start(); }
-        }
-
-        static IEnumerable<Control> AllControls(Control parent) => parent.Controls.Cast<Control>().SelectMany(c => new[] { c }.Concat(AllControls(c)));
 
         [Fact]
         public void CapturesRendersThroughTheServiceComparesReusesAndSaves()
@@ -98,8 +80,7 @@ namespace RenmeTor.Plugin.Tests
                 Assert.Equal(new Size(1920, 1080), captured.Size);
                 Assert.Equal("Captured: 1920x1080 (16:9)", status.Text);
 
-                AnswerFileDialog("Select Reference Image", refPath);
-                WithoutTypedAnswers(() => Find<Button>(form, "btnRefImage").PerformClick());
+                PressAndType(Find<Button>(form, "btnRefImage"), refPath);
                 Assert.Equal("Reference loaded: 40x30", status.Text);
 
                 Find<Button>(form, "btnRender").PerformClick();
@@ -117,10 +98,14 @@ namespace RenmeTor.Plugin.Tests
                 Press(Find<Button>(form, "btnCompare"), "OnMouseUp");
                 Assert.Same(result, preview.Image);
 
+                // Save As shown in the folder of the reference picture, as after browsing there (Mono's dialog opens in the folder it
+                // last showed): Mono loads the picture's thumbnail as the typed answer comes.
                 var saved = Path.Combine(dir, "render.png");
-                AnswerFileDialog("Save As", saved);
-                WithoutTypedAnswers(() => Find<Button>(form, "btnSaveFile").PerformClick());
-                Pump(() => File.Exists(saved), 5);
+                var config = typeof(Form).Assembly.GetType("System.Windows.Forms.MWFConfig");
+                var lastFolder = config.GetMethod("GetValue").Invoke(null, new object[] { "FileDialog", "LastFolder" });
+                config.GetMethod("SetValue").Invoke(null, new object[] { "FileDialog", "LastFolder", dir });
+                try { PressAndType(Find<Button>(form, "btnSaveFile"), saved); }
+                finally { config.GetMethod("SetValue").Invoke(null, new object[] { "FileDialog", "LastFolder", lastFolder }); }
                 using (var png = new Bitmap(saved)) Assert.Equal(new Size(1024, 576), png.Size);
 
                 Find<Button>(form, "btnUseResult").PerformClick();
