@@ -15,8 +15,18 @@ namespace RhinoHost
     /// </summary>
     public static class Program
     {
+        /// <summary>Ends the process with Run's exit code through Environment.Exit, as Rhino's exit does, without waiting for
+        /// the plug-in's background tasks: Mono's return from Main aborts the thread-pool threads, and one caught starting a
+        /// timer (the usage reporter's Task.Delay) makes Mono itself abort (exit 134).</summary>
         [STAThread]
         public static int Main(string[] args)
+        {
+            var code = Run(args);
+            Environment.Exit(code);
+            return code;
+        }
+
+        static int Run(string[] args)
         {
             RhinoApp.HostInput = Console.ReadLine;
             TypedWindowInput.Enable();
