@@ -109,7 +109,7 @@ namespace Rhino
                 if (!(g is InstanceReferenceGeometry reference)) return g;
                 var def = InstanceDefinitions.FindId(reference.ParentIdefId);
                 var id = def == null ? Guid.Empty : Definition(def);
-                return id == Guid.Empty ? null : new InstanceReferenceGeometry(id, reference.Xform);
+                return id == Guid.Empty ? null : Rhino.DocObjects.Tables.InstanceBoundingBox.Written(new InstanceReferenceGeometry(id, reference.Xform), reference.GetBoundingBox(false));
             }
             foreach (var def in InstanceDefinitions) Definition(def);
             foreach (var o in Objects)

@@ -56,6 +56,7 @@ namespace Rhino.DocObjects.Tables
         internal Guid AddObject(GeometryBase geometry, ObjectAttributes attributes)
         {
             if (geometry == null) return Guid.Empty;
+            geometry = InstanceBoundingBox.WithBox(_doc, geometry);
             RhinoCommonWallsAttributesExtensions.CarryUserDictionary(attributes);
             var attr = attributes != null ? attributes.Duplicate() : _doc.CreateDefaultAttributes();
             if (attr.LayerIndex < 0 || attr.LayerIndex >= _doc.Layers.Count) attr.LayerIndex = _doc.Layers.CurrentLayerIndex;
@@ -73,7 +74,7 @@ namespace Rhino.DocObjects.Tables
         {
             var old = FindId(objectId);
             if (old == null || geometry == null) return false;
-            var obj = RhinoObject.Create(_doc, geometry, old.Attributes.Duplicate(), objectId);
+            var obj = RhinoObject.Create(_doc, InstanceBoundingBox.WithBox(_doc, geometry), old.Attributes.Duplicate(), objectId);
             obj.RuntimeSerialNumber = ++_serial;
             obj._selected = old._selected;
             _items[_items.IndexOf(old)] = obj;

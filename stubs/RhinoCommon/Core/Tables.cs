@@ -254,7 +254,7 @@ namespace Rhino.DocObjects.Tables
             for (int i = 0; i < geo.Count; i++)
             {
                 if (geo[i] == null) continue;
-                var g = geo[i].Duplicate();
+                var g = InstanceBoundingBox.WithBox(_doc, geo[i].Duplicate());
                 g.Transform(move);
                 def._geometry.Add(g);
                 def._attributes.Add(i < attrs.Count && attrs[i] != null ? attrs[i].Duplicate() : _doc.CreateDefaultAttributes());

@@ -119,12 +119,17 @@ namespace RenmeTor.Plugin.Tests.CurvePoint
         {
             var doc = RhinoTest.NewDoc();
             var box = doc.Objects.AddBrep(new Box(Plane.WorldXY, new Interval(0, 2), new Interval(0, 2), new Interval(1, 3)).ToBrep());
+            int def = doc.InstanceDefinitions.Add("Box", "", Point3d.Origin, doc.Objects.FindId(box).Geometry, null);
+            var block = doc.Objects.AddInstanceObject(def, Transform.Translation(10, 0, 0));
 
-            RhinoTest.Run($"_rsRandomChange AngleRange=0 MinimumScaleNum=2 MaximumScaleNum=2 {box} _Enter");
+            RhinoTest.Run($"_rsRandomChange AngleRange=0 MinimumScaleNum=2 MaximumScaleNum=2 {box} {block} _Enter");
 
             var bb = doc.Objects.FindId(box).Geometry.GetBoundingBox(true);
             Assert.Equal(new Point3d(-1, -1, 1), bb.Min);
             Assert.Equal(new Point3d(3, 3, 5), bb.Max);
+            bb = doc.Objects.FindId(block).Geometry.GetBoundingBox(true);
+            Assert.Equal(new Point3d(9, -1, 1), bb.Min);
+            Assert.Equal(new Point3d(13, 3, 5), bb.Max);
         }
 
         [Fact]

@@ -13,7 +13,8 @@ namespace RenmeTor.Plugin.Tests
         static Brep Box(double x0, double x1) { return new Box(new BoundingBox(x0, 0, 0, x1, 1, 1)).ToBrep(); }
 
         /// <summary>A block of two boxes: one with its own material (Red), one taking its block's (MaterialFromParent); the
-        /// instance at x = 10 carries Blue. A click on each box inside the block opens that box's material.</summary>
+        /// instance at x = 10 carries Blue; a plain box stands beside it. A click on each box inside the block (a typed point)
+        /// opens that box's material.</summary>
         [Fact]
         public void RsPickMaterialOpensTheMaterialOfThePartClickedInsideABlock()
         {
@@ -24,13 +25,14 @@ namespace RenmeTor.Plugin.Tests
                 new ObjectAttributes { MaterialSource = ObjectMaterialSource.MaterialFromObject, MaterialIndex = red },
                 new ObjectAttributes { MaterialSource = ObjectMaterialSource.MaterialFromParent }
             });
-            var block = doc.Objects.AddInstanceObject(def, Transform.Translation(10, 0, 0), new ObjectAttributes { MaterialSource = ObjectMaterialSource.MaterialFromObject, MaterialIndex = blue });
+            doc.Objects.AddInstanceObject(def, Transform.Translation(10, 0, 0), new ObjectAttributes { MaterialSource = ObjectMaterialSource.MaterialFromObject, MaterialIndex = blue });
+            doc.Objects.AddBrep(Box(14, 15));
 
-            string printed = RhinoTest.Run("_rsPickMaterial " + block + "@10.5,0.5,1");
+            string printed = RhinoTest.Run("_rsPickMaterial 10.5,0.5,1");
             Assert.Equal(doc.Materials[red].Id, RenderMaterial.LastOpenedInEditor);
             Assert.Contains("Successfully picked and jumped to material: Red", printed);
 
-            RhinoTest.Run("_rsPickMaterial " + block + "@12.5,0.5,1");
+            RhinoTest.Run("_rsPickMaterial 12.5,0.5,1");
             Assert.Equal(doc.Materials[blue].Id, RenderMaterial.LastOpenedInEditor);
             Assert.True(Rhino.UI.Panels.IsPanelVisible(Rhino.UI.PanelIds.Materials));
         }
