@@ -1,5 +1,8 @@
 using System;
+using System.Collections.Concurrent;
 using System.IO;
+using System.Threading;
+using System.Windows.Forms;
 using Microsoft.Web.WebView2.WinForms;
 using Rhino;
 using Rhino.PlugIns;
@@ -11,7 +14,8 @@ namespace RhinoHost
     /// The Rhino example host: opens a .3dm if one is named, loads the named plug-in assemblies as Rhino does
     /// (only a successful load creates their commands), then runs the typed command lines: the other arguments
     /// first, then standard input; while a window with a page is open, a line that is a JSON object is what the user does on
-    /// that page. Prompts and windows that need more answers read them from standard input.
+    /// that page. Prompts and windows that need more answers read them from standard input. While it waits for a typed line,
+    /// window messages are handled, so windows a command leaves open stay live.
     /// "_-SaveAs file.3dm" writes the document.
     /// Usage: mono RhinoHost.exe [model.3dm] [plugin.dll ...] ["command line" ...]
     /// </summary>
@@ -28,9 +32,13 @@ namespace RhinoHost
             return code;
         }
 
+        // Standard input's lines, read on a background thread so that the window thread can handle messages while it waits.
+        static readonly BlockingCollection<string> s_typed = new BlockingCollection<string>();
+
         static int Run(string[] args)
         {
-            RhinoApp.HostInput = Console.ReadLine;
+            new Thread(() => { string l; while ((l = Console.In.ReadLine()) != null) s_typed.Add(l); s_typed.CompleteAdding(); }) { IsBackground = true }.Start();
+            RhinoApp.HostInput = NextLine;
             TypedWindowInput.Enable();
             var doc = RhinoDoc.CreateHeadless(null);
             var lines = new System.Collections.Generic.List<string>();
@@ -57,11 +65,24 @@ namespace RhinoHost
             foreach (var line in lines) Type(line);
             RhinoApp.RaiseIdle();
             string typed;
-            while ((typed = Console.ReadLine()) != null)
+            while ((typed = NextLine()) != null)
             {
                 if (typed.Trim().Length > 0) Type(typed);
             }
             return 0;
+        }
+
+        /// <summary>The next typed line (the command loop's and the prompts' alike, so all keep their order), null at the end of input;
+        /// window messages are handled until it comes.</summary>
+        static string NextLine()
+        {
+            string line;
+            while (!s_typed.TryTake(out line, 20))
+            {
+                if (s_typed.IsCompleted) return null;
+                Application.DoEvents();
+            }
+            return line;
         }
 
         /// <summary>A typed line: a page message (a JSON object) goes to the page in front while a page window is open, any other line is a command line.</summary>
