@@ -64,7 +64,8 @@ namespace Autodesk.AutoCAD.DatabaseServices
         public bool IsErased { get; internal set; }
         internal long Handle { get; set; }
         internal virtual RXClass Class => GetClass(GetType());
-        public void UpgradeOpen() { openedBy?.Opened(this); writable = true; }
+        public bool IsWriteEnabled => writable;
+        public void UpgradeOpen() { if (writable && Database != null) throw new Runtime.Exception("eWasOpenForWrite"); openedBy?.Opened(this); writable = true; }
         public virtual void Erase() { Changing(); IsErased = true; }
         public void Dispose() { }
         /// <summary>Every change passes here: the object must be open for write, and the database's open transaction keeps its state to roll back.</summary>

@@ -178,7 +178,7 @@ public sealed partial class CadTransferExtension : IExtensionApplication
                         // An explode that yields nothing, or yields non-entities, stops the send
                         // rather than quietly dropping the object.
                         if (pieces.Count == 0 || pieces.Cast<DBObject>().Any(piece => piece is not Entity)) throw new InvalidOperationException(CustomEntityConversionMessage(dxfName));
-                        record.UpgradeOpen();
+                        if (!record.IsWriteEnabled) record.UpgradeOpen();
                         foreach (Entity piece in pieces)
                         {
                             record.AppendEntity(piece);
