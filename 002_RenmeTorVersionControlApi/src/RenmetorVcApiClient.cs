@@ -588,6 +588,7 @@ namespace RenmeTor.VersionControlApi
         {
             if (string.IsNullOrWhiteSpace(_refreshToken))
                 return false;
+            var tokenBeforeWait = _accessToken;
 
             // Wait happens before the try, so a cancelled wait throws without calling Release.
             // Release runs only after the lock was actually taken.
@@ -595,7 +596,7 @@ namespace RenmeTor.VersionControlApi
             try
             {
                 // 双检：可能已被其他调用刷新
-                if (!IsAccessTokenExpiredOrMissing())
+                if (!string.Equals(_accessToken, tokenBeforeWait, StringComparison.Ordinal) && !IsAccessTokenExpiredOrMissing())
                     return true;
 
                 var req = new RefreshRequest { RefreshToken = _refreshToken };
