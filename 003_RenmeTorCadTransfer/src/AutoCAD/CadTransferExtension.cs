@@ -199,7 +199,7 @@ namespace RenmeTor.CadTransfer.AutoCAD
 
                             // The record is opened for write only when something is actually
                             // replaced, so blocks made only of standard entities stay read-only.
-                            btr.UpgradeOpen();
+                            if (!btr.IsWriteEnabled) btr.UpgradeOpen();
                             foreach (Entity created in exploded)
                             {
                                 btr.AppendEntity(created);
