@@ -117,8 +117,10 @@ namespace CirclePackingPlugin
             double maxR = lastMaxR * scale;  // 记住上次
 
             // 注意：输入时将默认值设为上次的值
-            RhinoGet.GetNumber(promptMinR, false, ref miniR);
-            RhinoGet.GetNumber(promptMaxR, false, ref maxR);
+            Result rcMin = RhinoGet.GetNumber(promptMinR, false, ref miniR);
+            if (rcMin != Result.Success) return rcMin;
+            Result rcMax = RhinoGet.GetNumber(promptMaxR, false, ref maxR);
+            if (rcMax != Result.Success) return rcMax;
 
             // 用户确认后，更新记忆变量
             lastMinR = miniR / scale;
