@@ -176,7 +176,7 @@ namespace MyWindAnalysis
 
                     Point3d cp = obstacleMesh.ClosestPoint(pt);
                     // 距离阈值：如果距离小于 0.6 个格子宽，视为模型内部
-                    if (pt.DistanceTo(cp) < step * 0.6) obstacles[i, j] = true;
+                    if (pt.DistanceTo(cp) < step * 0.6 || obstacleMesh.IsPointInside(pt, doc.ModelAbsoluteTolerance, false)) obstacles[i, j] = true;
                 }
             });
 

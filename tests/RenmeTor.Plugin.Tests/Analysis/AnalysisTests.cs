@@ -81,8 +81,8 @@ namespace RenmeTor.Plugin.Tests
             Assert.Equal(2, meshes.Count);                                                 // the field and the legend
             var field = meshes.Single(m => m.Vertices.Count == 150 * 3);
             var colours = field.VertexColors.Cast<Color>().ToList();
-            // Solid: cell centres within 0.6 of a step (0.2) of the block's surface: x = 13.9, 14.1, 15.9, 16.1 on the three rows.
-            Assert.Equal(4 * 3, colours.Count(c => c.ToArgb() == Color.Gray.ToArgb()));
+            // Solid: cell centres inside the block or within 0.6 of a step (0.2) of its surface: x = 13.9 to 16.1 on the three rows.
+            Assert.Equal(12 * 3, colours.Count(c => c.ToArgb() == Color.Gray.ToArgb()));
             Assert.Contains(colours, c => c.ToArgb() != Color.Gray.ToArgb() && c.B == 0);   // faster than the inlet somewhere (green to red)
             Assert.Equal(5, doc.Objects.Count(o => o.Geometry is TextEntity));
             var open = doc.Objects.AddLine(new Point3d(0, 0, 0), new Point3d(30, 0, 0));
