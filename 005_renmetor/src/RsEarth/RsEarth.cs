@@ -480,7 +480,7 @@ namespace RsEarth
                     // Vertices are stored row by row, countX per row. Each quad joins a vertex,
                     // its right neighbour, and the two vertices directly below.
                     int p0 = j * countX + i;
-                    mesh.Faces.AddFace(p0, p0 + 1, p0 + countX + 1, p0 + countX);
+                    mesh.Faces.AddFace(p0, p0 + countX, p0 + countX + 1, p0 + 1);
                 }
             }
 
@@ -696,11 +696,17 @@ namespace RsEarth
             lock (SyncRoot)
             {
                 var key = BuildProxyKey();
-                if (client != null && key == _proxyKey) return client;
-                // Disposing a client can abort requests still running on it.
-                client?.Dispose();
+                if (key != _proxyKey)
+                {
+                    // Disposing a client can abort requests still running on it.
+                    _tileClient?.Dispose();
+                    _overpassClient?.Dispose();
+                    _geoClient?.Dispose();
+                    _tileClient = _overpassClient = _geoClient = null;
+                    _proxyKey = key;
+                }
+                if (client != null) return client;
                 client = CreateHttpClient(timeoutSeconds);
-                _proxyKey = key;
                 return client;
             }
         }
