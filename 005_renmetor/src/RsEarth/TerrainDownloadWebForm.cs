@@ -507,11 +507,12 @@ namespace RsEarth
             bool generateBuildings = payload.Value<bool?>("generateBuildings") ?? true;
 
             // Cancels and replaces any earlier run's source before starting, so a second
-            // "generate" stops the first one. The old run reads _cts.Token only at the call below,
-            // so it must have started before this replacement.
+            // "generate" stops the first one. Each run keeps the token taken here, so a later
+            // replacement does not change which source it listens to.
             _cts?.Cancel();
             _cts?.Dispose();
             _cts = new CancellationTokenSource();
+            var cancelToken = _cts.Token;
 
             // Runs off the UI thread so the message handler returns at once; progress and status
             // go back through the *Safe helpers, which marshal to the form's thread before
@@ -530,7 +531,7 @@ namespace RsEarth
                         generateBuildings,
                         (current, total, stage) => SendProgressSafe(current, total, stage),
                         message => SendStatusSafe(message),
-                        _cts.Token);
+                        cancelToken);
                     SendStatusSafe("完成");
                 }
                 catch (OperationCanceledException)
