@@ -798,6 +798,11 @@ namespace Rs_Functions
             // 遍历所有Brep以找到最近的一个
             foreach (Brep brep in breps)
             {
+                if (brep == null)
+                {
+                    disList.Add(double.MaxValue);
+                    continue;
+                }
                 Point3d closestPt = brep.ClosestPoint(point);
                 double dis = point.DistanceTo(closestPt);
                 disList.Add(dis);
@@ -841,6 +846,11 @@ namespace Rs_Functions
             // 遍历所有Brep以找到最近的一个
             foreach (Brep brep in breps)
             {
+                if (brep == null)
+                {
+                    disList.Add(double.MaxValue);
+                    continue;
+                }
                 Point3d closestPt = brep.ClosestPoint(point);
                 double dis = point.DistanceTo(closestPt);
                 disList.Add(dis);
