@@ -386,9 +386,9 @@ namespace SmartWallPlugin
                    ? CurveExtensionStyle.Line
                    : CurveExtensionStyle.Smooth;
         if (setStart)
-          result = crv.Extend(CurveEnd.Start, t, style);
+          result = crv.Extend(CurveEnd.Start, style, newPt);
         else
-          result = crv.Extend(CurveEnd.End, t, style);
+          result = crv.Extend(CurveEnd.End, style, newPt);
       }
 
       // Trim or Extend only gets the end near the target, so SetStartPoint or SetEndPoint then
@@ -420,7 +420,6 @@ namespace SmartWallPlugin
     {
       // 寻找两段墙在无限延长线下的交点
       Point3d intersectPt = GetIntersectionWithIntent(w1.BaseCurve, pick1, w2.BaseCurve, pick2);
-      Rhino.RhinoDoc.ActiveDoc.Objects.AddPoint(intersectPt);
       if (intersectPt == Point3d.Unset)
       {
         RhinoApp.WriteLine("Walls are parallel or cannot intersect.");
@@ -437,9 +436,6 @@ namespace SmartWallPlugin
       bool isW1Start = AdjustBaseCurveByPickPoint(w1, intersectPt, pick1);
       bool isW2Start = AdjustBaseCurveByPickPoint(w2, intersectPt, pick2);
 
-      RhinoDoc.ActiveDoc.Objects.AddCurve(w1.BaseCurve);
-      RhinoDoc.ActiveDoc.Objects.AddCurve(w2.BaseCurve);
-
       // 提取两段墙更新后的内外边缘线
       double tol = _doc.ModelAbsoluteTolerance;
       Curve w1_l = w1.BaseCurve.Offset(
@@ -450,8 +446,6 @@ namespace SmartWallPlugin
           Plane.WorldXY, w2.Width / 2.0, tol, CurveOffsetCornerStyle.Sharp)?[0];
       Curve w2_r = w2.BaseCurve.Offset(
           Plane.WorldXY, -w2.Width / 2.0, tol, CurveOffsetCornerStyle.Sharp)?[0];
-
-      RhinoDoc.ActiveDoc.Objects.AddCurve(w2_l);
 
       if (w1_l == null || w1_r == null || w2_l == null || w2_r == null) return;
 
@@ -568,12 +562,12 @@ namespace SmartWallPlugin
         opt1.ClosestPoint(pickPt, out double tParam);
         if (tParam < 0.5)
         {
-          wall.BaseCurve = opt1.Extend(CurveEnd.Start, CurveExtensionStyle.Arc, intersectPt);
+          wall.BaseCurve = opt1.Extend(CurveEnd.Start, CurveExtensionStyle.Arc, intersectPt) ?? wall.BaseCurve;
           return true;
         }
         else
         {
-          wall.BaseCurve = opt1.Extend(CurveEnd.End, CurveExtensionStyle.Arc, intersectPt);
+          wall.BaseCurve = opt1.Extend(CurveEnd.End, CurveExtensionStyle.Arc, intersectPt) ?? wall.BaseCurve;
           return false;
         }
       }
