@@ -24,6 +24,7 @@ namespace SmartWallPlugin
         private static double _height = 3.0; // default for meters (3000mm)
         private static double _offset = 0.0;
         private static DrawMode _currentMode = DrawMode.Line;
+        private Point3d _pickedEnd = Point3d.Unset;
 
         /// <summary>
         /// The order here has to match the option list order in both places where the mode list is
@@ -203,9 +204,9 @@ namespace SmartWallPlugin
                 CreateWall(doc, result);
                 
                 // Update start for Chaining
-                start = result.PointAtEnd;
-                // The end of the result is used rather than the picked point. With a non-zero
-                // offset, the next segment starts at the end of the offset curve.
+                start = _pickedEnd;
+                // The picked end point is used rather than the end of the result, so a non-zero
+                // offset is not applied again to the next segment.
                 doc.Views.Redraw();
             }
 
@@ -423,6 +424,13 @@ namespace SmartWallPlugin
         // ==============================================================
         //  MODE IMPLEMENTATIONS
         // ==============================================================
+        private Curve OffsetBase(Curve crv, CurveOffsetCornerStyle style)
+        {
+            if (crv == null || Math.Abs(_offset) <= 0.001) return crv;
+            var offs = crv.Offset(Plane.WorldXY, _offset, 0.001, style);
+            return (offs != null && offs.Length > 0) ? offs[0] : crv;
+        }
+
         private Curve GetLineWall(RhinoDoc doc, Point3d start)
         {
             LineWallJig jig = new LineWallJig(start, _width, _height, _offset);
@@ -444,7 +452,8 @@ namespace SmartWallPlugin
             // Segments shorter than 0.01 model units return null, which ends the drawing loop the
             // same way Enter or cancel would.
             if (start.DistanceTo(jig.Point()) < 0.01) return null;
-            return jig.ResultCurve;
+            _pickedEnd = jig.Point();
+            return OffsetBase(new LineCurve(start, jig.Point()), CurveOffsetCornerStyle.Sharp);
         }
 
         private Curve GetArcWall(RhinoDoc doc, Point3d start)
@@ -475,6 +484,7 @@ namespace SmartWallPlugin
             // This step adds no options, so anything other than a picked point ends the drawing.
             if (jig.Get() != GetResult.Point) return null;
 
+            _pickedEnd = end;
             return jig.ResultCurve;
         }
 
@@ -498,7 +508,9 @@ namespace SmartWallPlugin
                 {
                     // If Enter is pressed with only the start point, no wall is made and the loop
                     // ends.
-                    return pts.Count >= 2 ? jig.ResultCurve : null;
+                    if (pts.Count < 2) return null;
+                    _pickedEnd = pts[pts.Count - 1];
+                    return OffsetBase(Curve.CreateControlPointCurve(pts, 3), CurveOffsetCornerStyle.Smooth);
                 }
                 if (res == GetResult.Option)
                 {
@@ -522,7 +534,7 @@ namespace SmartWallPlugin
 
     /// <summary>
     /// This is a preview for a straight segment from a fixed start to the cursor. ResultCurve is
-    /// the offset centerline used to build the wall.
+    /// the offset centerline of the preview.
     /// </summary>
     public class LineWallJig : GetPoint, IWallJig
     {
