@@ -104,13 +104,14 @@ namespace SmartWallPlugin
             });
 
             // Allow pressing Enter to confirm or Select
+            goHole.AcceptNothing(true);
             goHole.GetMultiple(1, 0);
 
             bool modified = false;
 
             // With cutters 0..4 and picks on 1 and 3, the remaining list is 0, 2 and 4, in their
             // original order.
-            if (goHole.CommandResult() == Rhino.Commands.Result.Success) {
+            if (goHole.Result() == Rhino.Input.GetResult.Object) {
                 // Collect indices of the selected holes
                 HashSet<int> removeIndices = new HashSet<int>();
                 foreach (var objRef in goHole.Objects()) {
