@@ -289,7 +289,7 @@ namespace RenmeTor.Architectrue
 
                     //生成格栅
                     //1.根据间距抽取点
-                    int dividedNum = (int)(crv.GetLength() / spacing);
+                    int dividedNum = Math.Max(1, (int)(crv.GetLength() / spacing));
                     foreach (var tt in crv.DivideByCount(dividedNum, true))
                     {
                         Point3d pt = crv.PointAt(tt);
@@ -347,7 +347,7 @@ namespace RenmeTor.Architectrue
 
                     //生成格栅
                     //1.根据间距抽取点
-                    int divid = (int)(crv.GetLength() / spacing);
+                    int divid = Math.Max(1, (int)(crv.GetLength() / spacing));
                     // Dense bars use twenty times as many spans as the spacing alone would give;
                     // with 4 spans that is 80 spans and 81 bars.
                     foreach (var tt in crv.DivideByCount(divid * 20, true))
@@ -404,7 +404,7 @@ namespace RenmeTor.Architectrue
 
                     //生成格栅
                     //1.根据间距抽取点
-                    int divide = (int)(crv.GetLength() / spacing);
+                    int divide = Math.Max(1, (int)(crv.GetLength() / spacing));
                     foreach (var tt in crv.DivideByCount(divide, true))
                     {
                         Point3d pt = crv.PointAt(tt);
@@ -482,11 +482,11 @@ namespace RenmeTor.Architectrue
 
                     //生成玻璃
                     //1.根据间距分段
-                    int divid = (int)(crv.GetLength() / spacing);
+                    int divid = Math.Max(1, (int)(crv.GetLength() / spacing));
                     double[] vals = crv.DivideByCount(divid, true);
                     // Splitting at the division points gives one glass panel for each span between
                     // posts.
-                    Curve[] curves = crv.Split(vals);
+                    Curve[] curves = crv.Split(vals) ?? new Curve[] { crv };
                     foreach (var c in curves)
                     {
                         var m = c.PointAtLength(0.01 * scaleBack);
@@ -557,7 +557,7 @@ namespace RenmeTor.Architectrue
 
                     //生成格栅
                     //1.根据间距抽取点
-                    int divid = (int)(crv.GetLength() / spacing);
+                    int divid = Math.Max(1, (int)(crv.GetLength() / spacing));
                     double[] vals = crv.DivideByCount(divid, true);
                     foreach (var tt in vals)
                     {
@@ -576,7 +576,7 @@ namespace RenmeTor.Architectrue
 
                     }
 
-                    Curve[] splitCrv = topCrv2.Split(vals);
+                    Curve[] splitCrv = topCrv2.Split(vals) ?? new Curve[] { topCrv2 };
                     foreach (var curve in splitCrv)
                     {
                         // Each span of the lower rail gets 16 short bars, with end points left out
