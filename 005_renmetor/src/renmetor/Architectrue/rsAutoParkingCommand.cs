@@ -54,7 +54,7 @@ namespace RenmeTor.Architectrue
 
             // Chinese prompts appear only when the interface language code is "zh". All other
             // languages get English.
-            bool isZh = new CultureInfo(ApplicationSettings.AppearanceSettings.LanguageIdentifier).TwoLetterISOLanguageName == "zh";
+            bool isZh = new CultureInfo(Rhino.ApplicationSettings.AppearanceSettings.LanguageIdentifier).TwoLetterISOLanguageName == "zh";
 
             if (isZh)
             {
