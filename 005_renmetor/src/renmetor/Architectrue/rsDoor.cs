@@ -274,7 +274,7 @@ namespace RenmeTor.Architectrue
 				}
 			}
 
-			if (targetWalls.Count == 0)
+			if (targetWalls.Count < 2)
 			{
 			    RhinoApp.WriteLine("没有找到相交的面，请检查墙体是否存在或基础线是否正确");
 			    return null;
