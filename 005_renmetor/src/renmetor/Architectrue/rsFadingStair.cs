@@ -172,14 +172,15 @@ namespace RenmeTor.Architectrue
                 {
                     // Preselected curves are deselected by hand, because
                     // EnableUnselectObjectsOnExit(false) stops Rhino from doing it.
-                    for (int i = 0; i < go.ObjectCount; i++)
+                    for (int i = 0; i < crvsRefs.Count; i++)
                     {
-                        RhinoObject rhinoObject = go.Object(i).Object();
+                        RhinoObject rhinoObject = crvsRefs[i].Object();
                         if (rhinoObject != null)
                             rhinoObject.Select(false);
                     }
 
                     doc.Views.Redraw();
+                    crvsRefs.RemoveRange(0, crvsRefs.Count - 2);
                 }
 
                 // The step count is read only after the loop ends, so any change made through the
@@ -323,8 +324,8 @@ namespace RenmeTor.Architectrue
                     var sweepOneRailBrep = (new SweepTwoRail().PerformSweep(curveA, curveB, sweepRailCrvs));
                     breps.AddRange(sweepOneRailBrep);
                 }
-                var brep = Brep.JoinBreps(breps, RhinoDoc.ActiveDoc.ModelAbsoluteTolerance)[0];
-                RhinoDoc.ActiveDoc.Objects.AddBrep(brep);
+                foreach (var brep in Brep.JoinBreps(breps, tol) ?? breps.ToArray())
+                    RhinoDoc.ActiveDoc.Objects.AddBrep(brep);
             }
 
             return Result.Success;
