@@ -107,6 +107,10 @@ namespace RenmeTor.Architectrue
             var stepCount = lastStepCount;
             // Input is limited to 1 through 999, and the previous count is offered as the default.
             var getInt = RhinoGet.GetInteger(promptString1, false, ref stepCount, 1, 999);
+            if (getInt != Result.Success)
+            {
+                return getInt;
+            }
             if (stepCount < 1)
             {
                 RhinoApp.WriteLine(promptString2);
@@ -195,8 +199,15 @@ namespace RenmeTor.Architectrue
                 breps.AddRange(Brep.CreateFromLoft(loftCrvs, Point3d.Unset, Point3d.Unset, LoftType.Straight, false));
             }
 
-            var brep = Brep.JoinBreps(breps, RhinoDoc.ActiveDoc.ModelAbsoluteTolerance)[0];
-            RhinoDoc.ActiveDoc.Objects.AddBrep(brep);
+            var joinedBreps = Brep.JoinBreps(breps, RhinoDoc.ActiveDoc.ModelAbsoluteTolerance);
+            if (joinedBreps == null || joinedBreps.Length == 0)
+            {
+                return Result.Failure;
+            }
+            foreach (var brep in joinedBreps)
+            {
+                RhinoDoc.ActiveDoc.Objects.AddBrep(brep);
+            }
             return Result.Success;
         }
     }
