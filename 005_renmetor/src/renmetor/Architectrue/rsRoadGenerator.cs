@@ -254,10 +254,11 @@ namespace RenmeTor.Architectrue
                 foreach (CrvWithWidth crvWithWidth in joinedCrv)
                 {
                     Curve targetCurve = crvWithWidth.curve;
-                    // Every joined edge must cross the circle, because the first intersection is
-                    // read without a check.
+                    // An edge that does not reach the circle uses its far end instead of the first
+                    // intersection.
                     CurveIntersections intersections = Intersection.CurveCurve(targetCurve, circle.ToNurbsCurve(), absTol * 10, absTol * 10);
-                    Point3d intersectPt = targetCurve.PointAt(intersections[0].ParameterA);
+                    Point3d intersectPt = (intersections != null && intersections.Count > 0) ? targetCurve.PointAt(intersections[0].ParameterA)
+                        : (targetCurve.PointAtStart.DistanceTo(pt) > targetCurve.PointAtEnd.DistanceTo(pt) ? targetCurve.PointAtStart : targetCurve.PointAtEnd);
                     double iT;
                     // The parameter on the circle acts as an angle around the junction in the
                     // WorldXY plane. Sorting by it orders the edges around the junction, so
@@ -396,7 +397,7 @@ namespace RenmeTor.Architectrue
                     Point3d pt2 = cu.PointAt(t);
                     // A red curve is kept when its middle lies within 0.6 of a width, times the
                     // global scale, from a split centre line.
-                    if (midPt.DistanceTo(pt2) < widthx * 0.6 * SysKernel.GeomoetryScale)
+                    if (midPt.DistanceTo(pt2) < widthx * 0.6 * SysKernel.GeomoetryScale && !noIntersectCrvs.Contains(crx))
                     {
                         noIntersectCrvs.Add(crx);
                     }
@@ -422,10 +423,9 @@ namespace RenmeTor.Architectrue
 
             //将蓝线拼贴在一起
             List<Curve> joinedBlueCurve = System.Linq.Enumerable.ToList(Curve.JoinCurves(filletedCurve));
-            //将所有蓝线显示出来
+            //为闭合的蓝线生成平面
             foreach (Curve item in joinedBlueCurve)
             {
-                doc.Objects.AddCurve(item);
                 // Closed planar outlines also get a flat surface. Only the first result is used.
                 if (item.IsClosed && item.IsPlanar())
                 {
