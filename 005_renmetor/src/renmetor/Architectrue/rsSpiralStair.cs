@@ -446,7 +446,7 @@ namespace RenmeTor.Architectrue
             Line path = new Line(Point3d.Origin, Vector3d.XAxis * length);
 
             // 圈数*层数 各自划分
-            int layersCount = (int)(floorHeight / stepHeight);
+            int layersCount = Math.Max(1, (int)(floorHeight / stepHeight));
             // Step rise is the floor height split evenly over the step count, then multiplied by
             // SysKernel.GeomoetryScale. Example: floorHeight 4.0 and stepHeight 0.15 give 26
             // layers and a rise of 4.0/26 ≈ 0.1538 before scaling.
