@@ -126,7 +126,7 @@ namespace RenmeTor.Architectrue
             getObject.GroupSelect = true;
             getObject.GeometryFilter = ObjectType.Curve;
             // At least one curve is required, and there is no upper limit on the number selected.
-            getObject.GetMultiple(1, 0);
+            if (getObject.GetMultiple(1, 0) != GetResult.Object) return getObject.CommandResult();
             foreach (ObjRef objref in getObject.Objects())
             {
                 splitCrvs.Add(objref.Curve());
