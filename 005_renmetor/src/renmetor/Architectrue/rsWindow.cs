@@ -215,7 +215,7 @@ namespace RenmeTor.Architectrue
             getW.AcceptNothing(true);
             getW.GetMultiple(1, 0);
 
-            if (getW.CommandResult() != Result.Success)
+            if (getW.Result() != GetResult.Nothing && getW.CommandResult() != Result.Success)
                 return getW.CommandResult();
 
             // Every picked reference is kept for cutting, but only closed solid Breps are used to
@@ -250,7 +250,8 @@ namespace RenmeTor.Architectrue
                     {
                         // 生成当前的窗户Brep
                         Brep tempBrep = windowGenerator(crv, frameWidth, frameThick, verticalDivNum, horizontalDivNum, wallBreps, tol, unitValue, switchValue);
-                        outputBreps.Add(tempBrep);
+                        if (tempBrep != null && tempBrep.Faces.Count > 0)
+                            outputBreps.Add(tempBrep);
                     }
                     else
                     {
@@ -349,7 +350,7 @@ namespace RenmeTor.Architectrue
                 alltempFrames.AddRange(outwardsFrame);
                 alltempFrames.AddRange(hDividedFrame);
                 Brep[] unionFrame = Brep.CreateBooleanUnion(alltempFrames, tol);
-                foreach (var frame in unionFrame)
+                foreach (var frame in unionFrame ?? Array.Empty<Brep>())
                 {
                     RhinoDoc.ActiveDoc.Objects.AddBrep(frame);
                 }
@@ -469,8 +470,11 @@ namespace RenmeTor.Architectrue
                             // Each guide curve is extended by one frame width at both ends, so its
                             // pipe reaches past the glass edge. The glass strip inside the pipe,
                             // half a frame width in radius, is then thickened into a mullion.
+                            var insidePieces = GetBrepFacesInsidePipe(railCrv.Extend(CurveEnd.Both,windowFrameWidth,CurveExtensionStyle.Line), windowFrameWidth * 0.5, openingBrep, tol);
+                            if (insidePieces.Count == 0)
+                                continue;
                             var signlePipe = Rs_Functions.Rs_Functions.OffsetBrep(
-                                GetBrepFacesInsidePipe(railCrv.Extend(CurveEnd.Both,windowFrameWidth,CurveExtensionStyle.Line), windowFrameWidth * 0.5, openingBrep, tol)[0],
+                                insidePieces[0],
                         windowFrameThick * 0.5,
                         true
                         );
@@ -478,7 +482,7 @@ namespace RenmeTor.Architectrue
                         }
 
                         var booleanTempB = Brep.CreateBooleanUnion(divBrepPipes,tol);
-                        foreach (var frame in booleanTempB)
+                        foreach (var frame in booleanTempB ?? Array.Empty<Brep>())
                         {
                             RhinoDoc.ActiveDoc.Objects.AddBrep(frame);
                         }
