@@ -184,7 +184,8 @@ namespace RenmeTor.Architectrue
                     Curve exOffset = ExCrv.Offset(Plane.WorldXY, dis *0.5, tol, CurveOffsetCornerStyle.Sharp)[0];
 
                     Polyline originPoly = new Polyline();
-                    originPolyline.TryGetPolyline(out originPoly);
+                    if (!originPolyline.TryGetPolyline(out originPoly))
+                        continue;
 
                     Polyline exOffsetPoly = new Polyline();
                     exOffset.TryGetPolyline(out exOffsetPoly);
@@ -228,15 +229,16 @@ namespace RenmeTor.Architectrue
 
         /// <summary>
         /// Builds the ramp as one joined brep of corner triangles and wall quads, and returns the
-        /// handrail walls of height h through outRails. A closed polyline gives null for both.
+        /// handrail walls of height h through outRails. A closed polyline, or a curve that is no
+        /// polyline, gives null for both.
         /// </summary>
         public Brep ZigZagGenerator(Curve inputCrv,double dis,double h,out List<Brep> outRails)
         {
             double tol = RhinoDoc.ActiveDoc.ModelAbsoluteTolerance;
             Polyline inputPolyline = new Polyline();
-            inputCrv.TryGetPolyline(out inputPolyline);
+            bool isPolyline = inputCrv.TryGetPolyline(out inputPolyline);
 
-            if (inputPolyline.IsClosed)
+            if (!isPolyline || inputPolyline.IsClosed)
             {
                 outRails = null;
                 return null;
