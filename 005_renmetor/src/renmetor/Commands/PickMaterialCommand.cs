@@ -255,8 +255,22 @@ namespace RenmeTor.Commands
                 if (srf.ClosestPoint(pt, out double u, out double v))
                     return pt.DistanceTo(srf.PointAt(u, v));
             }
+            else if (geom is Curve crv)
+            {
+                if (crv.ClosestPoint(pt, out double tc))
+                    return pt.DistanceTo(crv.PointAt(tc));
+            }
+            else if (geom is Point ptGeom)
+            {
+                return pt.DistanceTo(ptGeom.Location);
+            }
+            else if (geom is AnnotationBase)
+            {
+                // Annotations carry no render surface, so they are never chosen as closest.
+                return double.MaxValue;
+            }
 
-            // Fallback for curves, points and failed lookups; bounding-box distance is approximate
+            // Fallback for other geometry and failed lookups; bounding-box distance is approximate
             // and can be zero for a point inside the box.
             var bbox = geom.GetBoundingBox(true);
             if (bbox.IsValid)
