@@ -343,7 +343,7 @@ namespace RenmeTor.Drafting
         {
             List<Curve> segments = new List<Curve>();
 
-            if (baseCrv == null || pattern == null || pattern.Length == 0) return segments;
+            if (baseCrv == null || pattern == null || pattern.Length == 0 || pattern.Sum() <= 0) return segments;
 
             double totalLen = baseCrv.GetLength();
             double currentDist = 0.0;
@@ -398,7 +398,7 @@ namespace RenmeTor.Drafting
         {
             List<PatternSegment> segments = new List<PatternSegment>();
 
-            if (baseCrv == null || pattern == null || pattern.Length == 0) return segments;
+            if (baseCrv == null || pattern == null || pattern.Length == 0 || pattern.Sum() <= 0) return segments;
 
             double totalLen = baseCrv.GetLength();
             double currentDist = 0.0;
