@@ -172,23 +172,28 @@ namespace RenmeTor.Fun
                         // array.
                         o.Transform(Transform.Translation(translationVector));
                         _currentSimulation.Positions[i] = o;
-                        var obj = doc.Objects.Find(_currentSimulation.BodyGuids[i]);
-
-                        if (obj != null)
+                        var bodyGuid = _currentSimulation.BodyGuids[i];
+                        var bodyStep = nextSpeeds[i];
+                        RhinoApp.InvokeOnUiThread(new Action(() =>
                         {
-                            // The sphere is moved by the same vector as the stored position, which
-                            // keeps the geometry and the state in step.
-                            obj.Geometry.Translate(nextSpeeds[i]);
-                            obj.CommitChanges();
-                        }
-                        var cir = new Circle(o, 0.1);
-                        doc.Objects.AddCircle(cir);
+                            var obj = doc.Objects.Find(bodyGuid);
+
+                            if (obj != null)
+                            {
+                                // The sphere is moved by the same vector as the stored position, which
+                                // keeps the geometry and the state in step.
+                                obj.Geometry.Translate(bodyStep);
+                                obj.CommitChanges();
+                            }
+                            var cir = new Circle(o, 0.1);
+                            doc.Objects.AddCircle(cir);
+                        }));
                         // Points are stored interleaved as body 0, 1, 2 for each step.
                         // DrawFinalPaths depends on this stride of 3.
                         ptlist.Add(o);
                     }
 
-                    doc.Views.Redraw();
+                    RhinoApp.InvokeOnUiThread(new Action(() => { doc.Views.Redraw(); }));
                     _currentSimulation.CurrentStep++;
 
                     // This is the delay per step in milliseconds. For example, 100 s over 1000
