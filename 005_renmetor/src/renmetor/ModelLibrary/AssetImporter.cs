@@ -186,9 +186,12 @@ namespace RenmeTor.ModelLibrary
             var rootGeos = new List<GeometryBase>();
             var rootAttrs = new List<ObjectAttributes>();
             BoundingBox bbox = BoundingBox.Unset;
+            var blockMemberIds = new HashSet<Guid>(file3dm.AllInstanceDefinitions.SelectMany(d => d.GetObjectIds()));
 
             foreach (var fileObj in file3dm.Objects)
             {
+                // Objects that belong to a block definition are already inside that definition.
+                if (blockMemberIds.Contains(fileObj.Id)) continue;
                 // Layout-space objects are dropped.
                 if (fileObj.Attributes.Space != ActiveSpace.ModelSpace) continue;
                 var geo = ProcessGeometry(fileObj.Geometry, ctx);
