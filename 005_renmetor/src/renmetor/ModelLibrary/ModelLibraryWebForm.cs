@@ -1072,10 +1072,6 @@ namespace RenmeTor.ModelLibrary
                 {
                     return null;
                 }
-                if (IsReparsePoint(path))
-                {
-                    return null;
-                }
                 var node = new FolderNode
                 {
                     Name = Path.GetFileName(path),
@@ -1099,7 +1095,8 @@ namespace RenmeTor.ModelLibrary
                 }
                 foreach (var dir in dirs)
                 {
-                    if (IsTextureCacheFolder(dir))
+                    // Reparse points are skipped below the root only, so a linked root still lists.
+                    if (IsTextureCacheFolder(dir) || IsReparsePoint(dir))
                     {
                         continue;
                     }
