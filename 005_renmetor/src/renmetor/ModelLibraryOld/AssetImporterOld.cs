@@ -171,10 +171,12 @@ namespace RenmeTor.ModelLibraryOld
             List<ObjectAttributes> topAttrs = new List<ObjectAttributes>();
             BoundingBox totalBBox = BoundingBox.Unset;
 
+            HashSet<Guid> memberIds = new HashSet<Guid>(file.AllInstanceDefinitions.SelectMany(d => d.GetObjectIds()));
             foreach (var obj in file.Objects)
             {
                 // Layout-space objects are excluded so only model geometry forms the block.
                 if (obj.Attributes.Space != ActiveSpace.ModelSpace) continue;
+                if (memberIds.Contains(obj.Attributes.ObjectId)) continue;
                 var geo = ProcessGeometry(obj.Geometry, ctx);
                 var attr = ProcessAttributes(obj.Attributes, ctx, file);
 
@@ -380,13 +382,13 @@ namespace RenmeTor.ModelLibraryOld
             if (new System.Globalization.CultureInfo(Rhino.ApplicationSettings.AppearanceSettings.LanguageIdentifier).TwoLetterISOLanguageName == "zh")
             {
                 msgError = "未指定文件路径";
-                optRotate90 = "Rotate90°";
+                optRotate90 = "Rotate90";
                 optAngle = "Angle";
             }
             else
             {
                 msgError = "No file path specified.";
-                optRotate90 = "Rotate90°";
+                optRotate90 = "Rotate90";
                 optAngle = "Angle";
             }
 
