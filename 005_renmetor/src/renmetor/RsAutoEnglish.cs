@@ -310,6 +310,7 @@ namespace RenmeTor
             if (nowRhinoActive && !_wasRhinoActive)
             {
                 _pendingRestoreOnDeactivate = false;
+                _isInTextInputMode = false;
                 SwitchToEnglish();
             }
             else if (!nowRhinoActive && _wasRhinoActive)
