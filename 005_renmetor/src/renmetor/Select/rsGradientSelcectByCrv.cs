@@ -216,9 +216,9 @@ namespace RenmeTor.Select
             {
                 // Normalises by the range but does not subtract the minimum. For example,
                 // distances 2, 4 and 6 give priorities 0.5, 1 and 1.5, so the nearest object can
-                // still score above zero. When all distances are equal the range is zero and the
-                // result is infinity or NaN.
-                double p = 1 / (maxDistance - minDistance) * CurveClosestList[i];
+                // still score above zero. When all distances are equal the range is zero and every
+                // object gets a middle priority of 0.5.
+                double p = (maxDistance - minDistance) > 0 ? 1 / (maxDistance - minDistance) * CurveClosestList[i] : 0.5;
                 priority.Add(p);
             }
 
