@@ -15,8 +15,8 @@ namespace RenmeTor.Select
     public class rsSelectByPrintWidth : Command
     {
         // 内部默认计划线宽的标记
-        // -1.0 是一个特殊的哨兵值，当 Layer.PlotWeight 为此值时，代表系统默认设置（即 0.00mm/极细）
-        private const double DefaultPlotWeightValue = -1.0;
+        // 0.0 是一个特殊的哨兵值，当 Layer.PlotWeight 为此值时，代表系统默认设置；负值代表不打印
+        private const double DefaultPlotWeightValue = 0.0;
         protected override void OnHelp()
         {
             // 2. 指向 Command Info 里的网页
@@ -74,12 +74,12 @@ namespace RenmeTor.Select
                 
                 string label = "";
 
-                // 准确识别 -1 为默认值
+                // 准确识别 0 为默认值
                 if (Math.Abs(w - DefaultPlotWeightValue) < 0.001)
                 {
                     label = GetText("Default"); // "<默认>"
                 }
-                else if (w <= 0.001 && w > -0.5) // 只是极细线 (0.0)，不包含 -1
+                else if (w < 0) // 负值代表不打印
                 {
                     label = GetText("Hairline"); // "0.00 mm (极细...)"
                 }
@@ -159,8 +159,8 @@ namespace RenmeTor.Select
             }
 
             // 3. 返回最终值
-            // -1.0 代表默认(Default)
-            // 0.0 代表极细(Hairline/No Plot)
+            // 0.0 代表默认(Default)
+            // 负值代表不打印(No Plot)
             return w;
         }
 
