@@ -105,7 +105,7 @@ namespace RenmeTor.Select
               {
                 // All edges are counted, interior and naked alike; a four-sided single surface
                 // gives 4.
-                Curve[] edges = brep.DuplicateEdgeCurves(true);
+                Curve[] edges = brep.DuplicateEdgeCurves(false);
                 
                 if (edges.Length == edgeCount)
                 {
