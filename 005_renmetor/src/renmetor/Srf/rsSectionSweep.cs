@@ -140,7 +140,9 @@ namespace RenmeTor.Srf
             go.AddOption(oFree);
             go.AddOption(oRoad);
             go.AddOption(oAlign);
-            go.Get();
+            GetResult modeRes = go.Get();
+            while (modeRes == GetResult.String)
+                modeRes = go.Get();
             if (go.CommandResult() != Result.Success)
                 return go.CommandResult();
 
@@ -510,7 +512,7 @@ namespace RenmeTor.Srf
                                     Point3d.Unset,
                                     Point3d.Unset,
                                     LoftType.Normal,
-                                    false
+                                    crv.IsClosed
                                 );
                                 if (breps_loft != null && breps_loft.Length > 0)
                                     brep_sweep = breps_loft[0];
