@@ -1037,6 +1037,7 @@ namespace RenmeTor.TerrainEdit.Geometry.MeshSplit
             var te = mesh.TopologyEdges;
             int edgeCount = te.Count;
             int foundEdge = -1;
+            bool reversed = false;
 
             long key0 = EdgeKey(tvi0, tvi1);
             // This is a linear scan over every topology edge, so one split costs O(edges).
@@ -1060,6 +1061,7 @@ namespace RenmeTor.TerrainEdit.Geometry.MeshSplit
                 if (EdgeKey(t0, t1) == key0)
                 {
                     foundEdge = ei;
+                    reversed = t0 != tvi0;
                     break;
                 }
             }
@@ -1099,7 +1101,7 @@ namespace RenmeTor.TerrainEdit.Geometry.MeshSplit
 
             try
             {
-                return mesh.TopologyEdges.SplitEdge(foundEdge, t);
+                return mesh.TopologyEdges.SplitEdge(foundEdge, reversed ? 1.0 - t : t);
             }
             catch
             {
