@@ -30,7 +30,7 @@ namespace RenmeTor.TerrainEdit.Geometry.Remesh
             int hardMaxFaces = maxFaces > 0 ? maxFaces : int.MaxValue;
             // Same budget rule as the band refiner but capped at 6000. Example: cap 1500 with 1000
             // faces gives 1000 splits.
-            int budget = Math.Min(6000, Math.Max(500, (hardMaxFaces - ringMesh.Faces.Count) * 2));
+            int budget = (int)Math.Min(6000L, Math.Max(500L, ((long)hardMaxFaces - ringMesh.Faces.Count) * 2));
             int splitsDone = 0;
 
             for (int pass = 0; pass < 3; pass++)
