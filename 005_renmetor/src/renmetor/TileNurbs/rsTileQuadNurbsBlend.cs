@@ -246,7 +246,12 @@ namespace RenmeTor.TileNurbs
                     // breps it is given.
                     Brep tweenBrep = TweenBrep(brepA.DuplicateBrep(), brepB.DuplicateBrep(), tValues[i], tolerance);
                     // If TweenBrep returns null, for example when A and B have different face
-                    // counts, it is passed straight into the morph.
+                    // counts, the command reports it and stops.
+                    if (tweenBrep == null)
+                    {
+                        RhinoApp.WriteLine("Unable to blend type A and type B objects.");
+                        return Rhino.Commands.Result.Failure;
+                    }
                     if (BrepSrphSpaceMorph.Morph(tweenBrep))
                     {
                        
@@ -313,10 +318,15 @@ namespace RenmeTor.TileNurbs
                 if (srf != null)
                     resultBreps.Add(srf);
             }
-            // Only the first joined piece is returned. Faces that don't join within tol are lost,
-            // and an empty join result throws.
+            // Joined pieces are appended into one brep, so faces that don't join within tol are
+            // kept. An empty join result gives null.
             var joinedBreps = Brep.JoinBreps(resultBreps, tol);
-            return joinedBreps[0];
+            if (joinedBreps == null || joinedBreps.Length == 0)
+                return null;
+            Brep joined = joinedBreps[0];
+            for (int j = 1; j < joinedBreps.Length; j++)
+                joined.Append(joinedBreps[j]);
+            return joined;
         }
     }
 
