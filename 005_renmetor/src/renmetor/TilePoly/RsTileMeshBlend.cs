@@ -109,7 +109,11 @@ namespace RenmeTor.TilePoly
         go.GeometryFilter = ObjectType.Curve;
         go.GetMultiple(1, 1);
         if (go.Result() != GetResult.Object) return Result.Failure;
-        go.Object(0).Curve().TryGetPolyline(out RefPolygon);
+        if (!go.Object(0).Curve().TryGetPolyline(out RefPolygon) || RefPolygon == null || RefPolygon.Count < 2)
+        {
+          RhinoApp.WriteLine(prompt_Ref);
+          return Result.Failure;
+        }
       }
 
       // prpick the mesh geometry
