@@ -14,6 +14,7 @@ namespace RenmeTor.View
     /// Restores every named view into the active viewport in turn and saves each as a PNG named
     /// after the view.
     /// </summary>
+    [CommandStyle(Style.ScriptRunner)]
     public class rsBatchViewCapture : Rhino.Commands.Command
     {
         protected override void OnHelp()
