@@ -129,6 +129,9 @@ namespace Rhino.Display
         public bool ChangeToParallelProjection(bool symmetricFrustum) { return Info.ChangeToParallelProjection(symmetricFrustum); }
         public bool ChangeToPerspectiveProjection(bool symmetricFrustum, double lensLength) { return Info.ChangeToPerspectiveProjection(TargetDistance, symmetricFrustum, lensLength); }
         public bool ChangeToTwoPointPerspectiveProjection(double targetDistance, Vector3d up, double lensLength) { return Info.ChangeToTwoPointPerspectiveProjection(targetDistance, up, lensLength); }
+        /// <summary>Lets <c>new ViewportInfo(viewport)</c> copy the viewport's camera, as Rhino's constructor does.</summary>
+        public static implicit operator ViewportInfo(RhinoViewport viewport) => viewport.Info;
+        public bool SetViewProjection(ViewportInfo projection, bool updateTargetLocation) { Info = new ViewportInfo(projection); return true; }
 
         /// <summary>Turns the viewport into one of Rhino's standard views, looking at its target, and names it.</summary>
         public bool SetProjection(DefinedViewportProjection projection, string viewportName, bool updateConstructionPlane)

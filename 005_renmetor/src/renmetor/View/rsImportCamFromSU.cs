@@ -60,6 +60,7 @@ namespace RenmeTor.View
       Point3d targetPoint = Point3d.Origin;
       Vector3d camUp = Vector3d.ZAxis;
       double fov = 35.0;
+      double viewH = 0.0;
       string camMode = "Perspective"; 
 
       if (t.Contains("\"Parallel\"")) camMode = "Parallel";
@@ -87,9 +88,9 @@ namespace RenmeTor.View
         // 方向向量不允许被缩放
         camUp = new Vector3d(nums[6], nums[7], nums[8]);
         
-        // 视场角和视区高度无需缩放
+        // 视场角无需缩放，视区高度与坐标点同为毫米，需换算
         fov = nums[9];
-        var parsedViewH = nums[10];
+        viewH = nums[10] * unitScale;
       }
       catch 
       { 
@@ -115,6 +116,12 @@ namespace RenmeTor.View
           vp.SetCameraLocations(targetPoint, eyePoint);
           vp.CameraUp = camUp;
           vp.ChangeToParallelProjection(false);
+
+          var vi = new Rhino.DocObjects.ViewportInfo(vp);
+          double halfH = viewH / 2.0;
+          double halfW = halfH * vi.FrustumAspect;
+          vi.SetFrustum(-halfW, halfW, -halfH, halfH, vi.FrustumNear, vi.FrustumFar);
+          vp.SetViewProjection(vi, true);
       }
       else
       {
