@@ -168,6 +168,8 @@ namespace RenmeTor.rsCurve
                             Point3d intersectionPoint = lineA.PointAt(a);
                             projCurveA = new LineCurve(projCurveA.PointAtStart, intersectionPoint);
                             projCurveB = new LineCurve(projCurveB.PointAtStart, intersectionPoint);
+                            curveA = new LineCurve(new Line(curveA.PointAtStart, new Line(curveA.PointAtStart, curveA.PointAtEnd).PointAt(a)), projCurveA.Domain.Min, projCurveA.Domain.Max);
+                            curveB = new LineCurve(new Line(curveB.PointAtStart, new Line(curveB.PointAtStart, curveB.PointAtEnd).PointAt(b)), projCurveB.Domain.Min, projCurveB.Domain.Max);
                             filletArc = Curve.CreateFillet(projCurveA, projCurveB, m_radius, projCurveA.Domain.Max, projCurveB.Domain.Max);
                             if (filletArc.IsValid)
                             {
