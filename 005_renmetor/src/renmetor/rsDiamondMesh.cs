@@ -149,7 +149,8 @@ namespace renmetor
                 // Sorting must come before ConnectedEdges so the edges arrive in order around the
                 // vertex. Consecutive midpoints then form a polygon rather than a crossed one.
                 inMesh.TopologyVertices.SortEdges(i);
-                int[] connectedEdges = inMesh.TopologyVertices.ConnectedEdges(i);
+                int[] connectedEdges = inMesh.TopologyVertices.ConnectedEdges(i)
+                    .Where(e => !IsNgonInteriorEdge(inMesh, e)).ToArray();
 
                 // 排序后的 connectedEdges 即围绕顶点的有序边
                 if (connectedEdges.Length < 2) continue;
@@ -188,7 +189,8 @@ namespace renmetor
                 // 常规顶点邻域的扇形连线
                 else
                 {
-                    // The polygon uses every edge midpoint around the vertex. Its orientation is
+                    // The polygon uses every edge midpoint around the vertex except ngon interior
+                    // edges. Its orientation is
                     // judged from the first three points only, and the whole list is reversed if
                     // needed.
                     List<int> faceIndices = new List<int>(connectedEdges);
@@ -212,6 +214,14 @@ namespace renmetor
             outMesh.Compact();
 
             return outMesh;
+        }
+
+        private bool IsNgonInteriorEdge(Mesh inMesh, int edgeIndex)
+        {
+            int[] faces = inMesh.TopologyEdges.GetConnectedFaces(edgeIndex);
+            if (faces.Length != 2) return false;
+            int ngonIndex = inMesh.Ngons.NgonIndexFromFaceIndex(faces[0]);
+            return ngonIndex >= 0 && ngonIndex == inMesh.Ngons.NgonIndexFromFaceIndex(faces[1]);
         }
 
         /// <summary>
