@@ -97,6 +97,11 @@ namespace RenmeTor
                     var vec_temp = surf.NormalAt(0.5, 0.5);
                     vecs.Add(vec_temp);
                 }
+                else if (listObjRef[i].Brep() != null && listObjRef[i].Brep().Faces.Count > 0)
+                {
+                    var face = listObjRef[i].Brep().Faces[0];
+                    vecs.Add(face.NormalAt(face.Domain(0).Mid, face.Domain(1).Mid));
+                }
                 else if (listObjRef[i].Mesh() != null)
                 {
                     var mesh = listObjRef[i].Mesh();
@@ -129,14 +134,20 @@ namespace RenmeTor
                         }
                         // The first Brep or Mesh found is meshed for a normal; only the first
                         // transform is applied to that normal.
-                        var mesh = objs[index].GetMeshes(MeshType.Default)[0];
-                        mesh.Normals.ComputeNormals();
-                        mesh.Compact();
-                        mesh.ClosestPoint(pt_temp, out var pt, out var vec_temp, 0);
-                        vec_temp.Transform(transs[0]);
-                        vecs.Add(vec_temp);
+                        var meshes = index >= 0 ? objs[index].GetMeshes(MeshType.Default) : null;
+                        if (meshes != null && meshes.Length > 0 && meshes[0] != null)
+                        {
+                            var mesh = meshes[0];
+                            mesh.Normals.ComputeNormals();
+                            mesh.Compact();
+                            mesh.ClosestPoint(pt_temp, out var pt, out var vec_temp, 0);
+                            vec_temp.Transform(transs[0]);
+                            vecs.Add(vec_temp);
+                        }
                     }
                 }
+                // Objects without a usable normal keep an unset entry so the lists stay aligned.
+                if (vecs.Count < pts.Count) { vecs.Add(Vector3d.Unset); }
             }
 
             var vp = doc.Views.ActiveView.ActiveViewport;
@@ -148,11 +159,17 @@ namespace RenmeTor
             var camera_target = vp.CameraTarget;
             camera_target.Transform(Transform.ProjectAlong(Plane.WorldXY, Vector3d.ZAxis));
             var v_cl_ct = new Vector3d(camera_position - camera_target);
+            if (v_cl_ct.IsTiny())
+            {
+                v_cl_ct = -vp.CameraY;
+                v_cl_ct.Z = 0;
+            }
 
             for (var i = 0; i < listObjRef.Count; i++)
             {
                 // The signed angle is measured in the XY plane from the object's normal to the
                 // target-to-camera direction, so each object turns by its own amount.
+                if (!vecs[i].IsValid) { continue; }
                 var angle = Vector3d.VectorAngle(vecs[i], v_cl_ct, Plane.WorldXY);
                 doc.Objects.Transform(listObjRef[i], Transform.Rotation(angle, pts[i]), true);
             }
