@@ -181,7 +181,7 @@ namespace RenmeTor
             for (int m = 0; m < distance_ob.Count; m++)
             {
                 // the value after above mention calculaton mention
-                double new_num = (1 / (max_d - min_d)) * distance_ob[m];
+                double new_num = (max_d - min_d) > 0 ? (1 / (max_d - min_d)) * distance_ob[m] : 0.5;
 
                 //add new num to list
                 d_num.Add(new_num);
