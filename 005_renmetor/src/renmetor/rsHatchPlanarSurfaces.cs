@@ -109,6 +109,7 @@ namespace RenmeTor
 
 
 
+            List<ObjRef> hatchedRefs = new List<ObjRef>();
             foreach (ObjRef objRef in surfaceRefs)
             {
                 Brep brep = objRef.Brep();
@@ -144,15 +145,16 @@ namespace RenmeTor
 
                         if (hatches != null && hatches.Length > 0)
                         {
-                            doc.Objects.AddHatch(hatches[0]);
+                            if (doc.Objects.AddHatch(hatches[0]) != Guid.Empty)
+                                hatchedRefs.Add(objRef);
                         }
                     }
                 }
             }
-            // Deletion covers every picked object, including those that produced no hatch because
-            // they failed the planar check or the hatch could not be made.
+            // Deletion covers only picked objects that produced a hatch; those that failed the
+            // planar check or whose hatch could not be made are kept.
             if (ifDelSrf) {
-                foreach (ObjRef objRef in surfaceRefs) {
+                foreach (ObjRef objRef in hatchedRefs) {
                     doc.Objects.Delete(objRef,true);
                 }
             }
