@@ -31,11 +31,11 @@ namespace RenmeTor
         protected override Result RunCommand(RhinoDoc doc, RunMode mode)
         {
             // Get all mesh objects in the Rhino document
-            var rhinoDoc = Rhino.RhinoDoc.OpenDocuments()[0];
+            var rhinoDoc = doc;
             var meshes = rhinoDoc.Objects.GetObjectList(Rhino.DocObjects.ObjectType.Mesh);
 
             // Group the meshes by their materials
-            var meshGroups = meshes.GroupBy(m =>m.GetMaterial(true).RenderMaterial.RenderHash);
+            var meshGroups = meshes.GroupBy(m =>m.GetMaterial(true).RenderMaterial?.RenderHash);
 
             // Join meshes with the same material
             foreach (var group in meshGroups)
