@@ -114,7 +114,7 @@ namespace RenmeTor.Plugin.Tests.MeshCommands
         }
 
         [Fact]
-        public void ConcavityAnalysisShadesByFittedGradientAndLabelsItsRange()
+        public void ConcavityAnalysisShadesByFittedHeightAndLabelsItsRange()
         {
             var doc = RhinoTest.NewDoc();
             var id = doc.Objects.AddMesh(Grid(4, 4, (x, y) => x * x / 4));
@@ -124,7 +124,7 @@ namespace RenmeTor.Plugin.Tests.MeshCommands
             var labels = doc.Objects.Select(o => o.Geometry).OfType<TextEntity>().Select(t => double.Parse(t.PlainText, System.Globalization.CultureInfo.InvariantCulture)).ToList();
             Assert.Equal(3, labels.Count);
             Assert.True(labels[0] < labels[2]);
-            Assert.InRange(labels[2], 0.5, 1.0);
+            Assert.Equal(0.25, labels[2]);   // in the trough the plane fitted to the neighbours lies a quarter above the vertex
         }
 
         [Fact]
@@ -140,17 +140,17 @@ namespace RenmeTor.Plugin.Tests.MeshCommands
             Assert.All(w, v => Assert.Equal(1, v, 6));
             Assert.All(n, v => Assert.Equal(0, v, 6));
 
-            // Concavity: half the fitted gradient, capped at 1; a vertex with fewer than 3 neighbours (only A, B, C of a quad count) gets 0.
+            // Concavity: the fitted plane's height over the vertex, 0 on even ground; a vertex with fewer than 3 neighbours (only A, B, C of a quad count) gets 0.
             var ramp = Grid(2, 2, (x, y) => x);
             RenmeTor.rsMesh.rsConcavityAnalysis.ComputeConcavityA(ramp, out var quads);
             Assert.Equal(0, quads[0]);
             ramp.Faces.ConvertQuadsToTriangles();
             RenmeTor.rsMesh.rsConcavityAnalysis.ComputeConcavityA(ramp, out var tris);
-            Assert.Equal(0.5, tris[4], 6);
+            Assert.Equal(0, tris[4], 6);
             var steep = Grid(2, 2, (x, y) => 3 * x);
             steep.Faces.ConvertQuadsToTriangles();
-            RenmeTor.rsMesh.rsConcavityAnalysis.ComputeConcavityA(steep, out var capped);
-            Assert.Equal(1.0, capped[4], 6);
+            RenmeTor.rsMesh.rsConcavityAnalysis.ComputeConcavityA(steep, out var steeper);
+            Assert.Equal(0, steeper[4], 6);
         }
     }
 }

@@ -231,9 +231,16 @@ namespace RenmeTor.rsMesh
                 lastMeshPrecision = userPrecisionDU / scale;
                 // 从Brep创建网格
                 var mp = new MeshingParameters(1.0, userPrecisionDU);
-                // Only the first resulting mesh is analysed, and an empty result leaves mesh null
-                // and fails below.
-                mesh = Mesh.CreateFromBrep(brep, mp).FirstOrDefault();
+                // The meshes of all faces are joined into one mesh, and an empty result leaves mesh
+                // null and fails below.
+                var brepMeshes = Mesh.CreateFromBrep(brep, mp);
+                mesh = null;
+                if (brepMeshes != null && brepMeshes.Length > 0)
+                {
+                    mesh = new Mesh();
+                    foreach (var bm in brepMeshes)
+                        if (bm != null) mesh.Append(bm);
+                }
             }
 
             if (mesh == null)
@@ -393,16 +400,9 @@ namespace RenmeTor.rsMesh
                     return;
                 }
 
-                double a = xSol[0];
-                double b = xSol[1];
-                // c 是 xSol[2]，并不影响切平面法向求解
-
-                // 拟合平面方向 (n = [-a, -b, 1])
-                double fn = Math.Sqrt(a * a + b * b);
-                // Halved and capped, so the output is always in [0, 1]. The 45° example gives 0.5,
-                // and any gradient of 2 or more (about 63.4° or steeper) gives 1.
-                double slope = Math.Min(1.0, fn * 0.5);
-                results[i] = slope;
+                // The stored value is the fitted plane's height at the centre, relative to the
+                // centre vertex: positive in hollows, negative on ridges, near zero on even ground.
+                results[i] = xSol[2];
             });
 
             // The parallel loop fills a plain array, and the list is built afterwards in index
