@@ -54,6 +54,7 @@ namespace RenmeTor.Plugin.Tests.MeshCommands
         public void ElevationAnalysisShadesByHeightAndLabelsTheLegend()
         {
             var doc = RhinoTest.NewDoc();
+            doc.ModelUnitSystem = Rhino.UnitSystem.Meters;
             var id = doc.Objects.AddMesh(Grid(4, 10, (x, y) => x));
 
             RhinoTest.Run("_rsElevationAnalysis GradientColor=GreyGradient " + id);
@@ -75,6 +76,7 @@ namespace RenmeTor.Plugin.Tests.MeshCommands
         public void ElevationAnalysisMeshesABrepTerrainAtTheTypedPrecisionFirst()
         {
             var doc = RhinoTest.NewDoc();
+            doc.ModelUnitSystem = Rhino.UnitSystem.Meters;
             var id = doc.Objects.AddBrep(Brep.CreateFromCornerPoints(new Point3d(0, 0, 0), new Point3d(10, 0, 10), new Point3d(10, 10, 10), new Point3d(0, 10, 0), 0.001));
 
             RhinoTest.Run("_rsElevationAnalysis GradientColor=RedYellowGreen " + id + " 1");

@@ -208,8 +208,14 @@ namespace RenmeTor.rsMesh
                 lastMeshPrecision = userPrecisionDU / scale;
                 // 从Brep创建网格
                 var mp = new MeshingParameters(1.0, userPrecisionDU);
-                // Only the first mesh from the Brep is shaded.
-                mesh = Mesh.CreateFromBrep(brep, mp).FirstOrDefault();
+                // All meshes from the Brep faces are joined and shaded together.
+                var brepMeshes = Mesh.CreateFromBrep(brep, mp);
+                if (brepMeshes != null && brepMeshes.Length > 0)
+                {
+                    mesh = new Mesh();
+                    foreach (var part in brepMeshes)
+                        mesh.Append(part);
+                }
             }
 
             if (mesh == null)
@@ -297,9 +303,8 @@ namespace RenmeTor.rsMesh
                 double val = minZ + heightRange * t;
                 double y = startY + totalHeight * t;
 
-                // Raw document Z with one decimal. No unit scaling is applied before the "m"
-                // suffix.
-                string valStr = val.ToString("0.0") + "m";
+                // Document Z converted to metres, with one decimal, before the "m" suffix.
+                string valStr = (val * RhinoMath.UnitScale(doc.ModelUnitSystem, Rhino.UnitSystem.Meters)).ToString("0.0") + "m";
 
                 // 文字位置：图例右侧一点
                 var textPt = new Point3d(startX + legendWidth * 1.2, y, startZ);
