@@ -108,21 +108,32 @@ namespace RenmeTor.rsMesh
                     innerBVert[i] = outMesh.Vertices.Add(pt_top);
                 }
 
-                // 构建扇形三角化面 (因为 N-gons 通常是带有孔洞的大面)
+                // 复制 N-gon 原有的三角化面 (因为 N-gons 通常是带有孔洞的大面)
                 List<int> ngonFaces = new List<int>();
-                // The first scaled boundary vertex is the fan apex, so a boundary of n vertices
-                // yields n-2 triangles; a strongly concave boundary can give overlapping
-                // triangles.
-                int centerLocal = innerBVert[0];
-                for (int i = 1; i < bVerts.Length - 1; i++)
+                // The source ngon's own faces are copied onto the scaled vertices, so the pane
+                // follows the original triangulation and stays inside a concave boundary.
+                Dictionary<int, int> innerMap = new Dictionary<int, int>();
+                for (int i = 0; i < bVerts.Length; i++) innerMap[(int)bVerts[i]] = innerBVert[i];
+                foreach (uint fIdx in ngon.FaceIndexList())
                 {
-                    int inner_i = innerBVert[i];
-                    int inner_next = innerBVert[i + 1];
-                    int addedFace = outMesh.Faces.AddFace(centerLocal, inner_i, inner_next);
+                    MeshFace f = inMesh.Faces[(int)fIdx];
+                    int[] src = f.IsQuad ? new[] { f.A, f.B, f.C, f.D } : new[] { f.A, f.B, f.C };
+                    int[] dst = new int[src.Length];
+                    for (int k = 0; k < src.Length; k++)
+                    {
+                        if (!innerMap.TryGetValue(src[k], out dst[k]))
+                        {
+                            dst[k] = outMesh.Vertices.Add(center + ((Point3d)inMesh.Vertices[src[k]] - center) * scale);
+                            innerMap[src[k]] = dst[k];
+                        }
+                    }
+                    int addedFace = dst.Length == 4
+                        ? outMesh.Faces.AddFace(dst[0], dst[1], dst[2], dst[3])
+                        : outMesh.Faces.AddFace(dst[0], dst[1], dst[2]);
                     ngonFaces.Add(addedFace);
                 }
                 
-                // Registering the fan as an ngon lets the pane act as one polygon with the same
+                // Registering the copied faces as an ngon lets the pane act as one polygon with the same
                 // boundary order as the source.
                 outMesh.Ngons.AddNgon(MeshNgon.Create(innerBVert, ngonFaces));
             }
