@@ -129,10 +129,14 @@ namespace RenmeTor.rsMesh
                 // units change.
                 lastMeshPrecision = meshPrecision / unitScale;
 
-                // Only the first mesh from the Brep is used, so terrain split over several faces
-                // is analysed only on that first piece.
+                // All meshes from the Brep are joined into one, so terrain split over several faces
+                // is analysed as a whole.
                 var brepMesh = Mesh.CreateFromBrep(brep, new MeshingParameters(1, meshPrecision));
-                mesh = brepMesh.FirstOrDefault();
+                if (brepMesh != null && brepMesh.Length > 0)
+                {
+                    mesh = new Mesh();
+                    foreach (var m in brepMesh) mesh.Append(m);
+                }
             }
 
             if (mesh == null)
