@@ -213,8 +213,14 @@ namespace RenmeTor.rsMesh
                 // different units.
                 lastMeshPrecision = userPrecision / scaleFactor;
                 
-                // Only the first mesh from the brep is coloured.
-                targetMesh = Mesh.CreateFromBrep(targetBrep, new MeshingParameters(1.0, userPrecision)).FirstOrDefault();
+                // All meshes from the brep are joined into one mesh and coloured.
+                var brepMeshes = Mesh.CreateFromBrep(targetBrep, new MeshingParameters(1.0, userPrecision));
+                if (brepMeshes != null && brepMeshes.Length > 0)
+                {
+                    targetMesh = new Mesh();
+                    foreach (var brepMesh in brepMeshes)
+                        targetMesh.Append(brepMesh);
+                }
             }
 
             if (targetMesh == null)
