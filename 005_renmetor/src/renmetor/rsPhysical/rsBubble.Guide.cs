@@ -185,9 +185,12 @@ namespace RenmeTor.rsPhysical
                     // 将用户输入的 precision 作为 MaximumEdgeLength（单位： doc 实际单位）
                     MaximumEdgeLength = precVal
                 };
-                // Only the first mesh is kept, so a multi-face Brep that meshes into several
-                // pieces contributes just its first piece.
-                sourceMesh = Mesh.CreateFromBrep(sourceBrep, meshingParams).FirstOrDefault();
+                // All face meshes are joined into one mesh, so a multi-face Brep keeps every face.
+                var brepMeshes = Mesh.CreateFromBrep(sourceBrep, meshingParams);
+                if (brepMeshes == null || brepMeshes.Length == 0)
+                    return Result.Failure;
+                sourceMesh = new Mesh();
+                sourceMesh.Append(brepMeshes);
             }
 
 
