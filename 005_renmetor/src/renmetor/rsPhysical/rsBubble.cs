@@ -84,7 +84,8 @@ namespace RenmeTor.rsPhysical
                 for (int i = 0; i < mesh.Vertices.Count; i++)
                 {
                     Particle p = new Particle(mesh.Vertices[i]);
-                    if (anchorIndices.Contains(i)) p.IsAnchored = true;
+                    int tv = mesh.TopologyVertices.TopologyVertexIndex(i);
+                    if (mesh.TopologyVertices.MeshVertexIndices(tv).Any(anchorIndices.Contains)) p.IsAnchored = true;
                     Particles.Add(p);
                 }
 
@@ -149,8 +150,12 @@ namespace RenmeTor.rsPhysical
 
             public void UpdateMesh(Mesh mesh)
             {
+                // Each mesh vertex follows the first mesh vertex of its topology vertex.
+                int[] canon = new int[Particles.Count];
                 for (int i = 0; i < Particles.Count; i++)
-                    mesh.Vertices.SetVertex(i, Particles[i].Position);
+                    canon[i] = mesh.TopologyVertices.MeshVertexIndices(mesh.TopologyVertices.TopologyVertexIndex(i))[0];
+                for (int i = 0; i < Particles.Count; i++)
+                    mesh.Vertices.SetVertex(i, Particles[canon[i]].Position);
 
                 // 表面起泡需要重新计算法向量以保持光影平滑
                 mesh.FaceNormals.ComputeFaceNormals();
