@@ -310,6 +310,8 @@ namespace renmetor
                 // opA == opB means both faces share all three vertices, so there is no distinct
                 // quad to flip.
                 if (opA == -1 || opB == -1 || opA == opB) continue;
+                // 对角顶点已相连时翻转会产生重复边
+                if (adj.ContainsKey(opA) && adj[opA].Contains(opB)) continue;
 
                 // 当前度数偏差
                 int targetV0 = boundaryVerts.Contains(v0) ? 4 : 6;
