@@ -62,7 +62,7 @@ namespace RenmeTor.Plugin.Tests
             RhinoTest.Run("_rsSunlightAnalysisByGrid " + tower + " _Enter " + string.Join(" ", ids) + " _Enter");
             var labels = doc.Objects.Where(o => o.Geometry is TextEntity).Select(o => (TextEntity)o.Geometry).ToList();
             Assert.Equal(8, labels.Count);
-            Assert.All(labels.Where(t => t.Plane.Origin.Y < 0), t => Assert.Equal("8.5", t.PlainText));   // 17 unshaded half hours
+            Assert.All(labels.Where(t => t.Plane.Origin.Y < 0), t => Assert.Equal("8.0", t.PlainText));   // 16 unshaded half hours
             Assert.All(labels.Where(t => t.Plane.Origin.Y > 10), t => Assert.True(double.Parse(t.PlainText) < 2));
             var mesh = (Mesh)doc.Objects.Single(o => o.Geometry is Mesh).Geometry;
             Assert.Equal(3, mesh.Faces.Count);                                             // four rows of two points: three quads

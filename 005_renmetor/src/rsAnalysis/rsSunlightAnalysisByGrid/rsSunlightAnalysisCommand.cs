@@ -26,6 +26,9 @@ namespace rsAnalysis.rsSunlightAnalysisByGrid
         ///<summary>The only instance of this command.</summary>
         public static rsSunlightAnalysisCommand Instance { get; private set; }
 
+        // Layer for text labels while the command runs; -1 keeps the default attributes.
+        private int labelLayerIndex = -1;
+
         ///<returns>The command name as it appears on the Rhino command line.</returns>
         public override string EnglishName => "rsSunlightAnalysisByGrid";
 
@@ -44,8 +47,8 @@ namespace rsAnalysis.rsSunlightAnalysisByGrid
             DateTime targetDate = new DateTime(currentYear.Year, 1, 20);
             int startHour = 8;
             int endHour = 16;
-            // With 08:00 to 16:00 inclusive at 30 minutes this gives 17 samples, and each
-            // unblocked sample adds 0.5 h, so a never-shaded point scores 8.5 h.
+            // With 08:00 to 16:00 at 30 minutes and the end excluded this gives 16 samples, and each
+            // unblocked sample adds 0.5 h, so a never-shaded point scores 8 h.
             int intervalMinutes = 30;
             // ---------------------------
 
@@ -101,8 +104,8 @@ namespace rsAnalysis.rsSunlightAnalysisByGrid
 
             RhinoApp.WriteLine($"计算日期: {targetDate.ToShortDateString()}, 时间: {startHour}:00 - {endHour}:00");
 
-            // The loop condition is inclusive, so the end hour itself is sampled.
-            for (DateTime t = startTime; t <= endTime; t = t.AddMinutes(intervalMinutes))
+            // The loop condition is exclusive, so the end hour itself is not sampled.
+            for (DateTime t = startTime; t < endTime; t = t.AddMinutes(intervalMinutes))
             {
                 var sun = new Sun();
                 sun.Enabled = true;
@@ -224,6 +227,7 @@ namespace rsAnalysis.rsSunlightAnalysisByGrid
             double textHeight = Math.Max(avgSpacing * 0.4, 0.01);
 
             // 在每个测试点位置绘制对应计算数值（避免小数位太长）
+            labelLayerIndex = layerIndex;
             for (int i = 0; i < testPoints.Count; i++)
             {
                 double hours = results[i];                 // 当前点的日照时数
@@ -232,6 +236,7 @@ namespace rsAnalysis.rsSunlightAnalysisByGrid
 
                 AddTextLabel(doc, label, hours.ToString("F1"), textHeight, textColor);
             }
+            labelLayerIndex = -1;
 
             doc.Views.RedrawEnabled = true;
             doc.Views.Redraw();
@@ -396,6 +401,8 @@ namespace rsAnalysis.rsSunlightAnalysisByGrid
             var attr = new ObjectAttributes();
             attr.ColorSource = ObjectColorSource.ColorFromObject;
             attr.ObjectColor = color;
+            if (labelLayerIndex >= 0)
+                attr.LayerIndex = labelLayerIndex;
 
             doc.Objects.AddText(textEnt, attr);
         }
@@ -418,7 +425,7 @@ namespace rsAnalysis.rsSunlightAnalysisByGrid
             System.Drawing.Color midC = System.Drawing.Color.Yellow;
             System.Drawing.Color highC = System.Drawing.Color.Red;
 
-            // Values at or below 0 are blue and at or above 8 red, so the 8.5 h maximum of the
+            // Values at or below 0 are blue and at or above 8 red, so the 8 h maximum of the
             // sampler shows as red.
             if (value <= minV)
                 return lowC;
