@@ -96,6 +96,18 @@ public sealed class CadTransferTests : IDisposable
     }
 
     [Fact]
+    public void SendExplodesTwoCustomEntitiesOfTheSameSpace()
+    {
+        CadHost.Run("open " + Drawing("plan.dwg", "Millimeters", "ENTITY 21 TCH_WALL 0 0,0,0|0,100,0", "ENTITY 22 TCH_WALL 0 0,0,0|100,0,0"));
+        CadHost.Run("rsSendToRhino all");
+
+        Assert.True(CadTransferProtocol.TryClaim(RhinoInstance, Cad, "", out var directory, out var manifest));
+        var payload = File.ReadAllText(CadTransferProtocol.Validate(directory, manifest));
+        Assert.Contains("LINE\t0\t0,0,0 0,100,0", payload);
+        Assert.Contains("LINE\t0\t0,0,0 100,0,0", payload);
+    }
+
+    [Fact]
     public void ReceiveImportsAHeldTransferScaledWithLayersMergedOrRenamedAndMarksTheDrawing()
     {
         CadHost.Run("open " + Drawing("target.dwg", "Millimeters", Target));
