@@ -131,6 +131,18 @@ namespace RenmeTor.VersionControlApi.Tests
         }
 
         [Fact]
+        public async Task AdminMe_AfterTheTokenExpiresWithItsExpiryUnknown_RefreshesAndRetries()
+        {
+            using (var client = NewClient())
+            {
+                var login = await client.SendAsync<LoginResponse>(RenmetorVcApiEndpoints.AdminAuthLogin, new LoginRequest { Username = "admin", Password = "pw" });
+                client.SetTokens(login.AccessToken, login.RefreshToken, DateTime.MinValue);
+                await Task.Delay(TimeSpan.FromSeconds(TokenLifetimeSeconds + 0.5));
+                Assert.Equal("admin", (await client.AdminMeAsync()).Username);
+            }
+        }
+
+        [Fact]
         public async Task AdminMe_WithAnExpiredTokenAndNoRefreshToken_ThrowsTheServers401()
         {
             using (var client = await LoggedInClient())
