@@ -485,7 +485,8 @@ namespace SmartWallPlugin
             if (jig.Get() != GetResult.Point) return null;
 
             _pickedEnd = end;
-            return jig.ResultCurve;
+            Arc arc = new Arc(start, jig.Point(), end);
+            return arc.IsValid ? OffsetBase(new ArcCurve(arc), CurveOffsetCornerStyle.Smooth) : jig.ResultCurve;
         }
 
         private Curve GetSplineWall(RhinoDoc doc, Point3d start)
