@@ -334,9 +334,9 @@ namespace RenmeTor.Architectrue
             borderSrf.Faces[0].SetDomain(1, new Interval(0.0, 1.0));
             borderSrf.Faces[0].FrameAt(0.5, 0.5, out plnNew);
             
-            // With no wall hit, the frame is extruded by its thickness along the normal and then
-            // moved back half a thickness, so it is centred on the outline plane.
-            if (intersectWallBrep.Count == 0)
+            // With no wall hit (fewer than two faces), the frame is extruded by its thickness along
+            // the normal and then moved back half a thickness, so it is centred on the outline plane.
+            if (intersectWallBrep.Count < 2)
             {
                 BrepFace face_Win = borderSrf.Faces[0];
                 Line lineNormal = new Line(plnNew.Origin, plnNew.ZAxis * windowFrameThick);
