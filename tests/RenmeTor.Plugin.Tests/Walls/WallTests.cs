@@ -61,6 +61,10 @@ namespace RenmeTor.Plugin.Tests
             var box = Walls(doc).Single().Geometry.GetBoundingBox(true);
             Assert.Equal(300, Math.Abs(box.Center.Y), 6);                                     // the wall runs 300 beside the picked line
             Assert.Equal(200, box.Max.Y - box.Min.Y, 6);
+
+            doc = RhinoTest.NewDoc();
+            RhinoTest.Run("_rsWall " + Size + "Offset=300 0,0,0 4000,0,0 8000,0,0 _Enter");
+            Assert.All(Walls(doc), o => Assert.Equal(300, Math.Abs(WallInfo.FromObject(o).BaseCurve.PointAtStart.Y), 6));   // a chained segment is offset once, from the picked corner
         }
 
         [Fact]
@@ -109,6 +113,8 @@ namespace RenmeTor.Plugin.Tests
             var info = WallInfo.FromObject(doc.Objects.FindId(wall));
             Assert.Equal(1000, info.InternalCutters.Single().GetBoundingBox(true).Min.X, 6);
             Assert.Single(doc.Objects);                                     // the red copies are gone
+            Assert.Contains("Removed ALL holes.", RhinoTest.Run("_rsWallRemoveHole " + wall + " _Enter Yes"));   // Enter with no pick, then confirm
+            Assert.Empty(WallInfo.FromObject(doc.Objects.FindId(wall)).InternalCutters);
         }
 
         [Fact]
@@ -136,6 +142,7 @@ namespace RenmeTor.Plugin.Tests
             var info = WallInfo.FromObject(doc.Objects.FindId(w1));
             Assert.Equal(new Point3d(5000, 0, 0), info.BaseCurve.PointAtEnd);
             Assert.True(Box(doc, w1).Max.X > 4899);
+            Assert.Equal(2, doc.Objects.Count());                            // only the two walls: no points or curves left behind
         }
 
         [Fact]
