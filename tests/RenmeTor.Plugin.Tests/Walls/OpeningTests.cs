@@ -18,9 +18,9 @@ namespace RenmeTor.Plugin.Tests
             return doc.Objects.FindByUserString("Type", "SmartWall", true).Single().Id;
         }
 
-        static Guid Outline(RhinoDoc doc, double x0, double z0, double x1, double z1)
+        static Guid Outline(RhinoDoc doc, double x0, double z0, double x1, double z1, double y = -100)
         {
-            return doc.Objects.AddPolyline(new[] { new Point3d(x0, -100, z0), new Point3d(x1, -100, z0), new Point3d(x1, -100, z1), new Point3d(x0, -100, z1), new Point3d(x0, -100, z0) });
+            return doc.Objects.AddPolyline(new[] { new Point3d(x0, y, z0), new Point3d(x1, y, z0), new Point3d(x1, y, z1), new Point3d(x0, y, z1), new Point3d(x0, y, z0) });
         }
 
         static BoundingBox[] Added(RhinoDoc doc, params Guid[] input)
@@ -64,6 +64,8 @@ namespace RenmeTor.Plugin.Tests
             Assert.Single(WallInfo.FromObject(doc.Objects.FindId(wall)).InternalCutters);
             var open = doc.Objects.AddLine(new Point3d(0, -100, 0), new Point3d(0, -100, 1000));
             Assert.Contains("Crvs are not plannar", RhinoTest.Run("_rsDoor " + open + " _Enter " + wall + " _Enter"));
+            var away = Outline(doc, 1000, 0, 2000, 2100, -2050);                             // the probe reaches only the wall's near face
+            Assert.Contains("没有找到相交的面", RhinoTest.Run("_rsDoor " + away + " _Enter " + wall + " _Enter"));
         }
 
         [Fact]
@@ -98,6 +100,13 @@ namespace RenmeTor.Plugin.Tests
             Assert.All(parts, b => Assert.True(b.Min.Y >= -120 - 1e-6 && b.Max.Y <= -80 + 1e-6));               // centred on the outline's plane
             Assert.Single(doc.RenderMaterials);
             Assert.Equal(5000, doc.Objects.FindId(far).Geometry.GetBoundingBox(true).Min.Y, 6);
+
+            doc = RhinoTest.NewDoc();
+            var wall = SmartWall(doc);
+            var away = Outline(doc, 1000, 900, 2500, 2100, -2050);                            // the probe reaches only the wall's near face
+            RhinoTest.Run("_rsWindow FrameThick=40 " + Outline(doc, 3000, 900, 4000, 2100) + " " + away + " _Enter " + wall + " _Enter");
+            Assert.Single(WallInfo.FromObject(doc.Objects.FindId(wall)).InternalCutters);          // only the window in the wall cuts it
+            Assert.Contains(Added(doc, wall), b => b.Min.Y >= -2070 - 1e-6 && b.Max.Y <= -2030 + 1e-6);   // the other stands at its outline
         }
     }
 }
