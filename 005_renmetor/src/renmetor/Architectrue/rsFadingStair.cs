@@ -259,7 +259,7 @@ namespace RenmeTor.Architectrue
                 }
                 // The strips are joined with the model tolerance; every piece that results is
                 // added, so a failed join still leaves separate surfaces.
-                foreach (var brep in Brep.JoinBreps(breps, tol))
+                foreach (var brep in Brep.JoinBreps(breps, tol) ?? breps.ToArray())
                     RhinoDoc.ActiveDoc.Objects.AddBrep(brep);
             }
 
@@ -291,7 +291,7 @@ namespace RenmeTor.Architectrue
                     var sweepOneRailBrep = (new SweepTwoRail().PerformSweep(curveA, curveB, sweepRailCrvs));
                     breps.AddRange(sweepOneRailBrep);
                 }
-                foreach (var brep in Brep.JoinBreps(breps, tol))
+                foreach (var brep in Brep.JoinBreps(breps, tol) ?? breps.ToArray())
                     RhinoDoc.ActiveDoc.Objects.AddBrep(brep);
             }
 
