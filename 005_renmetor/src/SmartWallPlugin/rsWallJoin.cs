@@ -37,7 +37,7 @@ namespace SmartWallPlugin
         {
             // Prompts are in Chinese only when Rhino's interface language is "zh", and in English
             // for every other language.
-            var language = new System.Globalization.CultureInfo(ApplicationSettings.AppearanceSettings.LanguageIdentifier);
+            var language = new System.Globalization.CultureInfo(Rhino.ApplicationSettings.AppearanceSettings.LanguageIdentifier);
             var tip_Select_First_Wall = language.TwoLetterISOLanguageName=="zh" ? "选择第一个要延伸的墙体" : "Select first wall to join (Pick the side you want to KEEP)";
             var tip_This_Not_SmartWall = language.TwoLetterISOLanguageName == "zh" ? "墙体不是由rsWall创建的" : "This is not a SmartWall.";
 
