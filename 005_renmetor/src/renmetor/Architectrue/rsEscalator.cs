@@ -76,7 +76,7 @@ namespace RenmeTor.Architectrue
 
         protected override Result RunCommand(RhinoDoc doc, RunMode mode)
         {
-            int languageID = ApplicationSettings.AppearanceSettings.LanguageIdentifier;
+            int languageID = Rhino.ApplicationSettings.AppearanceSettings.LanguageIdentifier;
             string enStr;
             // unitConvert turns the dialog's metre values into model units. For example, in
             // millimetres it is 1000, so a 4.0 m floor height becomes 4000.
