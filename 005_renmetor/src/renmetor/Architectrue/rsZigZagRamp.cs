@@ -62,7 +62,7 @@ namespace RenmeTor.Architectrue
             string heightOptionPrompt;
             string selectObjectPrompt;
             string[] optionValues;
-            var language = new System.Globalization.CultureInfo(ApplicationSettings.AppearanceSettings.LanguageIdentifier);
+            var language = new System.Globalization.CultureInfo(Rhino.ApplicationSettings.AppearanceSettings.LanguageIdentifier);
 
             if (language.TwoLetterISOLanguageName == "zh")
             {
