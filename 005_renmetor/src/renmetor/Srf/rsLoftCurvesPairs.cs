@@ -55,7 +55,7 @@ namespace RenmeTor.Srf
         {
             // The prompt language follows the application's language setting, not the operating
             // system's culture.
-            bool isChinese = new CultureInfo(ApplicationSettings.AppearanceSettings.LanguageIdentifier).TwoLetterISOLanguageName == "zh";
+            bool isChinese = new CultureInfo(Rhino.ApplicationSettings.AppearanceSettings.LanguageIdentifier).TwoLetterISOLanguageName == "zh";
             string commandMessage;
             string warningMessage;
             if (isChinese)
