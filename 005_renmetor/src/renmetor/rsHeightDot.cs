@@ -50,7 +50,7 @@ namespace RenmeTor
             string guideForGetPoint;
             string guideForDigits;
             string guideForUnit;
-            bool isZh = new CultureInfo(ApplicationSettings.AppearanceSettings.LanguageIdentifier).TwoLetterISOLanguageName == "zh";
+            bool isZh = new CultureInfo(Rhino.ApplicationSettings.AppearanceSettings.LanguageIdentifier).TwoLetterISOLanguageName == "zh";
             if (isZh)
             {
                 guideForGetPoint = "请拾取要生成高度注解点的点";
