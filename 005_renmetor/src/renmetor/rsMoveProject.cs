@@ -48,7 +48,7 @@ namespace RenmeTor
             string tip1, tip2;
             // The prompt language follows the application's UI language, not the system culture.
             // Only Chinese gets its own strings.
-            CultureInfo currentCulture = new CultureInfo(ApplicationSettings.AppearanceSettings.LanguageIdentifier);
+            CultureInfo currentCulture = new CultureInfo(Rhino.ApplicationSettings.AppearanceSettings.LanguageIdentifier);
             string lang = currentCulture.TwoLetterISOLanguageName;
             if (lang == "zh")
             {
