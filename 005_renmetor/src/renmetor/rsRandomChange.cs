@@ -49,7 +49,7 @@ namespace RenmeTor
         {
             // Locanize:
             string tip1, namean, namems, nameMax, tip2;
-            CultureInfo currentCulture = new CultureInfo(ApplicationSettings.AppearanceSettings.LanguageIdentifier);
+            CultureInfo currentCulture = new CultureInfo(Rhino.ApplicationSettings.AppearanceSettings.LanguageIdentifier);
             string lang = currentCulture.TwoLetterISOLanguageName;
             if (lang == "zh")
             {
