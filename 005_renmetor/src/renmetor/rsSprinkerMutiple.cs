@@ -54,7 +54,7 @@ namespace RenmeTor
         {
             // Locanize:
             string tips1, tips2,tipCount, namean, namecount, namems, nameMax, tipSucce, namedel, namevecr, valuetrue, valuefalse;
-            CultureInfo currentCulture = new CultureInfo(ApplicationSettings.AppearanceSettings.LanguageIdentifier);
+            CultureInfo currentCulture = new CultureInfo(Rhino.ApplicationSettings.AppearanceSettings.LanguageIdentifier);
             string lang = currentCulture.TwoLetterISOLanguageName;
             if (lang == "zh")
             {
