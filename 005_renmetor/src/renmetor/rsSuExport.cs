@@ -51,7 +51,7 @@ namespace RenmeTor
             string guideForSelectCount;
             string guideForChoosePath;
 
-            bool isZh = new CultureInfo(ApplicationSettings.AppearanceSettings.LanguageIdentifier).TwoLetterISOLanguageName == "zh";
+            bool isZh = new CultureInfo(Rhino.ApplicationSettings.AppearanceSettings.LanguageIdentifier).TwoLetterISOLanguageName == "zh";
             if (isZh)
             {
                 guideForSelecting = "选择物件导出Su：";
