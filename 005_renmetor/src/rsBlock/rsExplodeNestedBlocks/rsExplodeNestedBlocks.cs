@@ -56,7 +56,7 @@ namespace rsBlock.rsExplodeNestedBlocks
             string explodedAllString;
             // Picks the message language from the application's display language; any culture
             // other than Chinese falls back to English.
-            if (new CultureInfo(ApplicationSettings.AppearanceSettings.LanguageIdentifier).TwoLetterISOLanguageName == "zh")
+            if (new CultureInfo(Rhino.ApplicationSettings.AppearanceSettings.LanguageIdentifier).TwoLetterISOLanguageName == "zh")
             {
                 noBlockFoundString = "未发现图块引例";
                 explodedAllString = "已炸开所有嵌套图块。";
