@@ -29,6 +29,11 @@ namespace RenmeTor.Plugin.Tests
             Assert.Equal(1.07, Box(glass.Geometry).Max.Z, 6);
             Assert.Equal(1.1, added.Max(o => Box(o.Geometry).Max.Z), 6);              // the handrail's top at the railing height
             Assert.All(added, o => Assert.Equal(new[] { 0 }, o.Attributes.GetGroupList()));
+
+            doc = RhinoTest.MetreDoc();
+            line = doc.Objects.AddLine(new Point3d(0, 0, 0), new Point3d(2, 0, 0));          // shorter than the spacing: a post at each end
+            RhinoTest.Run("_rsRailing RailingType=GlassRailing01 Spacing=2.5 " + line + " _Enter");
+            Assert.Equal(new[] { 0.0, 2.0 }, Added(doc, line).Where(o => o.Geometry is Extrusion).Select(o => Math.Round(Box(o.Geometry).Center.X, 6)).OrderBy(x => x));
         }
 
         [Fact]
@@ -120,6 +125,16 @@ namespace RenmeTor.Plugin.Tests
         }
 
         [Fact]
+        public void RsFadingStairAddsEveryStripAtTheRightPosition()
+        {
+            var doc = RhinoTest.MetreDoc();
+            var a = doc.Objects.AddCurve(new ArcCurve(new Arc(new Point3d(0, 0, 0), new Point3d(5, 2, 0), new Point3d(10, 0, 0))));
+            var b = doc.Objects.AddLine(new Point3d(0, 5, -3), new Point3d(10, 5, -3));
+            RhinoTest.Run("_rsFadingStair StepNum=4 Position=Right " + a + " " + b);
+            Assert.Equal(5, Added(doc, a, b).Sum(o => ((Brep)o.Geometry).Faces.Count));   // 4 tweens: 5 strips, joined or not
+        }
+
+        [Fact]
         public void RsFadingStairVerticalSweepsAndLoftsEachStep()
         {
             var doc = RhinoTest.MetreDoc();
@@ -129,6 +144,8 @@ namespace RenmeTor.Plugin.Tests
             var stair = (Brep)Assert.Single(Added(doc, a, b)).Geometry;
             Assert.Equal(8, stair.Faces.Count);                      // 3 steps: 4 strips, a tread and a riser each
             Assert.Equal(-3, Box(stair).Min.Z, 6);
+            RhinoTest.Run("_rsFadingStairVertical " + a + " " + b + " _Escape");
+            Assert.Single(Added(doc, a, b));                          // escaping the step count builds nothing
         }
 
         [Fact]
@@ -169,6 +186,10 @@ namespace RenmeTor.Plugin.Tests
                 Assert.InRange(r, 1.5, 3.0);                                     // between the inner radius and inner radius + width
             }
             Assert.True(treads[6].Center.Y > 1 && treads[13].Center.X < -1 && treads[19].Center.Y < -1);   // a full turn
+
+            doc = RhinoTest.MetreDoc();
+            RhinoTest.Run("_rsSpiralStair 0,0,0 Type=Step FloorHeight=0.1 StepThickness=0.15 _Enter");   // a step thicker than the floor height
+            Assert.Equal(1 + 4, Added(doc).Length);                                 // one tread
         }
 
         [Fact]
@@ -234,6 +255,19 @@ namespace RenmeTor.Plugin.Tests
             var corners = added.Select(o => o.Geometry as Curve).Where(c => c != null && c.TryGetArc(out Arc arc, 1e-6) && Math.Abs(arc.Radius - 20) < 1e-6);
             Assert.Equal(4, corners.Count());                                              // radius 0.4 x (30 + 20)
             Assert.Equal(2, added.SelectMany(o => o.Attributes.GetGroupList() ?? new int[0]).Distinct().Count());   // red and blue lines
+            Assert.All(added.Where(o => o.Geometry is Curve), o => Assert.Single(o.Attributes.GetGroupList()));     // each line added once, in its group
+        }
+
+        [Fact]
+        public void RsRoadGeneratorPavesANarrowSideRoadWhoseEdgesEndInsideTheCornerCircle()
+        {
+            var doc = RhinoTest.MetreDoc();
+            var first = doc.Objects.AddLine(new Point3d(-200, 0, 0), new Point3d(200, 0, 0));
+            var second = doc.Objects.AddLine(new Point3d(0, -40, 0), new Point3d(0, 40, 0));   // edge halves of 20 m; the circle's radius is 1.3 x 30
+            RhinoTest.Run("_rsRoadGenerator Width=30 " + first + " _Enter Width=6 " + second + " _Enter _Enter");
+            var arms = Added(doc, first, second).Where(o => o.Geometry is Brep).Select(o => Box(o.Geometry)).ToArray();
+            Assert.Equal(2, arms.Count(b => b.Min.Y == -15 && b.Max.Y == 15));
+            Assert.Contains(arms, b => b.Min.X == -3 && b.Max.X == 3);
         }
 
         /// <summary>The escalator's glass panels and its other parts in the order the command adds them (the pit band first, the steps last).</summary>
