@@ -224,9 +224,13 @@ namespace RenmeTor.rsMesh
                 // document uses different units.
                 lastMeshPrecision = userPrecision / scaleFactor;
 
-                // Only the first mesh returned is analysed. If the brep gives several meshes, the
-                // later faces are left uncoloured.
-                targetMesh = Mesh.CreateFromBrep(targetBrep, new MeshingParameters(1.0, userPrecision)).FirstOrDefault();
+                // All meshes from the brep are joined into one mesh and analysed.
+                var brepMeshes = Mesh.CreateFromBrep(targetBrep, new MeshingParameters(1.0, userPrecision));
+                if (brepMeshes != null && brepMeshes.Length > 0)
+                {
+                    targetMesh = new Mesh();
+                    targetMesh.Append(brepMeshes);
+                }
             }
 
             if (targetMesh == null)
