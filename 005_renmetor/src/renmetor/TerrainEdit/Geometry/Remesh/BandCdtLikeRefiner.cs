@@ -37,7 +37,7 @@ namespace RenmeTor.TerrainEdit.Geometry.Remesh
             int hardMaxFaces = maxFaces > 0 ? maxFaces : int.MaxValue;
             // Split budget is twice the remaining face headroom, clamped to [500, 9000]. Example:
             // maxFaces 2000 with 1200 faces gives (800) * 2 = 1600 splits.
-            int budgetLeft = Math.Min(9000, Math.Max(500, (hardMaxFaces - mesh.Faces.Count) * 2));
+            int budgetLeft = (int)Math.Min(9000L, Math.Max(500L, ((long)hardMaxFaces - mesh.Faces.Count) * 2));
             int splitsDone = 0;
 
             // At most three passes. Each pass rebuilds the index and candidate set because splits
