@@ -68,6 +68,7 @@ namespace RenmeTor.Plugin.Tests
             Assert.Equal(3, mesh.Faces.Count);                                             // four rows of two points: three quads
             Assert.Contains(mesh.VertexColors.Cast<Color>(), c => c.ToArgb() == Color.Red.ToArgb());
             Assert.Equal(doc.Layers.FindByFullPath("分析结果_大寒日", -1), doc.Objects.Single(o => o.Geometry is Mesh).Attributes.LayerIndex);
+            Assert.All(doc.Objects.Where(o => o.Geometry is TextEntity), o => Assert.Equal(doc.Layers.FindByFullPath("分析结果_大寒日", -1), o.Attributes.LayerIndex));
         }
 
         [Fact]
