@@ -87,6 +87,20 @@ namespace RenmeTor.Plugin.Tests.MeshCommands
         }
 
         [Fact]
+        public void ElevationAnalysisShadesEveryFaceOfABrepTerrainAndLabelsMetres()
+        {
+            var doc = RhinoTest.NewDoc();   // millimetres: a flat face joined to a ramp 10 m high
+            var terrain = Brep.CreateFromCornerPoints(new Point3d(0, 0, 0), new Point3d(10000, 0, 0), new Point3d(10000, 10000, 0), new Point3d(0, 10000, 0), 0.001);
+            terrain.Append(Brep.CreateFromCornerPoints(new Point3d(10000, 0, 0), new Point3d(20000, 0, 10000), new Point3d(20000, 10000, 10000), new Point3d(10000, 10000, 0), 0.001));
+            var id = doc.Objects.AddBrep(terrain);
+
+            RhinoTest.Run("_rsElevationAnalysis GradientColor=RedYellowGreen " + id + " 1000");
+
+            var labels = doc.Objects.Select(o => o.Geometry).OfType<TextEntity>().Select(t => t.PlainText).ToList();
+            Assert.Equal(new[] { "0.0m", "5.0m", "10.0m" }, labels);
+        }
+
+        [Fact]
         public void SlopeAnalysisLabelsTheSlopeRangeInDegrees()
         {
             var doc = RhinoTest.NewDoc();
