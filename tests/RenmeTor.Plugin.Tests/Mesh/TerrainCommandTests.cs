@@ -167,6 +167,12 @@ namespace RenmeTor.Plugin.Tests.MeshCommands
             steep.Faces.ConvertQuadsToTriangles();
             RenmeTor.rsMesh.rsConcavityAnalysis.ComputeConcavityA(steep, out var steeper);
             Assert.Equal(0, steeper[4], 6);
+            var bowl = Grid(2, 2, (x, y) => (x - 1) * (x - 1) + (y - 1) * (y - 1));
+            RenmeTor.rsMesh.rsConcavityAnalysis.ComputeConcavityA(bowl, out var hollow);
+            Assert.Equal(4.0 / 3, hollow[4], 6);   // a hollow reads positive: the mean rise of its 4 edge and 2 diagonal neighbours
+            bowl.Scale(-1);
+            RenmeTor.rsMesh.rsConcavityAnalysis.ComputeConcavityA(bowl, out var ridge);
+            Assert.Equal(-4.0 / 3, ridge[4], 6);
         }
     }
 }
