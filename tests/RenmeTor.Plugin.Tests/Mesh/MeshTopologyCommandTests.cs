@@ -86,6 +86,22 @@ namespace RenmeTor.Plugin.Tests.MeshCommands
         }
 
         [Fact]
+        public void WindowPaneOfAConcaveNgonStaysInsideIt()
+        {
+            var doc = RhinoTest.NewDoc();
+            // An L of area 3 as one ngon, its boundary starting at a corner that cannot see the whole L.
+            var l = new Rhino.Geometry.Mesh();
+            foreach (var p in new[] { new Point3d(2, 0, 0), new Point3d(2, 1, 0), new Point3d(1, 1, 0), new Point3d(1, 2, 0), new Point3d(0, 2, 0), new Point3d(0, 0, 0) }) l.Vertices.Add(p);
+            var faces = new[] { l.Faces.AddFace(2, 3, 4), l.Faces.AddFace(2, 4, 5), l.Faces.AddFace(2, 5, 0), l.Faces.AddFace(2, 0, 1) }.ToList();
+            l.Ngons.AddNgon(MeshNgon.Create(Enumerable.Range(0, 6).ToList(), faces));
+            var id = doc.Objects.AddMesh(l);
+
+            RhinoTest.Run("_rsMeshWindow " + id + " 0.5");
+
+            Assert.Equal(0.75, AreaMassProperties.Compute(Added(doc, id)).Area, 6);
+        }
+
+        [Fact]
         public void JoinMeshesByMaterialsJoinsVisibleMeshesThatLookAlike()
         {
             var doc = RhinoTest.NewDoc();

@@ -82,6 +82,29 @@ namespace RenmeTor.Plugin.Tests
         }
 
         [Fact]
+        public void TileQuadNurbsBlendKeepsEveryPieceOfAMultiPieceObject()
+        {
+            var doc = RhinoTest.MetreDoc();
+            var near = doc.Objects.AddBrep(Quad(new Point3d(0, 0, 0), new Point3d(2, 0, 0), new Point3d(2, 2, 0), new Point3d(0, 2, 0)));
+            var far = doc.Objects.AddBrep(Quad(new Point3d(10, 0, 0), new Point3d(12, 0, 0), new Point3d(12, 2, 0), new Point3d(10, 2, 0)));
+            var baseSrf = doc.Objects.AddBrep(Quad(new Point3d(0, 0, 0), new Point3d(1, 0, 0), new Point3d(1, 1, 0), new Point3d(0, 1, 0)));
+            Brep TwoBoxes(double h)
+            {
+                var b = Brep.CreateFromBox(new BoundingBox(0.1, 0.1, 0, 0.4, 0.4, h));
+                b.Append(Brep.CreateFromBox(new BoundingBox(0.6, 0.6, 0, 0.9, 0.9, h)));
+                return b;
+            }
+            var a = doc.Objects.AddBrep(TwoBoxes(0.2));
+            var b2 = doc.Objects.AddBrep(TwoBoxes(1.0));
+            var attractor = doc.Objects.AddLine(new Point3d(-1, -5, 0), new Point3d(-1, 5, 0));
+            var remap = doc.Objects.AddLine(new Point3d(0, 0, 0), new Point3d(1, 1, 0));
+            RhinoTest.Run($"_rsTileQuadNurbsBlend {near} {far} _Enter {baseSrf} {a} {b2} {attractor} _Enter {remap}");
+            var added = doc.Objects.Skip(7).Select(o => (Brep)o.Geometry).ToList();
+            Assert.Equal(2, added.Count);
+            Assert.All(added, b => Assert.Equal(12, b.Faces.Count));
+        }
+
+        [Fact]
         public void TileMeshBlendFitsTheUnitIntoEachFacesPrism()
         {
             var doc = RhinoTest.MetreDoc();
