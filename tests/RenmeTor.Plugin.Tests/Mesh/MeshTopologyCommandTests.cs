@@ -147,6 +147,19 @@ namespace RenmeTor.Plugin.Tests.MeshCommands
         }
 
         [Fact]
+        public void DiamondMeshOfAnNgonCoversItOnce()
+        {
+            var doc = RhinoTest.NewDoc();
+            var hexagon = Hexagon();
+            var id = doc.Objects.AddMesh(hexagon);
+
+            RhinoTest.Run("_rsDiamondMesh " + id);
+
+            // The ngon of midpoints and one triangle at each corner; no face on the ngon's inner diagonals.
+            Assert.Equal(AreaMassProperties.Compute(hexagon).Area, AreaMassProperties.Compute(Added(doc, id)).Area, 6);
+        }
+
+        [Fact]
         public void DualMeshJoinsFaceCentresAroundEachVertexAndClosesTheBoundary()
         {
             var doc = RhinoTest.NewDoc();

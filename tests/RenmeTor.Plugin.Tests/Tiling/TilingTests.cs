@@ -144,6 +144,15 @@ namespace RenmeTor.Plugin.Tests
         }
 
         [Fact]
+        public void BubbleMeshesEveryFaceOfAPolysurface()
+        {
+            var doc = RhinoTest.MetreDoc();
+            var id = doc.Objects.AddBrep(Brep.CreateFromBox(new BoundingBox(0, 0, 0, 2, 2, 2)));
+            RhinoTest.Run($"_rsBubble {id} 0.5 50");
+            Assert.True(Assert.IsType<Mesh>(doc.Objects.FindId(id).Geometry).IsClosed);
+        }
+
+        [Fact]
         public void MembraneShrinksTowardTheAnchors()
         {
             var doc = RhinoTest.MetreDoc();
