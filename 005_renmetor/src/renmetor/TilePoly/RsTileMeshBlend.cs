@@ -200,6 +200,12 @@ namespace RenmeTor.TilePoly
       }
       else
       {
+        // Units that differ in topology give no tween mesh, so the command reports it and stops.
+        if (Rs_Functions.Rs_Functions.RsTweenMesh(UnitA, UnitB, 0, tol) == null)
+        {
+          RhinoApp.WriteLine(prompt_fail);
+          return Result.Failure;
+        }
         List<Curve> Crvs = new List<Curve>();
         using (GetObject go = new GetObject())
         {
