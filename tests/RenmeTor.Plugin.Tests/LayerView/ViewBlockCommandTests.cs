@@ -123,6 +123,20 @@ namespace RenmeTor.Plugin.Tests.LayerView
         }
 
         [Fact]
+        public void ImportCamParallelTakesTheViewHeightInModelUnits()
+        {
+            var doc = RhinoTest.NewDoc();
+            doc.ModelUnitSystem = UnitSystem.Meters;
+            var vp = doc.Views.ActiveView.ActiveViewport;
+
+            Clipboard.SetText("{\"mode\":\"Parallel\",\"eye\":[0,-100000,0],\"target\":[0,0,0],\"up\":[0,0,1],\"fov\":0,\"viewHeight\":5000}");
+            RhinoTest.Run("_rsImportCamFromSU");
+
+            vp.GetFrustum(out _, out _, out double bottom, out double top, out _, out _);
+            Assert.Equal(5, top - bottom, 6);
+        }
+
+        [Fact]
         public void ExplodeNestedBlocksOpensOnlyBlocksHoldingBlocks()
         {
             var doc = RhinoTest.NewDoc();
