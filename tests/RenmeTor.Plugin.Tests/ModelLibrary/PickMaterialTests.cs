@@ -38,6 +38,22 @@ namespace RenmeTor.Plugin.Tests
         }
 
         [Fact]
+        public void RsPickMaterialPassesOverACurveWhoseBoxHoldsTheClick()
+        {
+            var doc = RhinoTest.NewDoc();
+            int red = AddMaterial(doc, "Red"), blue = AddMaterial(doc, "Blue");
+            int def = doc.InstanceDefinitions.Add("Boxed", "", Point3d.Origin, new GeometryBase[] { new LineCurve(new Point3d(0, 0, 0), new Point3d(1, 1, 1)), Box(0, 1) }, new[]
+            {
+                new ObjectAttributes { MaterialSource = ObjectMaterialSource.MaterialFromObject, MaterialIndex = blue },
+                new ObjectAttributes { MaterialSource = ObjectMaterialSource.MaterialFromObject, MaterialIndex = red }
+            });
+            doc.Objects.AddInstanceObject(def, Transform.Translation(10, 0, 0));
+
+            RhinoTest.Run("_rsPickMaterial 10.5,0.5,1");
+            Assert.Equal(doc.Materials[red].Id, RenderMaterial.LastOpenedInEditor);
+        }
+
+        [Fact]
         public void LayerMaterialsNoMaterialAndABlockPickedWithoutAClick()
         {
             var doc = RhinoTest.NewDoc();
