@@ -25,7 +25,7 @@ namespace RenmeTor.Plugin.Tests
             InsertAssetCommand.ImportFinished += onFinished;
             InsertAssetCommand.PendingFilePath = path;
             InsertAssetCommand.PendingLibraryRoot = lib;
-            try { RhinoTest.Run("!_InsertAsset Rotate90° Rotate90° Angle=90 5,6,0"); }
+            try { RhinoTest.Run("!_InsertAsset Rotate90 Rotate90 Angle=90 5,6,0"); }
             finally { InsertAssetCommand.ImportFinished -= onFinished; }
 
             // The block: the file's name and a path hash; its box moved to stand bottom-centre on the origin and scaled mm -> m.

@@ -38,13 +38,13 @@ namespace RenmeTor.ModelLibrary
             if (new System.Globalization.CultureInfo(languageSettings).TwoLetterISOLanguageName == "zh")
             {
                 strFileNULL = "未指定文件路径";
-                optionRotate90 = "Rotate90°";
+                optionRotate90 = "Rotate90";
                 optionAngle = "Angle";
             }
             else
             {
                 strFileNULL = "No file path specified.";
-                optionRotate90 = "Rotate90°";
+                optionRotate90 = "Rotate90";
                 optionAngle = "Angle";
             }
 
