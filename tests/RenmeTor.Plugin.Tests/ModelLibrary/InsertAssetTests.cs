@@ -32,6 +32,7 @@ namespace RenmeTor.Plugin.Tests
             var idef = doc.InstanceDefinitions.Single(d => d.Name.StartsWith("chair_"));
             Assert.Matches("^chair_[0-9a-f]{8}$", idef.Name);
             var parts = idef.GetObjects();
+            Assert.Equal(2, parts.Length); // the box and the Leg instance; the leg's line stays inside "Leg"
             var box = parts.Single(o => o.Geometry is Brep).Geometry.GetBoundingBox(true);
             Assert.Equal(new Point3d(-0.5, -0.2, 0), box.Min);
             Assert.Equal(new Point3d(0.5, 0.2, 0.5), box.Max);
@@ -104,6 +105,7 @@ namespace RenmeTor.Plugin.Tests
             RhinoTest.Run("_InsertAssetOld Angle=180 2,0,0 4,0,0 _Enter");
 
             var idef = doc.InstanceDefinitions.Find("sofa");
+            Assert.Equal(2, idef.GetObjects().Length);
             var placed = doc.Objects.OfType<InstanceObject>().ToList();
             Assert.Equal(2, placed.Count);
             Assert.All(placed, o => Assert.Equal(idef.Id, o.InstanceGeometry.ParentIdefId));
