@@ -121,5 +121,18 @@ namespace RenmeTor.Plugin.Tests
             Assert.Equal(new[] { "Chairs", "Tables" }, tree["Children"].Select(c => (string)c["Name"]).ToArray());
             Assert.Equal(Path.Combine(lib, "Chairs", "Modern"), (string)tree["Children"][0]["Children"][0]["Path"]);
         }
+
+        /// <summary>A linked folder picked as the library root lists its folders, as the file scan does.</summary>
+        [Fact]
+        public void TheFolderTreeListsALinkedRoot()
+        {
+            string lib = Path.Combine(Path.GetTempPath(), "rsLib_" + Guid.NewGuid().ToString("N"));
+            Directory.CreateDirectory(Path.Combine(lib, "Chairs"));
+            string link = lib + "_link";
+            System.Diagnostics.Process.Start("ln", "-s " + lib + " " + link).WaitForExit();
+            var build = typeof(ModelLibraryWebForm).GetMethod("BuildFolderNode", BindingFlags.NonPublic | BindingFlags.Static);
+            var tree = JObject.FromObject(build.Invoke(null, new object[] { link }));
+            Assert.Equal(new[] { "Chairs" }, tree["Children"].Select(c => (string)c["Name"]).ToArray());
+        }
     }
 }
