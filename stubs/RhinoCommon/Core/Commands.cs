@@ -83,17 +83,24 @@ namespace Rhino.Commands
             return s_registry.Values.FirstOrDefault(x => string.Equals(x.LocalName, name, StringComparison.OrdinalIgnoreCase));
         }
 
+        /// <summary>The command being run (the innermost one), or null.</summary>
+        internal static Command Running { get; private set; }
+        internal bool IsScriptRunner => (GetType().GetCustomAttribute<CommandStyleAttribute>()?.Styles & Style.ScriptRunner) == Style.ScriptRunner;
+
         /// <summary>Runs the command as Rhino does: BeginCommand, RunCommand, EndCommand.</summary>
         internal Result Run(RhinoDoc doc, RunMode mode)
         {
             BeginCommand?.Invoke(this, new CommandEventArgs(this, doc, Result.Nothing));
             Result r;
+            var outer = Running;
+            Running = this;
             try { r = RunCommand(doc, mode); }
             catch (Exception ex)
             {
                 Console.WriteLine("Unhandled exception in command " + EnglishName + ": " + ex);
                 r = Result.Failure;
             }
+            finally { Running = outer; }
             EndCommand?.Invoke(this, new CommandEventArgs(this, doc, r));
             return r;
         }

@@ -82,6 +82,12 @@ namespace Rhino
         public static bool RunScript(string script, string mruDisplayString, bool echo) { return RunScript(script, echo); }
         public static bool RunScript(uint documentSerialNumber, string script, bool echo)
         {
+            // Inside a command Rhino runs a script only when that command has the ScriptRunner style.
+            if (Command.Running != null && !Command.Running.IsScriptRunner)
+            {
+                Console.WriteLine("Unable to run script from command " + Command.Running.EnglishName + ": it is not a script runner.");
+                return false;
+            }
             var q = new Queue<string>(SplitWords(script));
             bool top = s_answers.Count == 0;
             s_answers.Add(q);
