@@ -37,6 +37,10 @@ namespace RenmeTor.Plugin.Tests.LayerView
             Assert.True(Selected(doc, square));
             Assert.False(Selected(doc, triangle));
             Assert.False(Selected(doc, box));
+
+            doc.Objects.UnselectAll();
+            RhinoTest.Run($"_rsSelectBySrfEdgeCount 12 {box} _Enter");
+            Assert.True(Selected(doc, box));
         }
 
         [Fact]
