@@ -84,6 +84,19 @@ namespace RenmeTor.Plugin.Tests.LayerView
         }
 
         [Fact]
+        public void PrintWidthTellsTheDefaultWidthFromNoPlot()
+        {
+            var doc = RhinoTest.NewDoc();
+            var byDefault = doc.Objects.AddPoint(Point3d.Origin, new ObjectAttributes { PlotWeightSource = ObjectPlotWeightSource.PlotWeightFromObject, PlotWeight = 0 });
+            var noPlot = doc.Objects.AddPoint(new Point3d(1, 0, 0), new ObjectAttributes { PlotWeightSource = ObjectPlotWeightSource.PlotWeightFromObject, PlotWeight = -1 });
+
+            RhinoTest.Run("_rsSelectByPrintWidth \"<Default>\"");
+
+            Assert.True(Selected(doc, byDefault));
+            Assert.False(Selected(doc, noPlot));
+        }
+
+        [Fact]
         public void RandomSelectionTakesAllAtHundredAndNoneAtZero()
         {
             var doc = RhinoTest.NewDoc();
