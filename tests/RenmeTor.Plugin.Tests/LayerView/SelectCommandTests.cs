@@ -130,5 +130,20 @@ namespace RenmeTor.Plugin.Tests.LayerView
             RhinoTest.Run($"_rsGradientSelcectByCrv {near} {mid} {far} _Enter -50 {crv} _Enter");
             Assert.True(Selected(doc, near) && Selected(doc, mid) && Selected(doc, far));
         }
+
+        [Fact]
+        public void GradientSelectionGivesEqualDistancesAMiddlePriority()
+        {
+            var doc = RhinoTest.NewDoc();
+            var crv = doc.Objects.AddLine(new Point3d(0, 0, 0), new Point3d(10, 0, 0));
+            var a = doc.Objects.AddPoint(new Point3d(2, 3, 0));
+            var b = doc.Objects.AddPoint(new Point3d(8, 3, 0));
+
+            RhinoTest.Run($"_rsGradientSelcectByCrv {a} {b} _Enter 50 {crv} _Enter");
+            Assert.False(Selected(doc, a) || Selected(doc, b));
+
+            RhinoTest.Run($"_rsGradientSelcectByCrv {a} {b} _Enter -50 {crv} _Enter");
+            Assert.True(Selected(doc, a) && Selected(doc, b));
+        }
     }
 }
