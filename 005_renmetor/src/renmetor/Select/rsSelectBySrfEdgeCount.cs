@@ -80,9 +80,8 @@ namespace RenmeTor.Select
         getMsg_text = "Selected {0} surfaces with {1} edges.";
       }
       int edgeCount = 3;
-      // The default of 3 stays if the prompt is accepted unchanged; the prompt's result is not
-      // checked, so a cancel still goes on with that value.
-      RhinoGet.GetInteger(Num_text, true, ref edgeCount);
+      // The default of 3 stays if the prompt is accepted unchanged; a cancel ends the command.
+      if (RhinoGet.GetInteger(Num_text, true, ref edgeCount) == Result.Cancel) return Result.Cancel;
      // An edge count below 1 can never match, so the command stops here.
      if(edgeCount < 1)
      {
