@@ -123,6 +123,34 @@ namespace RenmeTor.Plugin.Tests.CurvePoint
         }
 
         [Fact]
+        public void FaceCameraTurnsABoxByItsFirstFace()
+        {
+            var doc = RhinoTest.NewDoc();
+            var box = doc.Objects.AddBrep(Brep.CreateFromBox(new BoundingBox(Point3d.Origin, new Point3d(4, 2, 3))));
+            doc.Views.ActiveView.ActiveViewport.SetCameraLocations(Point3d.Origin, new Point3d(100, 0, 30));
+
+            RhinoTest.Run($"_rsFaceCamera {box} _Enter");
+
+            var face = ((Brep)doc.Objects.FindId(box).Geometry).Faces[0];   // its normal was -Y
+            Assert.Equal(1, face.NormalAt(face.Domain(0).Mid, face.Domain(1).Mid).X, 6);
+        }
+
+        [Fact]
+        public void FaceCameraInATopViewTurnsTheSurfaceToTheBottomOfTheView()
+        {
+            var doc = RhinoTest.NewDoc();
+            var srf = doc.Objects.AddBrep(new PlaneSurface(Plane.WorldZX, new Interval(0, 2), new Interval(-1, 1)).ToBrep()); // normal +Y
+            var vp = doc.Views.ActiveView.ActiveViewport;
+            vp.SetCameraLocations(Point3d.Origin, new Point3d(0, 0, 100));
+            vp.SetCameraUp(Vector3d.YAxis);
+
+            RhinoTest.Run($"_rsFaceCamera {srf} _Enter");
+
+            var face = ((Brep)doc.Objects.FindId(srf).Geometry).Faces[0];
+            Assert.Equal(-1, face.NormalAt(face.Domain(0).Mid, face.Domain(1).Mid).Y, 6);
+        }
+
+        [Fact]
         public void MoveProjectDropsObjectsOntoTheTargetBelow()
         {
             var doc = RhinoTest.NewDoc();
