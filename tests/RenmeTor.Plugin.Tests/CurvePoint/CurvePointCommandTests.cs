@@ -37,9 +37,11 @@ namespace RenmeTor.Plugin.Tests.CurvePoint
             var kept = AddSquare(doc, 0, 2);
             RhinoTest.Run($"_rsHatchPlanarSurfaces DeleteInputSrf=No {kept} _Enter");
             var gone = AddSquare(doc, 5, 1);
-            RhinoTest.Run($"_rsHatchPlanarSurfaces DeleteInputSrf=Yes {gone} _Enter");
+            var sphere = doc.Objects.AddBrep(Brep.CreateFromSphere(new Sphere(new Point3d(0, 9, 0), 1)));
+            RhinoTest.Run($"_rsHatchPlanarSurfaces DeleteInputSrf=Yes {gone} {sphere} _Enter");
 
             Assert.NotNull(doc.Objects.FindId(kept));
+            Assert.NotNull(doc.Objects.FindId(sphere));   // no hatch replaced it
             Assert.Null(doc.Objects.FindId(gone));
             var areas = doc.Objects.Select(o => o.Geometry).OfType<Hatch>().Select(h => AreaMassProperties.Compute(h.Get3dCurves(true)[0]).Area).OrderBy(a => a).ToList();
             Assert.Equal(2, areas.Count);
