@@ -115,6 +115,28 @@ namespace RenmeTor.Plugin.Tests
         }
 
         [Fact]
+        public void SectionSweepAsksAgainForTheModeAfterFreeText()
+        {
+            var doc = RhinoTest.MetreDoc();
+            var rail = doc.Objects.AddLine(new Point3d(0, 0, 0), new Point3d(10, 0, 0));
+            var sect = doc.Objects.AddLine(new Point3d(-1, 0, 0), new Point3d(1, 0, 0));
+            RhinoTest.Run($"_rsSectionSweep {rail} _Enter {sect} _Enter 0,0,0 wide RoadLike _Enter");
+            Assert.Single(doc.Objects.Select(o => o.Geometry).OfType<Brep>());
+        }
+
+        [Fact]
+        public void SectionSweepAlignedToABrepClosesTheLoftOnAClosedRail()
+        {
+            var doc = RhinoTest.MetreDoc();
+            var rail = doc.Objects.AddCircle(new Circle(Plane.WorldXY, 5));
+            var sect = doc.Objects.AddLine(new Point3d(-1, 0, 0), new Point3d(1, 0, 0));
+            var floor = doc.Objects.AddBrep(new PlaneSurface(Plane.WorldXY, new Interval(-10, 10), new Interval(-10, 10)).ToBrep());
+            RhinoTest.Run($"_rsSectionSweep {rail} _Enter {sect} _Enter 0,0,0 AlignToBrep {floor} _Enter");
+            var loft = (Brep)doc.Objects.Single(o => o.Id != floor && o.Geometry is Brep).Geometry;
+            Assert.True(loft.Faces[0].IsClosed(0) || loft.Faces[0].IsClosed(1));
+        }
+
+        [Fact]
         public void AutoBoxMappingSetsChannelOneOnEnterAndRestoresOnEscape()
         {
             var doc = RhinoTest.MetreDoc();
