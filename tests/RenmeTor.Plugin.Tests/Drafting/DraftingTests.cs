@@ -170,6 +170,17 @@ namespace RenmeTor.Plugin.Tests
         }
 
         [Fact]
+        public void CirclePackingAddsNothingWhenARadiusIsCancelled()
+        {
+            var doc = RhinoTest.MetreDoc();
+            var mesh = doc.Objects.AddMesh(GridMesh(20, 4));
+            var a = doc.Objects.AddPoint(new Point3d(10, 10, 3));
+            var b = doc.Objects.AddPoint(new Point3d(10.5, 10, 3));
+            RhinoTest.Run($"_rsCirclePacking {mesh} {a} {b} _Enter 1 _Escape");
+            Assert.Empty(doc.Objects.Select(o => o.Geometry).OfType<Curve>());
+        }
+
+        [Fact]
         public void DiagramArrowDashesThePathWithTheLicenceScaledWidth()
         {
             var doc = RhinoTest.MetreDoc();
