@@ -66,7 +66,7 @@ namespace RenmeTor.Architectrue
 			string selectDoorPlan, optionFrameWdith, optionDoorType;
 			string selectWall, selectPlannarCrv, notPlannarCrv;
 			string openningtype, singleOpenning,doubleOpenning,auxiliaryOpenning;
-			var info = new System.Globalization.CultureInfo(ApplicationSettings.AppearanceSettings.LanguageIdentifier);
+			var info = new System.Globalization.CultureInfo(Rhino.ApplicationSettings.AppearanceSettings.LanguageIdentifier);
 			if (info.TwoLetterISOLanguageName == "zh")
 			{
 				// 这是中文系统的代码-----------------------------------------------------
