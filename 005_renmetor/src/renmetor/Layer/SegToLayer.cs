@@ -20,7 +20,7 @@ namespace RenmeTor.Layer
         /// </summary>
         protected override Result RunCommand(RhinoDoc doc, RunMode mode)
         {
-            bool isZh = new CultureInfo(ApplicationSettings.AppearanceSettings.LanguageIdentifier).TwoLetterISOLanguageName == "zh";
+            bool isZh = new CultureInfo(Rhino.ApplicationSettings.AppearanceSettings.LanguageIdentifier).TwoLetterISOLanguageName == "zh";
             RhinoApp.WriteLine(isZh ? "正在处理语义分割图层颜色..." : "Processing seg layer colors...");
 
             List<SegRule> rules = SegRulesParser.GetRules();
