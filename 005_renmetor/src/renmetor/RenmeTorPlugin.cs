@@ -76,7 +76,7 @@ namespace RenmeTor
         /// </summary>
         protected override LoadReturnCode OnLoad(ref string errorMessage)
         {
-            var isChinese = new System.Globalization.CultureInfo(ApplicationSettings.AppearanceSettings.LanguageIdentifier)
+            var isChinese = new System.Globalization.CultureInfo(Rhino.ApplicationSettings.AppearanceSettings.LanguageIdentifier)
                 .TwoLetterISOLanguageName == "zh";
             string instanceNullMessage = isChinese ? "插件初始化失败：实例为空。" : "Plugin initialization failed: instance is null.";
             string showDialogFailedPrefix = isChinese ? "显示激活窗口失败" : "Failed to show activation dialog";
@@ -295,7 +295,7 @@ namespace RenmeTor
 
                 // 加载工具栏文件
                 string toolbarPath;
-                CultureInfo language = new CultureInfo(ApplicationSettings.AppearanceSettings.LanguageIdentifier);
+                CultureInfo language = new CultureInfo(Rhino.ApplicationSettings.AppearanceSettings.LanguageIdentifier);
                 string pluginDirectory = Path.GetDirectoryName(pluginPath);
                 if (string.IsNullOrEmpty(pluginDirectory))
                 {
