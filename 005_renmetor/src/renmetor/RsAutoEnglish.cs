@@ -241,7 +241,7 @@ namespace RenmeTor
         {
             try
             {
-                return new CultureInfo(ApplicationSettings.AppearanceSettings.LanguageIdentifier).TwoLetterISOLanguageName == "zh";
+                return new CultureInfo(Rhino.ApplicationSettings.AppearanceSettings.LanguageIdentifier).TwoLetterISOLanguageName == "zh";
             }
             catch
             {
