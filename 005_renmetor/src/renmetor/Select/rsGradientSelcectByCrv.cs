@@ -56,7 +56,7 @@ namespace RenmeTor.Select
         {
             // 判定系统语言
             bool isChinese = new CultureInfo(
-                ApplicationSettings.AppearanceSettings.LanguageIdentifier
+                Rhino.ApplicationSettings.AppearanceSettings.LanguageIdentifier
             ).TwoLetterISOLanguageName == "zh";
             string commandMessage;
             string objectSelectMsg;
