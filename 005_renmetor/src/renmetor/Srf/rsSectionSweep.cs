@@ -66,7 +66,7 @@ namespace RenmeTor.Srf
             #region 语言
 
             bool isChinese = new CultureInfo(
-                ApplicationSettings.AppearanceSettings.LanguageIdentifier
+                Rhino.ApplicationSettings.AppearanceSettings.LanguageIdentifier
             ).TwoLetterISOLanguageName == "zh";
 
             string tRail = isChinese ? "请选择轨迹线" : "Please select rail to sweep";
