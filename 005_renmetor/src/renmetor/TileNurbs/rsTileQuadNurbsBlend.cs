@@ -73,7 +73,7 @@ namespace RenmeTor.TileNurbs
             double s_unitScale = RhinoMath.UnitScale(Rhino.UnitSystem.Meters, RhinoDoc.ActiveDoc.ModelUnitSystem);
 
 
-            var culture = new CultureInfo(ApplicationSettings.AppearanceSettings.LanguageIdentifier);
+            var culture = new CultureInfo(Rhino.ApplicationSettings.AppearanceSettings.LanguageIdentifier);
             string languageName = culture.TwoLetterISOLanguageName;
             string cur_zn_prompt;
             string msgZhNoFaceSrf;
