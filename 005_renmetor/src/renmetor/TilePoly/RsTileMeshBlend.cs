@@ -56,7 +56,7 @@ namespace RenmeTor.TilePoly
       double SF = Rhino.RhinoMath.UnitScale(UnitSystem.Meters, RhinoDoc.ActiveDoc.ModelUnitSystem);
 
       string prompt_Target, prompt_Ref, prompt_A, prompt_B, prompt_fail, prompt_crv, prompt_crv2;
-      CultureInfo appLanguage = new CultureInfo(ApplicationSettings.AppearanceSettings.LanguageIdentifier);
+      CultureInfo appLanguage = new CultureInfo(Rhino.ApplicationSettings.AppearanceSettings.LanguageIdentifier);
       if (appLanguage.TwoLetterISOLanguageName == "zh")
       {
         prompt_Target = "请选取流动目标网格";
