@@ -52,7 +52,7 @@ namespace RenmeTor
             string guideDeleteInputSrf;
             string guideNo;
             string guideYes;
-            bool isZh = new CultureInfo(ApplicationSettings.AppearanceSettings.LanguageIdentifier).TwoLetterISOLanguageName == "zh";
+            bool isZh = new CultureInfo(Rhino.ApplicationSettings.AppearanceSettings.LanguageIdentifier).TwoLetterISOLanguageName == "zh";
             if (isZh)
             {
                 guidePickPlanarSrf = "请选择要转换成填充的平面";
