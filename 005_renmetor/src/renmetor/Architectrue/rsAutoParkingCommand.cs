@@ -74,11 +74,11 @@ namespace RenmeTor.Architectrue
             else
             {
                 promptSelect = "Select Boundary for Parking";
-                optW = "Spot Width";
-                optL = "Spot Length";
-                optAisle = "Aisle Width";
-                optRadius = "Entrance Radius";
-                optCorner = "Corner Radius";
+                optW = "SpotWidth";
+                optL = "SpotLength";
+                optAisle = "AisleWidth";
+                optRadius = "EntranceRadius";
+                optCorner = "CornerRadius";
                 errClosed = "Error: Curve must be closed.";
                 msgInEnt = "Click [Entrance] locations (Press Enter to finish)";
                 msgInDir = "Define direction for interior spots...";
