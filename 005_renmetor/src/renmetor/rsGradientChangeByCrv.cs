@@ -157,7 +157,7 @@ namespace RenmeTor
             }
             for (int i = 0; i < objRef.Count; i++)
             {
-                double changeNum = Rs_Functions.Rs_Functions.Remap(dis[i], dis.Min(), dis.Max(), minScaleNum, maxScaleNum);
+                double changeNum = dis.Max() > dis.Min() ? Rs_Functions.Rs_Functions.Remap(dis[i], dis.Min(), dis.Max(), minScaleNum, maxScaleNum) : (minScaleNum + maxScaleNum) / 2;
 
                 doc.Objects.Transform(
                     objRef[i],
