@@ -1059,8 +1059,8 @@ namespace Rs_Functions
             for (int i = 0; i < disList.Count; i++)
             {
                 // The nearest panel maps to 1 and the farthest to 0. If all distances are equal,
-                // min equals max and Remap divides by zero.
-                double d_n = Remap(disList[i], disList.Min(), disList.Max(), 1, 0);
+                // every panel gets the middle value 0.5.
+                double d_n = disList.Max() > disList.Min() ? Remap(disList[i], disList.Min(), disList.Max(), 1, 0) : 0.5;
                 disNmzList.Add(d_n);
             }
 
@@ -1162,7 +1162,7 @@ namespace Rs_Functions
             List<double> disNmzList = new List<double>();
             for (int i = 0; i < disList.Count; i++)
             {
-                double d_n = Remap(disList[i], disList.Min(), disList.Max(), 1, 0);
+                double d_n = disList.Max() > disList.Min() ? Remap(disList[i], disList.Min(), disList.Max(), 1, 0) : 0.5;
                 disNmzList.Add(d_n);
             }
 
