@@ -104,6 +104,14 @@ namespace RenmeTor.Plugin.Tests.CurvePoint
             Assert.Equal(2, widths.Count);
             Assert.Equal(0.5, widths[0], 6);
             Assert.Equal(2, widths[1], 6);
+
+            // A single copy has no distance range: it gets the middle scale.
+            doc = RhinoTest.NewDoc();
+            crv = doc.Objects.AddLine(new Point3d(-10, 0, 0), new Point3d(10, 0, 0));
+            near = AddSquare(doc, -0.5, 1);
+            RhinoTest.Run($"_rsGradientChangeByCrv {near} _Enter MinimumScaleNum=0.5 MaximumScaleNum=2 {crv} _Enter");
+            var box = doc.Objects.Single(o => o.Geometry is Brep && o.Id != near).Geometry.GetBoundingBox(true);
+            Assert.Equal(1.25, box.Max.X - box.Min.X, 6);
         }
 
         [Fact]
