@@ -249,7 +249,7 @@ namespace RenmeTor.TileNurbs
                     // counts, the command reports it and stops.
                     if (tweenBrep == null)
                     {
-                        RhinoApp.WriteLine("Unable to blend type A and type B objects.");
+                        RhinoApp.WriteLine(languageName == "zh" ? "无法混合单元物件1和单元物件2" : "Unable to blend type A and type B objects.");
                         return Rhino.Commands.Result.Failure;
                     }
                     if (BrepSrphSpaceMorph.Morph(tweenBrep))
