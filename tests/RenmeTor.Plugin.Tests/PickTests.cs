@@ -6,7 +6,7 @@ using Xunit;
 
 namespace RenmeTor.Plugin.Tests
 {
-    /// <summary>Object prompts as Rhino's (issue 21), through the commands that rest on them.</summary>
+    /// <summary>Object prompts as Rhino's, through the commands that rest on them.</summary>
     public class PickTests
     {
         [Fact]

@@ -8,7 +8,7 @@ using Xunit;
 
 namespace RenmeTor.Plugin.Tests
 {
-    /// <summary>Shadow, sunlight and wind analysis (issue 13), typed through RunScript.</summary>
+    /// <summary>Shadow, sunlight and wind analysis, typed through RunScript.</summary>
     public class AnalysisTests
     {
         static Guid Tower(RhinoDoc doc, double x0, double y0, double x1, double y1, double h) { return doc.Objects.AddBrep(Brep.CreateFromBox(new BoundingBox(x0, y0, 0, x1, y1, h))); }

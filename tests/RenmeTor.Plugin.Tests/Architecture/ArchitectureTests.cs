@@ -7,7 +7,7 @@ using Xunit;
 
 namespace RenmeTor.Plugin.Tests
 {
-    /// <summary>The architecture commands (issue 6), typed through RunScript on documents in metres (millimetres where units matter).</summary>
+    /// <summary>The architecture commands, typed through RunScript on documents in metres (millimetres where units matter).</summary>
     public class ArchitectureTests
     {
         /// <summary>The objects the command added (those not in the document before).</summary>

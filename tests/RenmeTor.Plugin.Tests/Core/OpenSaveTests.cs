@@ -11,7 +11,7 @@ using Xunit;
 
 namespace RenmeTor.Plugin.Tests
 {
-    /// <summary>Commands run on a model opened from a .3dm, and their results after `_-SaveAs` and reopening (issue 20).</summary>
+    /// <summary>Commands run on a model opened from a .3dm, and their results after `_-SaveAs` and reopening.</summary>
     public class OpenSaveTests
     {
         static readonly Guid First = new Guid("00000000-0000-0000-0000-000000000001");

@@ -8,7 +8,7 @@ using Xunit;
 
 namespace RenmeTor.Plugin.Tests
 {
-    /// <summary>rsDoor and rsWindow (issue 7): parts built in outlines drawn on a wall face, openings handed to the walls.</summary>
+    /// <summary>rsDoor and rsWindow: parts built in outlines drawn on a wall face, openings handed to the walls.</summary>
     public class OpeningTests
     {
         /// <summary>A 6 m SmartWall along x, 200 thick (faces at y = ±100), 3 m high.</summary>

@@ -8,7 +8,7 @@ using Xunit;
 
 namespace RenmeTor.Plugin.Tests
 {
-    /// <summary>SmartWall commands (issue 7), typed through RunScript on a millimetre document.</summary>
+    /// <summary>SmartWall commands, typed through RunScript on a millimetre document.</summary>
     public class WallTests
     {
         const string Size = "Width=200 Height=3000 Offset=0 Mode=Line ";
