@@ -69,14 +69,14 @@ namespace RenmeTor.CadTransfer.AutoCAD
         [CommandMethod("rsSendToRhino", CommandFlags.UsePickSet)]
         public void SendToRhino()
         {
-            var shell = CadApplication.DocumentManager.MdiActiveDocument;
-            if (shell == null) return;
-            var editor = shell.Editor;
+            var document = CadApplication.DocumentManager.MdiActiveDocument;
+            if (document == null) return;
+            var editor = document.Editor;
             var selection = editor.SelectImplied();
             if (selection.Status != PromptStatus.OK || selection.Value.Count == 0)
                 selection = editor.GetSelection();
             if (selection.Status != PromptStatus.OK || selection.Value.Count == 0) return;
-            var unit = shell.Database.Insunits;
+            var unit = document.Database.Insunits;
             var inherited = false;
             // An undefined INSUNITS is taken from the other open drawings only when exactly one
             // supported unit is found among them. Otherwise the user is asked for a code.
@@ -85,7 +85,7 @@ namespace RenmeTor.CadTransfer.AutoCAD
                 var inheritedUnits = new HashSet<UnitsValue>();
                 foreach (CadDocument other in CadApplication.DocumentManager)
                 {
-                    if (other == shell || other.Database.Insunits == UnitsValue.Undefined)
+                    if (other == document || other.Database.Insunits == UnitsValue.Undefined)
                         continue;
                     try
                     {
@@ -115,9 +115,9 @@ namespace RenmeTor.CadTransfer.AutoCAD
             catch (InvalidOperationException error) { editor.WriteMessage("\n" + error.Message + "\n"); return; }
             // The unit is saved to the source drawing only when it was undefined, which is what
             // spares the prompt on later sends.
-            if (shell.Database.Insunits == UnitsValue.Undefined)
+            if (document.Database.Insunits == UnitsValue.Undefined)
             {
-                try { shell.Database.Insunits = unit; }
+                try { document.Database.Insunits = unit; }
                 catch (System.Exception error)
                 {
                     editor.WriteMessage("\n无法设置当前图纸 INSUNITS：" + error.Message + "\n"); return;
@@ -129,13 +129,13 @@ namespace RenmeTor.CadTransfer.AutoCAD
             var ids = new ObjectIdCollection(selection.Value.GetObjectIds());
             // Begin runs outside the try block, so a failure in Begin itself leaves nothing to
             // delete.
-            string transferId, stateFile, stagingFile = CadTransferProtocol.Begin(HostApp, out transferId, out stateFile);
+            string transferId, stagingPath, directory = CadTransferProtocol.Begin(HostApp, out transferId, out stagingPath);
             CadTransferManifest manifest;
             try
             {
                 // Wblock works on a copy, so the explode and erase in ConvertCustomEntities never
                 // change the user's drawing.
-                using (var stagingDb = shell.Database.Wblock(ids, Point3d.Origin))
+                using (var stagingDb = document.Database.Wblock(ids, Point3d.Origin))
                 {
                     // The copy receives the settled unit explicitly, since it may not carry the
                     // one that was just inherited or entered.
@@ -145,9 +145,9 @@ namespace RenmeTor.CadTransfer.AutoCAD
                     {
                         editor.WriteMessage(string.Format("\n已将 {0} 个天正/自定义实体在传输副本中分解为标准 CAD 几何，原图未修改。\n", converted));
                     }
-                    stagingDb.SaveAs(stateFile, DwgVersion.AC1024);
+                    stagingDb.SaveAs(stagingPath, DwgVersion.AC1024);
                 }
-                manifest = CadTransferProtocol.Publish(stagingFile, transferId, HostApp, stateFile, unit.ToString(), ids.Count);
+                manifest = CadTransferProtocol.Publish(directory, transferId, HostApp, stagingPath, unit.ToString(), ids.Count);
                 editor.WriteMessage(string.Format("\n已发送 {0} 个对象到 Rhino。传输编号：{1}", ids.Count, transferId)
                     + (string.IsNullOrEmpty(manifest.TargetInstance) ? "；等待 Rhino 接收。\n" : "；等待目标 Rhino 文档接收。\n"));
             }
@@ -155,7 +155,7 @@ namespace RenmeTor.CadTransfer.AutoCAD
             {
                 // On any failure the staging folder is removed on a best-effort basis, so a
                 // half-written batch is never left behind.
-                try { System.IO.Directory.Delete(stagingFile, true); } catch { }
+                try { System.IO.Directory.Delete(directory, true); } catch { }
                 editor.WriteMessage("\n发送到 Rhino 失败：" + error.Message + "\n");
             }
         }
