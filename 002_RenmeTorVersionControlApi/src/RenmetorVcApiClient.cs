@@ -663,8 +663,7 @@ namespace RenmeTor.VersionControlApi
         {
             try
             {
-                var t = await response.Content.ReadAsStringAsync().ConfigureAwait(false);
-                return t;
+                return await response.Content.ReadAsStringAsync().ConfigureAwait(false);
             }
             catch
             {
