@@ -117,8 +117,7 @@ namespace MyAiRenderPlugin
                 }
                 using var finalBmp = SmartCrop(originalBmp, targetW, targetH, targetAspect);
 
-                string base64 = BitmapToBase64(finalBmp);
-                payload.Base64 = base64;
+                payload.Base64 = BitmapToBase64(finalBmp);
                 payload.Width = finalBmp.Width;
                 payload.Height = finalBmp.Height;
                 hasPayload = true;
@@ -424,8 +423,7 @@ namespace MyAiRenderPlugin
                 .Replace("/*__INLINE_JS__*/", script);
 
             var lang = SystemLanguageHelper.GetSystemLanguageName() ?? "en";
-            var inline = page.Replace("__SYS_LANG__", lang);
-            return inline;
+            return page.Replace("__SYS_LANG__", lang);
         }
 
         private string BuildTemplateHtml()
