@@ -120,9 +120,9 @@ namespace RenmeTor.Architectrue
             // Tweening adds stepCount inner curves, so stepCount+1 strips are built, one between
             // each adjacent pair.
             var middleCrvList = Curve.CreateTweenCurves(crv0, crv1, stepCount, RhinoDoc.ActiveDoc.ModelAbsoluteTolerance);
-            crvsList.Add((Curve)crv0);
+            crvsList.Add(crv0);
             crvsList.AddRange(middleCrvList);
-            crvsList.Add((Curve)crv1);
+            crvsList.Add(crv1);
             List<Brep> breps = new List<Brep>();
             List<Curve> sweepRailCrvsList = new List<Curve>();
 
@@ -149,7 +149,7 @@ namespace RenmeTor.Architectrue
             for (int j = 0; j < crvsList.Count - 1; j++)
             {
                 Curve curveA = crvsList[j];
-                Curve curveB = (Curve)crvsList[j + 1];
+                Curve curveB = crvsList[j + 1];
                 curveA.Domain = new Interval(0, 1);
                 curveB.Domain = new Interval(0, 1);
                 var PointMiddle = curveA.PointAtNormalizedLength(0.5);
