@@ -371,8 +371,8 @@ namespace Rs_Functions
             // face.
             for (int i = 0; i < closetFace.ToBrep().Edges.Count; i++)
             {
-                clist.Add((Curve)closetFace.ToBrep().Edges[i]);
-                len_clist.Add(((Curve)closetFace.ToBrep().Edges[i]).GetLength());
+                clist.Add(closetFace.ToBrep().Edges[i]);
+                len_clist.Add(closetFace.ToBrep().Edges[i].GetLength());
             }
 
             List<int> indexList = new List<int>();
@@ -428,8 +428,8 @@ namespace Rs_Functions
             List<double> len_clist = new List<double>();
             for (int i = 0; i < b2.Edges.Count; i++)
             {
-                clist.Add((Curve)b2.Edges[i]);
-                len_clist.Add(((Curve)b2.Edges[i]).GetLength());
+                clist.Add(b2.Edges[i]);
+                len_clist.Add(b2.Edges[i].GetLength());
             }
             List<int> indexList = new List<int>();
             SortList(len_clist, out indexList);
