@@ -124,7 +124,7 @@ namespace rsAnalysis.rsSunlightAnalysisByGrid
 
             // 3. 开始高性能计算
             double[] results = new double[testPoints.Count];
-            double hoursPerStep = (double)intervalMinutes / 60.0;
+            double hoursPerStep = intervalMinutes / 60.0;
 
             RhinoApp.WriteLine($"开始计算... (点数: {testPoints.Count}, 时间采样: {sunVectors.Count}次)");
 
