@@ -440,8 +440,7 @@ namespace Rs_Functions
             {
                 c1.Reverse();
             }
-            Vector3d extrudeDir = c1.TangentAtStart;
-            return extrudeDir;
+            return c1.TangentAtStart;
 
         }
 
