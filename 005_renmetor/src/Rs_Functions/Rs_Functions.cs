@@ -1022,12 +1022,12 @@ namespace Rs_Functions
         {
             remapCrv.Transform(Transform.PlanarProjection(Plane.WorldXY));
             remapCrv.Domain = new Interval(0, 1);
-            var bbbb = remapCrv.GetBoundingBox(true);
+            var bbox = remapCrv.GetBoundingBox(true);
 
             // Bounding-box edge 0 is taken as the X-direction edge and edge 1 as the Y-direction
             // edge. Each panel's closeness is mapped to a point along the X edge.
-            var Xline = bbbb.GetEdges()[0];
-            var Yline = bbbb.GetEdges()[1];
+            var Xline = bbox.GetEdges()[0];
+            var Yline = bbox.GetEdges()[1];
 
             List<double> disList = new List<double>();
 
@@ -1094,10 +1094,10 @@ namespace Rs_Functions
         {
             remapCrv.Transform(Transform.PlanarProjection(Plane.WorldXY));
             remapCrv.Domain = new Interval(0, 1);
-            var bbbb = remapCrv.GetBoundingBox(true);
+            var bbox = remapCrv.GetBoundingBox(true);
 
-            var Xline = bbbb.GetEdges()[0];
-            var Yline = bbbb.GetEdges()[1];
+            var Xline = bbox.GetEdges()[0];
+            var Yline = bbox.GetEdges()[1];
 
             List<double> disList = new List<double>();
 
