@@ -174,8 +174,8 @@ namespace RenmeTor.Architectrue
                     Point3d crvYpoint = lineReferenceCrv.PointAt(t1);
                     // A vertical probe line at x=t, 2 units long in Y, is intersected with the
                     // profile to read its Y value there.
-                    Line xxx = new Line(crvYpoint, Vector3d.YAxis * 2);
-                    var events = Intersection.CurveCurve(xxx.ToNurbsCurve(), depressTransformCrv, RhinoDoc.ActiveDoc.ModelAbsoluteTolerance, RhinoDoc.ActiveDoc.ModelAbsoluteTolerance);
+                    Line probeLine = new Line(crvYpoint, Vector3d.YAxis * 2);
+                    var events = Intersection.CurveCurve(probeLine.ToNurbsCurve(), depressTransformCrv, RhinoDoc.ActiveDoc.ModelAbsoluteTolerance, RhinoDoc.ActiveDoc.ModelAbsoluteTolerance);
                     foreach (var item in events)
                     {
                         Point3d point = item.PointA;
