@@ -415,27 +415,27 @@ namespace RenmeTor.Architectrue
 				var inewcrv = innerPlrCrv.Extend(CurveEnd.Both, 0.5*unitValue, CurveExtensionStyle.Line);
 
 				var resIn = inewcrv.PullToBrepFace(frmw.Faces[0], tol);
-				var ddd =frmw.Split(
+				var splitPieces =frmw.Split(
 					new List<Curve>
 					{
 						resIn[0]
 					}
 					, tol);
 				var finalFrame = new List<Brep>();
-				foreach (var sps in ddd)
+				foreach (var sps in splitPieces)
 				{
 					
 					finalFrame.Add(sps);
 				}
-				var piva = new List<double>();
+				var edgeCounts = new List<double>();
 				foreach(var sp in finalFrame)
 				{
-					piva.Add(sp.Edges.Count);
+					edgeCounts.Add(sp.Edges.Count);
 				}
 				List<int> ic = new List<int>();
 				// The split pieces are ranked by edge count: the piece with fewest edges is used
 				// as the leaf and the next one as the frame.
-				Rs_Functions.Rs_Functions.SortList(piva,out ic);
+				Rs_Functions.Rs_Functions.SortList(edgeCounts,out ic);
 
 				var vall = finalFrame[ic[0]];
 				var hall = finalFrame[ic[1]];
