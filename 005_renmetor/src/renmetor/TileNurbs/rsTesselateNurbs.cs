@@ -798,8 +798,8 @@ namespace RenmeTor.TileNurbs
                         trimS.SetDomain(0, new Interval(0, 1));
                         trimS.SetDomain(1, new Interval(0, 1));
 
-                        var aaa = new Random();
-                        var startVal = aaa.NextDouble();
+                        var random = new Random();
+                        var startVal = random.NextDouble();
 
                         if (trimS != null && trimS.IsValid)
                         {
