@@ -104,12 +104,12 @@ namespace RenmeTor.Drafting
                     {
                         // Both offsets must succeed before sweeping; only their start points are
                         // used, to give a cross-section line of full width centred on the path.
-                        Curve[] CreateOffsetCurve = baseCrv.Offset(Plane.WorldXY, width * 0.5, tol, CurveOffsetCornerStyle.Sharp);
-                        Curve[] CreateOffsetCurve1 = baseCrv.Offset(Plane.WorldXY, -width * 0.5, tol, CurveOffsetCornerStyle.Sharp);
-                        if (CreateOffsetCurve != null && CreateOffsetCurve.Length > 0 && CreateOffsetCurve1 != null && CreateOffsetCurve1.Length > 0)
+                        Curve[] offsetCrvs1 = baseCrv.Offset(Plane.WorldXY, width * 0.5, tol, CurveOffsetCornerStyle.Sharp);
+                        Curve[] offsetCrvs2 = baseCrv.Offset(Plane.WorldXY, -width * 0.5, tol, CurveOffsetCornerStyle.Sharp);
+                        if (offsetCrvs1 != null && offsetCrvs1.Length > 0 && offsetCrvs2 != null && offsetCrvs2.Length > 0)
                         {
-                            var offsetP1 = CreateOffsetCurve[0];
-                            var offsetP2 = CreateOffsetCurve1[0];
+                            var offsetP1 = offsetCrvs1[0];
+                            var offsetP2 = offsetCrvs2[0];
 
                             // 放样封口管线
                             var miteringLine = new Line(offsetP1.PointAtStart, offsetP2.PointAtStart);
@@ -130,12 +130,12 @@ namespace RenmeTor.Drafting
                     {
                         // Dashed styles use width times SysKernel.GeomoetryScale, whereas the
                         // solid style uses width alone.
-                        Curve[] CreateOffsetCurve2 = dashCrv.Offset(Plane.WorldXY, width * 0.5 * SysKernel.GeomoetryScale, tol, CurveOffsetCornerStyle.Sharp);
-                        Curve[] CreateOffsetCurve3 = dashCrv.Offset(Plane.WorldXY, -width * 0.5 * SysKernel.GeomoetryScale, tol, CurveOffsetCornerStyle.Sharp);
-                        if (CreateOffsetCurve2 != null && CreateOffsetCurve2.Length > 0 && CreateOffsetCurve3 != null && CreateOffsetCurve3.Length > 0)
+                        Curve[] offsetCrvs1 = dashCrv.Offset(Plane.WorldXY, width * 0.5 * SysKernel.GeomoetryScale, tol, CurveOffsetCornerStyle.Sharp);
+                        Curve[] offsetCrvs2 = dashCrv.Offset(Plane.WorldXY, -width * 0.5 * SysKernel.GeomoetryScale, tol, CurveOffsetCornerStyle.Sharp);
+                        if (offsetCrvs1 != null && offsetCrvs1.Length > 0 && offsetCrvs2 != null && offsetCrvs2.Length > 0)
                         {
-                            var offsetP1 = CreateOffsetCurve2[0];
-                            var offsetP2 = CreateOffsetCurve3[0];
+                            var offsetP1 = offsetCrvs1[0];
+                            var offsetP2 = offsetCrvs2[0];
 
                             // 放样封口管线
                             var miteringLine = new Line(offsetP1.PointAtStart, offsetP2.PointAtStart);
@@ -168,12 +168,12 @@ namespace RenmeTor.Drafting
                         else
                         {
                             // 这是实线段 -> 按常规路径放样
-                            Curve[] CreateOffsetCurve2 = dashCrv.Offset(Plane.WorldXY, width * 0.5 * SysKernel.GeomoetryScale, tol, CurveOffsetCornerStyle.Sharp);
-                            Curve[] CreateOffsetCurve3 = dashCrv.Offset(Plane.WorldXY, -width * 0.5 * SysKernel.GeomoetryScale, tol, CurveOffsetCornerStyle.Sharp);
-                            if (CreateOffsetCurve2 != null && CreateOffsetCurve2.Length > 0 && CreateOffsetCurve3 != null && CreateOffsetCurve3.Length > 0)
+                            Curve[] offsetCrvs1 = dashCrv.Offset(Plane.WorldXY, width * 0.5 * SysKernel.GeomoetryScale, tol, CurveOffsetCornerStyle.Sharp);
+                            Curve[] offsetCrvs2 = dashCrv.Offset(Plane.WorldXY, -width * 0.5 * SysKernel.GeomoetryScale, tol, CurveOffsetCornerStyle.Sharp);
+                            if (offsetCrvs1 != null && offsetCrvs1.Length > 0 && offsetCrvs2 != null && offsetCrvs2.Length > 0)
                             {
-                                var offsetP1 = CreateOffsetCurve2[0];
-                                var offsetP2 = CreateOffsetCurve3[0];
+                                var offsetP1 = offsetCrvs1[0];
+                                var offsetP2 = offsetCrvs2[0];
 
                                 // 放样封口管线
                                 var miteringLine = new Line(offsetP1.PointAtStart, offsetP2.PointAtStart);
@@ -191,12 +191,12 @@ namespace RenmeTor.Drafting
 
                     foreach (var dashCrv in CustomPatternCrvFake(baseCrv, 20 * adjustLineScale, 3 * adjustLineScale, 2.5 * adjustLineScale, 3 * adjustLineScale))
                     {
-                        Curve[] CreateOffsetCurve2 = dashCrv.Offset(Plane.WorldXY, width * 0.5 * SysKernel.GeomoetryScale, tol, CurveOffsetCornerStyle.Sharp);
-                        Curve[] CreateOffsetCurve3 = dashCrv.Offset(Plane.WorldXY, -width * 0.5 * SysKernel.GeomoetryScale, tol, CurveOffsetCornerStyle.Sharp);
-                        if (CreateOffsetCurve2 != null && CreateOffsetCurve2.Length > 0 && CreateOffsetCurve3 != null && CreateOffsetCurve3.Length > 0)
+                        Curve[] offsetCrvs1 = dashCrv.Offset(Plane.WorldXY, width * 0.5 * SysKernel.GeomoetryScale, tol, CurveOffsetCornerStyle.Sharp);
+                        Curve[] offsetCrvs2 = dashCrv.Offset(Plane.WorldXY, -width * 0.5 * SysKernel.GeomoetryScale, tol, CurveOffsetCornerStyle.Sharp);
+                        if (offsetCrvs1 != null && offsetCrvs1.Length > 0 && offsetCrvs2 != null && offsetCrvs2.Length > 0)
                         {
-                            var offsetP1 = CreateOffsetCurve2[0];
-                            var offsetP2 = CreateOffsetCurve3[0];
+                            var offsetP1 = offsetCrvs1[0];
+                            var offsetP2 = offsetCrvs2[0];
 
                             // 放样封口管线
                             var miteringLine = new Line(offsetP1.PointAtStart, offsetP2.PointAtStart);
