@@ -1074,10 +1074,10 @@ namespace RenmeTor.TerrainEdit.Geometry.MeshSplit
             // 用顶点位置计算插值（t \in [0..1]）
             Point3f vp0 = tv[tvi0];
             Point3f vp1 = tv[tvi1];
-            double ax = (double)vp0.X;
-            double ay = (double)vp0.Y;
-            double bx = (double)vp1.X;
-            double by = (double)vp1.Y;
+            double ax = vp0.X;
+            double ay = vp0.Y;
+            double bx = vp1.X;
+            double by = vp1.Y;
             double vx = bx - ax;
             double vy = by - ay;
             double denomT = vx * vx + vy * vy;
