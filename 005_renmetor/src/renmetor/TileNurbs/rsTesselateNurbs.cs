@@ -388,7 +388,7 @@ namespace RenmeTor.TileNurbs
                     bottomPanelPrototypeB.Add(panelB.DuplicateBrep());
 
                     var plB = panelB.DuplicateBrep();
-                    plB.Transform(Transform.Mirror(new Plane(new Point3d(0, (((double)numV) * 0.5) * unitScale, 0), Vector3d.YAxis)));
+                    plB.Transform(Transform.Mirror(new Plane(new Point3d(0, (numV * 0.5) * unitScale, 0), Vector3d.YAxis)));
                     edgePanelsB.Add(plB);
                     bottomPanelPrototypeB.Add(plB.DuplicateBrep());
 
@@ -418,7 +418,7 @@ namespace RenmeTor.TileNurbs
                     edgePanelsB.Add(panelB);
 
                     var plB = panelB.DuplicateBrep();
-                    plB.Transform(Transform.Mirror(new Plane(new Point3d((((double)numU) * 0.5) * unitScale, 0, 0), Vector3d.XAxis)));
+                    plB.Transform(Transform.Mirror(new Plane(new Point3d((numU * 0.5) * unitScale, 0, 0), Vector3d.XAxis)));
                     edgePanelsB.Add(plB);
                 }
 
@@ -437,10 +437,10 @@ namespace RenmeTor.TileNurbs
                 var cornerPanel = Brep.CreateFromCornerPoints(cornerPanelPolyline[0], cornerPanelPolyline[1], cornerPanelPolyline[2], docTol);
                 var cornerPanelA = cornerPanel.DuplicateBrep();
                 var cornerPanelB = cornerPanel.DuplicateBrep();
-                cornerPanelA.Transform(Transform.Mirror(new Plane(new Point3d(0, (((double)numV) * 0.5) * unitScale, 0), Vector3d.YAxis)));
-                cornerPanelB.Transform(Transform.Mirror(new Plane(new Point3d(((double)numU * 0.5) * unitScale, 0, 0), Vector3d.XAxis)));
+                cornerPanelA.Transform(Transform.Mirror(new Plane(new Point3d(0, (numV * 0.5) * unitScale, 0), Vector3d.YAxis)));
+                cornerPanelB.Transform(Transform.Mirror(new Plane(new Point3d((numU * 0.5) * unitScale, 0, 0), Vector3d.XAxis)));
                 var cornerPanelC = cornerPanelA.DuplicateBrep();
-                cornerPanelC.Transform(Transform.Mirror(new Plane(new Point3d(((double)numU * 0.5) * unitScale, 0, 0), Vector3d.XAxis)));
+                cornerPanelC.Transform(Transform.Mirror(new Plane(new Point3d((numU * 0.5) * unitScale, 0, 0), Vector3d.XAxis)));
 
                 cornerPanelList.Add(cornerPanel);
                 cornerPanelList.Add(cornerPanelA);
@@ -591,8 +591,8 @@ namespace RenmeTor.TileNurbs
 
                 // Two vertical lines at x = 0 and x = 1, each numV cells long, bound one column
                 // strip.
-                var topEdge = new Line(Point3d.Origin, Vector3d.YAxis * (double)numV * unitScale);
-                var bottomEdge = new Line(new Point3d(1 * unitScale, 0, 0), Vector3d.YAxis * (double)numV * unitScale);
+                var topEdge = new Line(Point3d.Origin, Vector3d.YAxis * numV * unitScale);
+                var bottomEdge = new Line(new Point3d(1 * unitScale, 0, 0), Vector3d.YAxis * numV * unitScale);
 
                 // DivideByCount includes both ends, so each list holds numV + 1 points.
                 var topDivisionList = dividePts(topEdge.ToNurbsCurve(), numV);
@@ -645,12 +645,12 @@ namespace RenmeTor.TileNurbs
                     for (int j = 0; j < numU; j++)
                     {
                         var p = panelC[i].Duplicate();
-                        p.Transform(Transform.Translation(Vector3d.XAxis * (double)(j) * unitScale));
+                        p.Transform(Transform.Translation(Vector3d.XAxis * j * unitScale));
                         // Odd columns are mirrored about their own centre line x = j + 0.5, so
                         // neighbouring strips share their slanted edges.
                         if (j % 2 == 1)
                         {
-                            p.Transform(Transform.Mirror(new Plane(new Point3d((0.5 + (double)j) * unitScale, 0, 0), Vector3d.XAxis)));
+                            p.Transform(Transform.Mirror(new Plane(new Point3d((0.5 + j) * unitScale, 0, 0), Vector3d.XAxis)));
                         }
 
                         panelU.Add(p);
@@ -715,7 +715,7 @@ namespace RenmeTor.TileNurbs
                     // This is the same half-shift idea in V. The reference rectangle runs from
                     // -numV/2 to numV/2 and the target has its V seam moved to 0.5, so y = 0 maps
                     // onto the original V seam.
-                    wideSrfD.Transform(Transform.Translation(Vector3d.YAxis * (double)(-numV) * 0.5 * unitScale));
+                    wideSrfD.Transform(Transform.Translation(Vector3d.YAxis * -numV * 0.5 * unitScale));
 
                     var wideSrfP = srf.DuplicateBrep().Surfaces[0];
                     wideSrfP.SetDomain(0, new Interval(0, 1));
@@ -792,7 +792,7 @@ namespace RenmeTor.TileNurbs
                     var rails = new List<Surface>();
                     for (int i = 0; i < numV; i++)
                     {
-                        var rVal = new Interval(1.0 / (double)(numV) * i, 1.0 / (double)(numV) * (i + 1));
+                        var rVal = new Interval(1.0 / numV * i, 1.0 / numV * (i + 1));
 
                         var trimS = rael.Trim(new Interval(0, 1), rVal);
                         trimS.SetDomain(0, new Interval(0, 1));
@@ -837,13 +837,13 @@ namespace RenmeTor.TileNurbs
                 }
                 else
                 {
-                    var uTestLine = new Line(Point3d.Origin, Vector3d.XAxis * (double)numU * unitScale);
+                    var uTestLine = new Line(Point3d.Origin, Vector3d.XAxis * numU * unitScale);
                     var uRailList = new List<Curve>();
                     //创建U方向的线轨
                     for (int i = 0; i < numV + 1; i++)
                     {
                         var nc = uTestLine.ToNurbsCurve().DuplicateCurve();
-                        nc.Transform(Transform.Translation(Vector3d.YAxis * (double)(i) * unitScale));
+                        nc.Transform(Transform.Translation(Vector3d.YAxis * i * unitScale));
                         uRailList.Add(nc);
                     }
 
@@ -901,8 +901,8 @@ namespace RenmeTor.TileNurbs
             else if (selOptIndex == 5)
             {
 
-                var topEdge = new Line(Point3d.Origin, Vector3d.YAxis * (double)numV * unitScale);
-                var bottomEdge = new Line(new Point3d(1 * unitScale, 0, 0), Vector3d.YAxis * (double)numV * unitScale);
+                var topEdge = new Line(Point3d.Origin, Vector3d.YAxis * numV * unitScale);
+                var bottomEdge = new Line(new Point3d(1 * unitScale, 0, 0), Vector3d.YAxis * numV * unitScale);
 
                 var topDivisionList = dividePts(topEdge.ToNurbsCurve(), numV);
                 var bottomDivisionList = dividePts(bottomEdge.ToNurbsCurve(), numV);
@@ -949,7 +949,7 @@ namespace RenmeTor.TileNurbs
                     for (int j = 0; j < numU; j++)
                     {
                         var p = panelC[i].DuplicateBrep();
-                        p.Transform(Transform.Translation(Vector3d.XAxis * (double)(j) * unitScale));
+                        p.Transform(Transform.Translation(Vector3d.XAxis * j * unitScale));
 
                         panelU.Add(p);
                     }
@@ -974,7 +974,7 @@ namespace RenmeTor.TileNurbs
                     for (int j = 0; j < numU; j++)
                     {
                         var p = columnPanels[i].DuplicateBrep();
-                        p.Transform(Transform.Translation(Vector3d.XAxis * (double)(j) * unitScale));
+                        p.Transform(Transform.Translation(Vector3d.XAxis * j * unitScale));
                         panelU1.Add(p);
                     }
                 }
@@ -1010,7 +1010,7 @@ namespace RenmeTor.TileNurbs
                     var wideSrf1 = Brep.CreateFromCornerPoints(wideSrf.ToPolyline()[0], wideSrf.ToPolyline()[1], wideSrf.ToPolyline()[2], wideSrf.ToPolyline()[3], docTol).Surfaces[0];
                     wideSrf1.SetDomain(0, new Interval(0, 1));
                     wideSrf1.SetDomain(1, new Interval(0, 1));
-                    wideSrf1.Transform(Transform.Translation(Vector3d.YAxis * (double)(-numV) * 0.5 * unitScale));
+                    wideSrf1.Transform(Transform.Translation(Vector3d.YAxis * -numV * 0.5 * unitScale));
 
                     var wideSrf2 = srf.DuplicateBrep().Surfaces[0];
                     wideSrf2.SetDomain(0, new Interval(0, 1));
@@ -1177,7 +1177,7 @@ namespace RenmeTor.TileNurbs
                     var panelLineB = new Polyline(panelPtsB);
                     var panelB = Brep.CreatePlanarBreps(panelLineB.ToNurbsCurve(), docTol)[0];
                     var plB = panelB.DuplicateBrep();
-                    plB.Transform(Transform.Mirror(new Plane(new Point3d((((double)numU * 1.5) * 0.5) * unitScale, 0, 0), Vector3d.XAxis)));
+                    plB.Transform(Transform.Mirror(new Plane(new Point3d(((numU * 1.5) * 0.5) * unitScale, 0, 0), Vector3d.XAxis)));
 
 
                     edgePanelU.Add(panelB);
@@ -1216,7 +1216,7 @@ namespace RenmeTor.TileNurbs
                     var panelLineB = new Polyline(panelPtsB);
                     var panelB = Brep.CreatePlanarBreps(panelLineB.ToNurbsCurve(), docTol)[0];
                     var plB = panelB.DuplicateBrep();
-                    plB.Transform(Transform.Mirror(new Plane(new Point3d(0, (((double)numV) * 0.5) * unitScale, 0), Vector3d.YAxis)));
+                    plB.Transform(Transform.Mirror(new Plane(new Point3d(0, (numV * 0.5) * unitScale, 0), Vector3d.YAxis)));
 
                     edgePanelU.Add(panelB);
                     edgePanelU.Add(plB);
@@ -1259,10 +1259,10 @@ namespace RenmeTor.TileNurbs
                     new Point3d(0 * unitScale, 0 * unitScale, 0 * unitScale)}).ToNurbsCurve(), docTol)[0];
                 var left02 = left01.DuplicateBrep();
                 var left03 = left01.DuplicateBrep();
-                left02.Transform(Transform.Mirror(new Plane(new Point3d(((double)numU * 1.5 * 0.5) * unitScale, 0, 0), Vector3d.XAxis)));
-                left03.Transform(Transform.Mirror(new Plane(new Point3d(0, (((double)numV) * 0.5) * unitScale, 0), Vector3d.YAxis)));
+                left02.Transform(Transform.Mirror(new Plane(new Point3d((numU * 1.5 * 0.5) * unitScale, 0, 0), Vector3d.XAxis)));
+                left03.Transform(Transform.Mirror(new Plane(new Point3d(0, (numV * 0.5) * unitScale, 0), Vector3d.YAxis)));
                 var left04 = left02.DuplicateBrep();
-                left04.Transform(Transform.Mirror(new Plane(new Point3d(0, (((double)numV) * 0.5) * unitScale, 0), Vector3d.YAxis)));
+                left04.Transform(Transform.Mirror(new Plane(new Point3d(0, (numV * 0.5) * unitScale, 0), Vector3d.YAxis)));
 
                 var cornerPanelU = new List<Brep>();
                 cornerPanelU.Add(left01);
@@ -1341,7 +1341,7 @@ namespace RenmeTor.TileNurbs
                     var wideSrf1 = Brep.CreateFromCornerPoints(wideSrf.ToPolyline()[0], wideSrf.ToPolyline()[1], wideSrf.ToPolyline()[2], wideSrf.ToPolyline()[3], docTol).Surfaces[0];
                     wideSrf1.SetDomain(0, new Interval(0, 1));
                     wideSrf1.SetDomain(1, new Interval(0, 1));
-                    wideSrf1.Transform(Transform.Translation(Vector3d.XAxis * (double)(-numU) * 1.5 * 0.5 * unitScale));
+                    wideSrf1.Transform(Transform.Translation(Vector3d.XAxis * -numU * 1.5 * 0.5 * unitScale));
 
                     var wideSrf2 = srf.DuplicateBrep().Surfaces[0];
                     wideSrf2.SetDomain(0, new Interval(0, 1));
@@ -1418,7 +1418,7 @@ namespace RenmeTor.TileNurbs
                     var wideSrf0 = Brep.CreateFromCornerPoints(wideSrf.ToPolyline()[0], wideSrf.ToPolyline()[1], wideSrf.ToPolyline()[2], wideSrf.ToPolyline()[3], docTol).Surfaces[0];
                     wideSrf0.SetDomain(0, new Interval(0, 1));
                     wideSrf0.SetDomain(1, new Interval(0, 1));
-                    wideSrf0.Transform(Transform.Translation(Vector3d.YAxis * (double)(-numV) * 0.5 * unitScale));
+                    wideSrf0.Transform(Transform.Translation(Vector3d.YAxis * -numV * 0.5 * unitScale));
                     var wideSrf3 = srf.DuplicateBrep().Surfaces[0];
                     wideSrf3.SetDomain(0, new Interval(0, 1));
                     wideSrf3.SetDomain(1, new Interval(0, 1));
@@ -1585,7 +1585,7 @@ namespace RenmeTor.TileNurbs
 
 
                     var p = panelBrep.DuplicateBrep();
-                    p.Transform(Transform.Mirror(new Plane(new Point3d((((double)numU) * 0.5) * unitScale, 0, 0), Vector3d.XAxis)));
+                    p.Transform(Transform.Mirror(new Plane(new Point3d((numU * 0.5) * unitScale, 0, 0), Vector3d.XAxis)));
 
                     panelU.Add(panelBrep);
                     panelU.Add(p);
@@ -1617,7 +1617,7 @@ namespace RenmeTor.TileNurbs
                     var wideSrf1 = Brep.CreateFromCornerPoints(wideSrf.ToPolyline()[0], wideSrf.ToPolyline()[1], wideSrf.ToPolyline()[2], wideSrf.ToPolyline()[3], docTol).Surfaces[0];
                     wideSrf1.SetDomain(0, new Interval(0, 1));
                     wideSrf1.SetDomain(1, new Interval(0, 1));
-                    wideSrf1.Transform(Transform.Translation(Vector3d.XAxis * (double)(-numU) * 0.5 * unitScale));
+                    wideSrf1.Transform(Transform.Translation(Vector3d.XAxis * -numU * 0.5 * unitScale));
 
                     var wideSrf2 = srf.DuplicateBrep().Surfaces[0];
                     wideSrf2.SetDomain(0, new Interval(0, 1));
