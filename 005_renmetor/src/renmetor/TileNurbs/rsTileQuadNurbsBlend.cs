@@ -303,8 +303,8 @@ namespace RenmeTor.TileNurbs
                 {
                     for (int v = 0; v < 6; v++)
                     {
-                        Point3d ptA = surfA.PointAt(u / (double)(5), v / (double)(5));
-                        Point3d ptB = surfB.PointAt(u / (double)(5), v / (double)(5));
+                        Point3d ptA = surfA.PointAt(u / 5.0, v / 5.0);
+                        Point3d ptB = surfB.PointAt(u / 5.0, v / 5.0);
                         Point3d mid = new Point3d(
                             ptA.X + (ptB.X - ptA.X) * t,
                             ptA.Y + (ptB.Y - ptA.Y) * t,
