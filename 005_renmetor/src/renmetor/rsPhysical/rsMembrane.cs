@@ -127,7 +127,7 @@ namespace RenmeTor.rsPhysical
             List<int> anchorIndices = new List<int>();
             for (int i = 0; i < mesh.Vertices.Count; i++)
             {
-                Point3d vPos = (Point3d)mesh.Vertices[i];
+                Point3d vPos = mesh.Vertices[i];
                 foreach (var archpt in archors)
                 {
                     // A vertex counts as anchored when within ten times the model tolerance of a
