@@ -2706,8 +2706,7 @@ namespace RenmeTor.TerrainEdit
                 return 0.0;
             }
 
-            double cz = bbox.Center.Z;
-            return cz;
+            return bbox.Center.Z;
         }
 
         /// <summary>

@@ -1553,8 +1553,7 @@ namespace RenmeTor.TerrainEdit.Geometry.MeshSplit
             double vy = b.Y - a.Y;
             double l2 = vx * vx + vy * vy;
             if (l2 <= 1e-20) return 0.0;
-            double t = ((p.X - a.X) * vx + (p.Y - a.Y) * vy) / l2;
-            return t;
+            return ((p.X - a.X) * vx + (p.Y - a.Y) * vy) / l2;
         }
 
         private static long EdgeKey(int a, int b)
