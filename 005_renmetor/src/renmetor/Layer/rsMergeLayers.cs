@@ -67,10 +67,10 @@ namespace RenmeTor.Layer
             // 选择目标图层
             int destinationLayerIndex = 0;
 
-            bool cancel = false;
-            // The picked index replaces 0 in destinationLayerIndex. This `cancel` variable is
-            // actually the dialog's set-current flag, not a cancel result.
-            if (!Dialogs.ShowSelectLayerDialog(ref destinationLayerIndex, img_instruction_two, true, true, ref cancel))
+            bool setCurrent = false;
+            // The picked index replaces 0 in destinationLayerIndex. setCurrent is the dialog's
+            // set-current flag, not a cancel result.
+            if (!Dialogs.ShowSelectLayerDialog(ref destinationLayerIndex, img_instruction_two, true, true, ref setCurrent))
             {
                 return Result.Cancel;
             }
