@@ -48,11 +48,11 @@ namespace RenmeTor.Layer
             }
 
             // 1. 选择目标图层
-            int currentLayerIndex = doc.Layers.CurrentLayerIndex;
+            int targetLayerIndex = doc.Layers.CurrentLayerIndex;
             bool setCurrent = false;
-            // The chosen layer is written back into currentLayerIndex, which from here on is the
-            // target layer rather than the current one.
-            var result = Dialogs.ShowSelectLayerDialog(ref currentLayerIndex, img_instruction, true, true, ref setCurrent);
+            // The dialog starts on the current layer; the chosen layer is written back into
+            // targetLayerIndex.
+            var result = Dialogs.ShowSelectLayerDialog(ref targetLayerIndex, img_instruction, true, true, ref setCurrent);
 
             if (!result) return Result.Cancel;
 
@@ -72,13 +72,13 @@ namespace RenmeTor.Layer
                 foreach (var obj in objs)
                 {
                     // 只有当物体图层不是目标图层时才进行处理
-                    if (obj.Attributes.LayerIndex != currentLayerIndex)
+                    if (obj.Attributes.LayerIndex != targetLayerIndex)
                     {
                         // 【核心逻辑】：先固化材质
                         BakeMaterialToUser(doc, obj);
 
                         // 修改图层
-                        obj.Attributes.LayerIndex = currentLayerIndex;
+                        obj.Attributes.LayerIndex = targetLayerIndex;
                         obj.CommitChanges();
                         defModified = true;
                     }
@@ -100,13 +100,13 @@ namespace RenmeTor.Layer
             int processedInstCount = 0;
             foreach (var instObj in instanceObjects)
             {
-                if (instObj.Attributes.LayerIndex != currentLayerIndex)
+                if (instObj.Attributes.LayerIndex != targetLayerIndex)
                 {
                     // 【核心逻辑】：先固化材质
                     BakeMaterialToUser(doc, instObj);
 
                     // 修改图层
-                    instObj.Attributes.LayerIndex = currentLayerIndex;
+                    instObj.Attributes.LayerIndex = targetLayerIndex;
                     instObj.CommitChanges();
                     processedInstCount++;
                 }
