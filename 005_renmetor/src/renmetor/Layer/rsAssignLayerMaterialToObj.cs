@@ -82,7 +82,7 @@ namespace RenmeTor.Layer
             RhinoApp.WriteLine(isZh ? $"已提取到 {targetLayerIndices.Count} 个相关图层，开始处理..." : $"Extracted {targetLayerIndices.Count} related layers, start processing...");
 
             // --- 第二步：处理图层上的物体 ---
-            bool foundModelObjects = false;
+            bool foundEmptyLayer = false;
             foreach (int index in targetLayerIndices)
             {
                 Rhino.DocObjects.Layer layer = doc.Layers[index];
@@ -97,7 +97,7 @@ namespace RenmeTor.Layer
                 // and the loop carries on.
                 if (objsInLayer == null || objsInLayer.Length == 0)
                 {
-                    foundModelObjects = true;
+                    foundEmptyLayer = true;
                     continue;
                 }
 
@@ -114,7 +114,7 @@ namespace RenmeTor.Layer
                 }
             }
 
-            if (foundModelObjects)
+            if (foundEmptyLayer)
             {
                 RhinoApp.WriteLine(isZh ? "警告：在部分指定的图层中未找到模型空间独立物件。" : "Warning: No independent objects found in model space on some specified layers.");
             }
