@@ -72,8 +72,8 @@ namespace RenmeTor.View
         vp.GetFrustum(out double b_l, out double b_r, out double b_b, out double b_t, out double near_plane, out double _);
         // Twice the larger of top and bottom gives a symmetric height even when the two-point
         // frustum is shifted vertically.
-        var horizontal_size = Math.Max(Math.Abs(b_t), Math.Abs(b_b)) * 2.0;
-        outputFov = RhinoMath.ToDegrees(2.0 * Math.Atan(horizontal_size / (2.0 * near_plane)));
+        var vertical_size = Math.Max(Math.Abs(b_t), Math.Abs(b_b)) * 2.0;
+        outputFov = RhinoMath.ToDegrees(2.0 * Math.Atan(vertical_size / (2.0 * near_plane)));
 
         var center_horizontal_size = (b_l + b_r) / 2.0;
         var center_vertical_size = (b_t + b_b) / 2.0;
@@ -81,9 +81,9 @@ namespace RenmeTor.View
         // Frustum offsets are measured on the near plane; scaling by target distance over near
         // distance carries them out to the target plane, so the exported target shows the lens
         // shift.
-        var distance_to_eye = distance_to_target / near_plane;
-        var target_horizontal_offset = center_horizontal_size * distance_to_eye;
-        var target_vertical_offset = center_vertical_size * distance_to_eye;
+        var near_to_target_scale = distance_to_target / near_plane;
+        var target_horizontal_offset = center_horizontal_size * near_to_target_scale;
+        var target_vertical_offset = center_vertical_size * near_to_target_scale;
         var camera_right = Vector3d.CrossProduct(vp.CameraDirection, rawUp);
         camera_right.Unitize();
         finalTargetPoint = rawTarget + (rawUp * target_vertical_offset) + (camera_right * target_horizontal_offset);
