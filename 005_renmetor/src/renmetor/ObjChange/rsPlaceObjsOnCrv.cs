@@ -119,12 +119,12 @@ namespace RenmeTor.ObjChange
             List<Point3d> ptsOrigin = new List<Point3d>();
             for (int j = 0; j < objsOnCrv.Count; j++)
             {
-                BoundingBox testbbox = objsOnCrv[j].Object().Geometry.GetBoundingBox(true);
-                Point3d bboxCenter = testbbox.Center;
+                BoundingBox bbox = objsOnCrv[j].Object().Geometry.GetBoundingBox(true);
+                Point3d bboxCenter = bbox.Center;
 
                 // Edge 9 of the box's edge list is taken as a vertical edge, so its length is the
                 // box height.
-                Line bboxHeightLine = testbbox.GetEdges()[9];
+                Line bboxHeightLine = bbox.GetEdges()[9];
                 // Drops the box centre by half the height to the bottom face centre, e.g. a box
                 // spanning Z 2..6 gives a centre at Z 4 moved to Z 2.
                 bboxCenter.Transform(Transform.Translation(Vector3d.ZAxis * bboxHeightLine.Length * -0.5));
@@ -234,7 +234,7 @@ namespace RenmeTor.ObjChange
                         {
                             // With surfaces, the nearest surface normal defines the plane's second
                             // axis instead of world Z.
-                            Vector3d findClosestNormal = Rs_Functions.Rs_Functions.FindNormalAtClosestBrep(pt, breps);
+                            Vector3d closestNormal = Rs_Functions.Rs_Functions.FindNormalAtClosestBrep(pt, breps);
 
                             // 第二步：获得当前点在曲线上的最近参数
                             double t = 0;
@@ -245,7 +245,7 @@ namespace RenmeTor.ObjChange
                             Vector3d closestTangent = crv.TangentAt(t);
                             // Tangent × normal gives an axis perpendicular to both; if the tangent
                             // is parallel to the normal this is zero and the plane is not valid.
-                            Vector3d closestYAxis = Vector3d.CrossProduct(closestTangent, findClosestNormal);
+                            Vector3d closestYAxis = Vector3d.CrossProduct(closestTangent, closestNormal);
                             // Unlike the curve-only branch, this plane is centred at the reference
                             // point itself rather than at its closest point on the curve.
                             Plane transformPlane = new Plane(pt, closestTangent, closestYAxis);
