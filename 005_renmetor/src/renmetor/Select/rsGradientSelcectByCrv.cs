@@ -111,12 +111,10 @@ namespace RenmeTor.Select
 
             // The last value entered is kept in a static field, so it is remembered only for the
             // rest of this session; it starts at 0.
-            double tmp_lastPerNum = lastPerNum;
-
             using (GetNumber getPercentage = new GetNumber())
             {
                 getPercentage.SetCommandPrompt(percentageMsg);
-                getPercentage.SetDefaultNumber(tmp_lastPerNum);
+                getPercentage.SetDefaultNumber(lastPerNum);
                 getPercentage.SetLowerLimit(-50.0, false);
                 getPercentage.SetUpperLimit(50.0, false);
 

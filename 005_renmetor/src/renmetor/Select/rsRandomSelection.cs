@@ -105,12 +105,10 @@ namespace RenmeTor.Select
 
             // The default starts at 50 and then remembers the last value for the rest of the
             // session, shared by every run of the command.
-            double tmp_lastPerNum = lastPerNum;
-
             using (GetNumber getPercentage = new GetNumber())
             {
                 getPercentage.SetCommandPrompt(percentageMsg);
-                getPercentage.SetDefaultNumber(tmp_lastPerNum);
+                getPercentage.SetDefaultNumber(lastPerNum);
                 getPercentage.SetLowerLimit(0.0, false);
                 getPercentage.SetUpperLimit(100.0, false);
 
