@@ -301,9 +301,7 @@ namespace RenmeTor.ObjChange
             tangent.Transform(Transform.PlanarProjection(Plane.WorldXY));
             Vector3d normal = Vector3d.CrossProduct(tangent, Vector3d.ZAxis);
 
-            Plane res = new Plane(pointOnCurve, tangent, normal);
-
-            return res;
+            return new Plane(pointOnCurve, tangent, normal);
         }
 
         /// <summary>
