@@ -47,20 +47,20 @@ namespace RenmeTor
             string string_Ob;
             string string_pt0;
             string string_pt0_null;
-            string string_pt11;
+            string string_pt1;
             string string_DivideCount;
-            string string_pt11_null;
-            string string_pt11_yes;
+            string string_pt1_null;
+            string string_pt1_yes;
             if (TwoLetterISOLanguageName == "zh")
             {
                 string_Intro = "这个命令将会在两点之间均匀阵列复制物体.";
                 string_Ob = "选择物件进行两点间阵列复制：";
                 string_pt0 = "选择起始参考点";
                 string_pt0_null = "没选中任何起始参考点";
-                string_pt11 = "选择结束参考点";
+                string_pt1 = "选择结束参考点";
                 string_DivideCount = "等分数量";
-                string_pt11_null = "没选择任何结束参考点";
-                string_pt11_yes = "成功选择结束参考点";
+                string_pt1_null = "没选择任何结束参考点";
+                string_pt1_yes = "成功选择结束参考点";
             }
             else
             {
@@ -68,10 +68,10 @@ namespace RenmeTor
                 string_Ob = "Selecting objects for array copying between two points:";
                 string_pt0 = "Selecting the starting reference point";
                 string_pt0_null = "No starting reference point is selected.";
-                string_pt11 = "Select end reference point";
+                string_pt1 = "Select end reference point";
                 string_DivideCount = "DivideCount";
-                string_pt11_null = "No end reference point was selected.";
-                string_pt11_yes = "Successful selection of end reference point";
+                string_pt1_null = "No end reference point was selected.";
+                string_pt1_yes = "Successful selection of end reference point";
             }
             RhinoApp.WriteLine(string_Intro, this.EnglishName);
 
@@ -111,11 +111,11 @@ namespace RenmeTor
             }
             #endregion
             #region 终点
-            Point3d pt11;
+            Point3d pt1;
             int divCount = lastArrayNum;
             using (Rhino.Input.Custom.GetPoint getPoint = new Rhino.Input.Custom.GetPoint())
             {
-                getPoint.SetCommandPrompt(string_pt11);
+                getPoint.SetCommandPrompt(string_pt1);
                 // Passing true draws the rubber-band line from the start point while the end point
                 // is picked.
                 getPoint.SetBasePoint(pt0, true);
@@ -132,13 +132,13 @@ namespace RenmeTor
                     // Escape or a cancelled pick ends the command here, before any copying starts.
                     if (getPoint.CommandResult() != Rhino.Commands.Result.Success)
                     {
-                        RhinoApp.WriteLine(string_pt11_null);
+                        RhinoApp.WriteLine(string_pt1_null);
                         return getPoint.CommandResult();
                     }
 
                     if (x == Rhino.Input.GetResult.Point)
                     {
-                        RhinoApp.WriteLine(string_pt11_yes);
+                        RhinoApp.WriteLine(string_pt1_yes);
                     }
                     else if (x == Rhino.Input.GetResult.Option)
                     {
@@ -146,7 +146,7 @@ namespace RenmeTor
                     }
                     break;
                 }
-                pt11 = getPoint.Point();
+                pt1 = getPoint.Point();
                 divCount = divCount_.CurrentValue;
             }
             #endregion
@@ -159,7 +159,7 @@ namespace RenmeTor
             #region 获取过渡点list
 
             // build array line
-            Line line = new Line(pt0, pt11);
+            Line line = new Line(pt0, pt1);
             // make list to include array points
             List<Point3d> pt_list = new List<Point3d>();
             //get divide points
