@@ -26,9 +26,6 @@ namespace rsAnalysis.rsSunlightAnalysisByGrid
         ///<summary>The only instance of this command.</summary>
         public static rsSunlightAnalysisCommand Instance { get; private set; }
 
-        // Layer for text labels while the command runs; -1 keeps the default attributes.
-        private int labelLayerIndex = -1;
-
         ///<returns>The command name as it appears on the Rhino command line.</returns>
         public override string EnglishName => "rsSunlightAnalysisByGrid";
 
@@ -227,16 +224,14 @@ namespace rsAnalysis.rsSunlightAnalysisByGrid
             double textHeight = Math.Max(avgSpacing * 0.4, 0.01);
 
             // 在每个测试点位置绘制对应计算数值（避免小数位太长）
-            labelLayerIndex = layerIndex;
             for (int i = 0; i < testPoints.Count; i++)
             {
                 double hours = results[i];                 // 当前点的日照时数
                 Point3d label = testPoints[i];
                 System.Drawing.Color textColor = GetColorGradient(hours);
 
-                AddTextLabel(doc, label, hours.ToString("F1"), textHeight, textColor);
+                AddTextLabel(doc, label, hours.ToString("F1"), textHeight, textColor, layerIndex);
             }
-            labelLayerIndex = -1;
 
             doc.Views.RedrawEnabled = true;
             doc.Views.Redraw();
@@ -381,7 +376,7 @@ namespace rsAnalysis.rsSunlightAnalysisByGrid
         /// <summary>
         /// 添加文本标签
         /// </summary>
-        public void AddTextLabel(RhinoDoc doc, Point3d location, string text, double height, System.Drawing.Color color)
+        public void AddTextLabel(RhinoDoc doc, Point3d location, string text, double height, System.Drawing.Color color, int layerIndex)
         {
             Plane plane = Plane.WorldXY;
             plane.Origin = location;
@@ -401,8 +396,7 @@ namespace rsAnalysis.rsSunlightAnalysisByGrid
             var attr = new ObjectAttributes();
             attr.ColorSource = ObjectColorSource.ColorFromObject;
             attr.ObjectColor = color;
-            if (labelLayerIndex >= 0)
-                attr.LayerIndex = labelLayerIndex;
+            attr.LayerIndex = layerIndex;
 
             doc.Objects.AddText(textEnt, attr);
         }
