@@ -238,8 +238,7 @@ namespace RenmeTor.rsMesh
                 if (brepMeshes != null && brepMeshes.Length > 0)
                 {
                     mesh = new Mesh();
-                    foreach (var bm in brepMeshes)
-                        if (bm != null) mesh.Append(bm);
+                    mesh.Append(brepMeshes);
                 }
             }
 

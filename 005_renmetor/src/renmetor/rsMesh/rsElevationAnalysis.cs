@@ -213,8 +213,7 @@ namespace RenmeTor.rsMesh
                 if (brepMeshes != null && brepMeshes.Length > 0)
                 {
                     mesh = new Mesh();
-                    foreach (var part in brepMeshes)
-                        mesh.Append(part);
+                    mesh.Append(brepMeshes);
                 }
             }
 

@@ -135,7 +135,7 @@ namespace RenmeTor.rsMesh
                 if (brepMesh != null && brepMesh.Length > 0)
                 {
                     mesh = new Mesh();
-                    foreach (var m in brepMesh) mesh.Append(m);
+                    mesh.Append(brepMesh);
                 }
             }
 

@@ -218,8 +218,7 @@ namespace RenmeTor.rsMesh
                 if (brepMeshes != null && brepMeshes.Length > 0)
                 {
                     targetMesh = new Mesh();
-                    foreach (var brepMesh in brepMeshes)
-                        targetMesh.Append(brepMesh);
+                    targetMesh.Append(brepMeshes);
                 }
             }
 
