@@ -86,5 +86,16 @@ namespace RenmeTor.Plugin.Tests.MeshCommands
             Assert.Equal(mesh.Faces.Count, ((Rhino.Geometry.Mesh)doc.Objects.FindId(terrain).Geometry).Faces.Count);
             Assert.Equal(10 + 0.05 * 50.7 + 0.02 * 49.3, HeightsAt(doc, terrain, 50.7, 49.3).Single(), 6);
         }
+
+        [Fact]
+        public void InCircleIsZeroForCocircularPointsWhoseDifferencesOrLiftsRound()
+        {
+            // The edge flips rest on this: four points on one circle must read exactly 0.
+            // An isosceles trapezoid, where 1 - 2^-60 rounds.
+            double t = System.Math.Pow(2, -60);
+            Assert.Equal(0.0, RenmeTor.TerrainEdit.Geometry.Predicates.RobustPredicates2d.InCircle(new Point2d(-1, 1), new Point2d(1, 1), new Point2d(t, 0), new Point2d(-t, 0)));
+            // Whole points on one circle about the origin, whose squared distances do not fit a double.
+            Assert.Equal(0.0, RenmeTor.TerrainEdit.Geometry.Predicates.RobustPredicates2d.InCircle(new Point2d(41266526, -318476467), new Point2d(185150362, -262391939), new Point2d(-265422778, 180778691), new Point2d(179053786, 266589437)));
+        }
     }
 }

@@ -139,6 +139,21 @@ namespace RenmeTor.TerrainEdit.Geometry.Predicates
             return hIdx;
         }
 
+        /// <summary>expansion * expansion: e scaled by each component of f, summed</summary>
+        public static int MultiplyExpansions(double[] e, int elen, double[] f, int flen, double[] h)
+        {
+            double[] scaled = new double[2 * elen];
+            double[] sum = new double[h.Length];
+            int hlen = 0;
+            for (int fIdx = 0; fIdx < flen; fIdx++)
+            {
+                int slen = ScaleExpansionZeroElim(e, elen, f[fIdx], scaled);
+                hlen = FastExpansionSumZeroElim(h, hlen, scaled, slen, sum);
+                Array.Copy(sum, h, hlen);
+            }
+            return hlen;
+        }
+
         /// <summary>return the sum of the components of e (approx value)</summary>
         public static double Estimate(double[] e, int elen)
         {
@@ -329,12 +344,13 @@ namespace RenmeTor.TerrainEdit.Geometry.Predicates
         private static double InCircleAdaptive(Rhino.Geometry.Point2d a, Rhino.Geometry.Point2d b,
             Rhino.Geometry.Point2d c, Rhino.Geometry.Point2d d, double permanent)
         {
-            double adx = a.X - d.X, bdx = b.X - d.X, cdx = c.X - d.X;
-            double ady = a.Y - d.Y, bdy = b.Y - d.Y, cdy = c.Y - d.Y;
+            // Each difference is kept exactly, as its rounded value above its round-off.
+            double[] adx = Diff(a.X, d.X), bdx = Diff(b.X, d.X), cdx = Diff(c.X, d.X);
+            double[] ady = Diff(a.Y, d.Y), bdy = Diff(b.Y, d.Y), cdy = Diff(c.Y, d.Y);
 
-            double[] B = new double[8];
-            double[] C1 = new double[8];
-            double[] D = new double[8];
+            double[] B = new double[16];
+            double[] C1 = new double[16];
+            double[] D = new double[16];
             double[] temp1 = new double[8];
             double[] temp2 = new double[8];
             double[] temp8 = new double[16];
@@ -345,42 +361,57 @@ namespace RenmeTor.TerrainEdit.Geometry.Predicates
             int bDim = TwoTwoDiffExpand(cdx, cdy, adx, ady, C1, temp1, temp2, temp8);
             int cDim = TwoTwoDiffExpand(adx, ady, bdx, bdy, D, temp1, temp2, temp8);
 
-            // Lifts are plain doubles, so this stage scales exact cofactors by rounded lifts.
-            double adxS = adx * adx + ady * ady;
-            double bdxS = bdx * bdx + bdy * bdy;
-            double cdxS = cdx * cdx + cdy * cdy;
+            // Lifts are exact expansions too, so the whole determinant is exact.
+            double[] adxS = new double[16];
+            double[] bdxS = new double[16];
+            double[] cdxS = new double[16];
+            int aS = Lift(adx, ady, adxS, temp1, temp2);
+            int bS = Lift(bdx, bdy, bdxS, temp1, temp2);
+            int cS = Lift(cdx, cdy, cdxS, temp1, temp2);
 
-            double[] scB = new double[32];
-            double[] scC = new double[32];
-            double[] scD = new double[32];
+            double[] scB = new double[512];
+            double[] scC = new double[512];
+            double[] scD = new double[512];
 
-            int sB = Expansion.ScaleExpansionZeroElim(B, aDim, adxS, scB);
-            int sC = Expansion.ScaleExpansionZeroElim(C1, bDim, bdxS, scC);
-            int sD = Expansion.ScaleExpansionZeroElim(D, cDim, cdxS, scD);
+            int sB = Expansion.MultiplyExpansions(B, aDim, adxS, aS, scB);
+            int sC = Expansion.MultiplyExpansions(C1, bDim, bdxS, bS, scC);
+            int sD = Expansion.MultiplyExpansions(D, cDim, cdxS, cS, scD);
 
-            double[] scSum = new double[64];
+            double[] scSum = new double[1024];
             int nSumBC = Expansion.FastExpansionSumZeroElim(scB, sB, scC, sC, scSum);
 
-            double[] scAll = new double[96];
+            double[] scAll = new double[1536];
             int nScAll = Expansion.FastExpansionSumZeroElim(scSum, nSumBC, scD, sD, scAll);
 
             double det = Expansion.Estimate(scAll, nScAll);
 
-            return det; // approximate value of the full expansion
+            return det; // the exact determinant's sign, from its full expansion
         }
 
-        private static int TwoTwoDiffExpand(double ax, double ay, double bx, double by,
+        private static double[] Diff(double a, double b)
+        {
+            double hi = Expansion.TwoDiff(a, b, out double lo);
+            return new double[2] { lo, hi };
+        }
+
+        private static int Lift(double[] x, double[] y, double[] outLift, double[] temp1, double[] temp2)
+        {
+            // x*x + y*y as expansion
+            int xxLen = Expansion.MultiplyExpansions(x, 2, x, 2, temp1);
+            int yyLen = Expansion.MultiplyExpansions(y, 2, y, 2, temp2);
+            return Expansion.FastExpansionSumZeroElim(temp1, xxLen, temp2, yyLen, outLift);
+        }
+
+        private static int TwoTwoDiffExpand(double[] ax, double[] ay, double[] bx, double[] by,
             double[] outDet, double[] temp1, double[] temp2, double[] temp3)
         {
             // det = ax*by - ay*bx as expansion
-            double abpTail, abnTail;
-            double abp = Expansion.TwoProduct(ax, by, out abpTail);
-            double abn = Expansion.TwoProduct(ay, bx, out abnTail);
+            int abpLen = Expansion.MultiplyExpansions(ax, 2, by, 2, temp1);
+            int abnLen = Expansion.MultiplyExpansions(ay, 2, bx, 2, temp2);
 
-            temp1[0] = abpTail; temp1[1] = abp;
             // Negated to turn the subtraction ax*by - ay*bx into an expansion sum.
-            temp2[0] = -abnTail; temp2[1] = -abn;
-            return Expansion.FastExpansionSumZeroElim(temp1, 2, temp2, 2, outDet);
+            for (int i = 0; i < abnLen; i++) temp2[i] = -temp2[i];
+            return Expansion.FastExpansionSumZeroElim(temp1, abpLen, temp2, abnLen, outDet);
         }
     }
 }
