@@ -49,6 +49,17 @@ namespace RenmeTor.Plugin.Tests
             Assert.Equal(1, doc.Materials.Count(m => m.Name == "RailingGlass"));
         }
 
+        [Fact]
+        public void RsRailingHorizontalRailsArePipesOfFiveMillimetreRadius()
+        {
+            var doc = RhinoTest.MetreDoc();
+            var line = doc.Objects.AddLine(new Point3d(0, 0, 0), new Point3d(10, 0, 0));
+            RhinoTest.Run("_rsRailing RailingType=HorizontalRailing " + line + " _Enter");
+            var rails = Added(doc, line).Where(o => o.Geometry is Brep && Box(o.Geometry).Max.Z < 1).ToArray();
+            Assert.Equal(8, rails.Length);                                              // rails at 0.2 m to 0.9 m
+            Assert.All(rails, o => Assert.Equal(2 * Math.PI * 0.005 * 10, AreaMassProperties.Compute((Brep)o.Geometry).Area, 2));   // one wall
+        }
+
         /// <summary>The landing of a double-flight stair (the one box-shaped part, 6 faces).</summary>
         static BoundingBox Landing(RhinoObject[] added) => Box(Assert.Single(added, o => o.Geometry is Brep b && b.Faces.Count == 6).Geometry);
 

@@ -435,7 +435,7 @@ namespace RenmeTor.Architectrue
 
                             // Thin rails with radius 0.005 m, built as pipes along copies of the
                             // base curve that have been moved up.
-                            Brep circle = Rhino.Geometry.Brep.CreateThickPipe(offsetCrv.ToNurbsCurve(), 0.005 * scaleBack, 0.005 * scaleBack, false, PipeCapMode.None, false, tolerance, 0.1)[0];
+                            Brep circle = Rhino.Geometry.Brep.CreatePipe(offsetCrv.ToNurbsCurve(), 0.005 * scaleBack, false, PipeCapMode.None, false, tolerance, 0.1)[0];
 
                             Guid cirId = doc.Objects.AddBrep(circle);
                             guids.Add(cirId);
