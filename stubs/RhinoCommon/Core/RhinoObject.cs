@@ -133,7 +133,7 @@ namespace Rhino.DocObjects
             if (g is Brep b && b.Faces.Count == 1) return b.Faces[0];
             return null;
         }
-        public BrepFace Face() { var b = Geometry() as Brep; return b != null && b.Faces.Count == 1 ? b.Faces[0] : null; }
+        public BrepFace Face() { var b = Brep(); return b != null && b.Faces.Count == 1 ? b.Faces[0] : null; }
         public Mesh Mesh() { return Geometry() as Mesh; }
         public Point Point() { return Geometry() as Point; }
         public TextDot TextDot() { return Geometry() as TextDot; }

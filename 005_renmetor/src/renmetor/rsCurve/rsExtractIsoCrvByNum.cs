@@ -87,10 +87,9 @@ namespace RenmeTor.rsCurve
 
             foreach (var objRef in objRefs)
             {
-                // Both are taken from the same ref. Brep may be null for some surface types, and
-                // that case is not checked before Faces[0].
+                // Both are taken from the same ref: the picked face, also when it is one face of a polysurface.
                 Surface surface = objRef.Surface();
-                Brep brep = objRef.Brep(); // 获取 Brep 用于投射
+                BrepFace face = objRef.Face(); // 获取所选的面用于投射
                 if (surface == null) continue;
 
                 // 统一将曲面的 UV 域重置为 [0, 1]，方便计算等分点
@@ -112,7 +111,7 @@ namespace RenmeTor.rsCurve
                         Curve crv = surface.IsoCurve(0, uVal);
 
                         // 核心：沿曲面法线方向投影，吸附到实体表面
-                        Curve[] pCurves = crv.PullToBrepFace(brep.Faces[0], tolerance);
+                        Curve[] pCurves = crv.PullToBrepFace(face, tolerance);
                         if (pCurves != null)
                         {
                             foreach (Curve c in pCurves)
@@ -138,7 +137,7 @@ namespace RenmeTor.rsCurve
                         Curve crv = surface.IsoCurve(1, vVal);
 
                         // 核心：沿曲面法线方向投影，吸附到实体表面
-                        Curve[] pCurves = crv.PullToBrepFace(brep.Faces[0], tolerance);
+                        Curve[] pCurves = crv.PullToBrepFace(face, tolerance);
                         if (pCurves != null)
                         {
                             foreach (Curve c in pCurves)
