@@ -459,14 +459,13 @@ namespace RenmeTor.TileNurbs
 
                 // bottomPanelsB was filled with j inner, so its first numV - 1 entries are the
                 // corner diamonds of column i = 0. Only that column is kept and shifted across the
-                // seam.
-                bottomPanelsB = bottomPanelsB.GetRange(0, numV - 1);
+                // seam. With numU = 1 there is no such column and the list stays empty.
+                bottomPanelsB = bottomPanelsB.Take(numV - 1).ToList();
 
                 var bottomPrototypeMoveB = new List<Brep>();
                 // Entries 0 and 1 are the bottom triangle of column 0 and its top mirror. Their
-                // moved copies fill the edge gap at the seam.
-                bottomPrototypeMoveB.Add(bottomPanelPrototypeB[0].DuplicateBrep());
-                bottomPrototypeMoveB.Add(bottomPanelPrototypeB[1].DuplicateBrep());
+                // moved copies fill the edge gap at the seam. With numU = 1 there are none.
+                bottomPrototypeMoveB.AddRange(bottomPanelPrototypeB.Take(2).Select(p => p.DuplicateBrep()));
 
 
                 //分支
