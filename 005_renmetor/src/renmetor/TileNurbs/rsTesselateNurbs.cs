@@ -31,6 +31,11 @@ namespace RenmeTor.TileNurbs
         public static int lastUDivNum = 10;
         public static int lastVDivNum = 10;
 
+        /// <summary>
+        /// One generator for every random value, so values drawn in quick succession differ.
+        /// </summary>
+        private static readonly Random random = new Random();
+
         protected override void OnHelp()
         {
             string helpUrl = "https://www.tilehelp.example/detail/12";
@@ -797,7 +802,6 @@ namespace RenmeTor.TileNurbs
                         trimS.SetDomain(0, new Interval(0, 1));
                         trimS.SetDomain(1, new Interval(0, 1));
 
-                        var random = new Random();
                         var startVal = random.NextDouble();
 
                         if (trimS != null && trimS.IsValid)
@@ -1754,7 +1758,7 @@ namespace RenmeTor.TileNurbs
             var numRandomPoints = N - 2;
             for (int i = 0; i < numRandomPoints; i++)
             {
-                var randomLength = new Random().NextDouble() * length;
+                var randomLength = random.NextDouble() * length;
                 midCur.LengthParameter(randomLength, out var t);
 
                 var randomPoint = midCur.PointAt(t);
@@ -1796,7 +1800,6 @@ namespace RenmeTor.TileNurbs
         /// </summary>
         public static List<double> GenerateDistinctRandomNumbers(int count, double minDistance)
         {
-            var random = new Random();
             var randomNumbers = new List<double> { 0, 1 };
 
             int maxAttempts = 100; // Set a maximum number of attempts
