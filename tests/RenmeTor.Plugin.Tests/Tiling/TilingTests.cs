@@ -41,6 +41,21 @@ namespace RenmeTor.Plugin.Tests
         }
 
         [Theory]
+        [InlineData(1, 3, "HexagonCells")]
+        [InlineData(3, 1, "HexagonCells")]
+        [InlineData(3, 1, "SkewedQuads")]
+        [InlineData(1, 3, "StaggeredQuad")]
+        public void TesselateNurbsLaysHexagonSkewedAndStaggeredPanelsWithACountOf1(int u, int v, string pattern)
+        {
+            var doc = RhinoTest.MetreDoc();
+            var target = Quad(new Point3d(0, 0, 0), new Point3d(8, 0, 0), new Point3d(8, 6, 3), new Point3d(0, 6, 3));
+            var id = doc.Objects.AddBrep(target);
+            RhinoTest.Run($"_rsTesselateNurbs UDivideNum={u} VDivideNum={v} {id} {pattern}");
+            var area = doc.Objects.Where(o => o.Id != id).Sum(p => AreaMassProperties.Compute((Brep)p.Geometry).Area);
+            Assert.True(area > 0.98 * AreaMassProperties.Compute(target).Area, $"{pattern} U={u} V={v}: {area}");
+        }
+
+        [Theory]
         [InlineData("DiamondPanels", true)]
         [InlineData("HexagonCells", true)]
         [InlineData("RandomQuadPanels", false)]

@@ -961,9 +961,10 @@ namespace RenmeTor.TileNurbs
 
                 // The first numU entries of panelU are strip 0 in every column. Each copy is added
                 // before it is moved, and because the list holds the same object the downward
-                // shift still applies to the listed panel.
+                // shift still applies to the listed panel. With numV = 1 the strip has no quads, so
+                // there are none.
                 var panelUleft = new List<Brep>();
-                for (int i = 0; i < numU; i++)
+                for (int i = 0; i < Math.Min(numU, panelU.Count); i++)
                 {
                     var p = panelU[i].DuplicateBrep();
                     panelUleft.Add(p);
@@ -1235,18 +1236,18 @@ namespace RenmeTor.TileNurbs
                 //接缝处的边缘panel
                 var bottomPrototypeMoveU = new List<Brep>();
                 var topPrototypeMoveU = new List<Brep>();
-                for (int i = 0; i < 2; i++)
+                for (int i = 0; i < Math.Min(2, bottomPanelU.Count); i++)
                 {
                     // The bottom edge pieces for column 0 and their top mirrors are shifted left
-                    // one column to sit across the U seam.
+                    // one column to sit across the U seam. With numU = 1 there are none.
                     var pB = bottomPanelU[i].DuplicateBrep();
                     pB.Transform(Transform.Translation(Vector3d.XAxis * -1.5 * unitScale));
                     bottomPrototypeMoveU.Add(pB);
                 }
-                for (int i = 0; i < 2; i++)
+                for (int i = 0; i < Math.Min(2, topPanelU.Count); i++)
                 {
                     // The first left and right edge pieces are shifted down one cell to cover the
-                    // V seam.
+                    // V seam. With numV = 1 there are none.
                     var pB = topPanelU[i].DuplicateBrep();
                     pB.Transform(Transform.Translation(Vector3d.YAxis * -1 * unitScale));
                     topPrototypeMoveU.Add(pB);
@@ -1281,8 +1282,8 @@ namespace RenmeTor.TileNurbs
                 //U方向接缝处的内部panel
                 var columnPanelUL = new List<Brep>();
                 // The first numV - 1 entries of midPanelU are column i = 0, shifted left one
-                // 1.5-wide column to straddle the U seam.
-                for (int i = 0; i < numV - 1; i++)
+                // 1.5-wide column to straddle the U seam. With numU = 1 there are none.
+                for (int i = 0; i < Math.Min(numV - 1, midPanelU.Count); i++)
                 {
                     var pB = midPanelU[i].DuplicateBrep();
                     pB.Transform(Transform.Translation(Vector3d.XAxis * -1.5 * unitScale));
@@ -1560,8 +1561,9 @@ namespace RenmeTor.TileNurbs
                 var panelLeft = new List<Brep>();
                 // panelB is filled with i outer and j stepping by 2, so each column holds
                 // floor(numV/2) bricks. The first floor(numV/2) entries are therefore column 0.
-                // For example, numV = 5 gives rows 0 and 2, which is 2 bricks.
-                for (int i = 0; i < Math.Floor((double)numV / 2); i++)
+                // For example, numV = 5 gives rows 0 and 2, which is 2 bricks. With numU = 1 there
+                // are none.
+                for (int i = 0; i < Math.Min(Math.Floor((double)numV / 2), panelB.Count); i++)
                 {
                     var p = panelB[i].DuplicateBrep();
                     p.Transform(Transform.Translation(Vector3d.XAxis * -1 * unitScale));
