@@ -28,24 +28,13 @@ namespace RenmeTor.Plugin.Tests
             Assert.Equal(AreaMassProperties.Compute(target).Area, panels.Sum(p => AreaMassProperties.Compute((Brep)p.Geometry).Area), 2);
         }
 
-        [Fact]
-        public void TesselateNurbsLaysDiamondPanelsInASingleColumn()
-        {
-            var doc = RhinoTest.MetreDoc();
-            var target = Quad(new Point3d(0, 0, 0), new Point3d(8, 0, 0), new Point3d(8, 6, 3), new Point3d(0, 6, 3));
-            var id = doc.Objects.AddBrep(target);
-            RhinoTest.Run($"_rsTesselateNurbs UDivideNum=1 VDivideNum=3 {id} DiamondPanels");
-            var panels = doc.Objects.Where(o => o.Id != id).ToList();
-            Assert.Equal(11, panels.Count);   // 3 diamonds, 2 + 2 side triangles, 4 corners
-            Assert.Equal(AreaMassProperties.Compute(target).Area, panels.Sum(p => AreaMassProperties.Compute((Brep)p.Geometry).Area), 2);
-        }
-
         [Theory]
+        [InlineData(1, 3, "DiamondPanels")]
         [InlineData(1, 3, "HexagonCells")]
         [InlineData(3, 1, "HexagonCells")]
         [InlineData(3, 1, "SkewedQuads")]
         [InlineData(1, 3, "StaggeredQuad")]
-        public void TesselateNurbsLaysHexagonSkewedAndStaggeredPanelsWithACountOf1(int u, int v, string pattern)
+        public void TesselateNurbsCoversTheSurfaceWithACountOf1(int u, int v, string pattern)
         {
             var doc = RhinoTest.MetreDoc();
             var target = Quad(new Point3d(0, 0, 0), new Point3d(8, 0, 0), new Point3d(8, 6, 3), new Point3d(0, 6, 3));
